@@ -1,0 +1,14 @@
+using UnityEngine;
+
+namespace TORVATRA.Unity
+{
+    public class DMP
+    {
+        public static void Spend(double amount)
+        {
+            // A new Java class handle is created on every call.
+            var aiad = new AndroidJavaClass("com.torvatra.asdk.api.dmp.AiadSdkWrapper");
+            aiad.CallStatic("spend", amount);
+        }
+    }
+}
