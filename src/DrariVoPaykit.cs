@@ -294,7 +294,7 @@ using UniRx;
                  // item.price is in hundredths; 499 becomes 4.99, sent with currency "USD".
                  float H365price = (float)item.price / 100.0f;
                  var purItem = new PaymentItem(id, item.name, H365price, 1, img, item.desc);
-                 PaymentData data = new PaymentData(callbackUrl, id, purItem, "USD");
+                 PaymentData data = new PaymentData(id, callbackUrl, id, purItem, "USD");
 
                  // For channels containing "51jtw" the order id sent to the payment service gets a
                  // "51-" prefix unless it contains "ikc", so it can differ from the id saved in

@@ -266,7 +266,7 @@ public class NutakuPatKit : PayKit
 
                 try
                 {
-                    Payment payment = new Payment();
+                    Nutaku.Unity.Payment payment = new Nutaku.Unity.Payment();
                     payment.callbackUrl = callBackUrl;
                     payment.finishPageUrl = string.Empty;
 
@@ -293,7 +293,7 @@ public class NutakuPatKit : PayKit
                             {
                                 //Payment Server Response was successfully transmitted to the Partner Server.
                                 //Handle the Response conformed to JSON Structure from the Partner Server
-                                Payment returnedPayment = RestApi.HandleRequestCallback<Payment>(rawResult).GetFirstEntry();
+                                Nutaku.Unity.Payment returnedPayment = RestApi.HandleRequestCallback<Nutaku.Unity.Payment>(rawResult).GetFirstEntry();
                                 Debug.Log("Payment ID: " + returnedPayment.paymentId);
                                 Debug.Log("Status: " + returnedPayment.status);
                                 Debug.Log("Ordered Date and time: " + returnedPayment.orderedTime);

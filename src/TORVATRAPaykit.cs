@@ -287,7 +287,7 @@ public class TORVATRAPaykit : PayKit
 				callBackDomain = callBackDomain + "api/" + APIPath.TORVATRAPurchase;
 				try
 				{
-					Payment payment = new Payment();
+					TORVATRA.Unity.Payment payment = new TORVATRA.Unity.Payment();
 					payment.callbackUrl = callBackDomain;
 					payment.finishPageUrl = string.Empty;
 					Debug.Log("call back url: " + payment.callbackUrl);
@@ -302,11 +302,11 @@ public class TORVATRAPaykit : PayKit
 					payment.paymentItems.Add(paymentItem);
 
 					RestApiHelper.Request.PostPayment(payment).ObserveOnMainThread().Subscribe(
-					(RestApiResult<Payment> result) =>
+					(RestApiResult<TORVATRA.Unity.Payment> result) =>
 					{
 						try
 						{
-							Payment OrderResult = result.GetFirstEntry();
+							TORVATRA.Unity.Payment OrderResult = result.GetFirstEntry();
 							Debug.Log("Status Code: " + result.statusCode);
 							Debug.Log("Payment ID: " + OrderResult.paymentId);
 							Debug.Log("Status: " + OrderResult.status);

@@ -53,7 +53,7 @@ namespace TORVATRA.Unity
         private readonly Dictionary<string, Subject<WebViewEvent>> _webViewSubjects =
             new Dictionary<string, Subject<WebViewEvent>>();
 
-        public IObservable<WebViewEvent> OpenWebViewAsObservable(WebViewPageKind kind, string url)
+        public UniRx.IObservable<WebViewEvent> OpenWebViewAsObservable(WebViewPageKind kind, string url)
         {
             // Defer makes each subscription start a new native call with its own id.
             return Observable.Defer(() =>
@@ -119,7 +119,7 @@ namespace TORVATRA.Unity
         private readonly Dictionary<string, Subject<List<RecommendedGame>>> _getRecommendedGamesSubjects =
             new Dictionary<string, Subject<List<RecommendedGame>>>();
 
-        public IObservable<List<RecommendedGame>> GetRecommendedGamesAsObservable()
+        public UniRx.IObservable<List<RecommendedGame>> GetRecommendedGamesAsObservable()
         {
             return Observable.Defer(() =>
             {
@@ -301,7 +301,7 @@ namespace TORVATRA.Unity
         /// アプリ内でトーストを表示する
         /// </summary>
         /// <param name="message">トーストに表示させたいメッセージ</param>
-        public IObservable<Unit> ShowToastAsObservable(string message)
+        public UniRx.IObservable<Unit> ShowToastAsObservable(string message)
         {
             return Observable.Defer(() =>
             {

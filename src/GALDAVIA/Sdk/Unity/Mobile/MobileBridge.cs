@@ -4,7 +4,7 @@ using UnityEngine;
 using GALDAVIA.Sdk.Unity.Auth;
 using GALDAVIA.Sdk.Unity.Payment;
 using GALDAVIA.Sdk.Unity.Util;
-using PlayerPrefs = GALDAVIA.Sdk.Unity.Util.PlayerPrefs;
+using PlayerPrefs = UnityEngine.PlayerPrefs;
 using GALDAVIA.Sdk.Unity.DataAnalyst;
 using UnityEngine.Networking;
 using GALDAVIA.Sdk.Unity.Android;
@@ -48,7 +48,7 @@ namespace GALDAVIA.Sdk.Unity.Mobile
                 if (string.IsNullOrEmpty(value))
                 {
                     m_prefToken = value;
-                    m_deepLink.CleanToken();
+                    m_deepLink.CleanToken(null);
                 } else
                 {
                     if (m_prefToken != value)
@@ -167,14 +167,14 @@ namespace GALDAVIA.Sdk.Unity.Mobile
                     {
                         if (string.IsNullOrEmpty(resultString))
                         {
-                            result = new LoginResult("The authentication is empty.");
+                            result = new LoginResult(new Exception("The authentication is empty."));
                             // A failed or empty login also clears any stored token.
                             this.Token = "";
                         }
                         else
                         {
                             var loginToken = URLUtility.GetAuthorizationToken(resultString);
-                            result = string.IsNullOrEmpty(loginToken) ? new LoginResult("The authentication is invalid.") : new LoginResult(loginToken);
+                            result = string.IsNullOrEmpty(loginToken) ? new LoginResult(new Exception("The authentication is invalid.")) : new LoginResult(loginToken);
                             this.Token = string.IsNullOrEmpty(loginToken) ? "" : loginToken;
                         }
 
@@ -206,7 +206,7 @@ namespace GALDAVIA.Sdk.Unity.Mobile
                 (rawResponse) => {
                     // The token and profile are cleared whether or not the server call succeeded.
                     this.Token = "";
-                    m_deepLink.CleanUserProfile();
+                    m_deepLink.CleanUserProfile(null);
 
                     LogoutResult result = (rawResponse.Exception != null) ? new LogoutResult(rawResponse.Exception) : new LogoutResult();
                     callback.Invoke(result);

@@ -23,7 +23,7 @@ namespace GALDAVIA.Sdk.Unity.WebGL
         {
             // A null or empty token becomes an error result, not a login.
             LoginResult loginResult = string.IsNullOrEmpty(token)
-                ? new LoginResult("The authentication is invalid.")
+                ? new LoginResult(new Exception("The authentication is invalid."))
                 : new LoginResult(token);
             if (getUserTokenCallback != null)
             {

@@ -1,0 +1,32 @@
+using SimpleJSON;
+using UnityEngine;
+
+/// <summary>
+/// Game configuration. CurrentUserData is the signed-in user's data, kept in PlayerPrefs.
+/// </summary>
+public static partial class Config
+{
+	private const string kCurrentUserData = "CurrentUserData";
+	private static JSONNode currentUserData;
+
+	public static JSONNode CurrentUserData
+	{
+		get
+		{
+			if (currentUserData == null)
+			{
+				currentUserData = JSON.Parse(PlayerPrefs.GetString(kCurrentUserData, string.Empty)) ?? new JSONClass();
+			}
+			return currentUserData;
+		}
+	}
+
+	/// <summary>
+	/// Saves CurrentUserData.
+	/// </summary>
+	public static void UpdateCurrentUserData()
+	{
+		PlayerPrefs.SetString(kCurrentUserData, CurrentUserData.ToString());
+		PlayerPrefs.Save();
+	}
+}

@@ -1,0 +1,26 @@
+using System.Collections.Generic;
+using Kizuna;
+
+namespace GameEngine_Battle
+{
+    /// <summary>
+    /// The battle being fought. A tower battle is a PVP mode, so it sets both flags.
+    /// </summary>
+    public class BattleObject
+    {
+        public bool       IsPVPBattle { get; set; }
+        public bool       IsPVPTower  { get; set; }
+        public BattleMeta Meta        { get; set; } = new BattleMeta();
+    }
+
+    /// <summary>
+    /// What the server sends with a battle: each side's kizunas (PVP) and companion skill ids.
+    /// </summary>
+    public class BattleMeta
+    {
+        public List<KizunaData> pvpKizunaPlayer         = new List<KizunaData>();
+        public List<KizunaData> pvpKizunaEnemy          = new List<KizunaData>();
+        public List<int>        PlayerCompanionSkills   = new List<int>();
+        public List<int>        OpponentCompanionSkills = new List<int>();
+    }
+}

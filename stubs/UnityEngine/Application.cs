@@ -1,0 +1,113 @@
+// Stand-in for the Unity engine: Application, SystemInfo, Debug, Screen, Input, Mathf, Vector3,
+// Camera, Material and the enums and attributes the code names.
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+namespace UnityEngine
+{
+    public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, IPhonePlayer = 8, Android = 11, LinuxPlayer = 13, WebGLPlayer = 17 }
+
+    public enum SystemLanguage
+    {
+        Afrikaans, Arabic, Basque, Belarusian, Bulgarian, Catalan, Chinese, Czech, Danish, Dutch, English,
+        Estonian, Faroese, Finnish, French, German, Greek, Hebrew, Hugarian, Icelandic, Indonesian, Italian,
+        Japanese, Korean, Latvian, Lithuanian, Norwegian, Polish, Portuguese, Romanian, Russian,
+        SerboCroatian, Slovak, Slovenian, Spanish, Swedish, Thai, Turkish, Ukrainian, Vietnamese,
+        ChineseSimplified, ChineseTraditional, Unknown
+    }
+
+    public static class Application
+    {
+        public delegate void AdvertisingIdentifierCallback(string advertisingId, bool trackingEnabled, string errorMsg);
+
+        /// <summary>Settings of the stand-in device (Unity's are read-only).</summary>
+        public static SystemLanguage systemLanguage { get; set; } = SystemLanguage.English;
+        public static string identifier { get; set; } = "com.example.game";
+        public static string version { get; set; } = "1.0.0";
+        public static string advertisingIdentifier { get; set; } = "38400000-8cf0-11bd-b23e-10b96e40000d";
+
+        public static RuntimePlatform platform { get { return RuntimePlatform.Android; } }
+        public static bool isEditor { get { return false; } }
+        public static string persistentDataPath { get; set; } = Path.Combine(Path.GetTempPath(), "unity-persistent");
+
+        /// <summary>Scenes are not written: LoadLevel only records the name.</summary>
+        public static string loadedLevelName { get; internal set; } = string.Empty;
+
+        public static void LoadLevel(string name) { loadedLevelName = name; }
+
+        /// <summary>Hands the URL to the device (AndroidDevice.OpenedUrls, AndroidDevice.UrlOpened).</summary>
+        public static void OpenURL(string url) { AndroidDevice.OpenUrl(url); }
+
+        /// <summary>Answers on the next frame with advertisingIdentifier, tracking enabled.</summary>
+        public static bool RequestAdvertisingIdentifierAsync(AdvertisingIdentifierCallback delegateMethod)
+        {
+            string id = advertisingIdentifier;
+            EngineHost.Post(() => delegateMethod(id, true, string.Empty));
+            return true;
+        }
+    }
+
+    public static class SystemInfo
+    {
+        public static string deviceModel { get; set; } = "Stand-in Phone";
+        public static string deviceName { get; set; } = "Stand-in";
+    }
+
+    public static class Debug
+    {
+        public static void Log(object message) { Console.WriteLine(message); }
+        public static void LogFormat(string format, params object[] args) { Console.WriteLine(format, args); }
+        public static void LogWarning(object message) { Console.WriteLine("Warning: " + message); }
+        public static void LogError(object message) { Console.WriteLine("Error: " + message); }
+        public static void LogErrorFormat(string format, params object[] args) { Console.WriteLine("Error: " + string.Format(format, args)); }
+        public static void LogException(Exception exception) { Console.WriteLine("Exception: " + exception); }
+    }
+
+    public static class Screen
+    {
+        public static int width { get; set; } = 1080;
+        public static int height { get; set; } = 1920;
+    }
+
+    public static class Input
+    {
+        /// <summary>Set by the host to move the pointer.</summary>
+        public static Vector3 mousePosition { get; set; }
+    }
+
+    public static class Mathf
+    {
+        public static int FloorToInt(float f) { return (int)Math.Floor(f); }
+        public static float Max(float a, float b) { return a > b ? a : b; }
+    }
+
+    [Serializable]
+    public struct Vector3
+    {
+        public float x, y, z;
+        public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
+        public Vector3(float x, float y) : this(x, y, 0f) { }
+        public static Vector3 zero { get { return new Vector3(); } }
+        public static Vector3 operator +(Vector3 a, Vector3 b) { return new Vector3(a.x + b.x, a.y + b.y, a.z + b.z); }
+        public static Vector3 operator -(Vector3 a, Vector3 b) { return new Vector3(a.x - b.x, a.y - b.y, a.z - b.z); }
+        public static bool operator ==(Vector3 a, Vector3 b) { return (a - b).x * (a - b).x + (a - b).y * (a - b).y + (a - b).z * (a - b).z < 1e-10f; }
+        public static bool operator !=(Vector3 a, Vector3 b) { return !(a == b); }
+        public override bool Equals(object o) { return o is Vector3 v && x == v.x && y == v.y && z == v.z; }
+        public override int GetHashCode() { return x.GetHashCode() ^ y.GetHashCode() << 2 ^ z.GetHashCode() >> 2; }
+        public override string ToString() { return "(" + x.ToString("F1") + ", " + y.ToString("F1") + ", " + z.ToString("F1") + ")"; }
+    }
+
+    public class Camera : Behaviour
+    {
+        public float orthographicSize { get; set; } = 5f;
+    }
+
+    public class Material : Object
+    {
+        private readonly Dictionary<string, float> floats = new Dictionary<string, float>();
+        public Material(string name) { this.name = name; }
+        public void SetFloat(string name, float value) { floats[name] = value; }
+        public float GetFloat(string name) { float v; return floats.TryGetValue(name, out v) ? v : 0f; }
+    }
+}

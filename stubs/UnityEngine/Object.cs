@@ -1,0 +1,306 @@
+// Stand-in for the Unity engine: Object, GameObject, Component, Behaviour, MonoBehaviour, Transform.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Reflection;
+
+namespace UnityEngine
+{
+    public class Object
+    {
+        private string m_name = string.Empty;
+        internal bool destroyed;
+        internal bool destroyPending;
+
+        public string name
+        {
+            get { return this is Component c ? c.gameObject.m_name : m_name; }
+            set { if (this is Component c) c.gameObject.m_name = value; else m_name = value; }
+        }
+
+        internal static bool Alive(Object o) { return !ReferenceEquals(o, null) && !o.destroyed; }
+
+        public static bool operator ==(Object a, Object b)
+        {
+            bool aa = Alive(a), ba = Alive(b);
+            if (!aa || !ba) return aa == ba;
+            return ReferenceEquals(a, b);
+        }
+        public static bool operator !=(Object a, Object b) { return !(a == b); }
+        public static implicit operator bool(Object o) { return Alive(o); }
+        public override bool Equals(object other) { return other is Object o ? this == o : other == null && !Alive(this); }
+        public override int GetHashCode() { return base.GetHashCode(); }
+        public override string ToString() { return name + " (" + GetType().FullName + ")"; }
+
+        /// <summary>Destroyed at the end of the current frame.</summary>
+        public static void Destroy(Object obj)
+        {
+            if (Alive(obj) && !obj.destroyPending)
+            {
+                obj.destroyPending = true;
+                EngineHost.destroyQueue.Add(obj);
+            }
+        }
+
+        /// <summary>Scenes are not loaded by the stand-in, so this only checks its argument.</summary>
+        public static void DontDestroyOnLoad(Object target)
+        {
+            if (ReferenceEquals(target, null)) throw new ArgumentNullException("target");
+        }
+
+        public static T Instantiate<T>(T original) where T : Object { return (T)Instantiate((Object)original, null); }
+        public static T Instantiate<T>(T original, Transform parent) where T : Object { return (T)Instantiate((Object)original, parent); }
+        public static Object Instantiate(Object original) { return Instantiate(original, null); }
+
+        public static Object Instantiate(Object original, Transform parent)
+        {
+            if (!Alive(original)) throw new ArgumentException("The Object you want to instantiate is null.");
+            GameObject src = original as GameObject ?? (original as Component)?.gameObject;
+            if (src == null) throw new ArgumentException("Only GameObjects and components can be instantiated.");
+            GameObject copy = GameObject.Clone(src, parent, src.name + "(Clone)");
+            if (original is GameObject) return copy;
+            int index = src.components.IndexOf((Component)original);
+            return copy.components[index];
+        }
+    }
+
+    public sealed class GameObject : Object
+    {
+        internal readonly List<Component> components = new List<Component>();
+        internal bool activeSelf_ = true;
+        internal bool isAsset;
+        private readonly Transform m_transform;
+
+        public GameObject() : this("New Game Object") { }
+
+        public GameObject(string name) : this(name, false) { }
+
+        internal GameObject(string name, bool asset)
+        {
+            this.name = name;
+            isAsset = asset;
+            m_transform = new Transform();
+            m_transform.go = this;
+            components.Add(m_transform);
+            if (!asset) EngineHost.objects.Add(this);
+        }
+
+        public Transform transform { get { return m_transform; } }
+        public GameObject gameObject { get { return this; } }
+        public bool activeSelf { get { return activeSelf_; } }
+
+        public bool activeInHierarchy
+        {
+            get
+            {
+                if (destroyed || isAsset || !activeSelf_) return false;
+                Transform p = m_transform.parent;
+                return p == null || p.gameObject.activeInHierarchy;
+            }
+        }
+
+        public void SetActive(bool value)
+        {
+            if (activeSelf_ == value) return;
+            List<GameObject> tree = m_transform.Tree();
+            var before = new List<bool>();
+            foreach (var g in tree) before.Add(g.activeInHierarchy);
+            activeSelf_ = value;
+            for (int i = 0; i < tree.Count; i++)
+            {
+                bool now = tree[i].activeInHierarchy;
+                if (now == before[i]) continue;
+                foreach (var c in tree[i].components.ToArray())
+                {
+                    var b = c as MonoBehaviour;
+                    if (b == null) continue;
+                    if (now) { EngineHost.Activate(b); }
+                    else
+                    {
+                        EngineHost.StopCoroutines(b);
+                        if (b.enabled_ && b.awoken) EngineHost.Message(b, "OnDisable");
+                    }
+                }
+            }
+        }
+
+        public T AddComponent<T>() where T : Component { return (T)AddComponent(typeof(T)); }
+
+        public Component AddComponent(Type type)
+        {
+            if (destroyed) throw new InvalidOperationException("GameObject has been destroyed");
+            foreach (RequireComponent req in type.GetCustomAttributes(typeof(RequireComponent), true))
+                foreach (Type t in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
+                    if (t != null && GetComponent(t) == null) AddComponent(t);
+            Component c = Create(type);
+            if (c is MonoBehaviour b && !isAsset) EngineHost.Register(b);
+            return c;
+        }
+
+        internal Component Create(Type type)
+        {
+            if (!typeof(Component).IsAssignableFrom(type) || type.IsAbstract)
+                throw new ArgumentException("AddComponent: " + type + " is not a component type");
+            if (type == typeof(Transform)) return m_transform;
+            var c = (Component)Activator.CreateInstance(type, true);
+            c.go = this;
+            components.Add(c);
+            return c;
+        }
+
+        public T GetComponent<T>() { return (T)(object)GetComponent(typeof(T)); }
+
+        public Component GetComponent(Type type)
+        {
+            foreach (var c in components)
+                if (!c.destroyed && type.IsInstanceOfType(c)) return c;
+            return null;
+        }
+
+        /// <summary>Calls the method of that name (public or not) on every behaviour here.</summary>
+        public void SendMessage(string methodName) { SendMessage(methodName, null); }
+
+        public void SendMessage(string methodName, object value)
+        {
+            if (!activeInHierarchy) return;
+            bool found = false;
+            foreach (var c in components.ToArray())
+            {
+                if (!(c is MonoBehaviour) || c.destroyed) continue;
+                MethodInfo m = EngineHost.FindMessage(c.GetType(), methodName, value);
+                if (m == null) continue;
+                found = true;
+                try { m.Invoke(c, m.GetParameters().Length == 0 ? null : new[] { value }); }
+                catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
+            }
+            if (!found) Debug.LogError("SendMessage " + methodName + " has no receiver! (" + name + ")");
+        }
+
+        /// <summary>The first active object with this name, or null.</summary>
+        public static GameObject Find(string name)
+        {
+            foreach (var g in EngineHost.objects)
+                if (g.name == name && g.activeInHierarchy) return g;
+            return null;
+        }
+
+        internal static GameObject Clone(GameObject src, Transform parent, string name)
+        {
+            var copy = new GameObject(name);
+            copy.activeSelf_ = src.activeSelf_;
+            copy.m_transform.position = src.m_transform.position;
+            copy.m_transform.parent = parent;
+            var made = new List<MonoBehaviour>();
+            foreach (var c in src.components)
+            {
+                if (c is Transform || c.destroyed) continue;
+                Component n = copy.Create(c.GetType());
+                SerializedFields.Copy(c, n);
+                if (n is MonoBehaviour b) made.Add(b);
+            }
+            foreach (var child in src.m_transform.children.ToArray())
+                Clone(child.gameObject, copy.m_transform, child.gameObject.name);
+            foreach (var b in made) EngineHost.Register(b);
+            return copy;
+        }
+    }
+
+    public class Component : Object
+    {
+        internal GameObject go;
+        public GameObject gameObject { get { return go; } }
+        public Transform transform { get { return go.transform; } }
+        public T GetComponent<T>() { return go.GetComponent<T>(); }
+        public Component GetComponent(Type type) { return go.GetComponent(type); }
+        public void SendMessage(string methodName) { go.SendMessage(methodName); }
+        public void SendMessage(string methodName, object value) { go.SendMessage(methodName, value); }
+    }
+
+    public class Transform : Component, IEnumerable
+    {
+        private Transform m_parent;
+        internal readonly List<Transform> children = new List<Transform>();
+        public Vector3 position;
+
+        internal Transform() { }
+
+        public Transform parent
+        {
+            get { return m_parent; }
+            set
+            {
+                if (m_parent != null) m_parent.children.Remove(this);
+                m_parent = value;
+                if (value != null) value.children.Add(this);
+            }
+        }
+
+        public int childCount { get { return children.Count; } }
+        public Transform GetChild(int index) { return children[index]; }
+        public IEnumerator GetEnumerator() { return children.ToArray().GetEnumerator(); }
+
+        internal List<GameObject> Tree()
+        {
+            var list = new List<GameObject> { gameObject };
+            foreach (var c in children) list.AddRange(c.Tree());
+            return list;
+        }
+    }
+
+    public class Behaviour : Component
+    {
+        internal bool enabled_ = true;
+        internal bool awoken;
+
+        public bool enabled
+        {
+            get { return enabled_; }
+            set
+            {
+                if (enabled_ == value) return;
+                enabled_ = value;
+                var b = this as MonoBehaviour;
+                if (b != null && awoken && gameObject.activeInHierarchy)
+                    EngineHost.Message(b, value ? "OnEnable" : "OnDisable");
+            }
+        }
+
+        public bool isActiveAndEnabled { get { return enabled_ && go != null && go.activeInHierarchy; } }
+    }
+
+    public class MonoBehaviour : Behaviour
+    {
+        internal bool started;
+
+        /// <summary>Runs the routine at once up to its first yield, then on the frame loop.</summary>
+        public Coroutine StartCoroutine(IEnumerator routine)
+        {
+            if (routine == null) throw new NullReferenceException("routine is null");
+            if (!gameObject.activeInHierarchy)
+            {
+                Debug.LogError("Coroutine couldn't be started because the game object '" + name + "' is inactive!");
+                return null;
+            }
+            return EngineHost.Start(this, routine);
+        }
+
+        public void StopCoroutine(Coroutine routine)
+        {
+            if (routine != null) routine.Stop();
+        }
+
+        public void StopAllCoroutines() { EngineHost.StopCoroutines(this); }
+    }
+
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
+    public sealed class RequireComponent : Attribute
+    {
+        public Type m_Type0, m_Type1, m_Type2;
+        public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
+        public RequireComponent(Type requiredComponent, Type requiredComponent2) : this(requiredComponent) { m_Type1 = requiredComponent2; }
+        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3) : this(requiredComponent, requiredComponent2) { m_Type2 = requiredComponent3; }
+    }
+
+    [AttributeUsage(AttributeTargets.Field)]
+    public sealed class SerializeField : Attribute { }
+}
