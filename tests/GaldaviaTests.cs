@@ -38,6 +38,14 @@ public class GaldaviaTests : HostTest
 		return result;
 	}
 
+	static ValidateResult Validate()
+	{
+		ValidateResult result = null;
+		GALDAVIASDK.AuthClient.Validate(r => result = r);
+		TestHost.RunUntil(() => result != null);
+		return result;
+	}
+
 	PurchaseResult purchased;
 
 	PurchaseResult Purchase(string orderId)
@@ -122,6 +130,8 @@ public class GaldaviaTests : HostTest
 	[Fact]
 	public void Login_Refused_ReportsFailureWithoutToken()
 	{
+		Validate();
+		// After the domain check: the refusing portal's login page also fails that check.
 		Portal.RefuseLogin = true;
 		LoginResult result = Login();
 
@@ -146,16 +156,12 @@ public class GaldaviaTests : HostTest
 	[Fact]
 	public void Validate_WithoutLoginFails_AfterLoginAnswersUser()
 	{
-		ValidateResult result = null;
-		GALDAVIASDK.AuthClient.Validate(r => result = r);
-		TestHost.RunUntil(() => result != null);
+		ValidateResult result = Validate();
 		Assert.NotNull(result.Exception);
 		Assert.Null(GALDAVIASDK.AuthClient.Info.UserSn);
 
 		Login();
-		result = null;
-		GALDAVIASDK.AuthClient.Validate(r => result = r);
-		TestHost.RunUntil(() => result != null);
+		result = Validate();
 		Assert.Null(result.Exception);
 		Assert.Equal(GALDAVIASDK.AuthClient.Info.UserSn, result.UserSn);
 	}
@@ -244,9 +250,7 @@ public class GaldaviaTests : HostTest
 		PlayerPrefs.SetString("H365DomainSettings_saved_domain", "http://127.0.0.1:1");
 		PlayerPrefs.SetString("UpdatedDomainTimeMillis", DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString());
 
-		ValidateResult result = null;
-		GALDAVIASDK.AuthClient.Validate(r => result = r);
-		TestHost.RunUntil(() => result != null);
+		Validate();
 
 		Assert.Equal(Portal.LoginUrl, GALDAVIASDK.DomainService.CurrentLoginUrl);
 		Assert.Equal(Portal.ApiDomain + "/api/v1", GALDAVIASDK.DomainService.CurrentH365ApiDomain);

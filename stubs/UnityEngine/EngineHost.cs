@@ -48,9 +48,9 @@ namespace UnityEngine
                 AndroidDevice.Deliver();
 
                 foreach (var b in behaviours.ToArray())
-                    if (!b.started && b.isActiveAndEnabled && !b.destroyed) RunStart(b);
+                    if (!b.started && !b.destroyed && b.gameObject.activeInHierarchy) RunStart(b);
                 foreach (var b in behaviours.ToArray())
-                    if (b.started && b.isActiveAndEnabled && !b.destroyed) Message(b, "Update");
+                    if (b.started && !b.destroyed && b.gameObject.activeInHierarchy) Message(b, "Update");
 
                 foreach (var c in coroutines.ToArray()) c.Tick(false);
                 inEndOfFrame = true;
@@ -70,7 +70,6 @@ namespace UnityEngine
                 inFrame = false;
                 inEndOfFrame = false;
                 frame++;
-                Time.frameCount = frame;
                 Time.timeAsDouble = frame * (double)FixedStep;
             }
         }
@@ -108,7 +107,7 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// Destroys every object (OnDisable/OnDestroy run), drops coroutines, queues and pending web
+        /// Destroys every object (OnDestroy runs), drops coroutines, queues and pending web
         /// requests, clears PlayerPrefs (memory and file), the loaded scene name, device records,
         /// Resources cache, and sets Time back to 0. Settings (HostMap, Application fields) stay.
         /// </summary>
@@ -129,7 +128,6 @@ namespace UnityEngine
             Resources.cache.Clear();
             Application.loadedLevelName = string.Empty;
             frame = 0;
-            Time.frameCount = 0;
             Time.timeAsDouble = 0;
         }
 
@@ -138,18 +136,15 @@ namespace UnityEngine
         internal static void Register(MonoBehaviour b)
         {
             behaviours.Add(b);
-            if (b.gameObject.activeInHierarchy) Activate(b);
+            if (b.gameObject.activeInHierarchy) Awake(b);
         }
 
-        internal static void Activate(MonoBehaviour b)
+        /// <summary>Awake runs once, when the behaviour is first in an active object.</summary>
+        internal static void Awake(MonoBehaviour b)
         {
-            if (!b.awoken)
-            {
-                b.awoken = true;
-                Message(b, "Awake");
-                if (b.destroyed) return;
-            }
-            if (b.enabled_) Message(b, "OnEnable");
+            if (b.awoken) return;
+            b.awoken = true;
+            Message(b, "Awake");
         }
 
         private static void RunStart(MonoBehaviour b)
@@ -207,8 +202,7 @@ namespace UnityEngine
             if (o is GameObject g)
             {
                 foreach (var child in g.transform.children.ToArray()) DestroyNow(child.gameObject);
-                bool active = g.activeInHierarchy;
-                foreach (var c in g.components.ToArray()) DestroyComponent(c, active);
+                foreach (var c in g.components.ToArray()) DestroyComponent(c);
                 g.destroyed = true;
                 g.transform.parent = null;
                 objects.Remove(g);
@@ -216,18 +210,17 @@ namespace UnityEngine
             else if (o is Transform t) DestroyNow(t.gameObject);
             else if (o is Component c)
             {
-                DestroyComponent(c, c.gameObject.activeInHierarchy);
+                DestroyComponent(c);
                 c.gameObject.components.Remove(c);
             }
         }
 
-        private static void DestroyComponent(Component c, bool active)
+        private static void DestroyComponent(Component c)
         {
             if (c.destroyed) return;
             if (c is MonoBehaviour b)
             {
                 StopCoroutines(b);
-                if (active && b.enabled_ && b.awoken) Message(b, "OnDisable");
                 if (b.awoken) Message(b, "OnDestroy");
                 behaviours.Remove(b);
             }
@@ -377,29 +370,13 @@ namespace UnityEngine
 
     public class AsyncOperation : YieldInstruction
     {
-        private Action<AsyncOperation> m_completed;
         public bool isDone { get; internal set; }
-        public float progress { get { return isDone ? 1f : 0f; } }
-
-        /// <summary>Raised on the frame loop when the operation ends (at once if it already has).</summary>
-        public event Action<AsyncOperation> completed
-        {
-            add { if (isDone) value(this); else m_completed += value; }
-            remove { m_completed -= value; }
-        }
-
-        internal void Finish()
-        {
-            isDone = true;
-            m_completed?.Invoke(this);
-        }
     }
 
     public static class Time
     {
-        public static double timeAsDouble { get; internal set; }
+        internal static double timeAsDouble;
+        /// <summary>Game time: FixedStep per frame run.</summary>
         public static float time { get { return (float)timeAsDouble; } }
-        public static float deltaTime { get { return EngineHost.FixedStep; } }
-        public static int frameCount { get; internal set; }
     }
 }

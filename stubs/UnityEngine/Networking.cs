@@ -24,7 +24,6 @@ namespace UnityEngine.Networking
         public static readonly Dictionary<string, string> HostMap = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         private readonly Dictionary<string, string> requestHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        private Dictionary<string, string> responseHeaders;
         private UnityWebRequestAsyncOperation operation;
 
         public string url { get; set; }
@@ -37,13 +36,8 @@ namespace UnityEngine.Networking
         public string error { get; private set; }
         public Result result { get; private set; } = Result.InProgress;
         public bool isDone { get { return operation != null && operation.isDone; } }
-        public bool isNetworkError { get { return result == Result.ConnectionError; } }
-        public bool isHttpError { get { return result == Result.ProtocolError; } }
 
-        public UnityWebRequest() { }
-        public UnityWebRequest(string url) { this.url = url; }
-        public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
-        public UnityWebRequest(string url, string method, DownloadHandler downloadHandler, UploadHandler uploadHandler)
+        private UnityWebRequest(string url, string method, DownloadHandler downloadHandler, UploadHandler uploadHandler)
         {
             this.url = url; this.method = method; this.downloadHandler = downloadHandler; this.uploadHandler = uploadHandler;
         }
@@ -53,14 +47,6 @@ namespace UnityEngine.Networking
             return new UnityWebRequest(uri, "GET", new DownloadHandlerBuffer(), null);
         }
 
-        /// <summary>As Unity: the string is URL-encoded and sent as a form body.</summary>
-        public static UnityWebRequest Post(string uri, string postData)
-        {
-            byte[] body = Encoding.UTF8.GetBytes(Uri.EscapeDataString(postData ?? string.Empty));
-            return new UnityWebRequest(uri, "POST", new DownloadHandlerBuffer(),
-                new UploadHandlerRaw(body) { contentType = "application/x-www-form-urlencoded" });
-        }
-
         /// <summary>The string sent as it is, with this content type.</summary>
         public static UnityWebRequest Post(string uri, string postData, string contentType)
         {
@@ -68,21 +54,7 @@ namespace UnityEngine.Networking
                 new UploadHandlerRaw(Encoding.UTF8.GetBytes(postData ?? string.Empty)) { contentType = contentType });
         }
 
-        public static UnityWebRequest Post(string uri, WWWForm formData)
-        {
-            return new UnityWebRequest(uri, "POST", new DownloadHandlerBuffer(),
-                new UploadHandlerRaw(formData.data) { contentType = formData.headers["Content-Type"] });
-        }
-
         public void SetRequestHeader(string name, string value) { requestHeaders[name] = value; }
-
-        public string GetResponseHeader(string name)
-        {
-            string v;
-            return responseHeaders != null && responseHeaders.TryGetValue(name, out v) ? v : null;
-        }
-
-        public Dictionary<string, string> GetResponseHeaders() { return responseHeaders; }
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
@@ -95,11 +67,10 @@ namespace UnityEngine.Networking
             Http.Start(method, url, body, headers, timeout, reply =>
             {
                 responseCode = reply.status;
-                responseHeaders = reply.headers;
                 error = reply.error;
                 result = reply.status == 0 ? Result.ConnectionError : reply.status >= 400 ? Result.ProtocolError : Result.Success;
                 if (downloadHandler != null) downloadHandler.m_data = reply.body;
-                operation.Finish();
+                operation.isDone = true;
             });
             return operation;
         }
@@ -113,27 +84,23 @@ namespace UnityEngine.Networking
         internal UnityWebRequestAsyncOperation(UnityWebRequest request) { webRequest = request; }
     }
 
-    public class DownloadHandler : IDisposable
+    public class DownloadHandler
     {
         internal byte[] m_data;
-        public byte[] data { get { return m_data; } }
         public string text { get { return m_data == null ? null : Encoding.UTF8.GetString(m_data); } }
-        public void Dispose() { }
     }
 
     public sealed class DownloadHandlerBuffer : DownloadHandler { }
 
-    public class UploadHandler : IDisposable
+    public class UploadHandler
     {
-        internal byte[] m_data;
-        public byte[] data { get { return m_data; } }
+        internal byte[] data;
         public string contentType { get; set; }
-        public void Dispose() { }
     }
 
     public sealed class UploadHandlerRaw : UploadHandler
     {
-        public UploadHandlerRaw(byte[] data) { m_data = data; }
+        public UploadHandlerRaw(byte[] data) { this.data = data; }
     }
 }
 
@@ -242,8 +209,6 @@ namespace UnityEngine
 
         public WWW(string url) : this(url, null, null, "GET") { }
         public WWW(string url, WWWForm form) : this(url, form.data, form.headers, "POST") { }
-        public WWW(string url, byte[] postData) : this(url, postData, null, "POST") { }
-        public WWW(string url, byte[] postData, Dictionary<string, string> headers) : this(url, postData, headers, "POST") { }
 
         private WWW(string url, byte[] postData, Dictionary<string, string> headers, string method)
         {
@@ -266,8 +231,6 @@ namespace UnityEngine
             if (body.Length > 0) body.Append('&');
             body.Append(Uri.EscapeDataString(fieldName)).Append('=').Append(Uri.EscapeDataString(value ?? string.Empty));
         }
-
-        public void AddField(string fieldName, int i) { AddField(fieldName, i.ToString()); }
 
         public byte[] data { get { return Encoding.UTF8.GetBytes(body.ToString()); } }
 

@@ -48,19 +48,16 @@ namespace UnityEngine
             if (ReferenceEquals(target, null)) throw new ArgumentNullException("target");
         }
 
-        public static T Instantiate<T>(T original) where T : Object { return (T)Instantiate((Object)original, null); }
-        public static T Instantiate<T>(T original, Transform parent) where T : Object { return (T)Instantiate((Object)original, parent); }
-        public static Object Instantiate(Object original) { return Instantiate(original, null); }
-
-        public static Object Instantiate(Object original, Transform parent)
+        /// <summary>A copy in the scene: same components, serialized fields copied, then Awake.</summary>
+        public static T Instantiate<T>(T original) where T : Object
         {
             if (!Alive(original)) throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject src = original as GameObject ?? (original as Component)?.gameObject;
             if (src == null) throw new ArgumentException("Only GameObjects and components can be instantiated.");
-            GameObject copy = GameObject.Clone(src, parent, src.name + "(Clone)");
-            if (original is GameObject) return copy;
-            int index = src.components.IndexOf((Component)original);
-            return copy.components[index];
+            GameObject copy = GameObject.Clone(src, null, src.name + "(Clone)");
+            if (original is GameObject) return (T)(Object)copy;
+            int index = src.components.IndexOf((Component)(Object)original);
+            return (T)(Object)copy.components[index];
         }
     }
 
@@ -114,12 +111,8 @@ namespace UnityEngine
                 {
                     var b = c as MonoBehaviour;
                     if (b == null) continue;
-                    if (now) { EngineHost.Activate(b); }
-                    else
-                    {
-                        EngineHost.StopCoroutines(b);
-                        if (b.enabled_ && b.awoken) EngineHost.Message(b, "OnDisable");
-                    }
+                    if (now) EngineHost.Awake(b);
+                    else EngineHost.StopCoroutines(b);
                 }
             }
         }
@@ -216,7 +209,7 @@ namespace UnityEngine
         public void SendMessage(string methodName, object value) { go.SendMessage(methodName, value); }
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         private Transform m_parent;
         internal readonly List<Transform> children = new List<Transform>();
@@ -235,10 +228,6 @@ namespace UnityEngine
             }
         }
 
-        public int childCount { get { return children.Count; } }
-        public Transform GetChild(int index) { return children[index]; }
-        public IEnumerator GetEnumerator() { return children.ToArray().GetEnumerator(); }
-
         internal List<GameObject> Tree()
         {
             var list = new List<GameObject> { gameObject };
@@ -249,23 +238,7 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        internal bool enabled_ = true;
         internal bool awoken;
-
-        public bool enabled
-        {
-            get { return enabled_; }
-            set
-            {
-                if (enabled_ == value) return;
-                enabled_ = value;
-                var b = this as MonoBehaviour;
-                if (b != null && awoken && gameObject.activeInHierarchy)
-                    EngineHost.Message(b, value ? "OnEnable" : "OnDisable");
-            }
-        }
-
-        public bool isActiveAndEnabled { get { return enabled_ && go != null && go.activeInHierarchy; } }
     }
 
     public class MonoBehaviour : Behaviour
@@ -283,13 +256,6 @@ namespace UnityEngine
             }
             return EngineHost.Start(this, routine);
         }
-
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine != null) routine.Stop();
-        }
-
-        public void StopAllCoroutines() { EngineHost.StopCoroutines(this); }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
