@@ -276,18 +276,19 @@ public class H365ENPaykit:PayKit
 				float price = (float)item.price / 100;
 
 				var payItem = new DALBELIO.Sdk.Unity.Payment.PaymentItem(
-					                   id: transactionId,
+					                   itemId: transactionId,
 					                   itemName: item.name,
 					                   unitPrice: price,
 					                   quantity: 1,
-					                   icon: imgUrl,
+					                   imageUrl: imgUrl,
 					                   description: item.desc);
 				
 				var payData = new DALBELIO.Sdk.Unity.Payment.PaymentData(
 					                  callbackUrl: callBackUrl,
 					                  orderId: transactionId,
+					                  message: transactionId,
 					                  item: payItem,
-					                  country: "USD");
+					                  currency: "USD");
 
 				Debug.Log("send paydata id: " + payData.OrderId);
 				Debug.Log("raw price: " + item.price);

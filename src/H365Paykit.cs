@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using DALBELIO.Sdk.Unity.H365SDK;
+using DALBELIO.Sdk.Unity;
 using DALBELIO.Sdk.Unity.Payment;
 using SimpleJSON;
 using UnityEngine;
@@ -327,8 +327,9 @@ public class H365Paykit : PayKit
                     itemIconUrl,
                     item.desc);
 
-                var data = new PaymentData(apiEntry: paymentCallbackDomain, 
+                var data = new PaymentData(callbackUrl: paymentCallbackDomain, 
                     orderId: transactionId,// transactionId
+                    message: transactionId,
                     item: paymentItem,
                     currency: "USD");
 
@@ -415,7 +416,7 @@ public class H365Paykit : PayKit
     /// The subject is shared across calls, and an OnError ends it, so later payments through it
     /// emit nothing.
     /// </summary>
-    private IObservable<string> Begin365Payment(PaymentData data)
+    private UniRx.IObservable<string> Begin365Payment(PaymentData data)
     {
         H365SDK.PaymentClient.Purchase(data, OnSDKPurchaseCallback);
 

@@ -1,13 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http;
 using Device.Dalbelio;
 using GALDAVIA.Sdk.Unity;
 using GALDAVIA.Sdk.Unity.Auth;
 using GALDAVIA.Sdk.Unity.Payment;
 using GALDAVIA.Sdk.Unity.WebGL;
-using Newtonsoft.Json.Linq;
 using Servers;
 using SimpleJSON;
 using UnityEngine;
@@ -56,11 +54,6 @@ public class GaldaviaTests : HostTest
 		return purchased;
 	}
 
-	static int Count(string call)
-	{
-		return TORVORIOUnitySDK.Calls.Count(c => c.StartsWith(call));
-	}
-
 	[Fact]
 	public void Initialize_ReadsSdkConfig_SetsLanguagePortalAndFloatBall()
 	{
@@ -68,7 +61,7 @@ public class GaldaviaTests : HostTest
 
 		Assert.Equal("en-US", GALDAVIASDK.LanguageCode);
 		Assert.Equal("en-US", TORVORIOUnitySDK.Language);
-		Assert.Equal(false, TORVORIOUnitySDK.PortalConfig[0]);
+		Assert.False((bool)TORVORIOUnitySDK.PortalConfig[0]);
 		Assert.Equal(Portal.BaseUrl + "pages/redeem", TORVORIOUnitySDK.PortalConfig[1]);
 		Assert.True(TORVORIOUnitySDK.FloatBallShown);
 		Assert.Null(TORVORIOUnitySDK.AdsOverlayServiceId);
@@ -88,7 +81,7 @@ public class GaldaviaTests : HostTest
 		Assert.Equal("zh-TW", GALDAVIASDK.LanguageCode);
 		Assert.Equal("zh-TW", TORVORIOUnitySDK.Language);
 		Assert.Equal("https://api.platform.example/api/v1", TORVORIOUnitySDK.Environment[1]);
-		Assert.Equal(true, TORVORIOUnitySDK.PortalConfig[0]);
+		Assert.True((bool)TORVORIOUnitySDK.PortalConfig[0]);
 		Assert.False(TORVORIOUnitySDK.FloatBallInited);
 		Assert.False(TORVORIOUnitySDK.FloatBallShown);
 	}
@@ -96,9 +89,7 @@ public class GaldaviaTests : HostTest
 	[Fact]
 	public void Initialize_AdsOn_ShowsOverlayForSignedInUser()
 	{
-		JObject conf = JObject.Parse(new HttpClient().GetStringAsync(Portal.SdkConfigUrl).Result);
-		conf["adsOn"] = true;
-		CannedServer.Start().ReplyJson = conf.ToString();
+		CannedServer.Start().ReplyJson = "{\"adsOn\":true,\"languages\":{},\"faqPageUrls\":{},\"noticePageUrls\":{},\"customEventRecordOn\":true}";
 		TORVORIOUnitySDK.SdkConfigUrl = "http://127.0.0.1:" + CannedServer.Port + "/sdk-conf.json";
 		TORVORIOUnitySDK.Preferences["token"] = "stored-token";
 
@@ -149,7 +140,7 @@ public class GaldaviaTests : HostTest
 
 		LoginResult again = Login();
 		Assert.Equal(token, again.Token);
-		Assert.Equal(1, Count("openURL "));
+		Assert.Single(TORVORIOUnitySDK.Calls, c => c.StartsWith("openURL "));
 		Assert.StartsWith("SN", GALDAVIASDK.AuthClient.Info.UserSn);
 	}
 

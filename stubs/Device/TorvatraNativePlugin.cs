@@ -128,7 +128,7 @@ namespace Device.Torvatra
                     {
                         return new JObject {["kind"] = 1, ["value"] = url, ["message"] = (string) page["error"]};
                     }
-                    bool paid = true;
+                    bool paid = (string) page["status"] == "paid";
                     return new JObject
                     {
                         ["kind"] = paid ? 0 : 2, ["value"] = (string) page["paymentId"], ["message"] = paid ? "paid" : "closed unpaid"

@@ -54,19 +54,13 @@ namespace UnityEngine
             this.instance = instance;
         }
 
-        /// <summary>The C# object standing in for the Java one (device code and tests).</summary>
-        public object Target { get { return instance; } }
-
         public void Dispose() { }
 
         public void Call(string methodName, params object[] args) { CallMethod(instance, methodName, args); }
         public T Call<T>(string methodName, params object[] args) { return Result<T>(CallMethod(instance, methodName, args)); }
         public void CallStatic(string methodName, params object[] args) { CallMethod(null, methodName, args); }
         public T CallStatic<T>(string methodName, params object[] args) { return Result<T>(CallMethod(null, methodName, args)); }
-        public T Get<T>(string fieldName) { return Result<T>(GetMember(instance, fieldName)); }
         public T GetStatic<T>(string fieldName) { return Result<T>(GetMember(null, fieldName)); }
-        public void Set<T>(string fieldName, T value) { SetMember(instance, fieldName, value); }
-        public void SetStatic<T>(string fieldName, T value) { SetMember(null, fieldName, value); }
 
         internal static Type FindClass(string className)
         {
@@ -110,17 +104,6 @@ namespace UnityEngine
             if (f != null) return f.GetValue(target);
             PropertyInfo p = type.GetProperty(name, flags);
             if (p != null) return Invoke(() => p.GetValue(target));
-            throw new AndroidJavaException("java.lang.NoSuchFieldError: no field " + name + " in " + type.Name);
-        }
-
-        private void SetMember(object target, string name, object value)
-        {
-            var flags = target == null ? Static : Instance;
-            value = Unwrap(value);
-            FieldInfo f = type.GetField(name, flags);
-            if (f != null) { f.SetValue(target, Convert(value, f.FieldType)); return; }
-            PropertyInfo p = type.GetProperty(name, flags);
-            if (p != null) { Invoke(() => { p.SetValue(target, Convert(value, p.PropertyType)); return null; }); return; }
             throw new AndroidJavaException("java.lang.NoSuchFieldError: no field " + name + " in " + type.Name);
         }
 
@@ -190,9 +173,7 @@ namespace UnityEngine
     /// <summary>A C# object implementing a Java interface; the device calls it through Invoke.</summary>
     public class AndroidJavaProxy
     {
-        public readonly string javaInterfaceName;
-
-        public AndroidJavaProxy(string javaInterface) { javaInterfaceName = javaInterface; }
+        public AndroidJavaProxy(string javaInterface) { }
 
         /// <summary>Calls this proxy's C# method of that name (any access) with the arguments.</summary>
         public virtual AndroidJavaObject Invoke(string methodName, object[] args)

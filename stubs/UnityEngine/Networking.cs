@@ -26,12 +26,12 @@ namespace UnityEngine.Networking
         private readonly Dictionary<string, string> requestHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         private UnityWebRequestAsyncOperation operation;
 
-        public string url { get; set; }
-        public string method { get; set; } = "GET";
+        public string url { get; }
+        private readonly string method;
         /// <summary>Seconds of real time before the request fails; 0 waits for ever.</summary>
         public int timeout { get; set; }
-        public DownloadHandler downloadHandler { get; set; }
-        public UploadHandler uploadHandler { get; set; }
+        public DownloadHandler downloadHandler { get; }
+        private readonly UploadHandler uploadHandler;
         public long responseCode { get; private set; }
         public string error { get; private set; }
         public Result result { get; private set; } = Result.InProgress;
@@ -44,14 +44,14 @@ namespace UnityEngine.Networking
 
         public static UnityWebRequest Get(string uri)
         {
-            return new UnityWebRequest(uri, "GET", new DownloadHandlerBuffer(), null);
+            return new UnityWebRequest(uri, "GET", new DownloadHandler(), null);
         }
 
         /// <summary>The string sent as it is, with this content type.</summary>
         public static UnityWebRequest Post(string uri, string postData, string contentType)
         {
-            return new UnityWebRequest(uri, "POST", new DownloadHandlerBuffer(),
-                new UploadHandlerRaw(Encoding.UTF8.GetBytes(postData ?? string.Empty)) { contentType = contentType });
+            return new UnityWebRequest(uri, "POST", new DownloadHandler(),
+                new UploadHandler { data = Encoding.UTF8.GetBytes(postData ?? string.Empty), contentType = contentType });
         }
 
         public void SetRequestHeader(string name, string value) { requestHeaders[name] = value; }
@@ -90,17 +90,11 @@ namespace UnityEngine.Networking
         public string text { get { return m_data == null ? null : Encoding.UTF8.GetString(m_data); } }
     }
 
-    public sealed class DownloadHandlerBuffer : DownloadHandler { }
 
-    public class UploadHandler
+    internal sealed class UploadHandler
     {
         internal byte[] data;
-        public string contentType { get; set; }
-    }
-
-    public sealed class UploadHandlerRaw : UploadHandler
-    {
-        public UploadHandlerRaw(byte[] data) { this.data = data; }
+        internal string contentType;
     }
 }
 
@@ -197,7 +191,6 @@ namespace UnityEngine
     {
         private Http.Reply reply;
 
-        public string url { get; }
         public bool isDone { get; private set; }
         public override bool keepWaiting { get { return !isDone; } }
         public byte[] bytes { get { return reply == null ? new byte[0] : reply.body; } }
@@ -212,7 +205,6 @@ namespace UnityEngine
 
         private WWW(string url, byte[] postData, Dictionary<string, string> headers, string method)
         {
-            this.url = url;
             var all = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             if (headers != null) foreach (var h in headers) all[h.Key] = h.Value;
             if (postData != null && !all.ContainsKey("Content-Type")) all["Content-Type"] = "application/x-www-form-urlencoded";
@@ -232,9 +224,9 @@ namespace UnityEngine
             body.Append(Uri.EscapeDataString(fieldName)).Append('=').Append(Uri.EscapeDataString(value ?? string.Empty));
         }
 
-        public byte[] data { get { return Encoding.UTF8.GetBytes(body.ToString()); } }
+        internal byte[] data { get { return Encoding.UTF8.GetBytes(body.ToString()); } }
 
-        public Dictionary<string, string> headers
+        internal Dictionary<string, string> headers
         {
             get { return new Dictionary<string, string> { { "Content-Type", "application/x-www-form-urlencoded" } }; }
         }

@@ -31,7 +31,6 @@ namespace UnityEngine
                 switch (kv.Value.Type)
                 {
                     case JTokenType.Integer: values[kv.Key] = (int)kv.Value; break;
-                    case JTokenType.Float: values[kv.Key] = (float)kv.Value; break;
                     default: values[kv.Key] = (string)kv.Value; break;
                 }
             }
@@ -50,17 +49,11 @@ namespace UnityEngine
         }
 
         public static void SetInt(string key, int value) { Values[key] = value; }
-        public static void SetFloat(string key, float value) { Values[key] = value; }
         public static void SetString(string key, string value) { Values[key] = value ?? string.Empty; }
 
         public static int GetInt(string key, int defaultValue = 0)
         {
             object v; return Values.TryGetValue(key, out v) && v is int i ? i : defaultValue;
-        }
-
-        public static float GetFloat(string key, float defaultValue = 0f)
-        {
-            object v; return Values.TryGetValue(key, out v) && v is float f ? f : defaultValue;
         }
 
         public static string GetString(string key, string defaultValue = "")
@@ -70,6 +63,5 @@ namespace UnityEngine
 
         public static bool HasKey(string key) { return Values.ContainsKey(key); }
         public static void DeleteKey(string key) { Values.Remove(key); }
-        public static void DeleteAll() { Values.Clear(); }
     }
 }

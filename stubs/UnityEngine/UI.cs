@@ -1,34 +1,11 @@
-// Stand-in for the Unity engine: the UI pieces the code names (Button, Text, UnityEvent) and the
-// EventSystems drag interfaces with PointerEventData.
-using System;
-using System.Collections.Generic;
-
-namespace UnityEngine.Events
-{
-    public delegate void UnityAction();
-
-    public class UnityEvent
-    {
-        private readonly List<UnityAction> listeners = new List<UnityAction>();
-        public void AddListener(UnityAction call) { listeners.Add(call); }
-        public void RemoveListener(UnityAction call) { listeners.Remove(call); }
-        public void RemoveAllListeners() { listeners.Clear(); }
-        public void Invoke() { foreach (var l in listeners.ToArray()) l(); }
-    }
-}
+// Stand-in for the Unity engine: the UI types the code names (Button, Text) and the EventSystems
+// drag interfaces with PointerEventData.
 
 namespace UnityEngine.UI
 {
-    public class Button : MonoBehaviour
-    {
-        public class ButtonClickedEvent : Events.UnityEvent { }
-        public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
-    }
+    public class Button : MonoBehaviour { }
 
-    public class Text : MonoBehaviour
-    {
-        public string text { get; set; } = string.Empty;
-    }
+    public class Text : MonoBehaviour { }
 }
 
 namespace UnityEngine.EventSystems

@@ -13,7 +13,6 @@ namespace Games.Coresdk.Unity
 {
     public class APIResult
     {
-        public long StatusCode;
         public string Data;
         public Exception Exception;
     }
@@ -31,7 +30,7 @@ namespace Games.Coresdk.Unity
             if (!string.IsNullOrEmpty(token)) request.SetRequestHeader("Authorization", "Bearer " + token);
             request.timeout = 10;
             yield return request.SendWebRequest();
-            var result = new APIResult { StatusCode = request.responseCode, Data = request.downloadHandler.text };
+            var result = new APIResult { Data = request.downloadHandler.text };
             if (request.result != UnityWebRequest.Result.Success)
                 result.Exception = new Exception(request.error ?? ("HTTP " + request.responseCode));
             callback(result);

@@ -33,8 +33,7 @@ namespace EcchiGamer.Sdk.Unity
         /// <summary>The signed-in player's token; null until a bind or login.</summary>
         public static string Token { get; set; }
 
-        /// <summary>The bind request waiting on its page, or null.</summary>
-        public static string PendingBindGameId { get; private set; }
+        /// <summary>The e-mail of the bind request waiting on its page, or null.</summary>
         public static string PendingBindEmail { get; private set; }
         static Action<BindResult> pendingBind;
 
@@ -45,7 +44,6 @@ namespace EcchiGamer.Sdk.Unity
                 callback(new BindResult { Exception = new ArgumentException("gameId is required") });
                 return;
             }
-            PendingBindGameId = gameId;
             PendingBindEmail = email;
             pendingBind = callback;
         }
@@ -74,11 +72,11 @@ namespace EcchiGamer.Sdk.Unity
             if (pendingBind == null) throw new InvalidOperationException("no open bind page");
             Action<BindResult> callback = pendingBind;
             pendingBind = null;
-            PendingBindGameId = PendingBindEmail = null;
+            PendingBindEmail = null;
             return callback;
         }
 
         /// <summary>Test hook: signed out, no page open.</summary>
-        public static void Reset() { Token = null; pendingBind = null; PendingBindGameId = PendingBindEmail = null; }
+        public static void Reset() { Token = null; pendingBind = null; PendingBindEmail = null; }
     }
 }

@@ -30,7 +30,6 @@ namespace Nutaku.Unity
         public string paymentId;
         public string callbackUrl;
         public string finishPageUrl;
-        public string message;
         public string status;
         public string orderedTime;
         public string transactionUrl;

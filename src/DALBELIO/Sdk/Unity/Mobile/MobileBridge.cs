@@ -67,7 +67,7 @@ namespace DALBELIO.Sdk.Unity.Mobile
         if (String.IsNullOrEmpty(value))
         {
           m_prefToken = value;
-          m_deepLink.CleanToken();
+          m_deepLink.CleanToken(null);
         }
         else if (m_prefToken != value)
         {
@@ -173,13 +173,13 @@ namespace DALBELIO.Sdk.Unity.Mobile
           // token.
           if (String.IsNullOrEmpty(resultString))
           {
-            result = new LoginResult("The authentication is empty.");
+            result = new LoginResult(new Exception("The authentication is empty."));
             Token = "";
           }
           else
           {
             string token = URLUtility.GetAuthorizationToken(resultString);
-            result = String.IsNullOrEmpty(token) ? new LoginResult("The authentication is invalid.") : new LoginResult(token);
+            result = String.IsNullOrEmpty(token) ? new LoginResult(new Exception("The authentication is invalid.")) : new LoginResult(token);
             // Storing "" instead of an invalid token takes the clear path in the Token setter,
             // which removes the saved preference.
             Token = String.IsNullOrEmpty(token) ? "" : token;
@@ -213,7 +213,7 @@ namespace DALBELIO.Sdk.Unity.Mobile
       APIUtil.Post(m_environment.getApiDomain(), "/user/logout", null, authorization, JsonUtility.ToJson(bodys), (response) =>
       {
         Token = "";
-        m_deepLink.CleanUserProfile();
+        m_deepLink.CleanUserProfile(null);
         LogoutResult result = response.Exception != null ? new LogoutResult(response.Exception) : new LogoutResult();
         callback(result);
 

@@ -18,7 +18,7 @@ namespace DALBELIO.Sdk.Unity.WebGL {
         public void GetUserTokenCallback(string token)
         {
             // An empty token becomes a failed LoginResult instead of a token result.
-            var result = string.IsNullOrEmpty(token) ? new LoginResult("The authentication is invalid.") : new LoginResult(token);
+            var result = string.IsNullOrEmpty(token) ? new LoginResult(new Exception("The authentication is invalid.")) : new LoginResult(token);
             if(getUserTokenCallback != null)getUserTokenCallback(result);
             getUserTokenCallback = null;
         }

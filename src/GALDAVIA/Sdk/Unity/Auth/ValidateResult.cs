@@ -4,8 +4,9 @@ using UnityEngine;
 namespace GALDAVIA.Sdk.Unity.Auth
 {
     /// <summary>
-    /// The user info reply ({code, data{userSn, uuid}, message}) read from GALDAVIA's RawResponse.
-    /// DALBELIO's ValidateResult reads DALBELIO's RawResponse, so it cannot take this one.
+    /// The user info reply ({code, data{userSn, uuid}, message}: DALBELIO's ValidateInfo) read from
+    /// GALDAVIA's RawResponse. DALBELIO's ValidateResult reads DALBELIO's RawResponse, so it cannot
+    /// take this one.
     /// </summary>
     public class ValidateResult
     {
@@ -25,7 +26,7 @@ namespace GALDAVIA.Sdk.Unity.Auth
                 return;
             }
 
-            ValidateInfo info = JsonUtility.FromJson<ValidateInfo>(response.Data);
+            var info = JsonUtility.FromJson<DALBELIO.Sdk.Unity.Auth.ValidateInfo>(response.Data);
             if (info != null && (info.code == 0 || info.code == 200) && info.data != null)
             {
                 UserSn = info.data.userSn;
@@ -35,20 +36,5 @@ namespace GALDAVIA.Sdk.Unity.Auth
 
             Exception = new Exception(info != null ? info.message : "The user info is empty.");
         }
-    }
-
-    [Serializable]
-    public class ValidateInfo
-    {
-        public int code;
-        public ValidateData data;
-        public string message;
-    }
-
-    [Serializable]
-    public class ValidateData
-    {
-        public string userSn;
-        public string uuid;
     }
 }

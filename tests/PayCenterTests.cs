@@ -1,0 +1,294 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Device.Dalbelio;
+using EcchiGamer.Sdk.Unity;
+using Servers;
+using SimpleJSON;
+using UnityEngine;
+using UnityEngine.Networking;
+using Xunit;
+
+/// <summary>The BC8X and pay center kits, PayCenterHelper, and their SDK, coin and gateway stand-ins.</summary>
+public class PayCenterTests : HostTest
+{
+	// PayKit.Instance names the DrariVo kit in this build, so each test starts the kit's own LetsGo.
+	public interface IBuy { void Buy(Payable item, Action<JSONNode> ok, Action fail); }
+	class BC8XKit : BC8XPaykit, IBuy { public void Buy(Payable item, Action<JSONNode> ok, Action fail) { co = StartCoroutine(LetsGo(item, ok, fail)); } }
+	class PayCenterKit : PayCenterPatKit, IBuy { public void Buy(Payable item, Action<JSONNode> ok, Action fail) { co = StartCoroutine(LetsGo(item, ok, fail)); } }
+
+	readonly NavBar navBar;
+	readonly List<JSONNode> successes = new List<JSONNode>();
+	int fails;
+
+	public PayCenterTests()
+	{
+		EcchiGamerSDK.Reset();
+		UnityPlayerActivity.Reset();
+		LoginManager.instance.IsGuest = false;
+		UnityWebRequest.HostMap["coins.example"] = "http://127.0.0.1:" + CoinServer.Port;
+		navBar = new GameObject("NavBar").AddComponent<NavBar>();
+	}
+
+	static PayKit Kit(string name)
+	{
+		if (name == "BC8X") return BC8XPaykit.Instance = new GameObject("8XPayKit").AddComponent<BC8XKit>();
+		return PayCenterPatKit.Instance = new GameObject("Main Camera").AddComponent<PayCenterKit>();
+	}
+
+	void Buy(PayKit kit, Payable item)
+	{
+		((IBuy)kit).Buy(item, r => successes.Add(r), () => fails++);
+	}
+
+	static PayGems CashGem(float price = 499)
+	{
+		return new PayGems { id = 1, name = "100 Gems", price = price, gems = 100, isPayCash = true };
+	}
+
+	static Transaction Tx(string id)
+	{
+		return GameServer.Instance.Transactions[id];
+	}
+
+	static List<MessagePopup> Popups(MessagePopup.Kind kind)
+	{
+		return Utility.OpenPopups.Where(p => p.kind == kind).ToList();
+	}
+
+	static string SignIn(int coins)
+	{
+		EcchiGamerSDK.Token = "ecchi-token";
+		CoinServer.Instance.SetCoins(EcchiGamerSDK.Token, coins);
+		return EcchiGamerSDK.Token;
+	}
+
+	static PaymentGatewaySelection GatewayPopup()
+	{
+		GameObject page = GameObject.Find("PaymentGatewaySelection(Clone)");
+		return page == null ? null : page.GetComponent<PaymentGatewaySelection>();
+	}
+
+	[Fact]
+	public void BC8X_GatewayPopupClosedWithoutChoice_Fails()
+	{
+		Buy(Kit("BC8X"), CashGem());
+		TestHost.RunUntil(() => GatewayPopup() != null);
+
+		GatewayPopup().OnClose();
+		TestHost.RunUntil(() => fails == 1);
+		EngineHost.RunFrames(40);
+		Assert.Empty(GameServer.Instance.Transactions);
+		Assert.Empty(successes);
+	}
+
+	[Theory]
+	[InlineData(PaymentGatewaySelection.paymentGateway.WeChat, false)]
+	[InlineData(PaymentGatewaySelection.paymentGateway.AliPay, true)]
+	public void BC8X_GatewayChosen_OpensResultUrlAndClaimsOnFocus(PaymentGatewaySelection.paymentGateway gateway, bool paid)
+	{
+		string older = TestHost.CreatePaidTransaction(APIPath.PurchaseGem, 2);
+		Buy(Kit("BC8X"), CashGem());
+		TestHost.RunUntil(() => GatewayPopup() != null);
+		if (gateway == PaymentGatewaySelection.paymentGateway.WeChat) GatewayPopup().OnWeChatH5Clicked();
+		else GatewayPopup().OnAliPayH5Clicked();
+		TestHost.RunUntil(() => AndroidDevice.OpenedUrls.Count == 1);
+
+		string tx = PlayerPrefs.GetString("transaction_id");
+		Assert.Equal((1, 1), (PlayerPrefs.GetInt("product_type"), PlayerPrefs.GetInt("product_setting_id")));
+		Assert.Equal(gateway.ToString(), Tx(tx).Gateway);
+		Assert.Contains("purchase_type=" + (int)gateway, AndroidDevice.OpenedUrls[0]);
+		Assert.True(navBar.IsBlocked);
+
+		if (paid) GameServer.Instance.SetPaid(tx);   // as the 8X gateway reports a payment
+		EngineHost.Focus(true);
+		TestHost.RunUntil(() => fails == 1 && Tx(older).State == TransactionState.Collected && !navBar.IsBlocked);
+		TestHost.RunUntil(() => Popups(MessagePopup.Kind.RewardList).Count == (paid ? 2 : 1));
+		EngineHost.RunFrames(5);
+
+		Assert.Equal(paid ? TransactionState.Collected : TransactionState.Created, Tx(tx).State);
+		Assert.Equal(paid ? new[] { tx } : new string[0], successes.Select(s => s["transaction_id"].Value).ToArray());
+	}
+
+	[Theory]
+	[InlineData(true)]
+	[InlineData(false)]
+	public void PayCenter_GuestBindsAccountThenFails(bool bound)
+	{
+		LoginManager.instance.IsGuest = true;
+		PlayerPrefs.SetString(ConfigKey.kEcchiGuestAccount, "guest@example.org");
+		Buy(Kit("PayCenter"), CashGem());
+		EngineHost.Frame();
+		Assert.Equal("guest@example.org", EcchiGamerSDK.PendingBindEmail);
+
+		if (bound) EcchiGamerSDK.CompleteBind("u42");
+		else EcchiGamerSDK.FailBind("denied");
+		TestHost.RunUntil(() => fails == 1);
+
+		MessagePopup alert = Popups(MessagePopup.Kind.Alert).Single();
+		Assert.Equal(!bound, LoginManager.instance.IsGuest);
+		if (bound)
+		{
+			Assert.Equal(Localization.Get("4008_ACCOUNT_BINDED_SUCCESS"), alert.message);
+			Assert.Equal(("5", "ecchi_u42"), (Config.CurrentUserData[ConfigKey.kAccountType].Value, Config.CurrentUserData[ConfigKey.kUsername].Value));
+		}
+		else Assert.Equal(Localization.Get("4009_ACCOUNT_BINDED_FAILED") + " : denied", alert.message);
+		Assert.Empty(GameServer.Instance.Transactions);
+	}
+
+	[Fact]
+	public void PayCenter_TooFewCoins_OffersThePublisherPaymentPage()
+	{
+		string token = SignIn(100);
+		Buy(Kit("PayCenter"), CashGem());
+		TestHost.RunUntil(() => Popups(MessagePopup.Kind.AlertWithCancel).Count == 1);
+
+		Popups(MessagePopup.Kind.AlertWithCancel)[0].OnOk();
+		Assert.Equal(1, fails);
+		Assert.Equal(EcchiGamerSDK.PaymentPageUrl + "?token=" + token, AndroidDevice.OpenedUrls.Single());
+		Assert.Empty(GameServer.Instance.Transactions);
+	}
+
+	[Theory]
+	[InlineData(499f)]
+	[InlineData(0f)]      // no confirm dialog for a free item
+	public void PayCenter_EnoughCoins_ConfirmsPaysAndClaims(float price)
+	{
+		string token = SignIn(1000);
+		Buy(Kit("PayCenter"), CashGem(price));
+		if (price > 0)
+		{
+			TestHost.RunUntil(() => Popups(MessagePopup.Kind.Confirm).Count == 1);
+			MessagePopup confirm = Popups(MessagePopup.Kind.Confirm)[0];
+			Assert.Equal(string.Format(Localization.Get("Purchase_confirm_parameter"), 1000, "100 Gems"), confirm.message);
+			confirm.OnOk();
+		}
+		TestHost.RunUntil(() => successes.Count == 1 && !navBar.IsBlocked);     // a free item got there with no dialog
+
+		string tx = successes[0]["transaction_id"].Value;
+		Assert.Equal(tx, PlayerPrefs.GetString("transaction_id"));
+		Assert.Equal(("paycenter", TransactionState.Collected), (Tx(tx).PaidBy, Tx(tx).State));
+		Assert.Equal(1000 - 499, CoinServer.Instance.GetCoins(token));
+		Assert.Equal(100, Popups(MessagePopup.Kind.RewardList).Single().rewards.Single().Value);
+	}
+
+	[Fact]
+	public void PayCenterHelper_Pay_RunsStartCallbackAndTheNativePayment()
+	{
+		SignIn(1000);
+		PayKit kit = Kit("PayCenter");
+		Buy(kit, CashGem(0));
+		TestHost.RunUntil(() => successes.Count == 1 && fails == 1);
+		string tx = TestHost.CreateTransaction(APIPath.PurchaseGem, 1);
+		bool started = false;
+		PayCenterHelper.SetStartPaymentCallback(() => started = true);
+
+		PayCenterHelper.Pay("ecchi-token", tx);
+		Assert.True(started);
+		Assert.Equal(new[] { "ecchi-token", tx }, UnityPlayerActivity.InvokedSDK.Single());
+		TestHost.RunUntil(() => fails == 2);      // the native payment answers unpaid
+
+		GameServer.Instance.SetPaid(tx);
+		AndroidDevice.UnitySendMessage(kit.gameObject.name, "getSdkMessage", "{\"RCODE\":\"0000\",\"COID\":\"" + tx + "\"}");
+		TestHost.RunUntil(() => Tx(tx).State == TransactionState.Collected && Popups(MessagePopup.Kind.RewardList).Count == 2);
+		Assert.Single(successes);      // the purchase's success callback was used by its own claim
+	}
+
+	[Theory]
+	[InlineData(PayCenterZoneSelection.purchaseZone.AliPayCard, "10_918", "")]
+	[InlineData(PayCenterZoneSelection.purchaseZone.AliPayAliQR, "", "USD")]
+	[InlineData(PayCenterZoneSelection.purchaseZone.AliPayExtendAliQR, "", "USD")]
+	[InlineData(PayCenterZoneSelection.purchaseZone.UnionPay, "1_7", "")]
+	[InlineData(PayCenterZoneSelection.purchaseZone.WeChat, "12_13", "USD")]
+	[InlineData(PayCenterZoneSelection.purchaseZone.CreditCard, "1_1", "")]
+	[InlineData(PayCenterZoneSelection.purchaseZone.AboardCreditCard, "1_9", "")]
+	[InlineData(PayCenterZoneSelection.purchaseZone.AliPayGateURL, "", "USD")]
+	public void PayCenterHelper_PayCodeAndCurrencyByZone(PayCenterZoneSelection.purchaseZone zone, string code, string currency)
+	{
+		PayCenterHelper.SetPaymentPurchaseZone(zone);
+		Assert.Equal((code, currency), (PayCenterHelper.GetPaymentPurchasePayCode(), PayCenterHelper.GetPaymentCurrencyType()));
+	}
+
+	[Theory]
+	[InlineData("BC8X")]
+	[InlineData("PayCenter")]
+	public void NonCashItem_EndsAsInPayKit(string name)
+	{
+		Buy(Kit(name), new PayPack { id = 1, isPayCash = false });
+		TestHost.RunUntil(() => successes.Count == 1 && !navBar.IsBlocked);
+
+		Assert.Equal(0, fails);
+		Assert.Null(GatewayPopup());
+		Assert.Equal("package", Tx(successes[0]["transaction_id"].Value).Kind);
+		Assert.Contains(Popups(MessagePopup.Kind.Alert), p => p.message == Localization.Get("purchaseSuccess"));
+	}
+
+	[Theory]
+	[InlineData("BC8X", true)]
+	[InlineData("PayCenter", true)]
+	[InlineData("BC8X", false)]
+	public void Restore_CollectsTheSavedTransaction(string name, bool saved)
+	{
+		PayKit kit = Kit(name);
+		string tx = TestHost.CreatePaidTransaction(APIPath.PurchaseSubscribe, 1);
+		if (saved)
+		{
+			PlayerPrefs.SetString("transaction_id", tx);
+			PlayerPrefs.SetInt("product_type", 5);
+			PlayerPrefs.SetInt("product_setting_id", 1);
+		}
+		bool called = false, finished = false;
+		kit.Restore(() => called = true, () => finished = true);
+
+		Assert.Equal(!saved, called);
+		Assert.False(PlayerPrefs.HasKey("transaction_id"));
+		if (!saved) return;
+		Assert.IsType<PaySubscribe>(kit.restoreItem);
+		TestHost.RunUntil(() => finished);
+		Assert.Equal(TransactionState.Collected, Tx(tx).State);
+		Assert.Equal(150, Popups(MessagePopup.Kind.RewardList).Single().rewards.Single().Value);
+	}
+
+	[Theory]
+	[InlineData("BC8X")]
+	[InlineData("PayCenter")]
+	public void CollectTransaction_UnpaidShowsNothingAndReleasesBlocker(string name)
+	{
+		PayKit kit = Kit(name);
+		string tx = TestHost.CreateTransaction(APIPath.PurchaseGem, 1);
+		navBar.EnableBlocker();
+		bool finished = false;
+		kit.StartCoroutine(Run(kit.CollectTransaction(tx), () => finished = true));
+		TestHost.RunUntil(() => finished && !navBar.IsBlocked);
+
+		Assert.Empty(Utility.OpenPopups);
+		Assert.False(Utility.IsLoadingIndicatorShown);
+		Assert.Equal(TransactionState.Created, Tx(tx).State);
+	}
+
+	static System.Collections.IEnumerator Run(System.Collections.IEnumerator inner, Action done)
+	{
+		yield return inner;
+		done();
+	}
+
+	[Theory]
+	[InlineData("0000")]
+	[InlineData("9999")]
+	public void BC8X_GetSdkMessage_SettlesTheCurrentPurchase(string rcode)
+	{
+		PayKit kit = Kit("BC8X");
+		Buy(kit, new PayGems { id = 2, isPayCash = false });
+		TestHost.RunUntil(() => successes.Count == 1);
+		string tx = TestHost.CreatePaidTransaction(APIPath.PurchaseGem, 1);
+		PlayerPrefs.SetString("transaction_id", tx);
+		navBar.EnableBlocker();
+
+		AndroidDevice.UnitySendMessage(kit.gameObject.name, "getSdkMessage", "{\"RCODE\":\"" + rcode + "\",\"COID\":\"" + tx + "\"}");
+		bool ok = rcode == "0000";
+		TestHost.RunUntil(() => (ok ? successes.Count == 2 : fails == 1) && !navBar.IsBlocked);
+
+		Assert.False(PlayerPrefs.HasKey("transaction_id"));
+		Assert.Equal(ok ? TransactionState.Collected : TransactionState.Paid, Tx(tx).State);
+	}
+}
