@@ -1,13 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http;
 using DALBELIO.Sdk.Unity;
 using DALBELIO.Sdk.Unity.Auth;
 using DALBELIO.Sdk.Unity.Payment;
 using DALBELIO.Sdk.Unity.WebGL;
 using Device.Dalbelio;
-using Newtonsoft.Json.Linq;
 using Servers;
 using UnityEngine;
 using Xunit;
@@ -88,9 +86,7 @@ public class DalbelioTests : HostTest
 	[Fact]
 	public void Initialize_AdsOn_ShowsOverlayForSignedInUser()
 	{
-		JObject conf = JObject.Parse(new HttpClient().GetStringAsync(Portal.SdkConfigUrl).Result);
-		conf["adsOn"] = true;
-		CannedServer.Start().ReplyJson = conf.ToString();
+		CannedServer.Start().ReplyJson = "{\"adsOn\":true,\"languages\":{},\"faqPageUrls\":{},\"noticePageUrls\":{},\"customEventRecordOn\":true}";
 		H365UnitySDK.SdkConfigUrl = "http://127.0.0.1:" + CannedServer.Port + "/sdk-conf.json";
 		H365UnitySDK.Preferences["token"] = "stored-token";
 

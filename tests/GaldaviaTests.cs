@@ -121,8 +121,6 @@ public class GaldaviaTests : HostTest
 	[Fact]
 	public void Login_Refused_ReportsFailureWithoutToken()
 	{
-		Validate();
-		// After the domain check: the refusing portal's login page also fails that check.
 		Portal.RefuseLogin = true;
 		LoginResult result = Login();
 

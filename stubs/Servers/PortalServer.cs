@@ -172,9 +172,9 @@ namespace Servers
         /// </summary>
         Reply LoginPage(Request r)
         {
-            if (RefuseLogin) return Reply.Text(403, "login refused");
             string callback = r.Field("callback");
             if (callback == null) return Reply.Text(200, Html("Sign in", "<form><input name=\"account\"><button>Sign in</button></form>"), "text/html");
+            if (RefuseLogin) return Reply.Text(403, "login refused");
             if (r.Field("merchantId") == null || r.Field("serviceId") == null) return Reply.Text(400, "merchantId and serviceId are required");
             string account = r.Field("account") ?? "player";
             string token = Guid.NewGuid().ToString("N");

@@ -30,7 +30,7 @@ namespace UnityEngine
         public static event Action<bool> PauseChanged;
 
         /// <summary>Runs an action at the start of the next frame (any thread may post).</summary>
-        public static void Post(Action action) { posted.Enqueue(action); }
+        internal static void Post(Action action) { posted.Enqueue(action); }
 
         /// <summary>
         /// One frame: finished web requests, posted actions and UnitySendMessage deliveries, Start for
