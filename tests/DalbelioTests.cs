@@ -119,8 +119,7 @@ public class DalbelioTests : HostTest
 	[Fact]
 	public void Login_Refused_ReportsFailureAndFailedStep()
 	{
-		// Refused on the page itself (a refusing portal from the start fails the login URL probe).
-		H365UnitySDK.LoginPageOpened += url => Portal.RefuseLogin = true;
+		Portal.RefuseLogin = true;
 		LoginResult result = Login();
 
 		Assert.NotNull(result.Exception);
