@@ -1,19 +1,7 @@
 /// <summary>
-/// Why a request failed: the HTTP status (0 when no answer came) and a message.
+/// What a failed request hands its error callback; the callers need no more than that it failed
+/// (APIRequester logs the status and reason).
 /// </summary>
 public class APIError
 {
-	public int statusCode;
-	public string message;
-
-	public APIError(int statusCode, string message)
-	{
-		this.statusCode = statusCode;
-		this.message = message;
-	}
-
-	public override string ToString()
-	{
-		return statusCode + " " + message;
-	}
 }

@@ -8,12 +8,7 @@ public class APIPath
 	/// <summary>
 	/// The game server; a setting (env API_MAIN_DOMAIN), the loopback server by default.
 	/// </summary>
-	public static string API_MAIN_DOMAIN = WithSlash(Environment.GetEnvironmentVariable("API_MAIN_DOMAIN") ?? "http://127.0.0.1:18080/");
-
-	/// <summary>
-	/// Used instead of API_MAIN_DOMAIN by requests sent with forceSSL when set (env API_MAIN_DOMAIN_SSL).
-	/// </summary>
-	public static string API_MAIN_DOMAIN_SSL = Environment.GetEnvironmentVariable("API_MAIN_DOMAIN_SSL");
+	public static string API_MAIN_DOMAIN = Environment.GetEnvironmentVariable("API_MAIN_DOMAIN") ?? "http://127.0.0.1:18080/";
 
 	public const string PurchaseGem = "mall/purchase_gem";
 	public const string PurchasePackage = "mall/purchase_package";
@@ -27,9 +22,4 @@ public class APIPath
 	public const string KimojiPurchase = "iap_kimoji/kimoji_purchase";
 	public const string NutakuPurchase = "iap_nutaku/nutaku_purchase";
 	public const string TORVATRAPurchase = "iap_torvatra/torvatra_purchase";
-
-	static string WithSlash(string domain)
-	{
-		return domain.EndsWith("/") ? domain : domain + "/";
-	}
 }

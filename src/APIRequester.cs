@@ -34,16 +34,16 @@ public class APIRequester : MonoBehaviour
 	}
 
 	/// <param name="timeout">Seconds of real time to wait for the reply.</param>
-	/// <param name="forceSSL">Sends to APIPath.API_MAIN_DOMAIN_SSL when one is set.</param>
+	/// <param name="forceSSL">Asks for a secure connection; the scheme is APIPath.API_MAIN_DOMAIN's own (the
+	/// loopback server speaks plain HTTP).</param>
 	public void SendAPIRequestWithResponse(APIRequest request, Action<JSONNode> onResponse, Action<WWW, APIError> onError, Action<JSONNode> onModify = null, float timeout = DEFAULT_TIMEOUT, bool forceSSL = false)
 	{
-		StartCoroutine(Send(request, onResponse, onError, onModify, timeout, forceSSL));
+		StartCoroutine(Send(request, onResponse, onError, onModify, timeout));
 	}
 
-	private IEnumerator Send(APIRequest request, Action<JSONNode> onResponse, Action<WWW, APIError> onError, Action<JSONNode> onModify, float timeout, bool forceSSL)
+	private IEnumerator Send(APIRequest request, Action<JSONNode> onResponse, Action<WWW, APIError> onError, Action<JSONNode> onModify, float timeout)
 	{
-		string domain = forceSSL && !string.IsNullOrEmpty(APIPath.API_MAIN_DOMAIN_SSL) ? APIPath.API_MAIN_DOMAIN_SSL : APIPath.API_MAIN_DOMAIN;
-		string url = domain + request.path;
+		string url = APIPath.API_MAIN_DOMAIN + request.path;
 		WWW www;
 		if (request.method == NetworkHandler.HTTP_METHOD_GET)
 		{
@@ -64,7 +64,7 @@ public class APIRequester : MonoBehaviour
 			{
 				Debug.LogWarning("API timeout: " + url);
 				if (onError != null)
-					onError(www, new APIError(0, "timeout"));
+					onError(www, new APIError());
 				www.Dispose();
 				yield break;
 			}
@@ -88,7 +88,7 @@ public class APIRequester : MonoBehaviour
 			if (onModify != null)
 				onModify(reply);
 			else if (onError != null)
-				onError(www, new APIError(status, Message(reply, www)));
+				onError(www, new APIError());
 		}
 		else if (status >= 200 && status < 300 && reply != null)
 		{
@@ -99,7 +99,7 @@ public class APIRequester : MonoBehaviour
 		{
 			Debug.LogWarning("API error: " + url + " " + status + " " + www.error);
 			if (onError != null)
-				onError(www, new APIError(status, Message(reply, www)));
+				onError(www, new APIError());
 		}
 	}
 
@@ -129,12 +129,5 @@ public class APIRequester : MonoBehaviour
 				return code;
 		}
 		return 0;
-	}
-
-	private static string Message(JSONNode reply, WWW www)
-	{
-		if (reply != null && reply["error"] != null)
-			return reply["error"].Value;
-		return string.IsNullOrEmpty(www.error) ? "bad reply" : www.error;
 	}
 }

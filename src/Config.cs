@@ -4,8 +4,16 @@ using UnityEngine;
 /// <summary>
 /// Game configuration. CurrentUserData is the signed-in user's data, kept in PlayerPrefs.
 /// </summary>
-public static partial class Config
+public static class Config
 {
+	/// <summary>
+	/// The battle multipliers; 1 leaves a stat as it is.
+	/// </summary>
+	public static float towerHpMultiple = 1f;
+	public static float pvpAtkMultiple = 1f;
+	public static float pvpHpMultiple = 1f;
+	public static float pvpRhpMultiple = 1f;
+
 	private const string kCurrentUserData = "CurrentUserData";
 	private static JSONNode currentUserData;
 

@@ -15,10 +15,7 @@ public static class Localization
 	public static string Get(string key)
 	{
 		if (strings == null)
-		{
-			TextAsset asset = Resources.Load<TextAsset>("localization");
-			strings = asset != null ? JsonConvert.DeserializeObject<Dictionary<string, string>>(asset.text) : new Dictionary<string, string>();
-		}
+			strings = JsonConvert.DeserializeObject<Dictionary<string, string>>(Resources.Load<TextAsset>("localization").text);
 		string text;
 		return strings.TryGetValue(key, out text) ? text : key;
 	}

@@ -1,5 +1,3 @@
-using System;
-
 /// <summary>
 /// The running game and the player it plays for.
 /// </summary>
@@ -25,15 +23,10 @@ public class PlayerInfo
 	public int progressionLevel;
 
 	/// <summary>
-	/// Raised when the player's data must be shown again (after a purchase, for one).
+	/// Shows the player's data again (after a purchase, for one); this part of the game has no view
+	/// of it.
 	/// </summary>
-	public event Action InfoUpdated;
-	public int updateCount;
-
 	public void OnUpdateInfo()
 	{
-		updateCount++;
-		if (InfoUpdated != null)
-			InfoUpdated();
 	}
 }

@@ -18,10 +18,7 @@ public class MessagePopup : PopupPageContainer
 	public Kind kind;
 	public string title;
 	public string message;
-	public string buttonText;
-	public NGUIText.Alignment alignment;
 	public RewardData[] rewards;
-	public bool showTitle;
 	public Action onOk;
 	public Action onCancel;
 
@@ -38,13 +35,4 @@ public class MessagePopup : PopupPageContainer
 			onCancel();
 		OnClose();
 	}
-}
-
-/// <summary>
-/// The loading indicator; fullScreen covers the whole screen, otherwise half of it.
-/// </summary>
-public class LoadingIndicator : MonoBehaviour
-{
-	public bool fullScreen;
-	public float delay;
 }

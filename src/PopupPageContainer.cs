@@ -9,17 +9,13 @@ using UnityEngine;
 public class PopupPageContainer : MonoBehaviour
 {
 	public Action onCloseDelegate;
-	private bool closing;
 
 	protected virtual void Start()
 	{
 	}
 
-	public virtual void OnClose()
+	public void OnClose()
 	{
-		if (closing)
-			return;
-		closing = true;
 		StartCoroutine(Close());
 	}
 

@@ -11,7 +11,6 @@ namespace DragonNewGlobal
 	{
 		public enum RewardType
 		{
-			None = 0,
 			Gem = 1
 		}
 	}

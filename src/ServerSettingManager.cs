@@ -39,7 +39,6 @@ public class MallSubscribeSetting
 	public string adjustToken;
 	public double adjustPrice;
 	public int currencyType;
-	public List<RewardData> rewards = new List<RewardData>();
 	public List<RewardData> bonusReward = new List<RewardData>();
 }
 
@@ -83,13 +82,7 @@ public class ServerSettingManager
 
 	private void Load()
 	{
-		TextAsset asset = Resources.Load<TextAsset>("mall_settings");
-		if (asset == null)
-		{
-			Debug.LogError("mall_settings not found");
-			return;
-		}
-		MallSettings settings = JsonConvert.DeserializeObject<MallSettings>(asset.text);
+		MallSettings settings = JsonConvert.DeserializeObject<MallSettings>(Resources.Load<TextAsset>("mall_settings").text);
 		foreach (var s in settings.items) dict_MallItemSetting[s.id] = s;
 		foreach (var s in settings.packages) dict_MallPackageSetting[s.id] = s;
 		foreach (var s in settings.periodPackages) dict_MallPeriodPackageSetting[s.id] = s;

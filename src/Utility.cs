@@ -8,8 +8,8 @@ using UnityEngine;
 public static class Utility
 {
 	private static readonly List<MessagePopup> popups = new List<MessagePopup>();
-	private static LoadingIndicator halfIndicator;
-	private static LoadingIndicator fullIndicator;
+	private static GameObject halfIndicator;
+	private static GameObject fullIndicator;
 
 	/// <summary>
 	/// The popups on screen, oldest first.
@@ -29,36 +29,32 @@ public static class Utility
 	}
 
 	/// <summary>
-	/// Shows the loading indicator (full screen or half); delay is how long it may stay hidden
-	/// first.
+	/// Shows the loading indicator (full screen or half) at once; delay is not waited here.
 	/// </summary>
 	public static void showLoadingIndicator(bool fullScreen, float delay = 0f)
 	{
-		LoadingIndicator indicator = fullScreen ? fullIndicator : halfIndicator;
+		GameObject indicator = fullScreen ? fullIndicator : halfIndicator;
 		if (indicator == null)
 		{
-			indicator = new GameObject(fullScreen ? "FullLoadingIndicator" : "HalfLoadingIndicator").AddComponent<LoadingIndicator>();
-			indicator.fullScreen = fullScreen;
+			indicator = new GameObject(fullScreen ? "FullLoadingIndicator" : "HalfLoadingIndicator");
 			if (fullScreen) fullIndicator = indicator; else halfIndicator = indicator;
 		}
-		indicator.delay = delay;
-		indicator.gameObject.SetActive(true);
+		indicator.SetActive(true);
 	}
 
 	public static void hideHalfLoadingIndicator()
 	{
 		if (halfIndicator != null)
-			halfIndicator.gameObject.SetActive(false);
+			halfIndicator.SetActive(false);
 	}
 
 	/// <summary>
-	/// An alert with one button (btn, "OK" when empty); onClose runs when it closes.
+	/// An alert with one button; onClose runs when it closes. The button text, alignment and depth
+	/// are how it looks.
 	/// </summary>
 	public static void ShowAlertMessageBox(string title, string msg, string btn = "", Action onClose = null, NGUIText.Alignment alignment = NGUIText.Alignment.Center, int depth = 0)
 	{
 		MessagePopup popup = Show("AlertMessageBox", MessagePopup.Kind.Alert, title, msg);
-		popup.buttonText = string.IsNullOrEmpty(btn) ? "OK" : btn;
-		popup.alignment = alignment;
 		popup.onCloseDelegate = onClose;
 	}
 
@@ -72,7 +68,6 @@ public static class Utility
 	public static void ShowConfirmDialog(string title, string msg, Action ok, Action cancel, bool showTitle)
 	{
 		MessagePopup popup = Show("ConfirmDialog", MessagePopup.Kind.Confirm, title, msg);
-		popup.showTitle = showTitle;
 		popup.onOk = ok;
 		popup.onCancel = cancel;
 	}
@@ -81,7 +76,6 @@ public static class Utility
 	{
 		MessagePopup popup = Show("RewardListPopup", MessagePopup.Kind.RewardList, string.Empty, string.Empty);
 		popup.rewards = rewards;
-		popup.showTitle = showTitle;
 	}
 
 	public static void ShowRewardListPopup(RewardData reward, bool showTitle = true)
@@ -99,8 +93,8 @@ public static class Utility
 		return popup;
 	}
 
-	private static bool IsShown(LoadingIndicator indicator)
+	private static bool IsShown(GameObject indicator)
 	{
-		return indicator != null && indicator.gameObject.activeSelf;
+		return indicator != null && indicator.activeSelf;
 	}
 }

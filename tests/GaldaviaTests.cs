@@ -1,55 +1,83 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using DALBELIO.Sdk.Unity.Auth;
 using Device.Dalbelio;
 using GALDAVIA.Sdk.Unity;
-using GALDAVIA.Sdk.Unity.Auth;
 using GALDAVIA.Sdk.Unity.Payment;
-using GALDAVIA.Sdk.Unity.WebGL;
 using Servers;
 using SimpleJSON;
 using UnityEngine;
 using Xunit;
 
-public class GaldaviaTests : HostTest
+/// <summary>
+/// The tests both publisher SDKs share. GALDAVIA (GALDAVIASDK) and DALBELIO (H365SDK) are two
+/// copies of one SDK, each against its own device class (TDevice) and the one portal stand-in; the
+/// results of both are DALBELIO's Auth types (GALDAVIA's derive from them). A subclass gives its
+/// SDK's entry points.
+/// </summary>
+public abstract class PublisherSdkTests<TDevice> : HostTest where TDevice : DalbelioUnitySDK<TDevice>
 {
-	static PortalServer Portal { get { return PortalServer.Instance; } }
+	/// <summary>The state of this SDK's device stand-in.</summary>
+	protected abstract class Native : DalbelioUnitySDK<TDevice> { }
 
-	public GaldaviaTests()
+	/// <summary>What a purchase answered: the error, or the payment's id and page.</summary>
+	protected class Purchased { public Exception Exception; public string PaymentId, TransactionUrl; }
+
+	protected static PortalServer Portal { get { return PortalServer.Instance; } }
+
+	protected PublisherSdkTests()
 	{
-		TORVORIOUnitySDK.Reset();
-		UnityPlayerActivity.Reset();
+		Native.Reset();
 	}
 
-	static void Initialize(Action<Action> initialize)
+	protected abstract void Initialize(string languageCode, Action done);
+	protected abstract void InitializeGlobalVersion(string languageCode, bool hideLogo, Action done);
+	protected abstract string LanguageCode { get; }
+	protected abstract void SetLanguage(string languageCode);
+	protected abstract void Login(Action<LoginResult> done);
+	protected abstract void Validate(Action<ValidateResult> done);
+	protected abstract void Logout(Action<LogoutResult> done);
+	protected abstract AuthInfo Info { get; }
+	/// <summary>PaymentClient.Purchase of "gem_100" at 4.99 with this order id.</summary>
+	protected abstract void StartPurchase(string orderId, Action<Purchased> done);
+	/// <summary>A new GameObject with the SDK's JsLibCommunicate, its callbacks set.</summary>
+	protected abstract GameObject AddJsLib(Action<LoginResult> login, Action<int, string> raw, Action paid);
+
+	/// <summary>The language kept for a code the SDK config does not list.</summary>
+	protected abstract string DefaultLanguageCode { get; }
+	/// <summary>The service id of the SDK's conf resource.</summary>
+	protected abstract string ServiceId { get; }
+	protected abstract string GlobalApiDomain { get; }
+	/// <summary>DALBELIO also updates the user notification, at start and after a login.</summary>
+	protected abstract bool NotifiesUser { get; }
+
+	protected static T Await<T>(Action<Action<T>> start) where T : class
+	{
+		T result = null;
+		start(r => result = r);
+		TestHost.RunUntil(() => result != null);
+		return result;
+	}
+
+	protected static void Await(Action<Action> start)
 	{
 		bool done = false;
-		initialize(() => done = true);
+		start(() => done = true);
 		TestHost.RunUntil(() => done);
 	}
 
-	static LoginResult Login()
+	protected static bool Tracked(string eventName, string valuePart = "")
 	{
-		LoginResult result = null;
-		GALDAVIASDK.AuthClient.Login(r => result = r);
-		TestHost.RunUntil(() => result != null);
-		return result;
+		return Portal.TrackedEvents.Any(e => e.EventName == eventName && (e.EventValue ?? "").Contains(valuePart));
 	}
 
-	static ValidateResult Validate()
-	{
-		ValidateResult result = null;
-		GALDAVIASDK.AuthClient.Validate(r => result = r);
-		TestHost.RunUntil(() => result != null);
-		return result;
-	}
+	Purchased purchased;
 
-	PurchaseResult purchased;
-
-	PurchaseResult Purchase(string orderId)
+	Purchased Purchase(string orderId)
 	{
-		var item = new PaymentItem("gem_100", "100 Gems", 4.99, 1, "", "gems");
-		GALDAVIASDK.PaymentClient.Purchase(new PaymentData(orderId, TestHost.GameDomain + "api/iap_drarivo/dalbelio_purchase", "msg", item), r => purchased = r);
+		purchased = null;
+		StartPurchase(orderId, r => purchased = r);
 		TestHost.RunUntil(() => purchased != null);
 		return purchased;
 	}
@@ -57,45 +85,43 @@ public class GaldaviaTests : HostTest
 	[Fact]
 	public void Initialize_ReadsSdkConfig_SetsLanguagePortalAndFloatBall()
 	{
-		Initialize(done => GALDAVIASDK.Initialize("en", done));
+		Await(done => Initialize("en", done));
 
-		Assert.Equal("en-US", GALDAVIASDK.LanguageCode);
-		Assert.Equal("en-US", TORVORIOUnitySDK.Language);
-		Assert.False((bool)TORVORIOUnitySDK.PortalConfig[0]);
-		Assert.Equal(Portal.BaseUrl + "pages/redeem", TORVORIOUnitySDK.PortalConfig[1]);
-		Assert.True(TORVORIOUnitySDK.FloatBallShown);
-		Assert.Null(TORVORIOUnitySDK.AdsOverlayServiceId);
+		Assert.Equal(("en-US", "en-US"), (LanguageCode, Native.Language));
+		Assert.Equal(false, Native.PortalConfig[0]);
+		Assert.Equal(Portal.BaseUrl + "pages/redeem", Native.PortalConfig[1]);
+		Assert.True(Native.FloatBallShown);
+		Assert.Equal(NotifiesUser, Native.Calls.Contains("updateUserNotification True"));
+		Assert.Null(Native.AdsOverlayServiceId);
 
-		GALDAVIASDK.SetLanguage("ja");
-		Assert.Equal("ja-JP", GALDAVIASDK.LanguageCode);
-		Assert.Equal("ja-JP", TORVORIOUnitySDK.Language);
-		GALDAVIASDK.SetLanguage("fr");
-		Assert.Equal("vi-VN", GALDAVIASDK.LanguageCode);
+		SetLanguage("ja");
+		Assert.Equal(("ja-JP", "ja-JP"), (LanguageCode, Native.Language));
+		SetLanguage("fr");
+		Assert.Equal(DefaultLanguageCode, LanguageCode);
 	}
 
 	[Fact]
-	public void InitializeGlobalVersion_HideLogo_GlobalDomainsAndNoFloatBall()
+	public void InitializeGlobalVersion_HideLogo_GlobalDomainsNoFloatBallNoNotification()
 	{
-		Initialize(done => GALDAVIASDK.InitializeGlobalVersion("zh-TW", true, done));
+		Await(done => InitializeGlobalVersion("zh-TW", true, done));
 
-		Assert.Equal("zh-TW", GALDAVIASDK.LanguageCode);
-		Assert.Equal("zh-TW", TORVORIOUnitySDK.Language);
-		Assert.Equal("https://api.platform.example/api/v1", TORVORIOUnitySDK.Environment[1]);
-		Assert.True((bool)TORVORIOUnitySDK.PortalConfig[0]);
-		Assert.False(TORVORIOUnitySDK.FloatBallInited);
-		Assert.False(TORVORIOUnitySDK.FloatBallShown);
+		Assert.Equal(("zh-TW", "zh-TW"), (LanguageCode, Native.Language));
+		Assert.Equal(GlobalApiDomain, Native.Environment[1]);
+		Assert.Equal(true, Native.PortalConfig[0]);
+		Assert.False(Native.FloatBallInited);
+		Assert.DoesNotContain(Native.Calls, c => c.StartsWith("updateUserNotification"));
 	}
 
 	[Fact]
 	public void Initialize_AdsOn_ShowsOverlayForSignedInUser()
 	{
 		CannedServer.Start().ReplyJson = "{\"adsOn\":true,\"languages\":{},\"faqPageUrls\":{},\"noticePageUrls\":{},\"customEventRecordOn\":true}";
-		TORVORIOUnitySDK.SdkConfigUrl = "http://127.0.0.1:" + CannedServer.Port + "/sdk-conf.json";
-		TORVORIOUnitySDK.Preferences["token"] = "stored-token";
+		Native.SdkConfigUrl = "http://127.0.0.1:" + CannedServer.Port + "/sdk-conf.json";
+		Native.Preferences["token"] = "stored-token";
 
-		Initialize(done => GALDAVIASDK.Initialize(done));
-		Assert.Equal("drarivo-service", TORVORIOUnitySDK.AdsOverlayServiceId);
-		TestHost.RunUntil(() => Portal.TrackedEvents.Any(e => e.EventName == "showAdsEvent"));
+		Await(done => Initialize("en", done));
+		Assert.Equal(ServiceId, Native.AdsOverlayServiceId);
+		TestHost.RunUntil(() => Tracked("showAdsEvent"));
 	}
 
 	[Fact]
@@ -104,77 +130,75 @@ public class GaldaviaTests : HostTest
 		var pauses = new List<bool>();
 		EngineHost.PauseChanged += pauses.Add;
 		LoginResult result;
-		try { result = Login(); }
+		try { result = Await<LoginResult>(Login); }
 		finally { EngineHost.PauseChanged -= pauses.Add; }
 
 		Assert.Null(result.Exception);
 		Assert.Equal(new[] { true, false }, pauses);
-		Assert.Equal(result.Token, TORVORIOUnitySDK.Preferences["token"]);
-		AuthInfo info = GALDAVIASDK.AuthClient.Info;
-		Assert.Equal(result.Token, info.Token);
-		Assert.StartsWith("SN", info.UserSn);
-		Assert.False(string.IsNullOrEmpty(info.UserId));
-		Assert.Equal(info.UserSn, TORVORIOUnitySDK.Preferences["userSn"]);
-		Assert.Equal(info.UserSn, SingularSDK.CustomUserId);
+		Assert.StartsWith(Portal.LoginUrl + "?", Native.Calls.Single(c => c.StartsWith("openURL ")).Substring(8));
+		Assert.Equal((result.Token, result.Token), (Info.Token, Native.Preferences["token"]));
+		Assert.StartsWith("SN", Info.UserSn);
+		Assert.False(string.IsNullOrEmpty(Info.UserId));
+		Assert.Equal(Info.UserSn, Native.Preferences["userSn"]);
+		Assert.Equal(NotifiesUser, Native.Calls.Contains("updateUserNotification True"));
 	}
 
 	[Fact]
-	public void Login_Refused_ReportsFailureWithoutToken()
+	public void Login_Refused_ReportsFailureAndFailedStep()
 	{
 		Portal.RefuseLogin = true;
-		LoginResult result = Login();
+		LoginResult result = Await<LoginResult>(Login);
 
 		Assert.NotNull(result.Exception);
 		Assert.Null(result.Token);
-		Assert.Null(GALDAVIASDK.AuthClient.Info.UserSn);
-		Assert.False(TORVORIOUnitySDK.Preferences.ContainsKey("token"));
+		Assert.Null(Info.UserSn);
+		Assert.False(Native.Preferences.ContainsKey("token"));
+		TestHost.RunUntil(() => Tracked("stepCompletionEvent", "\"dalbelio_sdk_login\",\"isSuccess\":false"));
+		Assert.True(Tracked("stepCompletionEvent", "\"dalbelio_sdk_call_login\",\"isSuccess\":true"));
 	}
 
 	[Fact]
 	public void Login_StoredTokenAfterRestart_SkipsLoginPage()
 	{
-		string token = Login().Token;
+		string token = Await<LoginResult>(Login).Token;
 		EngineHost.Reset();
 
-		LoginResult again = Login();
-		Assert.Equal(token, again.Token);
-		Assert.Single(TORVORIOUnitySDK.Calls, c => c.StartsWith("openURL "));
-		Assert.StartsWith("SN", GALDAVIASDK.AuthClient.Info.UserSn);
+		Assert.Equal(token, Await<LoginResult>(Login).Token);
+		Assert.Single(Native.Calls, c => c.StartsWith("openURL "));
+		Assert.StartsWith("SN", Info.UserSn);
 	}
 
 	[Fact]
-	public void Validate_WithoutLoginFails_AfterLoginAnswersUser()
+	public void Validate_WithoutLoginFails_AfterLoginCachedResultAnswersAtOnce()
 	{
-		ValidateResult result = Validate();
-		Assert.NotNull(result.Exception);
-		Assert.Null(GALDAVIASDK.AuthClient.Info.UserSn);
+		Assert.NotNull(Await<ValidateResult>(Validate).Exception);
+		Assert.Null(Info.UserSn);
 
-		Login();
-		result = Validate();
+		Await<LoginResult>(Login);
+		ValidateResult result = null;
+		Validate(r => result = r);
 		Assert.Null(result.Exception);
-		Assert.Equal(GALDAVIASDK.AuthClient.Info.UserSn, result.UserSn);
+		Assert.Equal(Info.UserSn, result.UserSn);
 	}
 
 	[Fact]
 	public void Logout_ClearsTokenAndProfile()
 	{
-		Login();
-		LogoutResult result = null;
-		GALDAVIASDK.AuthClient.Logout(r => result = r);
-		TestHost.RunUntil(() => result != null);
+		Await<LoginResult>(Login);
+		LogoutResult result = Await<LogoutResult>(Logout);
 
 		Assert.Null(result.Exception);
-		Assert.Null(GALDAVIASDK.AuthClient.Info.Token);
-		Assert.Null(GALDAVIASDK.AuthClient.Info.UserSn);
-		Assert.False(TORVORIOUnitySDK.Preferences.ContainsKey("token"));
-		Assert.False(TORVORIOUnitySDK.Preferences.ContainsKey("userSn"));
+		Assert.Null(Info.Token);
+		Assert.Null(Info.UserSn);
+		Assert.False(Native.Preferences.ContainsKey("token"));
+		Assert.False(Native.Preferences.ContainsKey("userSn"));
 	}
 
 	[Fact]
 	public void Purchase_CreatesPaymentOpensPage_ResultAfterResume()
 	{
-		string token = Login().Token;
-		PurchaseResult result;
+		string token = Await<LoginResult>(Login).Token;
+		Purchased result;
 		bool pendingWhilePaused = false, deliveredAtResume = false;
 		Action<bool> onPause = paused => { if (paused) pendingWhilePaused = purchased == null; else deliveredAtResume = purchased != null; };
 		EngineHost.PauseChanged += onPause;
@@ -184,51 +208,47 @@ public class GaldaviaTests : HostTest
 		Assert.True(pendingWhilePaused && deliveredAtResume);
 		Assert.Null(result.Exception);
 		PortalPayment payment = Assert.Single(Portal.Payments);
-		Assert.Equal(payment.PaymentId, result.Info.PaymentId);
-		Assert.Equal("order-1", payment.OrderId);
-		Assert.Equal(4.99, payment.Amount);
-		Assert.False(payment.Paid);
-		string[] page = Assert.Single(TORVORIOUnitySDK.PaymentPages);
-		Assert.StartsWith(result.Info.TransactionUrl + "&", page[0]);
+		Assert.Equal(payment.PaymentId, result.PaymentId);
+		Assert.Equal(("order-1", 4.99, false), (payment.OrderId, payment.Amount, payment.Paid));
+		string[] page = Assert.Single(Native.PaymentPages);
+		Assert.StartsWith(result.TransactionUrl + "&", page[0]);
 		Assert.Equal(new[] { payment.PaymentId, token }, page.Skip(1));
-		Assert.Equal("unpaid", TORVORIOUnitySDK.LastPaymentPageResult);
+		Assert.Equal("unpaid", Native.LastPaymentPageResult);
 	}
 
 	[Fact]
 	public void Purchase_Refused_ReportedAtOnceWithoutPage()
 	{
-		PurchaseResult result = Purchase("order-2");
+		Purchased result = Purchase("order-2");
 
 		Assert.NotNull(result.Exception);
-		Assert.Null(result.Info);
+		Assert.Null(result.PaymentId);
 		Assert.Empty(Portal.Payments);
-		Assert.Empty(TORVORIOUnitySDK.PaymentPages);
+		Assert.Empty(Native.PaymentPages);
 	}
 
 	[Fact]
-	public void DataAnalyst_InstallStepAndCheckoutEvents_ReachPortalAndDevice()
+	public void DataAnalyst_InstallStepAndCheckoutEvents_ReachPortalDeviceAndSingular()
 	{
-		Login();
+		string token = Await<LoginResult>(Login).Token;
 		Purchase("order-3");
-		TestHost.RunUntil(() => Portal.TrackedEvents.Any(e => e.EventName == "initiatedCheckoutEvent"));
+		TestHost.RunUntil(() => Tracked("initiatedCheckoutEvent"));
 
-		List<string> events = Portal.TrackedEvents.Select(e => e.EventName).ToList();
-		Assert.Contains("gameInstall", events);
-		Assert.Contains("gameStart", events);
-		Assert.Contains("stepCompletionEvent", events);
-		Assert.Contains(Portal.TrackedEvents, e => e.EventName == "initiatedCheckoutEvent" && e.EventValue.Contains("gem_100"));
-		Assert.Equal(new[] { "gameInstall", "setUserSn", "gameStart" }, TORVORIOUnitySDK.Tracking.Select(t => t.Key));
+		Assert.True(Tracked("gameInstall") && Tracked("gameStart") && Tracked("stepCompletionEvent", "dalbelio_sdk_validate"));
+		Assert.Contains(Portal.TrackedEvents, e => e.EventName == "initiatedCheckoutEvent" && e.EventValue.Contains("gem_100") && e.Token == token);
+		Assert.Equal(new[] { "gameInstall", "setUserSn", "gameStart" }, Native.Tracking.Select(t => t.Key));
+		Assert.Equal(Info.UserSn, SingularSDK.CustomUserId);
 	}
 
 	[Fact]
 	public void DataAnalyst_SecondStart_ReportsGameStartNotInstall()
 	{
-		Login();
+		Await<LoginResult>(Login);
 		EngineHost.Reset();
-		TORVORIOUnitySDK.Tracking.Clear();
+		Native.Tracking.Clear();
 
-		Assert.NotNull(GALDAVIASDK.Config);
-		Assert.Equal(new[] { "gameStart" }, TORVORIOUnitySDK.Tracking.Select(t => t.Key));
+		Await(done => Initialize("en", done));
+		Assert.Equal(new[] { "gameStart" }, Native.Tracking.Select(t => t.Key));
 	}
 
 	[Fact]
@@ -239,12 +259,64 @@ public class GaldaviaTests : HostTest
 		PlayerPrefs.SetString("H365DomainSettings_saved_domain", "http://127.0.0.1:1");
 		PlayerPrefs.SetString("UpdatedDomainTimeMillis", DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString());
 
-		Validate();
+		Await<ValidateResult>(Validate);
 
-		Assert.Equal(Portal.LoginUrl, GALDAVIASDK.DomainService.CurrentLoginUrl);
-		Assert.Equal(Portal.ApiDomain + "/api/v1", GALDAVIASDK.DomainService.CurrentH365ApiDomain);
 		Assert.Equal(Portal.ApiDomain, PlayerPrefs.GetString("H365DomainSettings_saved_api_domain"));
-		Assert.Equal(new[] { Portal.ApiDomain, Portal.ApiDomain + "/api/v1", Portal.LoginUrl }, TORVORIOUnitySDK.Environment);
+		Assert.Equal(new[] { Portal.ApiDomain, Portal.ApiDomain + "/api/v1", Portal.LoginUrl }, Native.Environment);
+	}
+
+	[Fact]
+	public void JsLibCommunicate_EachReceiverHandsItsStringToItsCallback()
+	{
+		var logins = new List<LoginResult>();
+		(int, string) raw = default;
+		bool paid = false;
+		GameObject js = AddJsLib(logins.Add, (status, data) => raw = (status, data), () => paid = true);
+
+		js.SendMessage("GetUserTokenCallback", "tok");
+		AddJsLib(logins.Add, null, null).SendMessage("GetUserTokenCallback", "");
+		js.SendMessage("RawResponseCallback", "{\"code\":1}");
+		js.SendMessage("PaymentFinishCallback", "done");
+
+		Assert.Equal("tok", logins[0].Token);
+		Assert.Null(logins[1].Token);
+		Assert.NotNull(logins[1].Exception);
+		Assert.Equal((200, "{\"code\":1}"), raw);
+		Assert.True(paid);
+	}
+}
+
+/// <summary>GALDAVIASDK (src/GALDAVIA) against its device (TORVORIOUnitySDK) and portal stand-ins, and the DrariVo kit that pays through it.</summary>
+public class GaldaviaTests : PublisherSdkTests<TORVORIOUnitySDK>
+{
+	protected override void Initialize(string languageCode, Action done) { GALDAVIASDK.Initialize(languageCode, done); }
+	protected override void InitializeGlobalVersion(string languageCode, bool hideLogo, Action done) { GALDAVIASDK.InitializeGlobalVersion(languageCode, hideLogo, done); }
+	protected override string LanguageCode { get { return GALDAVIASDK.LanguageCode; } }
+	protected override void SetLanguage(string languageCode) { GALDAVIASDK.SetLanguage(languageCode); }
+	protected override void Login(Action<LoginResult> done) { GALDAVIASDK.AuthClient.Login(done); }
+	protected override void Validate(Action<ValidateResult> done) { GALDAVIASDK.AuthClient.Validate(done); }
+	protected override void Logout(Action<LogoutResult> done) { GALDAVIASDK.AuthClient.Logout(done); }
+	protected override AuthInfo Info { get { return GALDAVIASDK.AuthClient.Info; } }
+	protected override string DefaultLanguageCode { get { return "vi-VN"; } }
+	protected override string ServiceId { get { return "drarivo-service"; } }
+	protected override string GlobalApiDomain { get { return "https://api.platform.example/api/v1"; } }
+	protected override bool NotifiesUser { get { return false; } }
+
+	protected override void StartPurchase(string orderId, Action<Purchased> done)
+	{
+		var item = new PaymentItem("gem_100", "100 Gems", 4.99, 1, "", "gems");
+		GALDAVIASDK.PaymentClient.Purchase(new PaymentData(orderId, TestHost.GameDomain + "api/iap_drarivo/dalbelio_purchase", "msg", item),
+			r => done(new Purchased { Exception = r.Exception, PaymentId = r.Info?.PaymentId, TransactionUrl = r.Info?.TransactionUrl }));
+	}
+
+	protected override GameObject AddJsLib(Action<LoginResult> login, Action<int, string> raw, Action paid)
+	{
+		var go = new GameObject("JsLib");
+		var js = go.AddComponent<GALDAVIA.Sdk.Unity.WebGL.JsLibCommunicate>();
+		js.SetUserTokenCallback(login);
+		js.SetRawResponseCallback(r => raw(r.StatusCode, r.Data));
+		js.SetPaymentFinishCallback(paid);
+		return go;
 	}
 
 	static PayGems CashGem()
@@ -252,34 +324,30 @@ public class GaldaviaTests : HostTest
 		return new PayGems { id = 1, name = "100 Gems", price = 499, isPayCash = true };
 	}
 
-	[Fact]
-	public void DrariVoPayForIt_CashUnpaid_Fails()
+	[Theory]
+	[InlineData(false)]
+	[InlineData(true)]
+	public void DrariVoPayForIt_CashAfterLogin_PaymentWithTransactionIdThenClaim(bool paid)
 	{
-		Login();
-		bool failed = false, succeeded = false;
-		PayKit.PayForIt(CashGem(), r => succeeded = true, () => failed = true);
-		TestHost.RunUntil(() => failed);
-
-		Assert.False(succeeded);
-		string tx = PlayerPrefs.GetString("transaction_id");
-		Assert.Equal(tx, Assert.Single(Portal.Payments).OrderId);
-		Assert.Equal(1, PlayerPrefs.GetInt("product_type"));
-		Assert.Equal(TransactionState.Created, GameServer.Instance.Transactions[tx].State);
-	}
-
-	[Fact]
-	public void DrariVoPayForIt_CashPaid_CollectsAndShowsRewards()
-	{
-		Login();
-		TORVORIOUnitySDK.PaymentPageOpened += id => Portal.SetPaid(id);
+		Await<LoginResult>(Login);
+		if (paid) TORVORIOUnitySDK.PaymentPageOpened += id => Portal.SetPaid(id);
 		JSONNode reply = null;
-		PayKit.PayForIt(CashGem(), r => reply = r, () => { });
-		TestHost.RunUntil(() => reply != null);
+		bool failed = false;
+		PayKit.PayForIt(CashGem(), r => reply = r, () => failed = true);
+		TestHost.RunUntil(() => paid ? reply != null : failed);
 
 		string tx = Assert.Single(Portal.Payments).OrderId;
-		Assert.Equal(TransactionState.Collected, GameServer.Instance.Transactions[tx].State);
-		Assert.Equal(tx, reply["transactionIdList"][0].Value);
-		Assert.Equal(100, Assert.Single(Assert.Single(Utility.OpenPopups, p => p.kind == MessagePopup.Kind.RewardList).rewards).Value);
+		Assert.Equal(paid ? TransactionState.Collected : TransactionState.Created, GameServer.Instance.Transactions[tx].State);
+		if (paid)
+		{
+			Assert.Equal(tx, reply["transactionIdList"][0].Value);
+			Assert.Equal(100, Assert.Single(Assert.Single(Utility.OpenPopups, p => p.kind == MessagePopup.Kind.RewardList).rewards).Value);
+		}
+		else
+		{
+			Assert.Null(reply);
+			Assert.Equal((tx, 1), (PlayerPrefs.GetString("transaction_id"), PlayerPrefs.GetInt("product_type")));
+		}
 	}
 
 	/// <summary>A cash purchase the portal refuses (nobody signed in): the kit keeps its item and keys.</summary>
@@ -317,31 +385,5 @@ public class GaldaviaTests : HostTest
 		TestHost.RunUntil(() => failed);
 		Assert.False(PlayerPrefs.HasKey("transaction_id"));
 		Assert.False(PlayerPrefs.HasKey("product_setting_id"));
-	}
-
-	[Fact]
-	public void JsLibCommunicate_EachReceiverHandsItsStringToItsCallback()
-	{
-		var go = new GameObject("JsLib");
-		var js = go.AddComponent<JsLibCommunicate>();
-		var logins = new List<LoginResult>();
-		RawResponse raw = null;
-		bool paid = false;
-		js.SetUserTokenCallback(logins.Add);
-		js.SetRawResponseCallback(r => raw = r);
-		js.SetPaymentFinishCallback(() => paid = true);
-
-		go.SendMessage("GetUserTokenCallback", "tok");
-		js.SetUserTokenCallback(logins.Add);
-		go.SendMessage("GetUserTokenCallback", "");
-		go.SendMessage("RawResponseCallback", "{\"code\":1}");
-		go.SendMessage("PaymentFinishCallback", "done");
-
-		Assert.Equal("tok", logins[0].Token);
-		Assert.Null(logins[1].Token);
-		Assert.NotNull(logins[1].Exception);
-		Assert.Equal("{\"code\":1}", raw.Data);
-		Assert.Equal(200, raw.StatusCode);
-		Assert.True(paid);
 	}
 }

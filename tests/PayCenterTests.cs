@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using Device.Dalbelio;
 using EcchiGamer.Sdk.Unity;
@@ -10,16 +9,10 @@ using UnityEngine.Networking;
 using Xunit;
 
 /// <summary>The BC8X and pay center kits, PayCenterHelper, and their SDK, coin and gateway stand-ins.</summary>
-public class PayCenterTests : HostTest
+public class PayCenterTests : KitTest
 {
-	// PayKit.Instance names the DrariVo kit in this build, so each test starts the kit's own LetsGo.
-	public interface IBuy { void Buy(Payable item, Action<JSONNode> ok, Action fail); }
 	class BC8XKit : BC8XPaykit, IBuy { public void Buy(Payable item, Action<JSONNode> ok, Action fail) { co = StartCoroutine(LetsGo(item, ok, fail)); } }
 	class PayCenterKit : PayCenterPatKit, IBuy { public void Buy(Payable item, Action<JSONNode> ok, Action fail) { co = StartCoroutine(LetsGo(item, ok, fail)); } }
-
-	readonly NavBar navBar;
-	readonly List<JSONNode> successes = new List<JSONNode>();
-	int fails;
 
 	public PayCenterTests()
 	{
@@ -27,7 +20,6 @@ public class PayCenterTests : HostTest
 		UnityPlayerActivity.Reset();
 		LoginManager.instance.IsGuest = false;
 		UnityWebRequest.HostMap["coins.example"] = "http://127.0.0.1:" + CoinServer.Port;
-		navBar = new GameObject("NavBar").AddComponent<NavBar>();
 	}
 
 	static PayKit Kit(string name)
@@ -36,24 +28,11 @@ public class PayCenterTests : HostTest
 		return PayCenterPatKit.Instance = new GameObject("Main Camera").AddComponent<PayCenterKit>();
 	}
 
-	void Buy(PayKit kit, Payable item)
+	static PayGems CashGem(float price)
 	{
-		((IBuy)kit).Buy(item, r => successes.Add(r), () => fails++);
-	}
-
-	static PayGems CashGem(float price = 499)
-	{
-		return new PayGems { id = 1, name = "100 Gems", price = price, gems = 100, isPayCash = true };
-	}
-
-	static Transaction Tx(string id)
-	{
-		return GameServer.Instance.Transactions[id];
-	}
-
-	static List<MessagePopup> Popups(MessagePopup.Kind kind)
-	{
-		return Utility.OpenPopups.Where(p => p.kind == kind).ToList();
+		PayGems item = CashGem();
+		item.price = price;
+		return item;
 	}
 
 	static string SignIn(int coins)
@@ -214,39 +193,25 @@ public class PayCenterTests : HostTest
 	[InlineData("PayCenter")]
 	public void NonCashItem_EndsAsInPayKit(string name)
 	{
-		Buy(Kit(name), new PayPack { id = 1, isPayCash = false });
-		TestHost.RunUntil(() => successes.Count == 1 && !navBar.IsBlocked);
-
-		Assert.Equal(0, fails);
+		AssertNonCashItemEndsAsInPayKit(Kit(name));
 		Assert.Null(GatewayPopup());
-		Assert.Equal("package", Tx(successes[0]["transaction_id"].Value).Kind);
-		Assert.Contains(Popups(MessagePopup.Kind.Alert), p => p.message == Localization.Get("purchaseSuccess"));
 	}
 
 	[Theory]
-	[InlineData("BC8X", true)]
-	[InlineData("PayCenter", true)]
-	[InlineData("BC8X", false)]
-	public void Restore_CollectsTheSavedTransaction(string name, bool saved)
+	[InlineData("BC8X")]
+	[InlineData("PayCenter")]
+	public void Restore_SavedKeys_RebuildsItemAndCollects(string name)
 	{
 		PayKit kit = Kit(name);
 		string tx = TestHost.CreatePaidTransaction(APIPath.PurchaseSubscribe, 1);
-		if (saved)
-		{
-			PlayerPrefs.SetString("transaction_id", tx);
-			PlayerPrefs.SetInt("product_type", 5);
-			PlayerPrefs.SetInt("product_setting_id", 1);
-		}
-		bool called = false, finished = false;
-		kit.Restore(() => called = true, () => finished = true);
+		SaveKeys(tx, 5);
+		AssertRestoreCollects(kit, tx, typeof(PaySubscribe));
+	}
 
-		Assert.Equal(!saved, called);
-		Assert.False(PlayerPrefs.HasKey("transaction_id"));
-		if (!saved) return;
-		Assert.IsType<PaySubscribe>(kit.restoreItem);
-		TestHost.RunUntil(() => finished);
-		Assert.Equal(TransactionState.Collected, Tx(tx).State);
-		Assert.Equal(150, Popups(MessagePopup.Kind.RewardList).Single().rewards.Single().Value);
+	[Fact]
+	public void BC8X_RestoreWithoutKeys_CallsBackAtOnce()
+	{
+		AssertRestoreWithoutKeysCallsBack(Kit("BC8X"));
 	}
 
 	[Theory]
@@ -254,22 +219,7 @@ public class PayCenterTests : HostTest
 	[InlineData("PayCenter")]
 	public void CollectTransaction_UnpaidShowsNothingAndReleasesBlocker(string name)
 	{
-		PayKit kit = Kit(name);
-		string tx = TestHost.CreateTransaction(APIPath.PurchaseGem, 1);
-		navBar.EnableBlocker();
-		bool finished = false;
-		kit.StartCoroutine(Run(kit.CollectTransaction(tx), () => finished = true));
-		TestHost.RunUntil(() => finished && !navBar.IsBlocked);
-
-		Assert.Empty(Utility.OpenPopups);
-		Assert.False(Utility.IsLoadingIndicatorShown);
-		Assert.Equal(TransactionState.Created, Tx(tx).State);
-	}
-
-	static System.Collections.IEnumerator Run(System.Collections.IEnumerator inner, Action done)
-	{
-		yield return inner;
-		done();
+		AssertCollectTransaction(Kit(name), false);
 	}
 
 	[Theory]
@@ -277,18 +227,6 @@ public class PayCenterTests : HostTest
 	[InlineData("9999")]
 	public void BC8X_GetSdkMessage_SettlesTheCurrentPurchase(string rcode)
 	{
-		PayKit kit = Kit("BC8X");
-		Buy(kit, new PayGems { id = 2, isPayCash = false });
-		TestHost.RunUntil(() => successes.Count == 1);
-		string tx = TestHost.CreatePaidTransaction(APIPath.PurchaseGem, 1);
-		PlayerPrefs.SetString("transaction_id", tx);
-		navBar.EnableBlocker();
-
-		AndroidDevice.UnitySendMessage(kit.gameObject.name, "getSdkMessage", "{\"RCODE\":\"" + rcode + "\",\"COID\":\"" + tx + "\"}");
-		bool ok = rcode == "0000";
-		TestHost.RunUntil(() => (ok ? successes.Count == 2 : fails == 1) && !navBar.IsBlocked);
-
-		Assert.False(PlayerPrefs.HasKey("transaction_id"));
-		Assert.Equal(ok ? TransactionState.Collected : TransactionState.Paid, Tx(tx).State);
+		AssertSdkMessageSettles(Kit("BC8X"), rcode);
 	}
 }

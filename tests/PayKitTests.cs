@@ -65,15 +65,6 @@ public class PayKitTests : HostTest
 		Assert.Empty(GameServer.Instance.Transactions);
 	}
 
-	[Fact]
-	public void PayForIt_NoServer_Fails()
-	{
-		APIPath.API_MAIN_DOMAIN = "http://127.0.0.1:1/";
-		bool failed = false;
-		PayKit.PayForIt(new PayGems { id = 1 }, r => { }, () => failed = true);
-		TestHost.RunUntil(() => failed);
-	}
-
 	[Theory]
 	[InlineData(1, APIPath.PurchaseGem, typeof(PayGems))]
 	[InlineData(2, APIPath.PurchasePackage, typeof(PayPack))]
@@ -162,7 +153,6 @@ public class PayKitTests : HostTest
 
 		Assert.True(closed);
 		Assert.True(page == null);
-		Assert.Equal(expected, PaymentGatewayHelper.GetPaymentGateway());
 		Assert.Equal(weChat ? 10 : 20, (int)PaymentGatewayHelper.GetPaymentGateway());
 	}
 

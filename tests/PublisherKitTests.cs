@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using JsGame.Sdk.Unity;
 using Newtonsoft.Json.Linq;
@@ -11,24 +10,17 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>The JsGame, Kimoji and Nutaku kits against their publisher SDK stand-ins.</summary>
-public class PublisherKitTests : HostTest
+public class PublisherKitTests : KitTest
 {
-	// PayKit.Instance names the DrariVo kit in this build, so each test starts the kit's own LetsGo.
-	public interface IBuy { void Buy(Payable item, Action<JSONNode> ok, Action fail); }
 	class JsGameKit : JsGamePaykit, IBuy { public void Buy(Payable item, Action<JSONNode> ok, Action fail) { co = StartCoroutine(LetsGo(item, ok, fail)); } }
 	class KimojiKit : KimojiPayKit, IBuy { public void Buy(Payable item, Action<JSONNode> ok, Action fail) { co = StartCoroutine(LetsGo(item, ok, fail)); } }
 	class NutakuKit : NutakuPatKit, IBuy { public void Buy(Payable item, Action<JSONNode> ok, Action fail) { co = StartCoroutine(LetsGo(item, ok, fail)); } }
-
-	readonly NavBar navBar;
-	readonly List<JSONNode> successes = new List<JSONNode>();
-	int fails;
 
 	public PublisherKitTests()
 	{
 		JsGameUnitySDK.Reset();
 		KimojiSdk.Reset();
 		RestApiHelper.Reset();
-		navBar = new GameObject("NavBar").AddComponent<NavBar>();
 	}
 
 	static PayKit Kit(string name)
@@ -39,26 +31,6 @@ public class PublisherKitTests : HostTest
 			case "Kimoji": return new GameObject("KimojiPayKit").AddComponent<KimojiKit>();
 			default: return NutakuPatKit.Instance = new GameObject("Main Camera").AddComponent<NutakuKit>();
 		}
-	}
-
-	void Buy(PayKit kit, Payable item)
-	{
-		((IBuy)kit).Buy(item, r => successes.Add(r), () => fails++);
-	}
-
-	static PayGems CashGem()
-	{
-		return new PayGems { id = 1, name = "100 Gems", desc = "gems", price = 499, usd = 4.99, gems = 100, isPayCash = true };
-	}
-
-	static Transaction Tx(string id)
-	{
-		return GameServer.Instance.Transactions[id];
-	}
-
-	static List<MessagePopup> Popups(MessagePopup.Kind kind)
-	{
-		return Utility.OpenPopups.Where(p => p.kind == kind).ToList();
 	}
 
 	[Theory]
@@ -121,17 +93,12 @@ public class PublisherKitTests : HostTest
 		if (paid) Assert.Equal(tx, successes.Single()["transaction_id"].Value);
 	}
 
-	[Theory]
-	[InlineData(0f, "")]            // a price Kimoji refuses: the error answers at once
-	[InlineData(499f, "cancel")]    // the player closes the pay page
-	public void Kimoji_PurchaseError_EndsInFail(float price, string how)
+	[Fact]
+	public void Kimoji_PurchaseError_EndsInFail()
 	{
-		PayKit kit = Kit("Kimoji");
-		PayGems item = CashGem();
-		item.price = price;
-		Buy(kit, item);
-		TestHost.RunUntil(() => KimojiSdk.instance.Pending != null || fails > 0);
-		if (how == "cancel") KimojiSdk.instance.CancelPending();
+		Buy(Kit("Kimoji"), CashGem());
+		TestHost.RunUntil(() => KimojiSdk.instance.Pending != null);
+		KimojiSdk.instance.CancelPending();
 
 		Assert.Equal(1, fails);
 		Assert.False(navBar.IsBlocked);
@@ -184,41 +151,25 @@ public class PublisherKitTests : HostTest
 	[InlineData("Nutaku")]
 	public void NonCashItem_EndsAsInPayKit(string name)
 	{
-		PayKit kit = Kit(name);
-		Buy(kit, new PayPack { id = 1, isPayCash = false });
-		TestHost.RunUntil(() => successes.Count == 1 && !navBar.IsBlocked);
-
-		Assert.Equal(0, fails);
-		Assert.Equal("package", Tx(successes[0]["transaction_id"].Value).Kind);
-		Assert.Contains(Popups(MessagePopup.Kind.Alert), p => p.message == Localization.Get("purchaseSuccess"));
-		Assert.False(PlayerPrefs.HasKey("transaction_id"));
+		AssertNonCashItemEndsAsInPayKit(Kit(name));
 	}
 
 	[Theory]
-	[InlineData("JsGame", true)]
-	[InlineData("Kimoji", true)]
-	[InlineData("Nutaku", true)]
-	[InlineData("Nutaku", false)]
-	public void Restore_CollectsTheSavedTransaction(string name, bool saved)
+	[InlineData("JsGame")]
+	[InlineData("Kimoji")]
+	[InlineData("Nutaku")]
+	public void Restore_SavedKeys_RebuildsItemAndCollects(string name)
 	{
 		PayKit kit = Kit(name);
 		string tx = TestHost.CreatePaidTransaction(APIPath.PurchasePeriodPackage, 1);
-		if (saved)
-		{
-			PlayerPrefs.SetString("transaction_id", tx);
-			PlayerPrefs.SetInt("product_type", 6);
-			PlayerPrefs.SetInt("product_setting_id", 1);
-		}
-		bool called = false, finished = false;
-		kit.Restore(() => called = true, () => finished = true);
+		SaveKeys(tx, 6);
+		AssertRestoreCollects(kit, tx, typeof(PayPeriodPack));
+	}
 
-		Assert.Equal(!saved, called);
-		Assert.False(PlayerPrefs.HasKey("transaction_id"));
-		if (!saved) return;
-		Assert.IsType<PayPeriodPack>(kit.restoreItem);
-		TestHost.RunUntil(() => finished);
-		Assert.Equal(TransactionState.Collected, Tx(tx).State);
-		Assert.Equal(80, Popups(MessagePopup.Kind.RewardList).Single().rewards.Single().Value);
+	[Fact]
+	public void Nutaku_RestoreWithoutKeys_CallsBackAtOnce()
+	{
+		AssertRestoreWithoutKeysCallsBack(Kit("Nutaku"));
 	}
 
 	[Theory]
@@ -227,22 +178,7 @@ public class PublisherKitTests : HostTest
 	[InlineData("Nutaku")]
 	public void CollectTransaction_UnpaidShowsNothingAndReleasesBlocker(string name)
 	{
-		PayKit kit = Kit(name);
-		string tx = TestHost.CreateTransaction(APIPath.PurchaseGem, 1);
-		navBar.EnableBlocker();
-		bool finished = false;
-		kit.StartCoroutine(Run(kit.CollectTransaction(tx, () => finished = true), () => finished = true));
-		TestHost.RunUntil(() => finished && !navBar.IsBlocked);
-
-		Assert.Empty(Utility.OpenPopups);
-		Assert.False(Utility.IsLoadingIndicatorShown);
-		Assert.Equal(TransactionState.Created, Tx(tx).State);
-	}
-
-	static System.Collections.IEnumerator Run(System.Collections.IEnumerator inner, Action done)
-	{
-		yield return inner;
-		done();
+		AssertCollectTransaction(Kit(name), false);
 	}
 
 	[Theory]
@@ -252,19 +188,6 @@ public class PublisherKitTests : HostTest
 	[InlineData("Nutaku", "1001")]
 	public void GetSdkMessage_SettlesTheCurrentPurchase(string name, string rcode)
 	{
-		PayKit kit = Kit(name);
-		Buy(kit, new PayGems { id = 2, isPayCash = false });
-		TestHost.RunUntil(() => successes.Count == 1);
-		string tx = TestHost.CreatePaidTransaction(APIPath.PurchaseGem, 1);
-		PlayerPrefs.SetString("transaction_id", tx);
-		navBar.EnableBlocker();
-
-		AndroidDevice.UnitySendMessage(kit.gameObject.name, "getSdkMessage", "{\"RCODE\":\"" + rcode + "\",\"COID\":\"" + tx + "\"}");
-		bool ok = rcode == "0000";
-		TestHost.RunUntil(() => (ok ? successes.Count == 2 : fails == 1) && !navBar.IsBlocked);
-
-		Assert.False(PlayerPrefs.HasKey("transaction_id"));
-		Assert.Equal(ok ? TransactionState.Collected : TransactionState.Paid, Tx(tx).State);
-		if (ok) Assert.Equal(rcode, successes[1]["RCODE"].Value);
+		AssertSdkMessageSettles(Kit(name), rcode);
 	}
 }

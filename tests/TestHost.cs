@@ -49,7 +49,6 @@ public static class TestHost
 		CoinServer.Instance.Reset();
 		TorvatraServer.Instance.Reset();
 		APIPath.API_MAIN_DOMAIN = GameDomain;
-		APIPath.API_MAIN_DOMAIN_SSL = null;
 	}
 
 	/// <summary>Runs frames until done() holds; fails the test after wallSeconds.</summary>

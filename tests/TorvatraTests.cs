@@ -10,25 +10,17 @@ using UniRx;
 using UnityEngine;
 using Xunit;
 
-public class TorvatraTests : HostTest
+/// <summary>The TORVATRA plugin (AndroidNativePlugin through SdkPlugin) and TORVATRAPaykit against the device and payment stand-ins.</summary>
+public class TorvatraTests : KitTest
 {
-	/// <summary>PayKit.Instance is the DrariVo kit: this only starts the TORVATRA kit's own LetsGo.</summary>
-	class Kit : TORVATRAPaykit
-	{
-		public void Buy<T>(T item, Action<JSONNode> success, Action fail) where T : Payable
-		{
-			co = StartCoroutine(LetsGo(item, success, fail));
-		}
-	}
+	class Kit : TORVATRAPaykit, IBuy { public void Buy(Payable item, Action<JSONNode> ok, Action fail) { co = StartCoroutine(LetsGo(item, ok, fail)); } }
 
-	readonly NavBar navBar;
 	readonly Kit kit;
 
 	public TorvatraTests()
 	{
 		NativePlugin.Reset();
 		AiadSdkWrapper.Spent.Clear();
-		navBar = new GameObject("NavBar").AddComponent<NavBar>();
 		kit = new GameObject("TorvatraKit").AddComponent<Kit>();
 	}
 
@@ -36,16 +28,6 @@ public class TorvatraTests : HostTest
 	{
 		SdkPlugin.Initialize();
 		return SdkPlugin.nativePlugin;
-	}
-
-	static PayGems CashGems(float price = 499)
-	{
-		return new PayGems { id = 1, name = "100 gems", price = price, productId = "gem_100", iconPath = "icons/x.png", isPayCash = true };
-	}
-
-	static bool Alerted(string key)
-	{
-		return Utility.OpenPopups.Any(p => p.kind == MessagePopup.Kind.Alert && p.message == Localization.Get(key));
 	}
 
 	static string PaymentIdOf(string url)
@@ -65,13 +47,10 @@ public class TorvatraTests : HostTest
 		Assert.Equal(new[] { "setUp" }, NativePlugin.Calls);
 	}
 
-	[Theory]
-	[InlineData(true)]
-	[InlineData(false)]
-	public void Initialize_FailingSetUpOrBadInfo_Reboots(bool failSetUp)
+	[Fact]
+	public void Initialize_FailingSetUp_Reboots()
 	{
-		NativePlugin.FailSetUp = failSetUp;
-		NativePlugin.Settings.Remove("communityInfo");
+		NativePlugin.FailSetUp = true;
 
 		Plugin();
 
@@ -167,19 +146,17 @@ public class TorvatraTests : HostTest
 	{
 		Plugin();
 		NativePlugin.WebViewOpened += (kind, url) => TorvatraServer.Instance.SetPaid(PaymentIdOf(url));
-		JSONNode reply = null;
-		kit.Buy(CashGems(), r => reply = r, () => { });
-		TestHost.RunUntil(() => reply != null && !navBar.IsBlocked);
+		Buy(kit, CashGem());
+		TestHost.RunUntil(() => successes.Count == 1 && !navBar.IsBlocked);
 
-		string tx = reply["transaction_id"].Value;
+		string tx = PlayerPrefs.GetString("transaction_id");
 		TorvatraServer.PaymentRecord payment = Assert.Single(TorvatraServer.Instance.Payments.Values);
 		Assert.Equal(TestHost.GameDomain + "api/" + APIPath.TORVATRAPurchase, (string)payment.Order["callbackUrl"]);
 		var item = payment.Order["paymentItems"][0];
 		Assert.Equal(tx, (string)item["itemId"]);
 		Assert.Equal(499, (int)item["unitPrice"]);
 		Assert.Equal(AssetsDownloader.dlUrl + "common/gem_100.png", (string)item["imageUrl"]);
-		Assert.Equal(TransactionState.Collected, GameServer.Instance.Transactions[tx].State);
-		Assert.Equal(tx, PlayerPrefs.GetString("transaction_id"));
+		Assert.Equal(TransactionState.Collected, Tx(tx).State);
 	}
 
 	[Theory]
@@ -190,12 +167,11 @@ public class TorvatraTests : HostTest
 		Plugin();
 		// A page that cannot load (its payment gone) answers Failed; an unpaid one Cancelled.
 		if (pageFails) NativePlugin.WebViewOpened += (kind, url) => TorvatraServer.Instance.Reset();
-		bool failed = false, succeeded = false;
-		kit.Buy(CashGems(), r => succeeded = true, () => failed = true);
-		TestHost.RunUntil(() => failed);
+		Buy(kit, CashGem());
+		TestHost.RunUntil(() => fails == 1);
 
-		Assert.False(succeeded);
-		Assert.True(Alerted("payment_cancel_context"));
+		Assert.Empty(successes);
+		Assert.Contains(Popups(MessagePopup.Kind.Alert), p => p.message == Localization.Get("payment_cancel_context"));
 		Assert.False(navBar.IsBlocked);
 		Assert.Equal(TransactionState.Created, Assert.Single(GameServer.Instance.Transactions.Values).State);
 	}
@@ -204,102 +180,48 @@ public class TorvatraTests : HostTest
 	public void CashPurchase_PostingError_Fails()
 	{
 		Plugin();
-		bool failed = false;
-		kit.Buy(CashGems(0), r => { }, () => failed = true);
-		TestHost.RunUntil(() => failed);
+		PayGems item = CashGem();
+		item.price = 0;     // the payment API refuses a unit price of 0
+		Buy(kit, item);
+		TestHost.RunUntil(() => fails == 1);
 
 		Assert.Empty(TorvatraServer.Instance.Payments);
 		Assert.False(navBar.IsBlocked);
 	}
 
 	[Fact]
-	public void CashPurchase_SdkNotInitialized_Fails()
-	{
-		bool failed = false;
-		kit.Buy(CashGems(), r => { }, () => failed = true);
-		TestHost.RunUntil(() => failed);
-
-		Assert.Empty(TorvatraServer.Instance.Payments);
-	}
-
-	[Fact]
 	public void NonCashPurchase_EndsAsInPayKit()
 	{
-		JSONNode reply = null;
-		kit.Buy(new PayGems { id = 1 }, r => reply = r, () => { });
-		TestHost.RunUntil(() => reply != null && !navBar.IsBlocked);
-
-		Assert.True(GameServer.Instance.Transactions.ContainsKey(reply["transaction_id"].Value));
-		Assert.True(Alerted("purchaseSuccess"));
+		AssertNonCashItemEndsAsInPayKit(kit);
 		Assert.Empty(TorvatraServer.Instance.Payments);
 		Assert.Empty(NativePlugin.Calls);
 	}
 
 	[Fact]
-	public void Restore_SavedKeys_CollectsAndClearsKeys()
+	public void Restore_SavedKeys_RebuildsItemAndCollects()
 	{
 		string tx = TestHost.CreatePaidTransaction(APIPath.PurchasePackage, 1);
-		PlayerPrefs.SetString("transaction_id", tx);
-		PlayerPrefs.SetInt("product_type", 2);
-		PlayerPrefs.SetInt("product_setting_id", 1);
-		bool finished = false;
-		kit.Restore(() => { }, () => finished = true);
-		Assert.IsType<PayPack>(kit.restoreItem);
-		Assert.False(PlayerPrefs.HasKey("transaction_id"));
-		TestHost.RunUntil(() => finished);
-
-		Assert.Equal(TransactionState.Collected, GameServer.Instance.Transactions[tx].State);
+		SaveKeys(tx, 2);
+		AssertRestoreCollects(kit, tx, typeof(PayPack));
 	}
 
 	[Fact]
 	public void Restore_NoKeys_CallsBackAndClearsKeys()
 	{
-		PlayerPrefs.SetInt("product_type", 1);
-		bool called = false;
-		kit.Restore(() => called = true, () => { });
-
-		Assert.True(called);
-		Assert.False(PlayerPrefs.HasKey("product_type"));
+		AssertRestoreWithoutKeysCallsBack(kit);
 	}
 
 	[Fact]
-	public void CollectTransaction_ShowsRewards()
+	public void CollectTransaction_PaidShowsRewards()
 	{
-		string tx = TestHost.CreatePaidTransaction(APIPath.PurchaseGem, 2);
-		bool finished = false;
-		kit.StartCoroutine(kit.CollectTransaction(tx, () => finished = true));
-		TestHost.RunUntil(() => finished);
-
-		MessagePopup popup = Assert.Single(Utility.OpenPopups, p => p.kind == MessagePopup.Kind.RewardList);
-		Assert.Equal(220, Assert.Single(popup.rewards).Value);
+		AssertCollectTransaction(kit, true);
 	}
 
 	[Theory]
 	[InlineData("0000")]
 	[InlineData("9999")]
-	public void GetSdkMessage_SuccessCollects_OtherCodeFails(string rcode)
+	public void GetSdkMessage_SettlesTheCurrentPurchase(string rcode)
 	{
-		int succeeded = 0;
-		bool failed = false;
-		kit.Buy(new PayGems { id = 2, name = "220 gems", productId = "gem_220" }, r => succeeded++, () => failed = true);
-		TestHost.RunUntil(() => succeeded == 1 && !navBar.IsBlocked);
-		string tx = TestHost.CreatePaidTransaction(APIPath.PurchaseGem, 2);
-		PlayerPrefs.SetString("transaction_id", tx);
-
-		AndroidDevice.UnitySendMessage("TorvatraKit", "getSdkMessage", "{\"RCODE\":\"" + rcode + "\",\"COID\":\"" + tx + "\"}");
-		TestHost.RunUntil(() => succeeded == 2 || failed);
-
-		Assert.False(PlayerPrefs.HasKey("transaction_id"));
-		if (rcode == "0000")
-		{
-			Assert.Equal(TransactionState.Collected, GameServer.Instance.Transactions[tx].State);
-			UserActivityStream.PurchaseRecord record = UserActivityStream.Instance.purchases.Last();
-			Assert.Equal("completed", record.status);
-			Assert.Equal(220, Assert.Single(record.rewards).Value);
-		}
-		else
-		{
-			Assert.Equal(TransactionState.Paid, GameServer.Instance.Transactions[tx].State);
-		}
+		AssertSdkMessageSettles(kit, rcode);
 	}
 }

@@ -4,7 +4,7 @@ using Kizuna;
 namespace GameEngine_Battle
 {
     /// <summary>
-    /// The battle being fought. A tower battle is a PVP mode, so it sets both flags.
+    /// The battle being fought: whether it is PVP and whether it is the PVP tower.
     /// </summary>
     public class BattleObject
     {

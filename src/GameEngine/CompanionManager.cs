@@ -42,10 +42,6 @@ namespace GameEngine_Pet
         public List<CompanionSkillEffect> GetAllSkillEffect(List<int> _skills)
         {
             var result = new List<CompanionSkillEffect>();
-            if (_skills == null)
-            {
-                return result;
-            }
             foreach (var skill in _skills)
             {
                 List<CompanionSkillEffect> effects;

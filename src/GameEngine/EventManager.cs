@@ -40,12 +40,9 @@ namespace GameEngine_Battle
         /// <summary>The first item, or _default when there is none.</summary>
         public static T First<T>(IEnumerable<T> _source, T _default)
         {
-            if (_source != null)
+            foreach (var item in _source)
             {
-                foreach (var item in _source)
-                {
-                    return item;
-                }
+                return item;
             }
             return _default;
         }

@@ -7,7 +7,6 @@ namespace Kizuna
     /// </summary>
     public class KizunaData
     {
-        public string       id;
         public List<string> pets   = new List<string>();
         public List<Battle> battle = new List<Battle>();
     }
@@ -50,18 +49,13 @@ namespace Kizuna
             return GetActive(_petID, Active);
         }
 
-        /// <summary>The battle effects of the kizunas in the list that include the pet, in list order.
-        /// A missing list gives none.</summary>
+        /// <summary>The battle effects of the kizunas in the list that include the pet, in list order.</summary>
         public static List<Battle> GetActive(string _petID, List<KizunaData> _kizunas)
         {
             var result = new List<Battle>();
-            if (_kizunas == null)
-            {
-                return result;
-            }
             foreach (var kizuna in _kizunas)
             {
-                if (kizuna != null && kizuna.pets.Contains(_petID))
+                if (kizuna.pets.Contains(_petID))
                 {
                     result.AddRange(kizuna.battle);
                 }

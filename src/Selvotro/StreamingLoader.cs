@@ -12,8 +12,7 @@ namespace Selvotro
 	}
 
 	/// <summary>
-	/// Reads the "streaming_settings" resource on first use; a missing or unreadable one gives an
-	/// empty object.
+	/// Reads the "streaming_settings" resource on first use.
 	/// </summary>
 	public class RENVIBEXStreamingLoader : StreamingLoaderAbstract
 	{
@@ -22,10 +21,7 @@ namespace Selvotro
 		public override JSONNode LoadSettings()
 		{
 			if (settings == null)
-			{
-				TextAsset asset = Resources.Load<TextAsset>("streaming_settings");
-				settings = (asset != null ? JSON.Parse(asset.text) : null) ?? new JSONClass();
-			}
+				settings = JSON.Parse(Resources.Load<TextAsset>("streaming_settings").text);
 			return settings;
 		}
 	}

@@ -3,8 +3,8 @@
 // methods answering through a games.dalbelio.sdk.DeepLinkCallback proxy: onSuccess/onFailure with one
 // string). Each class keeps its own preferences (token, user profile, first start), answers with
 // device ids, channel and manifest URLs from its settings, and records what it is told (language,
-// version, environment domains, portal config, float ball, ads overlay, tracking). The login page and
-// the payment page pause the app while open and answer when they close, PageFrames later: the login
+// environment domains, portal config, float ball, ads overlay, tracking). The login page and the
+// payment page pause the app while open and answer when they close, a few frames later: the login
 // page is fetched from the portal, which answers the deep link carrying the token; the payment page
 // shows the payment's state, unpaid unless a test's own call paid it while the page was open.
 // Also com.unity3d.player.UnityPlayer: its currentActivity's onInvokeSDK is the pay center's native
@@ -31,17 +31,15 @@ namespace Device.Dalbelio
     public abstract class DalbelioUnitySDK<TSelf> where TSelf : DalbelioUnitySDK<TSelf>
     {
         /// <summary>The publisher portal stand-in, where the manifest URLs point.</summary>
-        public const string Portal = "http://127.0.0.1:18081/";
+        private const string Portal = "http://127.0.0.1:18081/";
 
         // ---- settings (the app's manifest and the device) ----
-        public static string Channel = "google";
+        private const string Channel = "google";
+        private const string DomainConfigUrl = Portal + "domain-conf.json";
+        private const string SSAID = "ssaid-0001";
+        private const string AppSetId = "app-set-id-0001";
+        /// <summary>The SDK config URL in the manifest (a test may point it elsewhere).</summary>
         public static string SdkConfigUrl = Portal + "sdk-conf.json";
-        public static string DomainConfigUrl = Portal + "domain-conf.json";
-        public static string CustomEventRecordDomainUrl = Portal;
-        public static string SSAID = "ssaid-0001";
-        public static string AppSetId = "app-set-id-0001";
-        /// <summary>Frames a page stays open before the user closes it.</summary>
-        public static int PageFrames = 3;
 
         // ---- what the device keeps and was told ----
         /// <summary>The SDK's preferences: "token", "userId", "userSn", "started".</summary>
@@ -49,7 +47,6 @@ namespace Device.Dalbelio
         /// <summary>Every call, as "name" or "name arg".</summary>
         public static readonly List<string> Calls = new List<string>();
         public static string Language;
-        public static string Version;
         /// <summary>The last environment: domain, apiDomain, loginDomain.</summary>
         public static string[] Environment;
         /// <summary>The last portal config: hideLogo, then the nine page URLs and the e-mail.</summary>
@@ -65,8 +62,6 @@ namespace Device.Dalbelio
         /// <summary>What the last payment page showed when it closed: "paid", "unpaid" or the error.</summary>
         public static string LastPaymentPageResult;
 
-        /// <summary>Raised when the login page opens (url).</summary>
-        public static event Action<string> LoginPageOpened;
         /// <summary>Raised when a payment page opens (paymentId): a test may pay it here.</summary>
         public static event Action<string> PaymentPageOpened;
 
@@ -74,15 +69,10 @@ namespace Device.Dalbelio
 
         public static void Reset()
         {
-            Channel = "google";
             SdkConfigUrl = Portal + "sdk-conf.json";
-            DomainConfigUrl = Portal + "domain-conf.json";
-            CustomEventRecordDomainUrl = Portal;
-            PageFrames = 3;
             Preferences.Clear();
             Calls.Clear();
             Language = null;
-            Version = null;
             Environment = null;
             PortalConfig = null;
             FloatBallInited = false;
@@ -91,7 +81,6 @@ namespace Device.Dalbelio
             Tracking.Clear();
             PaymentPages.Clear();
             LastPaymentPageResult = null;
-            LoginPageOpened = null;
             PaymentPageOpened = null;
         }
 
@@ -109,7 +98,7 @@ namespace Device.Dalbelio
 
         public static void getDomainConfigURLFromManifest(object activity, AndroidJavaProxy callback) { Answer("getDomainConfigURLFromManifest", callback, DomainConfigUrl); }
 
-        public static void getCustomEventRecordDomainURLFromManifest(object activity, AndroidJavaProxy callback) { Answer("getCustomEventRecordDomainURLFromManifest", callback, CustomEventRecordDomainUrl); }
+        public static void getCustomEventRecordDomainURLFromManifest(object activity, AndroidJavaProxy callback) { Answer("getCustomEventRecordDomainURLFromManifest", callback, Portal); }
 
         public static void setLanguage(object activity, string languageCode, AndroidJavaProxy callback)
         {
@@ -119,7 +108,6 @@ namespace Device.Dalbelio
 
         public static void setVersion(object activity, string version, AndroidJavaProxy callback)
         {
-            Version = version;
             Answer("setVersion " + version, callback, "setVersion success");
         }
 
@@ -216,7 +204,8 @@ namespace Device.Dalbelio
         /// </summary>
         public static void openURL(object activity, string url, AndroidJavaProxy callback)
         {
-            OpenPage("openURL " + url, () =>
+            Calls.Add("openURL " + url);
+            DevicePage.Open(typeof(TSelf).Name + " Page", () =>
             {
                 string link = Fetch(url, out int status);
                 if (status >= 200 && status < 300 && !string.IsNullOrEmpty(link))
@@ -228,7 +217,6 @@ namespace Device.Dalbelio
                     callback.Invoke("onFailure", new object[] { "" });
                 }
             });
-            LoginPageOpened?.Invoke(url);
         }
 
         /// <summary>
@@ -238,7 +226,8 @@ namespace Device.Dalbelio
         public static void openURLForPayment(object activity, string url, string paymentId, string serviceToken, AndroidJavaProxy callback)
         {
             PaymentPages.Add(new[] { url, paymentId, serviceToken });
-            OpenPage("openURLForPayment " + paymentId, () =>
+            Calls.Add("openURLForPayment " + paymentId);
+            DevicePage.Open(typeof(TSelf).Name + " Page", () =>
             {
                 string page = Fetch(url, out int status);
                 bool loaded = status >= 200 && status < 300;
@@ -246,19 +235,6 @@ namespace Device.Dalbelio
                 callback.Invoke(loaded ? "onSuccess" : "onFailure", new object[] { LastPaymentPageResult });
             });
             PaymentPageOpened?.Invoke(paymentId);
-        }
-
-        private static void OpenPage(string call, Action answer)
-        {
-            Calls.Add(call);
-            EngineHost.Pause(true);
-            var page = new GameObject(typeof(TSelf).Name + " Page").AddComponent<DevicePage>();
-            page.framesLeft = PageFrames;
-            page.close = () =>
-            {
-                EngineHost.Pause(false);
-                answer();
-            };
         }
 
         /// <summary>GET of a page: its body and status (0 and the error text without an answer).</summary>
@@ -292,22 +268,6 @@ namespace Device.Dalbelio
         }
     }
 
-    /// <summary>An open page of the device: closes itself after its frames.</summary>
-    public class DevicePage : MonoBehaviour
-    {
-        internal int framesLeft;
-        internal Action close;
-
-        private void Update()
-        {
-            if (close == null || --framesLeft > 0) return;
-            var done = close;
-            close = null;
-            Destroy(gameObject);
-            done();
-        }
-    }
-
     [JavaClass("com.unity3d.player.UnityPlayer")]
     public class UnityPlayer
     {
@@ -321,12 +281,11 @@ namespace Device.Dalbelio
         public static readonly List<string[]> InvokedSDK = new List<string[]>();
 
         /// <summary>The GameObject the pay center SDK answers (the pay center kit's host).</summary>
-        public static string SdkMessageReceiver = "Main Camera";
+        private const string SdkMessageReceiver = "Main Camera";
 
         public static void Reset()
         {
             InvokedSDK.Clear();
-            SdkMessageReceiver = "Main Camera";
         }
 
         /// <summary>The pay center's native payment: nobody pays here, so it answers unpaid.</summary>

@@ -24,9 +24,6 @@ namespace Device.Torvatra
         /// <summary>Test switch: getRecommendedGames answers with an error.</summary>
         public static bool FailRecommendedGames;
 
-        /// <summary>Frames a web view page stays open before the user closes it.</summary>
-        public static int PageFrames = 3;
-
         /// <summary>Every call that reached the device, as "name" or "name arg".</summary>
         public static readonly List<string> Calls = new List<string>();
 
@@ -49,13 +46,12 @@ namespace Device.Torvatra
             Settings = DefaultSettings();
             FailSetUp = false;
             FailRecommendedGames = false;
-            PageFrames = 3;
             Calls.Clear();
             Toasts.Clear();
             WebViewOpened = null;
         }
 
-        public static JObject DefaultSettings()
+        private static JObject DefaultSettings()
         {
             return JObject.Parse(@"{
                 ""loginInfo"": {""userId"": ""1001"", ""nickname"": ""player"", ""language"": ""en""},
@@ -94,25 +90,21 @@ namespace Device.Torvatra
         }
 
         /// <summary>
-        /// Opens the page; the app is paused while it is open. When it closes (PageFrames later) the
+        /// Opens the page; the app is paused while it is open. When it closes (a few frames later) the
         /// answer goes to OnWebViewResult: a payment page (kind 1) Succeeded when its server says
         /// paid, Cancelled when unpaid, Failed when it cannot load; another page Cancelled (closed).
         /// </summary>
         public void openWebView(int kind, string url, string subjectId)
         {
             Calls.Add("openWebView " + url);
-            EngineHost.Pause(true);
-            var page = new GameObject("TORVATRA WebView").AddComponent<WebViewPage>();
-            page.framesLeft = PageFrames;
-            page.close = () =>
+            DevicePage.Open("TORVATRA WebView", () =>
             {
-                EngineHost.Pause(false);
                 var webViewEvent = kind == 1 ? PaymentPageResult(url) : new JObject
                 {
                     ["kind"] = 2, ["value"] = url, ["message"] = "closed"
                 };
                 Send("OnWebViewResult", new JObject {["subjectId"] = subjectId, ["webViewEvent"] = webViewEvent});
-            };
+            });
             var opened = WebViewOpened;
             if (opened != null) opened(kind, url);
         }
@@ -182,22 +174,6 @@ namespace Device.Torvatra
         private void Send(string method, JObject message)
         {
             AndroidDevice.UnitySendMessage(gameObjectName, method, message.ToString(Newtonsoft.Json.Formatting.None));
-        }
-
-        /// <summary>The open web view page: closes itself after its frames.</summary>
-        public class WebViewPage : MonoBehaviour
-        {
-            internal int framesLeft;
-            internal Action close;
-
-            private void Update()
-            {
-                if (close == null || --framesLeft > 0) return;
-                var done = close;
-                close = null;
-                Destroy(gameObject);
-                done();
-            }
         }
     }
 

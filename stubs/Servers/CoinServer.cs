@@ -1,8 +1,7 @@
 // Stand-in for the publisher's coin service (https://coins.example, reached through
 // UnityWebRequest.HostMap) on http://127.0.0.1:18082/: coin balances of accounts named by the
-// publisher token (EcchiGamerSDK.Token), the balance query the pay center makes, the spend the game
-// server makes for a pay-center order, and the top-up page (shows the balance; sells nothing).
-using System;
+// publisher token (EcchiGamerSDK.Token), the balance query the pay center makes and the spend the
+// game server makes for a pay-center order. Coins come only from a test's own SetCoins.
 using System.Collections.Generic;
 
 namespace Servers
@@ -29,8 +28,6 @@ namespace Servers
 
         readonly object gate = new object();
         readonly Dictionary<string, int> coins = new Dictionary<string, int>();
-        /// <summary>Spends already made, by order id, so a repeated spend does not charge twice.</summary>
-        readonly Dictionary<string, string> spentOrders = new Dictionary<string, string>();
 
         CoinServer() : base(Port)
         {
@@ -54,11 +51,7 @@ namespace Servers
 
         public void Reset()
         {
-            lock (gate)
-            {
-                coins.Clear();
-                spentOrders.Clear();
-            }
+            lock (gate) coins.Clear();
         }
 
         protected override Reply Handle(Request r)
@@ -67,7 +60,6 @@ namespace Servers
             {
                 case "api/getUserCoins": return UserCoins(r);
                 case "api/spendCoins": return r.Method == "POST" ? Spend(r) : Reply.Json(405, Answer("fail", "method not allowed", "", 0));
-                case "topup": return TopUp(r);
             }
             return Reply.Json(404, Answer("fail", "no such endpoint", "", 0));
         }
@@ -78,10 +70,10 @@ namespace Servers
             return new { result = result, resason = reason, account = account, coins = n };
         }
 
-        /// <summary>The token: a Bearer header, a "token" header, or a token field.</summary>
+        /// <summary>The token: a Bearer header (pay center) or a token field (game server).</summary>
         static string Token(Request r)
         {
-            return r.BearerToken ?? r.Header("token") ?? r.Field("token");
+            return r.BearerToken ?? r.Field("token");
         }
 
         Reply UserCoins(Request r)
@@ -98,33 +90,17 @@ namespace Servers
         Reply Spend(Request r)
         {
             string token = Token(r);
-            string order = r.Field("order_id");
             int amount;
-            if (!int.TryParse(r.Field("amount"), out amount) || amount < 0 || order == null)
-                return Reply.Json(400, Answer("fail", "amount and order_id are required", "", 0));
+            if (!int.TryParse(r.Field("amount"), out amount) || amount < 0)
+                return Reply.Json(400, Answer("fail", "amount is required", "", 0));
             lock (gate)
             {
                 int n;
                 if (token == null || !coins.TryGetValue(token, out n)) return Reply.Json(401, Answer("fail", "invalid token", "", 0));
-                string spender;
-                if (spentOrders.TryGetValue(order, out spender))
-                {
-                    if (spender != token) return Reply.Json(400, Answer("fail", "order paid by another account", token, n));
-                    return Reply.Json(200, Answer("success", "", token, n));
-                }
                 if (n < amount) return Reply.Json(400, Answer("fail", "not enough coins", token, n));
                 coins[token] = n - amount;
-                spentOrders[order] = token;
                 return Reply.Json(200, Answer("success", "", token, n - amount));
             }
-        }
-
-        Reply TopUp(Request r)
-        {
-            string token = Token(r);
-            int? n = token == null ? null : GetCoins(token);
-            if (n == null) return Reply.Text(401, Html("Coins", "<p>Please sign in.</p>"), "text/html");
-            return Reply.Text(200, Html("Coins", "<p>Balance: <span id=\"coins\">" + n + "</span></p><p>Top-up is not available.</p>"), "text/html");
         }
     }
 }

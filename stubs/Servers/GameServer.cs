@@ -1,12 +1,12 @@
 // Stand-in for the game server (APIPath endpoints) on http://127.0.0.1:18080/: creates transactions
 // for mall items read from mall_settings.json, lists and collects paid ones with the item's rewards,
-// gives the 8X gateway page URL, pays pay-center orders with the coin service, binds publisher
-// accounts, and takes the payment callbacks that mark a transaction paid. State is in memory.
+// gives the 8X gateway page URL (the gateway is not served; only a test's SetPaid pays its orders),
+// pays pay-center orders with the coin service, binds publisher accounts, and takes the payment
+// callbacks that mark a transaction paid. State is in memory.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Http;
 using System.Text;
 using Newtonsoft.Json;
@@ -23,8 +23,6 @@ namespace Servers
         public string Kind;
         public int ItemId;
         public float Price;
-        /// <summary>X-User-Id of the creating request, "" without one.</summary>
-        public string User;
         public TransactionState State;
         /// <summary>8X gateway chosen (purchase_type), else null.</summary>
         public string Gateway;
@@ -37,7 +35,7 @@ namespace Servers
         public const int Port = 18080;
 
         /// <summary>The coin service the pay center spends from.</summary>
-        public string CoinServiceUrl = "http://127.0.0.1:" + CoinServer.Port + "/";
+        static readonly string CoinServiceUrl = "http://127.0.0.1:" + CoinServer.Port + "/";
 
         static readonly object startGate = new object();
         static GameServer instance;
@@ -46,13 +44,20 @@ namespace Servers
         /// <summary>The running server, or null before Start.</summary>
         public static GameServer Instance { get { return instance; } }
 
-        /// <summary>Starts the server once per process; later calls return the running one.</summary>
-        public static GameServer Start(string mallSettingsPath = null)
+        /// <summary>
+        /// Starts the server once per process; later calls return the running one. The mall
+        /// settings (Resources/mall_settings.json beside the program) are read before the port is
+        /// taken, so a failed read leaves it free.
+        /// </summary>
+        public static GameServer Start()
         {
             lock (startGate)
             {
                 if (instance == null)
-                    instance = new GameServer(mallSettingsPath ?? Path.Combine(AppContext.BaseDirectory, "Resources", "mall_settings.json"));
+                {
+                    string path = Path.Combine(AppContext.BaseDirectory, "Resources", "mall_settings.json");
+                    instance = new GameServer(JsonConvert.DeserializeObject<MallFile>(File.ReadAllText(path)));
+                }
                 return instance;
             }
         }
@@ -116,9 +121,8 @@ namespace Servers
         readonly Dictionary<string, Binding> bindings = new Dictionary<string, Binding>();
         int nextTransaction;
 
-        GameServer(string mallSettingsPath) : base(Port)
+        GameServer(MallFile file) : base(Port)
         {
-            MallFile file = JsonConvert.DeserializeObject<MallFile>(File.ReadAllText(mallSettingsPath));
             mall["gem"] = file.items.ToDictionary(e => e.id);
             mall["package"] = file.packages.ToDictionary(e => e.id);
             mall["period_package"] = file.periodPackages.ToDictionary(e => e.id);
@@ -166,7 +170,6 @@ namespace Servers
                 case "mall/uncollected_record": return Uncollected(r);
                 case "mall/collect_transaction": return r.Method == "POST" ? Collect(r) : NotAllowed();
                 case "mall/bc8x_purchase": return r.Method == "POST" ? BC8XPurchase(r) : NotAllowed();
-                case "gateway/8x": return GatewayPage(r);
                 case "mall/paycenter_purchase": return r.Method == "POST" ? PayCenterPurchase(r) : NotAllowed();
                 case "user/account_binding": return r.Method == "POST" ? AccountBinding(r) : NotAllowed();
             }
@@ -183,11 +186,6 @@ namespace Servers
             return Reply.Json(status, new { error = message });
         }
 
-        string User(Request r)
-        {
-            return r.Header("X-User-Id") ?? "";
-        }
-
         Reply Purchase(Request r, string kind)
         {
             int id;
@@ -196,7 +194,7 @@ namespace Servers
             if (!mall[kind].TryGetValue(id, out entry)) return Error(404, "unknown item");
             lock (gate)
             {
-                var tx = new Transaction { Id = "TX" + (++nextTransaction), Kind = kind, ItemId = id, Price = entry.price, User = User(r), State = TransactionState.Created };
+                var tx = new Transaction { Id = "TX" + (++nextTransaction), Kind = kind, ItemId = id, Price = entry.price, State = TransactionState.Created };
                 transactions[tx.Id] = tx;
                 return Reply.Json(200, new { transaction_id = tx.Id, id = id });
             }
@@ -204,10 +202,9 @@ namespace Servers
 
         Reply Uncollected(Request r)
         {
-            string user = User(r);
             lock (gate)
             {
-                var list = transactions.Values.Where(t => t.State == TransactionState.Paid && t.User == user).Select(t => t.Id).ToList();
+                var list = transactions.Values.Where(t => t.State == TransactionState.Paid).Select(t => t.Id).ToList();
                 return Reply.Json(200, new { transactionIdList = list });
             }
         }
@@ -231,22 +228,16 @@ namespace Servers
             }
         }
 
-        /// <summary>The order id a payment callback names: orderId, order_id, transaction_id or the transactionId in extra.</summary>
+        /// <summary>
+        /// The order id a payment callback names: orderId (portal), order_id (JsGame), transaction_id
+        /// (Nutaku, TORVATRA) or the transactionId in Kimoji's extra parameters.
+        /// </summary>
         static string OrderId(Request r)
         {
-            string id = r.Field("orderId", "order_id", "transaction_id", "transactionId");
+            string id = r.Field("orderId", "order_id", "transaction_id");
             if (id != null) return id;
             string extra = r.Field("extra");
-            if (extra == null) return null;
-            try
-            {
-                JObject json = JObject.Parse(extra);
-                return (string)(json["transactionId"] ?? json["transaction_id"] ?? json["orderId"]);
-            }
-            catch (JsonException)
-            {
-                return extra;
-            }
+            return extra == null ? null : (string)JObject.Parse(extra)["transactionId"];
         }
 
         Reply PaymentCallback(Request r)
@@ -254,7 +245,7 @@ namespace Servers
             string order = OrderId(r);
             if (order == null) return Error(400, "order id is required");
             string status = r.Field("status");
-            if (status != null && !new[] { "paid", "success", "completed" }.Contains(status.ToLowerInvariant()))
+            if (status != null && status != "paid")
                 return Error(400, "payment not paid: " + status);
             lock (gate)
             {
@@ -289,21 +280,6 @@ namespace Servers
             }
         }
 
-        /// <summary>The 8X gateway page: shows the order and whether it is paid (nobody pays here).</summary>
-        Reply GatewayPage(Request r)
-        {
-            string id = r.Field("transaction_id");
-            lock (gate)
-            {
-                Transaction tx;
-                if (id == null || !transactions.TryGetValue(id, out tx)) return Reply.Text(404, Html("8X gateway", "<p>Unknown order</p>"), "text/html");
-                string status = tx.State == TransactionState.Created ? "UNPAID" : "PAID";
-                string body = "<h1>8X " + WebUtility.HtmlEncode(tx.Gateway ?? "") + "</h1><p>Order " + WebUtility.HtmlEncode(tx.Id) +
-                              "</p><p>Amount " + tx.Price + "</p><p id=\"status\">" + status + "</p>";
-                return Reply.Text(200, Html("8X gateway", body), "text/html");
-            }
-        }
-
         /// <summary>Pays a created transaction with the player's coins at the coin service.</summary>
         Reply PayCenterPurchase(Request r)
         {
@@ -318,7 +294,7 @@ namespace Servers
                 if (tx.State != TransactionState.Created) return Error(400, "transaction already paid");
                 price = tx.Price;
             }
-            string body = JsonConvert.SerializeObject(new { token = token, amount = (int)Math.Ceiling(price), order_id = id });
+            string body = JsonConvert.SerializeObject(new { token = token, amount = (int)Math.Ceiling(price) });
             HttpResponseMessage answer;
             try
             {

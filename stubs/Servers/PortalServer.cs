@@ -18,11 +18,9 @@ namespace Servers
         public string PaymentId;
         public string OrderId;
         public string CallbackUrl;
-        public string ItemId;
         public string ItemName;
         public double Amount;
         public string Currency;
-        public string UserSn;
         public long OrderTime;
         public bool Paid;
     }
@@ -31,10 +29,8 @@ namespace Servers
     {
         public string EventName;
         public string EventValue;
-        public string EventData;
         /// <summary>The Bearer token sent with it, null without one.</summary>
         public string Token;
-        public string Body;
     }
 
     public sealed class PortalServer : StandInServer
@@ -81,8 +77,8 @@ namespace Servers
         /// <summary>The API domain listed in the domain config (the SDK adds "/api/v1").</summary>
         public string ApiDomain { get { return BaseUrl.TrimEnd('/'); } }
         public string LoginUrl { get { return BaseUrl + "login"; } }
-        public string SdkConfigUrl { get { return BaseUrl + "sdk-conf.json"; } }
-        public string DomainConfigUrl { get { return BaseUrl + "domain-conf.json"; } }
+        string SdkConfigUrl { get { return BaseUrl + "sdk-conf.json"; } }
+        string DomainConfigUrl { get { return BaseUrl + "domain-conf.json"; } }
 
         public List<TrackedEvent> TrackedEvents
         {
@@ -108,8 +104,8 @@ namespace Servers
         }
 
         /// <summary>
-        /// Test hook: the player pays this payment; the portal then posts {orderId, paymentId, status,
-        /// amount, currency} as JSON to its callback URL. Returns that call's HTTP status.
+        /// Test hook: the player pays this payment; the portal then posts {orderId, paymentId, status}
+        /// as JSON to its callback URL. Returns that call's HTTP status.
         /// </summary>
         public int SetPaid(string paymentId)
         {
@@ -119,11 +115,7 @@ namespace Servers
                 if (!payments.TryGetValue(paymentId, out payment)) throw new ArgumentException("unknown payment " + paymentId);
                 payment.Paid = true;
             }
-            string body = JsonConvert.SerializeObject(new
-            {
-                orderId = payment.OrderId, paymentId = payment.PaymentId, status = "paid",
-                amount = payment.Amount, currency = payment.Currency, itemId = payment.ItemId
-            });
+            string body = JsonConvert.SerializeObject(new { orderId = payment.OrderId, paymentId = payment.PaymentId, status = "paid" });
             using (HttpResponseMessage answer = http.PostAsync(payment.CallbackUrl, new StringContent(body, Encoding.UTF8, "application/json")).Result)
                 return (int)answer.StatusCode;
         }
@@ -131,11 +123,10 @@ namespace Servers
         protected override Reply Handle(Request r)
         {
             string path = r.Path.StartsWith("api/v1/") ? r.Path.Substring(7) : r.Path;
-            if (path == "readiness" || path.EndsWith("/readiness")) return Reply.Text(200, "OK");
-            if (path == "cps/track" || path.EndsWith("/cps/track")) return r.Method == "POST" ? Track(r) : Api(405, "method not allowed");
-            if (path.StartsWith("pages/")) return Reply.Text(200, Html(path.Substring(6), "<h1>" + WebUtility.HtmlEncode(path.Substring(6)) + "</h1>"), "text/html");
             switch (path)
             {
+                case "readiness": return Reply.Text(200, "OK");
+                case "cps/track": return r.Method == "POST" ? Track(r) : Api(405, "method not allowed");
                 case "login": return LoginPage(r);
                 case "user/get-user-info": return UserInfo(r);
                 case "user/logout": return r.Method == "POST" ? Logout(r) : Api(405, "method not allowed");
@@ -227,12 +218,11 @@ namespace Servers
             if (unitPrice <= 0 || quantity <= 0) return Api(400, "item needs a positive unitPrice and quantity");
             lock (gate)
             {
-                if (payments.Values.Any(p => p.OrderId == orderId && p.Paid)) return Api(400, "order already paid");
                 var payment = new PortalPayment
                 {
                     PaymentId = "P" + (++nextPayment), OrderId = orderId, CallbackUrl = callbackUrl,
-                    ItemId = (string)item["itemId"], ItemName = (string)item["itemName"], Amount = unitPrice * quantity,
-                    Currency = r.Field("currency") ?? "USD", UserSn = user.UserSn,
+                    ItemName = (string)item["itemName"], Amount = unitPrice * quantity,
+                    Currency = r.Field("currency") ?? "USD",
                     OrderTime = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
                 };
                 payments[payment.PaymentId] = payment;
@@ -258,12 +248,18 @@ namespace Servers
             }
         }
 
+        static string Html(string title, string body)
+        {
+            return "<!DOCTYPE html><html><head><meta charset=\"utf-8\"><title>" + WebUtility.HtmlEncode(title) +
+                   "</title></head><body>" + body + "</body></html>";
+        }
+
         Reply Track(Request r)
         {
             string name = r.Field("eventName");
             if (name == null) return Api(400, "eventName is required");
             lock (gate)
-                trackedEvents.Add(new TrackedEvent { EventName = name, EventValue = r.Field("eventValue"), EventData = r.Field("eventData"), Token = r.BearerToken, Body = r.Body });
+                trackedEvents.Add(new TrackedEvent { EventName = name, EventValue = r.Field("eventValue"), Token = r.BearerToken });
             return Api(200, "ok", 0);
         }
 

@@ -1,12 +1,11 @@
 // Stand-in for the HTTP plumbing of the server stand-ins (game server, publisher portal, coin
-// service): an HttpListener on 127.0.0.1 that reads each request (query, form, multipart form or
-// JSON body, headers) and writes the reply; every request is served on a pool thread.
+// service): an HttpListener on 127.0.0.1 that reads each request (query, form or JSON body, headers)
+// and writes the reply; every request is served on a pool thread.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -62,7 +61,6 @@ namespace Servers
         public int Status;
         public string Body;
         public string ContentType;
-        public Dictionary<string, string> Headers = new Dictionary<string, string>();
 
         public static Reply Json(int status, object value)
         {
@@ -120,7 +118,6 @@ namespace Servers
                 byte[] bytes = Encoding.UTF8.GetBytes(reply.Body ?? "");
                 context.Response.StatusCode = reply.Status;
                 context.Response.ContentType = (reply.ContentType ?? "text/plain") + "; charset=utf-8";
-                foreach (var header in reply.Headers) context.Response.Headers[header.Key] = header.Value;
                 context.Response.ContentLength64 = bytes.Length;
                 context.Response.OutputStream.Write(bytes, 0, bytes.Length);
                 context.Response.Close();
@@ -142,7 +139,6 @@ namespace Servers
 
             using (var reader = new StreamReader(http.InputStream, Encoding.UTF8))
                 request.Body = reader.ReadToEnd();
-            string type = (http.ContentType ?? "").ToLowerInvariant();
             string body = request.Body.Trim();
             if (body.StartsWith("{"))
             {
@@ -156,10 +152,6 @@ namespace Servers
                         request.Form[property.Name] = property.Value.Type == JTokenType.Null ? null
                             : property.Value.Type == JTokenType.String ? (string)property.Value
                             : property.Value.ToString(Formatting.None);
-            }
-            else if (type.StartsWith("multipart/form-data"))
-            {
-                ParseMultipart(request.Body, type, http.ContentType, request.Form);
             }
             else if (body.Contains("="))
             {
@@ -178,30 +170,6 @@ namespace Servers
                 string value = eq < 0 ? "" : pair.Substring(eq + 1);
                 into[Uri.UnescapeDataString(key.Replace('+', ' '))] = Uri.UnescapeDataString(value.Replace('+', ' '));
             }
-        }
-
-        static void ParseMultipart(string body, string lowerType, string contentType, Dictionary<string, string> into)
-        {
-            int at = lowerType.IndexOf("boundary=", StringComparison.Ordinal);
-            if (at < 0) return;
-            string boundary = contentType.Substring(at + 9).Split(';')[0].Trim().Trim('"');
-            foreach (string part in body.Split(new[] { "--" + boundary }, StringSplitOptions.None))
-            {
-                int split = part.IndexOf("\r\n\r\n", StringComparison.Ordinal);
-                if (split < 0) continue;
-                string head = part.Substring(0, split);
-                Match name = Regex.Match(head, "(?<![a-z])name=\"?([^\";\r\n]+)", RegexOptions.IgnoreCase);
-                if (!name.Success) continue;
-                string value = part.Substring(split + 4);
-                if (value.EndsWith("\r\n")) value = value.Substring(0, value.Length - 2);
-                into[name.Groups[1].Value] = value;
-            }
-        }
-
-        protected static string Html(string title, string body)
-        {
-            return "<!DOCTYPE html><html><head><meta charset=\"utf-8\"><title>" + WebUtility.HtmlEncode(title) +
-                   "</title></head><body>" + body + "</body></html>";
         }
     }
 }

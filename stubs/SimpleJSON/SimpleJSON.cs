@@ -1,6 +1,5 @@
 // Stand-in for SimpleJSON (the old API: Childs, JSONClass, lazy nodes that == null when a key is missing).
 // Parsing is handed on to Newtonsoft.Json; the JToken tree is converted to JSONNode once.
-using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -21,7 +20,6 @@ namespace SimpleJSON
         public virtual JSONNode this[int aIndex]
         {
             get { return new JSONLazyCreator(); }
-            set { }
         }
 
         public virtual string Value
@@ -39,63 +37,19 @@ namespace SimpleJSON
             get { yield break; }
         }
 
-        public virtual void Add(JSONNode aItem)
-        {
-            Add("", aItem);
-        }
-
-        public virtual void Add(string aKey, JSONNode aItem)
-        {
-        }
-
-        public virtual JSONArray AsArray
+        public JSONArray AsArray
         {
             get { return this as JSONArray; }
         }
 
-        public virtual JSONClass AsObject
-        {
-            get { return this as JSONClass; }
-        }
-
-        public virtual double AsDouble
+        public int AsInt
         {
             get
             {
-                double v;
-                return double.TryParse(Value, NumberStyles.Float, CultureInfo.InvariantCulture, out v) ? v : 0.0;
-            }
-        }
-
-        public virtual float AsFloat
-        {
-            get { return (float)AsDouble; }
-        }
-
-        public virtual int AsInt
-        {
-            get
-            {
-                int v;
-                return int.TryParse(Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out v) ? v : (int)AsDouble;
-            }
-        }
-
-        public virtual long AsLong
-        {
-            get
-            {
-                long v;
-                return long.TryParse(Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out v) ? v : (long)AsDouble;
-            }
-        }
-
-        public virtual bool AsBool
-        {
-            get
-            {
-                bool v;
-                return bool.TryParse(Value, out v) ? v : !string.IsNullOrEmpty(Value);
+                int i;
+                if (int.TryParse(Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out i)) return i;
+                double d;
+                return double.TryParse(Value, NumberStyles.Float, CultureInfo.InvariantCulture, out d) ? (int)d : 0;
             }
         }
 
@@ -152,13 +106,6 @@ namespace SimpleJSON
         public override JSONNode this[int aIndex]
         {
             get { return (aIndex < 0 || aIndex >= m_List.Count) ? new JSONLazyCreator() : m_List[aIndex]; }
-            set
-            {
-                if (aIndex < 0 || aIndex >= m_List.Count)
-                    m_List.Add(value);
-                else
-                    m_List[aIndex] = value;
-            }
         }
 
         public override int Count
@@ -171,7 +118,7 @@ namespace SimpleJSON
             get { return m_List.ToArray(); }
         }
 
-        public override void Add(string aKey, JSONNode aItem)
+        internal void Add(JSONNode aItem)
         {
             m_List.Add(aItem);
         }
@@ -182,17 +129,9 @@ namespace SimpleJSON
             for (int i = 0; i < m_List.Count; i++)
             {
                 if (i > 0) sb.Append(',');
-                Write(sb, m_List[i]);
+                m_List[i].WriteTo(sb);
             }
             sb.Append(']');
-        }
-
-        internal static void Write(StringBuilder sb, JSONNode node)
-        {
-            if (ReferenceEquals(node, null))
-                sb.Append("null");
-            else
-                node.WriteTo(sb);
         }
     }
 
@@ -200,57 +139,21 @@ namespace SimpleJSON
     {
         private readonly List<KeyValuePair<string, JSONNode>> m_Dict = new List<KeyValuePair<string, JSONNode>>();
 
-        private int IndexOf(string aKey)
-        {
-            for (int i = 0; i < m_Dict.Count; i++)
-                if (m_Dict[i].Key == aKey) return i;
-            return -1;
-        }
-
         public override JSONNode this[string aKey]
         {
             get
             {
-                int i = IndexOf(aKey);
+                int i = m_Dict.FindIndex(p => p.Key == aKey);
                 return i < 0 ? new JSONLazyCreator() : m_Dict[i].Value;
             }
-            set { Add(aKey, value); }
-        }
-
-        public override JSONNode this[int aIndex]
-        {
-            get { return (aIndex < 0 || aIndex >= m_Dict.Count) ? new JSONLazyCreator() : m_Dict[aIndex].Value; }
             set
             {
-                if (aIndex >= 0 && aIndex < m_Dict.Count)
-                    m_Dict[aIndex] = new KeyValuePair<string, JSONNode>(m_Dict[aIndex].Key, value);
+                int i = m_Dict.FindIndex(p => p.Key == aKey);
+                if (i < 0)
+                    m_Dict.Add(new KeyValuePair<string, JSONNode>(aKey, value));
+                else
+                    m_Dict[i] = new KeyValuePair<string, JSONNode>(aKey, value);
             }
-        }
-
-        public override int Count
-        {
-            get { return m_Dict.Count; }
-        }
-
-        public override IEnumerable<JSONNode> Childs
-        {
-            get { return m_Dict.ConvertAll(p => p.Value).ToArray(); }
-        }
-
-        public override void Add(JSONNode aItem)
-        {
-            Add(Guid.NewGuid().ToString(), aItem);
-        }
-
-        public override void Add(string aKey, JSONNode aItem)
-        {
-            if (aKey == null)
-                aKey = Guid.NewGuid().ToString();
-            int i = IndexOf(aKey);
-            if (i < 0)
-                m_Dict.Add(new KeyValuePair<string, JSONNode>(aKey, aItem));
-            else
-                m_Dict[i] = new KeyValuePair<string, JSONNode>(aKey, aItem);
         }
 
         internal override void WriteTo(StringBuilder sb)
@@ -260,24 +163,22 @@ namespace SimpleJSON
             {
                 if (i > 0) sb.Append(',');
                 sb.Append(JsonConvert.ToString(m_Dict[i].Key)).Append(':');
-                JSONArray.Write(sb, m_Dict[i].Value);
+                if (ReferenceEquals(m_Dict[i].Value, null))
+                    sb.Append("null");
+                else
+                    m_Dict[i].Value.WriteTo(sb);
             }
             sb.Append('}');
         }
     }
 
     /// <summary>A string, number or boolean. The value is kept as text, as the old API does.</summary>
-    public class JSONData : JSONNode
+    internal class JSONData : JSONNode
     {
         private readonly string m_Data;
         private readonly bool m_Raw; // number or boolean: written without quotes
 
-        public JSONData(string aData)
-        {
-            m_Data = aData;
-        }
-
-        internal JSONData(string aData, bool raw)
+        internal JSONData(string aData, bool raw = false)
         {
             m_Data = aData;
             m_Raw = raw;
@@ -329,7 +230,7 @@ namespace SimpleJSON
                 case JTokenType.Object:
                     var obj = new JSONClass();
                     foreach (var p in (JObject)token)
-                        obj.Add(p.Key, Convert(p.Value));
+                        obj[p.Key] = Convert(p.Value);
                     return obj;
                 case JTokenType.Array:
                     var arr = new JSONArray();

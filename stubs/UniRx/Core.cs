@@ -1,5 +1,5 @@
 // Stand-in for UniRx (the old API with its own IObservable/IObserver): the core types the game uses —
-// Subject, Unit, CompositeDisposable, Subscribe overloads and AddTo.
+// Subject, Unit, CompositeDisposable, the Subscribe overloads called and AddTo.
 using System;
 using System.Collections.Generic;
 using System.Runtime.ExceptionServices;
@@ -18,19 +18,9 @@ namespace UniRx
         void OnNext(T value);
     }
 
-    public struct Unit : IEquatable<Unit>
+    public struct Unit
     {
         public static readonly Unit Default = new Unit();
-
-        public bool Equals(Unit other)
-        {
-            return true;
-        }
-
-        public override string ToString()
-        {
-            return "()";
-        }
     }
 
     public sealed class Subject<T> : IObserver<T>, IObservable<T>
@@ -99,7 +89,7 @@ namespace UniRx
         }
     }
 
-    public static class Disposable
+    internal static class Disposable
     {
         public static readonly IDisposable Empty = new AnonymousDisposable(null);
 
@@ -191,11 +181,6 @@ namespace UniRx
         public static IDisposable Subscribe<T>(this IObservable<T> source, Action<T> onNext, Action onCompleted)
         {
             return source.Subscribe(new AnonymousObserver<T>(onNext, Throw, onCompleted));
-        }
-
-        public static IDisposable Subscribe<T>(this IObservable<T> source, Action<T> onNext, Action<Exception> onError, Action onCompleted)
-        {
-            return source.Subscribe(new AnonymousObserver<T>(onNext, onError, onCompleted));
         }
     }
 

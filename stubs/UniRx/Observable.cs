@@ -9,7 +9,7 @@ namespace UniRx
 {
     public static class Observable
     {
-        public static IObservable<T> Create<T>(Func<IObserver<T>, IDisposable> subscribe)
+        internal static IObservable<T> Create<T>(Func<IObserver<T>, IDisposable> subscribe)
         {
             return new AnonymousObservable<T>(subscribe);
         }
@@ -105,7 +105,7 @@ namespace UniRx
             return Create<Unit>(observer =>
             {
                 var cancel = new bool[1];
-                MainThreadDispatcher.SendStartCoroutine(Run(coroutine, observer, cancel));
+                MainThreadDispatcher.Instance.StartCoroutine(Run(coroutine, observer, cancel));
                 return Disposable.Create(() => cancel[0] = true);
             });
         }
@@ -175,7 +175,7 @@ namespace UniRx
     /// ToObservable and bounds the life of EveryApplicationFocus subscriptions. Created on first use;
     /// made again after the engine destroys it (EngineHost.Reset), which also drops anything queued.
     /// </summary>
-    public sealed class MainThreadDispatcher : MonoBehaviour
+    internal sealed class MainThreadDispatcher : MonoBehaviour
     {
         private static MainThreadDispatcher instance;
         private static readonly object instanceGate = new object();
@@ -202,11 +202,6 @@ namespace UniRx
         {
             var dispatcher = Instance;
             lock (dispatcher.queue) dispatcher.queue.Add(action);
-        }
-
-        public static void SendStartCoroutine(IEnumerator routine)
-        {
-            Instance.StartCoroutine(routine);
         }
 
         private void Update()

@@ -59,8 +59,7 @@ namespace UnityEngine
         public void Call(string methodName, params object[] args) { CallMethod(instance, methodName, args); }
         public T Call<T>(string methodName, params object[] args) { return Result<T>(CallMethod(instance, methodName, args)); }
         public void CallStatic(string methodName, params object[] args) { CallMethod(null, methodName, args); }
-        public T CallStatic<T>(string methodName, params object[] args) { return Result<T>(CallMethod(null, methodName, args)); }
-        public T GetStatic<T>(string fieldName) { return Result<T>(GetMember(null, fieldName)); }
+        public T GetStatic<T>(string fieldName) { return Result<T>(GetStaticField(fieldName)); }
 
         internal static Type FindClass(string className)
         {
@@ -97,18 +96,15 @@ namespace UnityEngine
             throw new AndroidJavaException("java.lang.NoSuchMethodError: no " + (target == null ? "static " : "") + "method " + name + " with " + args.Length + " arguments in " + type.Name);
         }
 
-        private object GetMember(object target, string name)
+        private object GetStaticField(string name)
         {
-            var flags = target == null ? Static : Instance;
-            FieldInfo f = type.GetField(name, flags);
-            if (f != null) return f.GetValue(target);
-            PropertyInfo p = type.GetProperty(name, flags);
-            if (p != null) return Invoke(() => p.GetValue(target));
-            throw new AndroidJavaException("java.lang.NoSuchFieldError: no field " + name + " in " + type.Name);
+            FieldInfo f = type.GetField(name, Static);
+            if (f == null) throw new AndroidJavaException("java.lang.NoSuchFieldError: no field " + name + " in " + type.Name);
+            return f.GetValue(null);
         }
 
         /// <summary>A Java exception thrown by the device surfaces as AndroidJavaException.</summary>
-        internal static object Invoke(Func<object> call)
+        private static object Invoke(Func<object> call)
         {
             try { return call(); }
             catch (TargetInvocationException e)
@@ -119,18 +115,19 @@ namespace UnityEngine
             }
         }
 
-        internal static T Result<T>(object value)
+        private static T Result<T>(object value)
         {
             if (value == null) return default(T);
             if (typeof(T) == typeof(AndroidJavaObject))
-                return (T)(object)(value as AndroidJavaObject ?? new AndroidJavaObject(value.GetType(), value));
-            return (T)Convert(Unwrap(value), typeof(T));
+                return (T)(object)new AndroidJavaObject(value.GetType(), value);
+            return (T)Convert(value, typeof(T));
         }
 
+        /// <summary>A Java object passed as an argument reaches the device as its C# instance.</summary>
         private static object Unwrap(object arg)
         {
             var o = arg as AndroidJavaObject;
-            return o != null && !(o is AndroidJavaClass) ? o.instance : arg;
+            return o != null ? o.instance : arg;
         }
 
         private static bool Fits(object value, Type type)
@@ -143,7 +140,6 @@ namespace UnityEngine
         private static object Convert(object value, Type type)
         {
             if (value == null || type.IsInstanceOfType(value)) return value;
-            if (type == typeof(AndroidJavaObject)) return new AndroidJavaObject(value.GetType(), value);
             return System.Convert.ChangeType(value, type, System.Globalization.CultureInfo.InvariantCulture);
         }
 
@@ -155,8 +151,7 @@ namespace UnityEngine
             for (int i = 0; i < args.Length; i++)
             {
                 Type pt = ps[i].ParameterType;
-                object a = pt == typeof(AndroidJavaObject) ? args[i] : Unwrap(args[i]);
-                if (pt == typeof(AndroidJavaObject) && a != null && !(a is AndroidJavaObject)) a = new AndroidJavaObject(a.GetType(), a);
+                object a = Unwrap(args[i]);
                 if (!Fits(a, pt)) return false;
                 result[i] = Convert(a, pt);
             }
@@ -175,7 +170,7 @@ namespace UnityEngine
     {
         public AndroidJavaProxy(string javaInterface) { }
 
-        /// <summary>Calls this proxy's C# method of that name (any access) with the arguments.</summary>
+        /// <summary>Calls this proxy's C# method of that name (any access) with the arguments; the callbacks return nothing.</summary>
         public virtual AndroidJavaObject Invoke(string methodName, object[] args)
         {
             args = args ?? new object[0];
@@ -185,10 +180,9 @@ namespace UnityEngine
                 {
                     object[] converted;
                     if (m.Name != methodName || !AndroidJavaObject.TryConvert(m.GetParameters(), args, out converted)) continue;
-                    object result;
-                    try { result = m.Invoke(this, converted); }
-                    catch (TargetInvocationException e) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw(); throw; }
-                    return result == null || m.ReturnType == typeof(void) ? null : AndroidJavaObject.Result<AndroidJavaObject>(result);
+                    try { m.Invoke(this, converted); }
+                    catch (TargetInvocationException e) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw(); }
+                    return null;
                 }
             }
             throw new AndroidJavaException("No such proxy method: " + GetType().Name + "." + methodName + " with " + args.Length + " arguments");

@@ -1,5 +1,4 @@
 // Stand-in for the Unity engine: the device side of the player (UnitySendMessage, opened URLs).
-using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 
@@ -13,9 +12,6 @@ namespace UnityEngine
         /// <summary>Every URL handed to the system browser, oldest first.</summary>
         public static readonly List<string> OpenedUrls = new List<string>();
 
-        /// <summary>Raised when Application.OpenURL hands a URL to the device.</summary>
-        public static event Action<string> UrlOpened;
-
         /// <summary>Java's UnityPlayer.UnitySendMessage: delivered on the next frame.</summary>
         public static void UnitySendMessage(string gameObject, string method, string message)
         {
@@ -25,7 +21,6 @@ namespace UnityEngine
         internal static void OpenUrl(string url)
         {
             OpenedUrls.Add(url);
-            UrlOpened?.Invoke(url);
         }
 
         internal static void Deliver()

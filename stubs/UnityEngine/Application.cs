@@ -6,24 +6,20 @@ using System.IO;
 
 namespace UnityEngine
 {
-    public enum SystemLanguage
-    {
-        Afrikaans, Arabic, Basque, Belarusian, Bulgarian, Catalan, Chinese, Czech, Danish, Dutch, English,
-        Estonian, Faroese, Finnish, French, German, Greek, Hebrew, Hugarian, Icelandic, Indonesian, Italian,
-        Japanese, Korean, Latvian, Lithuanian, Norwegian, Polish, Portuguese, Romanian, Russian,
-        SerboCroatian, Slovak, Slovenian, Spanish, Swedish, Thai, Turkish, Ukrainian, Vietnamese,
-        ChineseSimplified, ChineseTraditional, Unknown
-    }
+    /// <summary>The languages the SDKs tell apart (Unity's enum has more).</summary>
+    public enum SystemLanguage { Chinese, ChineseSimplified, ChineseTraditional, English, Vietnamese }
 
     public static class Application
     {
         public delegate void AdvertisingIdentifierCallback(string advertisingId, bool trackingEnabled, string errorMsg);
 
-        /// <summary>Settings of the stand-in device (Unity's are read-only).</summary>
-        public static SystemLanguage systemLanguage { get; set; } = SystemLanguage.English;
-        public static string identifier { get; set; } = "com.example.game";
-        public static string version { get; set; } = "1.0.0";
-        public static string advertisingIdentifier { get; set; } = "38400000-8cf0-11bd-b23e-10b96e40000d";
+        /// <summary>The stand-in device and app.</summary>
+        public static SystemLanguage systemLanguage { get; } = SystemLanguage.English;
+        public static string identifier { get; } = "com.example.game";
+        public static string version { get; } = "1.0.0";
+        internal const string advertisingIdentifier = "38400000-8cf0-11bd-b23e-10b96e40000d";
+
+        /// <summary>Set by the host (tests use a folder of their own).</summary>
 
         public static string persistentDataPath { get; set; } = Path.Combine(Path.GetTempPath(), "unity-persistent");
 
@@ -32,22 +28,21 @@ namespace UnityEngine
 
         public static void LoadLevel(string name) { loadedLevelName = name; }
 
-        /// <summary>Hands the URL to the device (AndroidDevice.OpenedUrls, AndroidDevice.UrlOpened).</summary>
+        /// <summary>Hands the URL to the device (recorded in AndroidDevice.OpenedUrls).</summary>
         public static void OpenURL(string url) { AndroidDevice.OpenUrl(url); }
 
         /// <summary>Answers on the next frame with advertisingIdentifier, tracking enabled.</summary>
         public static bool RequestAdvertisingIdentifierAsync(AdvertisingIdentifierCallback delegateMethod)
         {
-            string id = advertisingIdentifier;
-            EngineHost.Post(() => delegateMethod(id, true, string.Empty));
+            EngineHost.Post(() => delegateMethod(advertisingIdentifier, true, string.Empty));
             return true;
         }
     }
 
     public static class SystemInfo
     {
-        public static string deviceModel { get; set; } = "Stand-in Phone";
-        public static string deviceName { get; set; } = "Stand-in";
+        public static string deviceModel { get; } = "Stand-in Phone";
+        public static string deviceName { get; } = "Stand-in";
     }
 
     public static class Debug
@@ -87,7 +82,6 @@ namespace UnityEngine
         public static Vector3 operator -(Vector3 a, Vector3 b) { return new Vector3(a.x - b.x, a.y - b.y, a.z - b.z); }
         public override bool Equals(object o) { return o is Vector3 v && x == v.x && y == v.y && z == v.z; }
         public override int GetHashCode() { return x.GetHashCode() ^ y.GetHashCode() << 2 ^ z.GetHashCode() >> 2; }
-        public override string ToString() { return "(" + x.ToString("F1") + ", " + y.ToString("F1") + ", " + z.ToString("F1") + ")"; }
     }
 
     public class Camera : Behaviour

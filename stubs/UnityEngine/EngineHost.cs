@@ -20,7 +20,6 @@ namespace UnityEngine
         internal static readonly List<Object> destroyQueue = new List<Object>();
         internal static readonly ConcurrentQueue<Action> posted = new ConcurrentQueue<Action>();
         internal static readonly List<IPending> pendingWeb = new List<IPending>();
-        private static readonly Dictionary<(Type, string, int), MethodInfo> messageCache = new Dictionary<(Type, string, int), MethodInfo>();
 
         internal static int frame;          // index of the running (or next) frame
         internal static bool inFrame;
@@ -38,7 +37,6 @@ namespace UnityEngine
         /// </summary>
         public static void Frame()
         {
-            if (inFrame) throw new InvalidOperationException("EngineHost.Frame is not reentrant");
             inFrame = true;
             try
             {
@@ -108,14 +106,11 @@ namespace UnityEngine
 
         /// <summary>
         /// Destroys every object (OnDestroy runs), drops coroutines, queues and pending web
-        /// requests, clears PlayerPrefs (memory and file), the loaded scene name, device records,
-        /// Resources cache, and sets Time back to 0. Settings (HostMap, Application fields) stay.
+        /// requests, clears PlayerPrefs (memory and file), the loaded scene name and device records,
+        /// and sets Time back to 0. Settings (HostMap, Application fields) stay.
         /// </summary>
         public static void Reset()
         {
-            inFrame = false;
-            foreach (var g in objects.ToArray())
-                if (!g.destroyed && g.transform.parent == null) DestroyNow(g);
             foreach (var g in objects.ToArray()) DestroyNow(g);
             objects.Clear();
             behaviours.Clear();
@@ -125,7 +120,6 @@ namespace UnityEngine
             lock (pendingWeb) pendingWeb.Clear();
             AndroidDevice.Clear();
             PlayerPrefs.Clear();
-            Resources.cache.Clear();
             Application.loadedLevelName = string.Empty;
             frame = 0;
             Time.timeAsDouble = 0;
@@ -172,19 +166,12 @@ namespace UnityEngine
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
         }
 
-        internal static MethodInfo FindMethod(Type type, string name, int paramCount)
+        private static MethodInfo FindMethod(Type type, string name, int paramCount)
         {
-            var key = (type, name, paramCount);
-            lock (messageCache)
-            {
-                if (messageCache.TryGetValue(key, out MethodInfo found)) return found;
-                MethodInfo result = null;
-                for (Type t = type; t != null && t != typeof(MonoBehaviour) && result == null; t = t.BaseType)
-                    foreach (var m in t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                        if (m.Name == name && m.GetParameters().Length == paramCount && !m.IsGenericMethodDefinition) { result = m; break; }
-                messageCache[key] = result;
-                return result;
-            }
+            for (Type t = type; t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+                foreach (var m in t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (m.Name == name && m.GetParameters().Length == paramCount) return m;
+            return null;
         }
 
         /// <summary>SendMessage's receiver: a one-parameter method taking the value, else a parameterless one.</summary>
@@ -201,13 +188,10 @@ namespace UnityEngine
             if (o.destroyed) return;
             if (o is GameObject g)
             {
-                foreach (var child in g.transform.children.ToArray()) DestroyNow(child.gameObject);
                 foreach (var c in g.components.ToArray()) DestroyComponent(c);
                 g.destroyed = true;
-                g.transform.parent = null;
                 objects.Remove(g);
             }
-            else if (o is Transform t) DestroyNow(t.gameObject);
             else if (o is Component c)
             {
                 DestroyComponent(c);
@@ -273,9 +257,7 @@ namespace UnityEngine
         }
     }
 
-    public class YieldInstruction { }
-
-    public sealed class Coroutine : YieldInstruction
+    public sealed class Coroutine
     {
         internal readonly MonoBehaviour owner;
         private readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
@@ -345,30 +327,25 @@ namespace UnityEngine
         }
     }
 
-    public sealed class WaitForSeconds : YieldInstruction
+    public sealed class WaitForSeconds
     {
         internal readonly float seconds;
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
 
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
+    public sealed class WaitForEndOfFrame { }
 
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current { get { return null; } }
-        public bool MoveNext() { return keepWaiting; }
-        public virtual void Reset() { }
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
+    /// <summary>Runs as a nested routine: one frame per MoveNext until the predicate holds.</summary>
+    public sealed class WaitUntil : IEnumerator
     {
         private readonly Func<bool> predicate;
         public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting { get { return !predicate(); } }
+        public object Current { get { return null; } }
+        public bool MoveNext() { return !predicate(); }
+        public void Reset() { }
     }
 
-    public class AsyncOperation : YieldInstruction
+    public class AsyncOperation
     {
         public bool isDone { get; internal set; }
     }

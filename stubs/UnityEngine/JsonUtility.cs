@@ -34,7 +34,7 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Unity's serialization rules for fields (JsonUtility, Instantiate).</summary>
+    /// <summary>Unity's serialization rules for fields.</summary>
     internal static class SerializedFields
     {
         private static readonly HashSet<Type> EngineBases = new HashSet<Type> { typeof(Object), typeof(Component), typeof(Behaviour), typeof(MonoBehaviour), typeof(Transform) };
@@ -57,17 +57,12 @@ namespace UnityEngine
             if (t.IsArray) return t.GetArrayRank() == 1 && Element(t.GetElementType());
             if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return Element(t.GetGenericArguments()[0]);
             if (t.IsGenericType || t.IsAbstract || t.IsInterface || typeof(IDictionary).IsAssignableFrom(t)) return false;
-            return t.IsDefined(typeof(SerializableAttribute), false) || t == typeof(Vector3);
+            return t.IsDefined(typeof(SerializableAttribute), false);
         }
 
         private static bool Element(Type t)
         {
             return !t.IsArray && !(t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) && Serializable(t);
-        }
-
-        internal static void Copy(object from, object to)
-        {
-            foreach (var f in Of(from.GetType())) f.SetValue(to, f.GetValue(from));
         }
     }
 

@@ -2,11 +2,8 @@
 // completed on the frame loop (isDone turns true in the first frame after the reply arrived).
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 using UnityEngine.Networking;
 
@@ -14,8 +11,6 @@ namespace UnityEngine.Networking
 {
     public class UnityWebRequest : IDisposable
     {
-        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
-
         /// <summary>
         /// Host setting of the stand-in networking: a request to a host listed here goes to the
         /// mapped base address instead (e.g. "coins.example" -> "http://127.0.0.1:18082"),
@@ -24,52 +19,43 @@ namespace UnityEngine.Networking
         public static readonly Dictionary<string, string> HostMap = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         private readonly Dictionary<string, string> requestHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        private UnityWebRequestAsyncOperation operation;
+        private readonly string method;
+        private readonly byte[] body;
 
         public string url { get; }
-        private readonly string method;
-        /// <summary>Seconds of real time before the request fails; 0 waits for ever.</summary>
-        public int timeout { get; set; }
-        public DownloadHandler downloadHandler { get; }
-        private readonly UploadHandler uploadHandler;
+        public DownloadHandler downloadHandler { get; } = new DownloadHandler();
         public long responseCode { get; private set; }
+        /// <summary>Null when the request succeeded.</summary>
         public string error { get; private set; }
-        public Result result { get; private set; } = Result.InProgress;
-        public bool isDone { get { return operation != null && operation.isDone; } }
 
-        private UnityWebRequest(string url, string method, DownloadHandler downloadHandler, UploadHandler uploadHandler)
+        private UnityWebRequest(string url, string method, byte[] body)
         {
-            this.url = url; this.method = method; this.downloadHandler = downloadHandler; this.uploadHandler = uploadHandler;
+            this.url = url; this.method = method; this.body = body;
         }
 
         public static UnityWebRequest Get(string uri)
         {
-            return new UnityWebRequest(uri, "GET", new DownloadHandler(), null);
+            return new UnityWebRequest(uri, "GET", null);
         }
 
         /// <summary>The string sent as it is, with this content type.</summary>
         public static UnityWebRequest Post(string uri, string postData, string contentType)
         {
-            return new UnityWebRequest(uri, "POST", new DownloadHandler(),
-                new UploadHandler { data = Encoding.UTF8.GetBytes(postData ?? string.Empty), contentType = contentType });
+            var request = new UnityWebRequest(uri, "POST", Encoding.UTF8.GetBytes(postData ?? string.Empty));
+            request.requestHeaders["Content-Type"] = contentType;
+            return request;
         }
 
         public void SetRequestHeader(string name, string value) { requestHeaders[name] = value; }
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
-            if (operation != null) throw new InvalidOperationException("UnityWebRequest has already been sent");
-            operation = new UnityWebRequestAsyncOperation(this);
-            var headers = new Dictionary<string, string>(requestHeaders, StringComparer.OrdinalIgnoreCase);
-            byte[] body = uploadHandler?.data;
-            if (body != null && !headers.ContainsKey("Content-Type"))
-                headers["Content-Type"] = uploadHandler.contentType ?? "application/octet-stream";
-            Http.Start(method, url, body, headers, timeout, reply =>
+            var operation = new UnityWebRequestAsyncOperation();
+            Http.Start(method, url, body, requestHeaders, reply =>
             {
                 responseCode = reply.status;
                 error = reply.error;
-                result = reply.status == 0 ? Result.ConnectionError : reply.status >= 400 ? Result.ProtocolError : Result.Success;
-                if (downloadHandler != null) downloadHandler.m_data = reply.body;
+                downloadHandler.m_data = reply.body;
                 operation.isDone = true;
             });
             return operation;
@@ -78,23 +64,12 @@ namespace UnityEngine.Networking
         public void Dispose() { }
     }
 
-    public class UnityWebRequestAsyncOperation : AsyncOperation
-    {
-        public UnityWebRequest webRequest { get; }
-        internal UnityWebRequestAsyncOperation(UnityWebRequest request) { webRequest = request; }
-    }
+    public class UnityWebRequestAsyncOperation : AsyncOperation { }
 
     public class DownloadHandler
     {
         internal byte[] m_data;
         public string text { get { return m_data == null ? null : Encoding.UTF8.GetString(m_data); } }
-    }
-
-
-    internal sealed class UploadHandler
-    {
-        internal byte[] data;
-        internal string contentType;
     }
 }
 
@@ -108,12 +83,13 @@ namespace UnityEngine
             public int status;
             public byte[] body = new byte[0];
             public string error;
-            public Dictionary<string, string> headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            /// <summary>The status line, e.g. "HTTP/1.1 200 OK"; null without an answer.</summary>
+            public string statusLine;
         }
 
         private static readonly HttpClient client = new HttpClient(new SocketsHttpHandler { UseCookies = false })
         {
-            Timeout = Timeout.InfiniteTimeSpan
+            Timeout = System.Threading.Timeout.InfiniteTimeSpan
         };
 
         private sealed class Pending : EngineHost.IPending
@@ -124,91 +100,80 @@ namespace UnityEngine
             public void Complete() { done(task.Result); }
         }
 
-        internal static void Start(string method, string url, byte[] body, Dictionary<string, string> headers, int timeoutSeconds, Action<Reply> done)
+        internal static void Start(string method, string url, byte[] body, Dictionary<string, string> headers, Action<Reply> done)
         {
-            EngineHost.AddPending(new Pending { task = Send(method, url, body, headers, timeoutSeconds), done = done });
+            EngineHost.AddPending(new Pending { task = Send(method, url, body, headers), done = done });
         }
 
-        internal static string Route(string url)
+        private static string Route(string url)
         {
             Uri uri;
             string target;
-            if (!Uri.TryCreate(url, UriKind.Absolute, out uri)) return url;
-            if (!UnityWebRequest.HostMap.TryGetValue(uri.Host, out target) && !UnityWebRequest.HostMap.TryGetValue(uri.Authority, out target))
+            if (!Uri.TryCreate(url, UriKind.Absolute, out uri) || !UnityWebRequest.HostMap.TryGetValue(uri.Host, out target))
                 return url;
             return target.TrimEnd('/') + uri.PathAndQuery;
         }
 
-        private static async Task<Reply> Send(string method, string url, byte[] body, Dictionary<string, string> headers, int timeoutSeconds)
+        private static async Task<Reply> Send(string method, string url, byte[] body, Dictionary<string, string> headers)
         {
             var reply = new Reply();
-            using (var cts = timeoutSeconds > 0 ? new CancellationTokenSource(TimeSpan.FromSeconds(timeoutSeconds)) : new CancellationTokenSource())
+            try
             {
-                try
+                var request = new HttpRequestMessage(new HttpMethod(method), Route(url));
+                if (body != null) request.Content = new ByteArrayContent(body);
+                foreach (var h in headers)
                 {
-                    var request = new HttpRequestMessage(new HttpMethod(method), Route(url));
-                    if (body != null) request.Content = new ByteArrayContent(body);
-                    foreach (var h in headers)
-                    {
-                        if (h.Key.Equals("Content-Type", StringComparison.OrdinalIgnoreCase))
-                        {
-                            if (request.Content == null) request.Content = new ByteArrayContent(new byte[0]);
-                            request.Content.Headers.TryAddWithoutValidation(h.Key, h.Value);
-                        }
-                        else if (!request.Headers.TryAddWithoutValidation(h.Key, h.Value) && request.Content != null)
-                            request.Content.Headers.TryAddWithoutValidation(h.Key, h.Value);
-                    }
-                    using (HttpResponseMessage response = await client.SendAsync(request, cts.Token).ConfigureAwait(false))
-                    {
-                        reply.status = (int)response.StatusCode;
-                        reply.body = await response.Content.ReadAsByteArrayAsync(cts.Token).ConfigureAwait(false);
-                        string status = "HTTP/" + response.Version.ToString(2) + " " + reply.status + " " + response.ReasonPhrase;
-                        reply.headers["STATUS"] = status;
-                        foreach (var h in response.Headers.Concat(response.Content.Headers))
-                            reply.headers[h.Key] = string.Join(", ", h.Value);
-                        if (reply.status >= 400) reply.error = status;
-                    }
+                    if (h.Key.Equals("Content-Type", StringComparison.OrdinalIgnoreCase) && request.Content != null)
+                        request.Content.Headers.TryAddWithoutValidation(h.Key, h.Value);
+                    else
+                        request.Headers.TryAddWithoutValidation(h.Key, h.Value);
                 }
-                catch (OperationCanceledException)
+                using (HttpResponseMessage response = await client.SendAsync(request).ConfigureAwait(false))
                 {
-                    reply = new Reply { error = "Request timeout" };
+                    reply.status = (int)response.StatusCode;
+                    reply.body = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
+                    reply.statusLine = "HTTP/" + response.Version.ToString(2) + " " + reply.status + " " + response.ReasonPhrase;
+                    if (reply.status >= 400) reply.error = reply.statusLine;
                 }
-                catch (HttpRequestException e)
-                {
-                    bool dns = e.InnerException is SocketException s && s.SocketErrorCode == SocketError.HostNotFound;
-                    reply = new Reply { error = dns ? "Cannot resolve destination host" : "Cannot connect to destination host" };
-                }
-                catch (Exception e) when (e is UriFormatException || e is InvalidOperationException || e is ArgumentException)
-                {
-                    reply = new Reply { error = "Malformed URL: " + url };
-                }
+            }
+            catch (HttpRequestException)
+            {
+                reply = new Reply { error = "Cannot connect to destination host" };
+            }
+            catch (Exception e)
+            {
+                reply = new Reply { error = "Malformed URL: " + url + " (" + e.Message + ")" };
             }
             return reply;
         }
     }
 
-    public class WWW : CustomYieldInstruction, IDisposable
+    public class WWW : IDisposable
     {
         private Http.Reply reply;
 
         public bool isDone { get; private set; }
-        public override bool keepWaiting { get { return !isDone; } }
-        public byte[] bytes { get { return reply == null ? new byte[0] : reply.body; } }
         public string text { get { return reply == null ? string.Empty : Encoding.UTF8.GetString(reply.body); } }
         /// <summary>Null when the request succeeded.</summary>
         public string error { get { return reply == null ? null : reply.error; } }
-        /// <summary>The reply's headers, with its status line under "STATUS".</summary>
-        public Dictionary<string, string> responseHeaders { get { return reply == null ? new Dictionary<string, string>() : reply.headers; } }
-
-        public WWW(string url) : this(url, null, null, "GET") { }
-        public WWW(string url, WWWForm form) : this(url, form.data, form.headers, "POST") { }
-
-        private WWW(string url, byte[] postData, Dictionary<string, string> headers, string method)
+        /// <summary>The reply's status line under "STATUS" (the only header the game reads).</summary>
+        public Dictionary<string, string> responseHeaders
         {
-            var all = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            if (headers != null) foreach (var h in headers) all[h.Key] = h.Value;
-            if (postData != null && !all.ContainsKey("Content-Type")) all["Content-Type"] = "application/x-www-form-urlencoded";
-            Http.Start(method, url, postData, all, 0, r => { reply = r; isDone = true; });
+            get
+            {
+                var headers = new Dictionary<string, string>();
+                if (reply != null && reply.statusLine != null) headers["STATUS"] = reply.statusLine;
+                return headers;
+            }
+        }
+
+        public WWW(string url) : this(url, null) { }
+
+        public WWW(string url, WWWForm form)
+        {
+            var headers = new Dictionary<string, string>();
+            if (form != null) headers["Content-Type"] = "application/x-www-form-urlencoded";
+            Http.Start(form == null ? "GET" : "POST", url, form == null ? null : form.data, headers, r => { reply = r; isDone = true; });
         }
 
         public void Dispose() { }
@@ -225,10 +190,5 @@ namespace UnityEngine
         }
 
         internal byte[] data { get { return Encoding.UTF8.GetBytes(body.ToString()); } }
-
-        internal Dictionary<string, string> headers
-        {
-            get { return new Dictionary<string, string> { { "Content-Type", "application/x-www-form-urlencoded" } }; }
-        }
     }
 }

@@ -30,7 +30,6 @@ namespace UnityEngine
         public static implicit operator bool(Object o) { return Alive(o); }
         public override bool Equals(object other) { return other is Object o ? this == o : other == null && !Alive(this); }
         public override int GetHashCode() { return base.GetHashCode(); }
-        public override string ToString() { return name + " (" + GetType().FullName + ")"; }
 
         /// <summary>Destroyed at the end of the current frame.</summary>
         public static void Destroy(Object obj)
@@ -42,22 +41,13 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Scenes are not loaded by the stand-in, so this only checks its argument.</summary>
-        public static void DontDestroyOnLoad(Object target)
-        {
-            if (ReferenceEquals(target, null)) throw new ArgumentNullException("target");
-        }
+        /// <summary>Scenes are not loaded by the stand-in, so there is nothing to keep.</summary>
+        public static void DontDestroyOnLoad(Object target) { }
 
-        /// <summary>A copy in the scene: same components, serialized fields copied, then Awake.</summary>
+        /// <summary>A copy of a GameObject (a prefab) in the scene: the same component types, then Awake.</summary>
         public static T Instantiate<T>(T original) where T : Object
         {
-            if (!Alive(original)) throw new ArgumentException("The Object you want to instantiate is null.");
-            GameObject src = original as GameObject ?? (original as Component)?.gameObject;
-            if (src == null) throw new ArgumentException("Only GameObjects and components can be instantiated.");
-            GameObject copy = GameObject.Clone(src, null, src.name + "(Clone)");
-            if (original is GameObject) return (T)(Object)copy;
-            int index = src.components.IndexOf((Component)(Object)original);
-            return (T)(Object)copy.components[index];
+            return (T)(Object)GameObject.Clone((GameObject)(Object)original);
         }
     }
 
@@ -84,34 +74,19 @@ namespace UnityEngine
         public GameObject gameObject { get { return this; } }
         public bool activeSelf { get { return activeSelf_; } }
 
-        public bool activeInHierarchy
-        {
-            get
-            {
-                if (destroyed || isAsset || !activeSelf_) return false;
-                Transform p = m_transform.parent;
-                return p == null || p.gameObject.activeInHierarchy;
-            }
-        }
+        internal bool activeInHierarchy { get { return !destroyed && !isAsset && activeSelf_; } }
 
         public void SetActive(bool value)
         {
             if (activeSelf_ == value) return;
-            List<GameObject> tree = m_transform.Tree();
-            var before = new List<bool>();
-            foreach (var g in tree) before.Add(g.activeInHierarchy);
             activeSelf_ = value;
-            for (int i = 0; i < tree.Count; i++)
+            if (destroyed || isAsset) return;
+            foreach (var c in components.ToArray())
             {
-                bool now = tree[i].activeInHierarchy;
-                if (now == before[i]) continue;
-                foreach (var c in tree[i].components.ToArray())
-                {
-                    var b = c as MonoBehaviour;
-                    if (b == null) continue;
-                    if (now) EngineHost.Awake(b);
-                    else EngineHost.StopCoroutines(b);
-                }
+                var b = c as MonoBehaviour;
+                if (b == null) continue;
+                if (value) EngineHost.Awake(b);
+                else EngineHost.StopCoroutines(b);
             }
         }
 
@@ -121,14 +96,13 @@ namespace UnityEngine
         {
             if (destroyed) throw new InvalidOperationException("GameObject has been destroyed");
             foreach (RequireComponent req in type.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (Type t in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
-                    if (t != null && GetComponent(t) == null) AddComponent(t);
+                if (GetComponent(req.m_Type0) == null) AddComponent(req.m_Type0);
             Component c = Create(type);
             if (c is MonoBehaviour b && !isAsset) EngineHost.Register(b);
             return c;
         }
 
-        internal Component Create(Type type)
+        private Component Create(Type type)
         {
             if (!typeof(Component).IsAssignableFrom(type) || type.IsAbstract)
                 throw new ArgumentException("AddComponent: " + type + " is not a component type");
@@ -173,22 +147,16 @@ namespace UnityEngine
             return null;
         }
 
-        internal static GameObject Clone(GameObject src, Transform parent, string name)
+        /// <summary>A new object named "(Clone)" with the template's component types; Awake runs once all are added.</summary>
+        internal static GameObject Clone(GameObject src)
         {
-            var copy = new GameObject(name);
-            copy.activeSelf_ = src.activeSelf_;
-            copy.m_transform.position = src.m_transform.position;
-            copy.m_transform.parent = parent;
+            var copy = new GameObject(src.name + "(Clone)");
             var made = new List<MonoBehaviour>();
             foreach (var c in src.components)
             {
                 if (c is Transform || c.destroyed) continue;
-                Component n = copy.Create(c.GetType());
-                SerializedFields.Copy(c, n);
-                if (n is MonoBehaviour b) made.Add(b);
+                if (copy.Create(c.GetType()) is MonoBehaviour b) made.Add(b);
             }
-            foreach (var child in src.m_transform.children.ToArray())
-                Clone(child.gameObject, copy.m_transform, child.gameObject.name);
             foreach (var b in made) EngineHost.Register(b);
             return copy;
         }
@@ -202,31 +170,13 @@ namespace UnityEngine
         public T GetComponent<T>() { return go.GetComponent<T>(); }
     }
 
+    /// <summary>Scenes have no hierarchy here: the code only detaches objects (parent = null).</summary>
     public class Transform : Component
     {
-        private Transform m_parent;
-        internal readonly List<Transform> children = new List<Transform>();
         public Vector3 position;
+        public Transform parent { get; set; }
 
         internal Transform() { }
-
-        public Transform parent
-        {
-            get { return m_parent; }
-            set
-            {
-                if (m_parent != null) m_parent.children.Remove(this);
-                m_parent = value;
-                if (value != null) value.children.Add(this);
-            }
-        }
-
-        internal List<GameObject> Tree()
-        {
-            var list = new List<GameObject> { gameObject };
-            foreach (var c in children) list.AddRange(c.Tree());
-            return list;
-        }
     }
 
     public class Behaviour : Component
@@ -254,10 +204,8 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
     public sealed class RequireComponent : Attribute
     {
-        public Type m_Type0, m_Type1, m_Type2;
+        public Type m_Type0;
         public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) : this(requiredComponent) { m_Type1 = requiredComponent2; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3) : this(requiredComponent, requiredComponent2) { m_Type2 = requiredComponent3; }
     }
 
     [AttributeUsage(AttributeTargets.Field)]

@@ -1,5 +1,4 @@
 // Stand-in for the Unity engine: PlayerPrefs, kept in memory and written to a JSON file on Save.
-using System;
 using System.Collections.Generic;
 using System.IO;
 using Newtonsoft.Json;
@@ -11,18 +10,18 @@ namespace UnityEngine
     {
         private static Dictionary<string, object> values;
 
-        /// <summary>The file Save writes and the first use (or Reload) reads.</summary>
+        /// <summary>The file Save writes and the first use reads.</summary>
         public static string FilePath { get; set; } =
             System.Environment.GetEnvironmentVariable("PLAYERPREFS_PATH") is string p && p.Length > 0
                 ? p : Path.Combine(Path.GetTempPath(), "unity-playerprefs.json");
 
         private static Dictionary<string, object> Values
         {
-            get { if (values == null) Reload(); return values; }
+            get { if (values == null) Load(); return values; }
         }
 
-        /// <summary>Drops what is in memory and reads the file again, as a restarted app would.</summary>
-        public static void Reload()
+        /// <summary>Reads the file, as a started app does.</summary>
+        private static void Load()
         {
             values = new Dictionary<string, object>();
             if (!File.Exists(FilePath)) return;

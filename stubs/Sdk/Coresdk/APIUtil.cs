@@ -28,11 +28,9 @@ namespace Games.Coresdk.Unity
         {
             UnityWebRequest request = UnityWebRequest.Post(url, json, "application/json");
             if (!string.IsNullOrEmpty(token)) request.SetRequestHeader("Authorization", "Bearer " + token);
-            request.timeout = 10;
             yield return request.SendWebRequest();
             var result = new APIResult { Data = request.downloadHandler.text };
-            if (request.result != UnityWebRequest.Result.Success)
-                result.Exception = new Exception(request.error ?? ("HTTP " + request.responseCode));
+            if (request.error != null) result.Exception = new Exception(request.error);
             callback(result);
         }
     }

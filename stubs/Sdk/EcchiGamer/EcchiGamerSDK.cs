@@ -27,8 +27,8 @@ namespace EcchiGamer.Sdk.Unity
 
     public static class EcchiGamerSDK
     {
-        /// <summary>The publisher's coin top-up page (a setting of the stand-in).</summary>
-        public static string PaymentPageUrl = "https://coins.example/topup";
+        /// <summary>The publisher's coin top-up page.</summary>
+        public const string PaymentPageUrl = "https://coins.example/topup";
 
         /// <summary>The signed-in player's token; null until a bind or login.</summary>
         public static string Token { get; set; }
@@ -39,11 +39,6 @@ namespace EcchiGamer.Sdk.Unity
 
         public static void OpenAccountBindGame(string gameId, string email, Action<BindResult> callback)
         {
-            if (string.IsNullOrEmpty(gameId))
-            {
-                callback(new BindResult { Exception = new ArgumentException("gameId is required") });
-                return;
-            }
             PendingBindEmail = email;
             pendingBind = callback;
         }

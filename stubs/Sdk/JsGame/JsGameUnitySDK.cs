@@ -29,8 +29,8 @@ namespace JsGame.Sdk.Unity
             get { return _instance ?? (_instance = new JsGameUnitySDK()); }
         }
 
-        /// <summary>The game's notify URL as set in the publisher console (a setting of the stand-in).</summary>
-        public string NotifyUrl = (Environment.GetEnvironmentVariable("API_MAIN_DOMAIN") ?? "http://127.0.0.1:18080/") + "api/iap_jsgame/jsgame_purchase";
+        /// <summary>The game's notify URL as set in the publisher console: on the game's own server.</summary>
+        static string NotifyUrl { get { return APIPath.API_MAIN_DOMAIN + "api/iap_jsgame/jsgame_purchase"; } }
         public PayOrder Pending { get; private set; }
         public readonly List<string> Toasts = new List<string>();
 

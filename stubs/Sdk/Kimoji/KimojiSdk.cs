@@ -64,9 +64,9 @@ namespace SDKKimoji
     {
         public static KimojiSdk instance = new KimojiSdk();
 
-        /// <summary>Settings of the stand-in (the game's registration on the Kimoji platform).</summary>
-        public string GameApiKey = "kimoji-game-key";
-        public string PlatformCode = "android";
+        /// <summary>The game's registration on the Kimoji platform.</summary>
+        const string GameApiKey = "kimoji-game-key";
+        const string PlatformCode = "android";
 
         public PurchaseCallBack Pending { get; private set; }
 

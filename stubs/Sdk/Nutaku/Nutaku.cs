@@ -7,7 +7,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Linq;
 using System.Net.Http;
 using System.Text;
 using Newtonsoft.Json;
@@ -60,7 +59,7 @@ namespace Nutaku.Unity
 
     public static class RestApiHelper
     {
-        public const string StatusUnpaid = "unpaid", StatusPaid = "paid";
+        internal const string StatusUnpaid = "unpaid", StatusPaid = "paid";
         internal static readonly Dictionary<string, Payment> Payments = new Dictionary<string, Payment>();
         static int nextId;
 

@@ -50,25 +50,25 @@ namespace TORVATRA.Unity
         {
             public static UniRx.IObservable<RestApiResult<Payment>> PostPayment(Payment payment)
             {
-                return RestApi.Send<Payment>("POST", "payments", Json.JsonMapper.ToJson(payment));
+                return RestApi.Post<Payment>("payments", Json.JsonMapper.ToJson(payment));
             }
         }
     }
 
     internal static class RestApi
     {
-        internal static UniRx.IObservable<RestApiResult<T>> Send<T>(string method, string path, string body)
+        internal static UniRx.IObservable<RestApiResult<T>> Post<T>(string path, string body)
         {
             return Observable.Defer(() =>
             {
                 var subject = new Subject<RestApiResult<T>>();
-                Run(method, path, body, subject).ToObservable().Subscribe(_ => { }, subject.OnError);
+                Run(path, body, subject).ToObservable().Subscribe(_ => { }, subject.OnError);
                 return subject.AsObservable();
             });
         }
 
         // An exception thrown here reaches the subscriber as OnError.
-        private static IEnumerator Run<T>(string method, string path, string body, Subject<RestApiResult<T>> subject)
+        private static IEnumerator Run<T>(string path, string body, Subject<RestApiResult<T>> subject)
         {
             // The subject is returned before the request starts, so subscribers attach first.
             yield return null;
@@ -82,7 +82,7 @@ namespace TORVATRA.Unity
 #pragma warning disable SYSLIB0014
             var request = (HttpWebRequest) WebRequest.Create(api.endpoint + path);
 #pragma warning restore SYSLIB0014
-            request.Method = method;
+            request.Method = "POST";
             request.ContentType = "application/json";
             request.Headers[HttpRequestHeader.Authorization] = "Bearer " + api.accessToken;
             var bytes = Encoding.UTF8.GetBytes(body);

@@ -44,7 +44,7 @@ namespace DALBELIO.Sdk.Unity
         /// </summary>
         public void Login(Action<Auth.LoginResult> callback)
         {
-            m_dataAnalystManager.StepCompletion("dalbelio_sdk_call_login", "dalbelio_sdk_call_login", true);
+            m_dataAnalystManager.StepCompletion("dalbelio_sdk_call_login", "dalbelio_sdk_call_login");
 
             m_loginResultCallback = callback;
             CheckCurrentEnvironmentDomain(() => {
@@ -54,7 +54,7 @@ namespace DALBELIO.Sdk.Unity
 
         internal void NavigationLogin(Action<Auth.LoginResult> callback)
         {
-            m_dataAnalystManager.StepCompletion("dalbelio_sdk_call_login", "dalbelio_sdk_call_login", true);
+            m_dataAnalystManager.StepCompletion("dalbelio_sdk_call_login", "dalbelio_sdk_call_login");
 
             m_navigationLoginResultCallback = callback;
             CheckCurrentEnvironmentDomain(() => {
@@ -85,7 +85,7 @@ namespace DALBELIO.Sdk.Unity
                 m_info.Token = result.Token;
                 if (!string.IsNullOrEmpty(m_info.Token))
                 {
-                    m_dataAnalystManager.StepCompletion("dalbelio_sdk_login", "dalbelio_sdk_login", true);
+                    m_dataAnalystManager.StepCompletion("dalbelio_sdk_login", "dalbelio_sdk_login");
                     m_dataAnalystManager.SetServiceToken(m_info.Token);
                 }
                 else
@@ -119,7 +119,7 @@ namespace DALBELIO.Sdk.Unity
         /// </summary>
         public void Logout(Action<Auth.LogoutResult> callback)
         {
-            m_dataAnalystManager.StepCompletion("dalbelio_sdk_call_logout", "dalbelio_sdk_call_logout", true);
+            m_dataAnalystManager.StepCompletion("dalbelio_sdk_call_logout", "dalbelio_sdk_call_logout");
 
             m_logoutResultCallback = callback;
             CheckCurrentEnvironmentDomain(() => {
@@ -129,7 +129,7 @@ namespace DALBELIO.Sdk.Unity
 
         internal void NavigationLogout(Action<Auth.LogoutResult> callback)
         {
-            m_dataAnalystManager.StepCompletion("dalbelio_sdk_call_logout", "dalbelio_sdk_call_logout", true);
+            m_dataAnalystManager.StepCompletion("dalbelio_sdk_call_logout", "dalbelio_sdk_call_logout");
 
             m_navigationLogoutResultCallback = callback;
             CheckCurrentEnvironmentDomain(() => {
@@ -154,7 +154,7 @@ namespace DALBELIO.Sdk.Unity
                 // Dropping the cached result makes the next Validate go back to the bridge.
                 m_validateResult = null;
 
-                m_dataAnalystManager.StepCompletion("dalbelio_sdk_logout", "dalbelio_sdk_logout", true);
+                m_dataAnalystManager.StepCompletion("dalbelio_sdk_logout", "dalbelio_sdk_logout");
             } 
             else
             {
@@ -174,7 +174,7 @@ namespace DALBELIO.Sdk.Unity
         /// </summary>
         public void Validate(Action<Auth.ValidateResult> callback)
         {
-            m_dataAnalystManager.StepCompletion("dalbelio_sdk_call_validate", "dalbelio_sdk_call_validate", true);
+            m_dataAnalystManager.StepCompletion("dalbelio_sdk_call_validate", "dalbelio_sdk_call_validate");
 
             m_validateResultCallback = callback;
 
@@ -212,7 +212,7 @@ namespace DALBELIO.Sdk.Unity
 
             if (!string.IsNullOrEmpty(result.UserSn))
             {
-                m_dataAnalystManager.StepCompletion("dalbelio_sdk_validate", "dalbelio_sdk_validate", true);
+                m_dataAnalystManager.StepCompletion("dalbelio_sdk_validate", "dalbelio_sdk_validate");
                 m_dataAnalystManager.SetUserSn(result.UserSn);
                 // GameStart fires on every validation that reaches the bridge and returns a
                 // UserSn.

@@ -2,7 +2,7 @@ namespace DALBELIO.Sdk.Unity
 {
     /// <summary>
     /// The SDK's environment: H365Environment parses the config's "production" / "sandbox" into
-    /// this. (An enum cannot derive from GALDAVIA's, and an alias would hide System.Environment.)
+    /// this. GALDAVIA's enum is the same, but an enum cannot be joined by deriving from it.
     /// </summary>
     public enum Environment
     {

@@ -10,8 +10,6 @@ namespace GALDAVIA.Sdk.Unity
     /// </summary>
     public interface Bridge
     {
-        bool IsFirstTimeStart { get; }
-
         void Login(Action<LoginResult> callback);
 
         void Logout(Action<LogoutResult> callback);

@@ -160,7 +160,7 @@ namespace DALBELIO.Sdk.Unity.DataAnalyst
             // The matching Singular methods are not called from this class.
             CustomEventRecord("levelAchievedEvent", JsonConvert.SerializeObject(levelAchievedData));
         }
-        public void StepCompletion(string stepId, string stepName, bool isSuccess)
+        public void StepCompletion(string stepId, string stepName, bool isSuccess = true)
         {
             Dictionary<string, object> StepData = new Dictionary<string, object>
             {

@@ -67,7 +67,7 @@ namespace DALBELIO.Sdk.Unity.Mobile
         if (String.IsNullOrEmpty(value))
         {
           m_prefToken = value;
-          m_deepLink.CleanToken(null);
+          m_deepLink.CleanToken();
         }
         else if (m_prefToken != value)
         {
@@ -213,7 +213,7 @@ namespace DALBELIO.Sdk.Unity.Mobile
       APIUtil.Post(m_environment.getApiDomain(), "/user/logout", null, authorization, JsonUtility.ToJson(bodys), (response) =>
       {
         Token = "";
-        m_deepLink.CleanUserProfile(null);
+        m_deepLink.CleanUserProfile();
         LogoutResult result = response.Exception != null ? new LogoutResult(response.Exception) : new LogoutResult();
         callback(result);
 

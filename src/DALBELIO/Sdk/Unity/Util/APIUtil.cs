@@ -29,10 +29,6 @@ namespace DALBELIO.Sdk.Unity.Util
 
         private static Action<GALDAVIA.Sdk.Unity.RawResponse> Answer(Action<RawResponse> callback)
         {
-            if (callback == null)
-            {
-                return null;
-            }
             return (response) => callback(new RawResponse(response.StatusCode, response.Data, response.Exception != null ? response.Exception.Message : null));
         }
     }

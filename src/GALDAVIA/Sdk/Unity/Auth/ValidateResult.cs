@@ -1,40 +1,14 @@
-using System;
-using UnityEngine;
-
 namespace GALDAVIA.Sdk.Unity.Auth
 {
     /// <summary>
-    /// The user info reply ({code, data{userSn, uuid}, message}: DALBELIO's ValidateInfo) read from
-    /// GALDAVIA's RawResponse. DALBELIO's ValidateResult reads DALBELIO's RawResponse, so it cannot
-    /// take this one.
+    /// DALBELIO's ValidateResult, joined under GALDAVIA's name: it reads the same user info reply
+    /// from GALDAVIA's RawResponse.
     /// </summary>
-    public class ValidateResult
+    public class ValidateResult : DALBELIO.Sdk.Unity.Auth.ValidateResult
     {
-        public string UserSn { get; private set; }
-        public string UserId { get; private set; }
-        public Exception Exception { get; private set; }
-        public RawResponse Response { get; private set; }
-
         public ValidateResult(RawResponse response)
+            : base(new DALBELIO.Sdk.Unity.RawResponse(response.StatusCode, response.Data, response.Exception != null ? response.Exception.Message : null))
         {
-            Response = response;
-            // A transport error wins; otherwise codes 0 and 200 are success and any other code
-            // turns the server's message into the exception.
-            if (response.Exception != null)
-            {
-                Exception = response.Exception;
-                return;
-            }
-
-            var info = JsonUtility.FromJson<DALBELIO.Sdk.Unity.Auth.ValidateInfo>(response.Data);
-            if (info != null && (info.code == 0 || info.code == 200) && info.data != null)
-            {
-                UserSn = info.data.userSn;
-                UserId = info.data.uuid;
-                return;
-            }
-
-            Exception = new Exception(info != null ? info.message : "The user info is empty.");
         }
     }
 }

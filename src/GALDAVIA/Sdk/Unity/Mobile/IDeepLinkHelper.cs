@@ -4,13 +4,12 @@ namespace GALDAVIA.Sdk.Unity.Mobile
 {
     /// <summary>
     /// The native SDK's calls (Android.AndroidDeepLinkHelper on Android). Each call answers its
-    /// Action with one string.
+    /// Action with one string; CleanToken and CleanUserProfile are called without one.
     /// </summary>
     public interface IDeepLinkHelper
     {
         void InitDeviceInfo(Action<string> onDeepLinkActivated);
         void GetSSAID(Action<string> onDeepLinkActivated);
-        void GetGAID(Action<string> onDeepLinkActivated);
         void GetAppSetId(Action<string> onDeepLinkActivated);
         void SetLanguage(string languageCode, Action<string> onDeepLinkActivated);
         void SetPortalConfig(bool hideLogo, string redeemCodePageUrl, string topUpPageUrl, string transactionRecordPageUrl, string notificationPageUrl, string webSiteUrl, string faqPageUrl, string noticePageUrl, string adsPageUrl, string contactUsEmail, Action<string> onDeepLinkActivated);
@@ -18,15 +17,13 @@ namespace GALDAVIA.Sdk.Unity.Mobile
         void SetUserProfile(string userId, string userSn, Action<string> onDeepLinkActivated);
         void InitFloatBall(Action<string> onDeepLinkActivated);
         void ShowFloatingBall(Action<string> onDeepLinkActivated);
-        void HideFloatingBall(Action<string> onDeepLinkActivated);
         void OpenURL(string url, Action<string> onDeepLinkActivated);
         void OpenURLForPayment(string url, string paymentId, string serviceToken);
         void SetToken(string serviceToken, Action<string> onDeepLinkActivated);
         void GetToken(Action<string> onDeepLinkActivated);
-        void CleanToken(Action<string> onDeepLinkActivated);
+        void CleanToken(Action<string> onDeepLinkActivated = null);
         void GetUserSn(Action<string> onDeepLinkActivated);
-        void GetUserId(Action<string> onDeepLinkActivated);
-        void CleanUserProfile(Action<string> onDeepLinkActivated);
+        void CleanUserProfile(Action<string> onDeepLinkActivated = null);
         void ShowAdsOverlay(string serviceId, Action<string> onDeepLinkActivated);
         void SetVersion(string version, Action<string> onDeepLinkActivated);
         void GetChannel(Action<string> onDeepLinkActivated);

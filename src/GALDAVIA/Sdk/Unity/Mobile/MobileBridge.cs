@@ -48,7 +48,7 @@ namespace GALDAVIA.Sdk.Unity.Mobile
                 if (string.IsNullOrEmpty(value))
                 {
                     m_prefToken = value;
-                    m_deepLink.CleanToken(null);
+                    m_deepLink.CleanToken();
                 } else
                 {
                     if (m_prefToken != value)
@@ -206,7 +206,7 @@ namespace GALDAVIA.Sdk.Unity.Mobile
                 (rawResponse) => {
                     // The token and profile are cleared whether or not the server call succeeded.
                     this.Token = "";
-                    m_deepLink.CleanUserProfile(null);
+                    m_deepLink.CleanUserProfile();
 
                     LogoutResult result = (rawResponse.Exception != null) ? new LogoutResult(rawResponse.Exception) : new LogoutResult();
                     callback.Invoke(result);

@@ -23,7 +23,7 @@ namespace GALDAVIA.Sdk.Unity.Util
 
         public static void Post(string domain, string path, Dictionary<string, string> queries, string authorization, string body, Action<RawResponse> callback, MonoBehaviour monoBehaviour)
         {
-            var request = UnityWebRequest.Post(GetURL(domain, path, queries), body ?? "", "application/json");
+            var request = UnityWebRequest.Post(GetURL(domain, path, queries), body, "application/json");
             monoBehaviour.StartCoroutine(Send(request, authorization, callback));
         }
 
@@ -55,13 +55,9 @@ namespace GALDAVIA.Sdk.Unity.Util
             yield return request.SendWebRequest();
 
             // Data is never null, so callers can compare it without a null check.
-            var data = request.downloadHandler != null ? request.downloadHandler.text : null;
-            var response = new RawResponse((int)request.responseCode, data ?? "", request.error);
+            var response = new RawResponse((int)request.responseCode, request.downloadHandler.text ?? "", request.error);
             request.Dispose();
-            if (callback != null)
-            {
-                callback(response);
-            }
+            callback(response);
         }
     }
 }
