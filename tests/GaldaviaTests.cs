@@ -8,6 +8,7 @@ using GALDAVIA.Sdk.Unity.Payment;
 using Servers;
 using SimpleJSON;
 using UnityEngine;
+using UnityEngine.Networking;
 using Xunit;
 
 /// <summary>
@@ -101,7 +102,7 @@ public abstract class PublisherSdkTests<TDevice> : HostTest where TDevice : Dalb
 	}
 
 	[Fact]
-	public void InitializeGlobalVersion_HideLogo_GlobalDomainsNoFloatBallNoNotification()
+	public void InitializeGlobalVersion_HideLogo_GlobalDomainsNoFloatBallNoNotification_LoginAndPurchaseOnGlobalHosts()
 	{
 		Await(done => InitializeGlobalVersion("zh-TW", true, done));
 
@@ -110,13 +111,20 @@ public abstract class PublisherSdkTests<TDevice> : HostTest where TDevice : Dalb
 		Assert.Equal(true, Native.PortalConfig[0]);
 		Assert.False(Native.FloatBallInited);
 		Assert.DoesNotContain(Native.Calls, c => c.StartsWith("updateUserNotification"));
+
+		foreach (string url in Native.Environment) UnityWebRequest.HostMap[new Uri(url).Host] = Portal.BaseUrl;
+		LoginResult login = Await<LoginResult>(Login);
+		Assert.Null(login.Exception);
+		Assert.StartsWith(Native.Environment[2] + "?", Native.Calls.Single(c => c.StartsWith("openURL ")).Substring(8));
+		Assert.StartsWith("SN", Info.UserSn);
+		Assert.Null(Purchase("order-g").Exception);
+		Assert.Equal("order-g", Assert.Single(Portal.Payments).OrderId);
 	}
 
 	[Fact]
 	public void Initialize_AdsOn_ShowsOverlayForSignedInUser()
 	{
-		CannedServer.Start().ReplyJson = "{\"adsOn\":true,\"languages\":{},\"faqPageUrls\":{},\"noticePageUrls\":{},\"customEventRecordOn\":true}";
-		Native.SdkConfigUrl = "http://127.0.0.1:" + CannedServer.Port + "/sdk-conf.json";
+		Portal.AdsOn = true;
 		Native.Preferences["token"] = "stored-token";
 
 		Await(done => Initialize("en", done));

@@ -113,7 +113,7 @@ namespace Device.Torvatra
         {
             try
             {
-                using (var answer = client.GetAsync(url).Result)
+                using (var answer = client.GetAsync(Http.Route(url)).Result)
                 {
                     var page = JObject.Parse(answer.Content.ReadAsStringAsync().Result);
                     if (!answer.IsSuccessStatusCode)

@@ -1,7 +1,8 @@
 // Stand-in for the publisher portal of both SDKs (DALBELIO, GALDAVIA) on http://127.0.0.1:18081/:
-// readiness, the login page (issues a token), user info and logout for a Bearer token, payments and
-// their pages (unpaid until a test's SetPaid, which then calls the order's callback URL), the SDK
-// and domain config JSON, and event tracking. API paths may carry the SDK's "/api/v1" prefix.
+// readiness, the login page (issues a token; also at the global versions' path "login.html"), user
+// info and logout for a Bearer token, payments and their pages (unpaid until a test's SetPaid, which
+// then calls the order's callback URL), the SDK and domain config JSON, and event tracking. API paths
+// may carry the SDK's "/api/v1" prefix. The global hosts reach it through UnityWebRequest.HostMap.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -63,6 +64,9 @@ namespace Servers
         /// <summary>Test hook: the login page refuses to sign anyone in (403, no token).</summary>
         public volatile bool RefuseLogin;
 
+        /// <summary>Test hook: the SDK config turns the ads overlay on (adsOn).</summary>
+        public volatile bool AdsOn;
+
         readonly object gate = new object();
         readonly Dictionary<string, User> users = new Dictionary<string, User>();
         readonly Dictionary<string, User> tokens = new Dictionary<string, User>();
@@ -101,6 +105,7 @@ namespace Servers
                 trackedEvents.Clear();
             }
             RefuseLogin = false;
+            AdsOn = false;
         }
 
         /// <summary>
@@ -127,7 +132,8 @@ namespace Servers
             {
                 case "readiness": return Reply.Text(200, "OK");
                 case "cps/track": return r.Method == "POST" ? Track(r) : Api(405, "method not allowed");
-                case "login": return LoginPage(r);
+                case "login":
+                case "login.html": return LoginPage(r);
                 case "user/get-user-info": return UserInfo(r);
                 case "user/logout": return r.Method == "POST" ? Logout(r) : Api(405, "method not allowed");
                 case "payment": return r.Method == "POST" ? CreatePayment(r) : Api(405, "method not allowed");
@@ -274,7 +280,7 @@ namespace Servers
             var notice = languages.Values.Distinct().ToDictionary(l => l, l => BaseUrl + "pages/notice?lang=" + l);
             return new
             {
-                adsOn = false,
+                adsOn = AdsOn,
                 languages = languages,
                 configUrl = SdkConfigUrl,
                 redeemCodePageUrl = BaseUrl + "pages/redeem",

@@ -105,7 +105,8 @@ namespace UnityEngine
             EngineHost.AddPending(new Pending { task = Send(method, url, body, headers), done = done });
         }
 
-        private static string Route(string url)
+        /// <summary>The URL with its host replaced as UnityWebRequest.HostMap says (the device stand-ins' pages too).</summary>
+        internal static string Route(string url)
         {
             Uri uri;
             string target;
