@@ -5,9 +5,9 @@
 // device ids, channel and manifest URLs from its settings, and records what it is told (language,
 // environment domains, portal config, float ball, ads overlay, tracking). The login page and the
 // payment page pause the app while open and answer when they close, a few frames later: the login
-// page is fetched from the portal (the URL routed by UnityWebRequest.HostMap, as the payment page is),
-// which answers the deep link carrying the token; the payment page
-// shows the payment's state, unpaid unless a test's own call paid it while the page was open.
+// page is fetched from the portal, which answers the deep link carrying the token; the payment page
+// shows the payment's state, unpaid unless a test's own call paid it while the page was open. Both
+// pages are fetched through the engine's host setting (UnityWebRequest.HostMap).
 // Also com.unity3d.player.UnityPlayer: its currentActivity's onInvokeSDK is the pay center's native
 // payment, recorded and answered unpaid.
 using System;
