@@ -39,8 +39,7 @@ namespace Device.Dalbelio
         private const string DomainConfigUrl = Portal + "domain-conf.json";
         private const string SSAID = "ssaid-0001";
         private const string AppSetId = "app-set-id-0001";
-        /// <summary>The SDK config URL in the manifest (a test may point it elsewhere).</summary>
-        public static string SdkConfigUrl = Portal + "sdk-conf.json";
+        private const string SdkConfigUrl = Portal + "sdk-conf.json";
 
         // ---- what the device keeps and was told ----
         /// <summary>The SDK's preferences: "token", "userId", "userSn", "started".</summary>
@@ -70,7 +69,6 @@ namespace Device.Dalbelio
 
         public static void Reset()
         {
-            SdkConfigUrl = Portal + "sdk-conf.json";
             Preferences.Clear();
             Calls.Clear();
             Language = null;
