@@ -85,16 +85,17 @@ public class SyneNiaTests : HostTest
 	}
 
 	[Fact]
-	public void EventBonusIsDroppedAndBadEventDataGivesDefaultStatus()
+	public void EventBonusIsAddedAndBadEventDataKeepsTheOtherBonuses()
 	{
 		var bo = NewBattle(pvp: false, tower: false);
 		var level = new IntimacyLevelSetting { finishConversation = new List<string> { "10" } };
 		EventManager.Instance.EventSettings[7] = new EventSetting { id = 7, intimacyLevelSetting = new List<IntimacyLevelSetting> { level } };
 		EventManager.Instance.UserEventData[7] = new UserEventData { boosterLevel = 1 };
-		Assert.Equal(new[] { 207, 1000, 50 }, Calc(bo, enemy: false));
+		// 10 % of the base stats on top of the kizuna bonus.
+		Assert.Equal(new[] { 217, 1100, 55 }, Calc(bo, enemy: false));
 
-		EventManager.Instance.UserEventData[7].boosterLevel = 0; // indexes level -1: the helper rethrows
-		Assert.Equal(new[] { 0, 0, 0 }, Calc(bo, enemy: false));
+		EventManager.Instance.UserEventData[7].boosterLevel = 0; // indexes level -1: no event bonus
+		Assert.Equal(new[] { 207, 1000, 50 }, Calc(bo, enemy: false));
 	}
 
 	[Fact]

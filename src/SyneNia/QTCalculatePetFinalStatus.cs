@@ -29,7 +29,7 @@ namespace SyneNia
 
         /// <summary>
         /// Any exception is logged and the freshly constructed PetFinalStatus is returned instead
-        /// of throwing. This includes the exception that the event helper rethrows.
+        /// of throwing.
         /// </summary>
         public PetFinalStatus Calculate(PetSerializedData_v2 _petData)
         {
@@ -40,7 +40,6 @@ namespace SyneNia
                 var calKizuna    = CalculateKizuna(petData);
                 var calCompanion = CalculateCompanion(petData);
                 var calEvent     = CalculateEvent(petData);
-                calEvent = new AddStatus();
                 PetFinalStatus _final = new PetFinalStatus();
                 // Each base stat is truncated to int and the float bonuses are added before a
                 // single floor. Example: Attack 100 with bonuses 12 and 7.5 floors to 119.
@@ -169,8 +168,8 @@ namespace SyneNia
         /// <summary>
         /// Each matching event overwrites the bonus instead of adding to it, so the last one that
         /// parses wins. Example: a value of 10 with ATK 200 gives 20. boosterLevel is used 1-based,
-        /// so a level of 0 indexes -1 and throws. Unlike the other helpers, this one rethrows after
-        /// logging.
+        /// so a level of 0 indexes -1 and throws; like the other helpers, this one logs the error and
+        /// keeps the bonus found so far.
         /// </summary>
         private AddStatus CalcualteEvent(int _currentATK, int _currentHP, int _currentRHP)
         {
@@ -199,7 +198,6 @@ namespace SyneNia
             catch (Exception e)
             {
                 Debug.LogError(e.Message);
-                throw;
             }
             
 
