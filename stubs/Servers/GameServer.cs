@@ -121,6 +121,12 @@ namespace Servers
         readonly Dictionary<string, Binding> bindings = new Dictionary<string, Binding>();
         int nextTransaction;
 
+        /// <summary>Test hook: the collect answers retry "1" this many times before it collects.</summary>
+        public volatile int RetryCollects;
+
+        /// <summary>Test hook: the uncollected-record list answers 500.</summary>
+        public volatile bool FailUncollected;
+
         GameServer(MallFile file) : base(Port)
         {
             mall["gem"] = file.items.ToDictionary(e => e.id);
@@ -143,6 +149,8 @@ namespace Servers
                 transactions.Clear();
                 bindings.Clear();
             }
+            RetryCollects = 0;
+            FailUncollected = false;
         }
 
         /// <summary>Test hook: the payment of a created transaction succeeds (as the 8X gateway would report).</summary>
@@ -167,7 +175,7 @@ namespace Servers
             if (callbackPaths.Contains(r.Path)) return r.Method == "POST" ? PaymentCallback(r) : NotAllowed();
             switch (r.Path)
             {
-                case "mall/uncollected_record": return Uncollected(r);
+                case "mall/uncollected_record": return FailUncollected ? Error(500, "uncollected list failed") : Uncollected(r);
                 case "mall/collect_transaction": return r.Method == "POST" ? Collect(r) : NotAllowed();
                 case "mall/bc8x_purchase": return r.Method == "POST" ? BC8XPurchase(r) : NotAllowed();
                 case "mall/paycenter_purchase": return r.Method == "POST" ? PayCenterPurchase(r) : NotAllowed();
@@ -215,6 +223,7 @@ namespace Servers
             if (id == null) return Error(400, "transaction_id is required");
             lock (gate)
             {
+                if (RetryCollects > 0) { RetryCollects--; return Reply.Json(200, new { retry = "1" }); }
                 Transaction tx;
                 if (!transactions.TryGetValue(id, out tx)) return Error(400, "unknown transaction");
                 if (tx.State == TransactionState.Created) return Error(400, "transaction not paid");
