@@ -62,9 +62,8 @@ public class BC8XPaykit : PayKit
         paras.Add("transaction_id", transactionId);
         paras.Add("purchase_type", "8X");
         bool needRetry = true;
-        // With maxRetry at 1 the loop runs at most once, so a "retry" response only adds the 2
-        // second wait before exiting.
-        int maxRetry = 1;
+        // Up to 3 requests: a "retry" response waits 2 seconds and sends the request again.
+        int maxRetry = 3;
         bool wait = true;
         WaitForSeconds delayRetry = new WaitForSeconds(2);
         JSONNode node = null;
@@ -80,9 +79,9 @@ public class BC8XPaykit : PayKit
                 // Retry only when the server sends retry equal to "1"; any other value or a
                 // missing key is final.
                 needRetry = (response["retry"] != null && response["retry"].Value.Equals("1"));
+                wait = false;
                 if(needRetry == false){
                     node = needRetry ? null : response;
-                    wait = false;
                     if (restoreFinish != null)
                     {
                         restoreFinish();

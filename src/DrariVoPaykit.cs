@@ -78,11 +78,11 @@ using UniRx;
         
          bool wait = true;
          bool needRetry = true;
-         int maxRetry = 1;
+         int maxRetry = 3;
          var delayRetry = new WaitForSeconds(2);
          JSONNode node = null;
-         // With maxRetry at 1 the request is sent at most once: the first check sees 1 and leaves
-         // 0, so a "retry" answer only adds the 2-second wait before the loop ends.
+         // The request is sent at most 3 times: a "retry" answer waits 2 seconds and sends it
+         // again.
          while (needRetry && (maxRetry--) > 0)
          {
              wait = true;
@@ -137,8 +137,8 @@ using UniRx;
                     maxRetry = 0;
                 }, (modifyResponse) =>
                 {
-                    // This path only releases the wait; needRetry stays true, so the 2-second wait
-                    // follows as it does after an error.
+                    // This path only releases the wait; needRetry keeps its value, which decides
+                    // whether the 2-second wait and another request follow.
                     wait = false;
                 });
 

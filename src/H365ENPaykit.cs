@@ -60,12 +60,12 @@ public class H365ENPaykit:PayKit
 		paras.Add("purchase_type", "dalbelio");
 		bool wait = true;
 		bool needRetry = true;
-		int maxRetry = 1;
+		int maxRetry = 3;
 		WaitForSeconds delayRetry = new WaitForSeconds(2);
 		JSONNode node = null;
-		// The post-decrement tests the old value, so with maxRetry = 1 the request is sent exactly
-		// once; a "retry" reply only adds the two-second wait before the loop ends. An API error
-		// sets maxRetry to 0, which also ends the loop.
+		// The post-decrement tests the old value, so with maxRetry = 3 the request is sent at most
+		// three times; a "retry" reply waits two seconds and sends it again. An API error sets
+		// maxRetry to 0, which ends the loop.
 		while (needRetry && (maxRetry--) > 0) 
 		{
 			wait = true;
@@ -77,10 +77,10 @@ public class H365ENPaykit:PayKit
 					// Retry only when the server sends "retry" with the string value "1"; any
 					// other value or a missing key counts as final and shows the rewards.
 					needRetry = response["retry"] != null && response["retry"].Value.Equals("1");
+					wait = false;
 					if (!needRetry) {
 						// needRetry is always false here, so node always gets the response.
 						node = needRetry ? null : response;
-						wait = false;
 						if (restoreFinish != null) {
 							restoreFinish();
 						}
@@ -112,7 +112,7 @@ public class H365ENPaykit:PayKit
 				(modifyResponse) =>
 				{
 					// A modified or out-of-sync reply only releases the wait; needRetry keeps its
-					// last value, which decides whether the delay runs.
+					// last value, which decides whether the delay and another request follow.
 					wait = false;
 				});
 

@@ -72,9 +72,8 @@ public class H365Paykit : PayKit
 
         bool wait = true;
         bool needRetry = true;
-        // Only one attempt is made: maxRetry reaches zero after the first pass, so a server
-        // "retry" answer only adds the two-second delay before the loop ends.
-        int maxRetry = 1;
+        // Up to 3 attempts: a server "retry" answer waits two seconds and sends the request again.
+        int maxRetry = 3;
 
         WaitForSeconds delayRetry = new WaitForSeconds(2f);
 
@@ -96,11 +95,11 @@ public class H365Paykit : PayKit
                     // The server asks for a retry with retry set to "1"; any other value or a
                     // missing key counts as final.
                     needRetry = response["retry"] != null && response["retry"].Value.Equals("1");
+                    wait = false;
                     if (!needRetry)
                     {
                         // needRetry is always false here, so node always takes the response.
                         node = needRetry ? null : response;
-                        wait = false;
 
                         if (restoreFinish != null)
                             restoreFinish();

@@ -57,11 +57,11 @@ public class JsGamePaykit : PayKit
         paras.Add("purchase_type", "jsgame");
         bool wait = true;
         bool needRetry = true;
-        int maxRetry = 1;
+        int maxRetry = 3;
         WaitForSeconds delayRetry = new WaitForSeconds(2f);
         SimpleJSON.JSONNode node = null;
-        // With maxRetry starting at 1 the loop body runs exactly once, so a "retry" reply from the
-        // server waits two seconds and then ends the loop without sending a second request.
+        // The request is sent at most 3 times: a "retry" reply from the server waits two seconds and
+        // sends it again.
         while (needRetry && maxRetry > 0)
         {
             maxRetry--;
@@ -73,12 +73,12 @@ public class JsGamePaykit : PayKit
                 // The server asks for a retry by setting "retry" to the string "1"; any other
                 // value, or no field at all, counts as a final answer.
                 needRetry = (response["retry"] != null && response["retry"].Value.Equals("1"));
+                wait = false;
                 if (!needRetry)
                 {
                     // Inside this branch needRetry is always false, so node always takes the
                     // response here.
                     node = ((!needRetry) ? response : null);
-                    wait = false;
                     if (restoreFinish != null)
                     {
                         restoreFinish();

@@ -75,7 +75,7 @@ public class KimojiPayKit : PayKit
 		paras.Add("purchase_type", "kimoji");
 		bool wait = true;
 		bool needRetry = true;
-		int maxRetry = 1;
+		int maxRetry = 3;
 		WaitForSeconds delayRetry = new WaitForSeconds(2f);
 		JSONNode node = null;
 		while (needRetry && maxRetry > 0)
@@ -87,10 +87,10 @@ public class KimojiPayKit : PayKit
 			APIRequester.Instance.SendAPIRequestWithResponse(request, delegate(JSONNode response)
 			{
 				needRetry = (response["retry"] != null && response["retry"].Value.Equals("1"));
+				wait = false;
 				if (!needRetry)
 				{
 					node = ((!needRetry) ? response : null);
-					wait = false;
 					if (restoreFinish != null)
 					{
 						restoreFinish();

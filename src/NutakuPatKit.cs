@@ -75,9 +75,9 @@ public class NutakuPatKit : PayKit
 
         bool wait = true;
         bool needRetry = true;
-        // A maxRetry of 1 allows a single request. A "retry" reply waits 2 seconds and then leaves
-        // the loop.
-        int maxRetry = 1;
+        // A maxRetry of 3 allows up to three requests. A "retry" reply waits 2 seconds and then sends
+        // the request again.
+        int maxRetry = 3;
         WaitForSeconds delayRetry = new WaitForSeconds(2);
 
         JSONNode node = null;
@@ -91,10 +91,10 @@ public class NutakuPatKit : PayKit
 
             APIRequester.Instance.SendAPIRequestWithResponse(req, (response) => {
                 needRetry = response["retry"] != null && response["retry"].Value.Equals("1");
+                wait = false;
                 if (!needRetry)
                 {
                     node = needRetry ? null : response;
-                    wait = false;
                     if (restoreFinish != null)
                     {
                         restoreFinish();

@@ -196,9 +196,9 @@ public class PayCenterPatKit : PayKit {
 
 		bool wait = true;
 		bool needRetry = true;
-		// With maxRetry at 1 the loop body runs once; a "retry" answer only adds the 2-second
-		// delay before leaving.
-		int maxRetry = 1;
+		// With maxRetry at 3 the request is sent up to three times; a "retry" answer waits 2
+		// seconds and sends it again.
+		int maxRetry = 3;
 
 		WaitForSeconds delayRetry = new WaitForSeconds(2f);
 		SimpleJSON.JSONNode node = null;
@@ -212,9 +212,9 @@ public class PayCenterPatKit : PayKit {
 				// Only a "retry" field equal to "1" counts; a missing field means the answer is
 				// final.
 				needRetry = response["retry"] != null && response["retry"].Value.Equals("1");
+				wait = false;
 				if (!needRetry) {
 					node = needRetry ? null : response;
-					wait = false;
 
 					if (restoreFinish != null)
 						restoreFinish();

@@ -67,7 +67,7 @@ public abstract class PayKit : MonoBehaviour
         yield return new WaitForSeconds(1);
 
         bool needRetry = true;
-        int maxRetry = 1;
+        int maxRetry = 3;
         WaitForSeconds delayRetry = new WaitForSeconds(2);
 
         JSONNode node = null;
@@ -102,7 +102,8 @@ public abstract class PayKit : MonoBehaviour
             }
         }
 
-        // node stays null after a request error or a "retry" reply, and either case leads to fail.
+        // node stays null after a request error or a "retry" reply to the last attempt, and either
+        // case leads to fail.
         if (node != null)
         {
             if(showPopup) Utility.ShowAlertMessageBox(Localization.Get("notice"), Localization.Get("purchaseSuccess"));

@@ -73,12 +73,12 @@ public class TORVATRAPaykit : PayKit
 
 		bool wait = true;
 		bool needRetry = true;
-		int maxRetry = 1;
+		int maxRetry = 3;
 		WaitForSeconds delayRetry = new WaitForSeconds(2f);
 
 		JSONNode node = null;
-		// maxRetry counts requests. Each pass spends one before sending, so a value of 1 allows a
-		// single request.
+		// maxRetry counts requests. Each pass spends one before sending, so a "retry" answer sends
+		// the request again, up to 3 times in all.
 		while (needRetry && maxRetry > 0)
 		{
 			maxRetry--;
@@ -92,10 +92,10 @@ public class TORVATRAPaykit : PayKit
 				// Only a "retry" field equal to "1" asks for another attempt. A missing field or
 				// any other value ends the loop with this response.
 				needRetry = (response["retry"]!= null) && response["retry"].Value.Equals("1");
+				wait = false;
 				if(!needRetry)
 				{
 					node = needRetry ? null : response;
-					wait = false;
 
 					if (restoreFinish != null)
 					{
