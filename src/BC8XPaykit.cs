@@ -193,6 +193,7 @@ public class BC8XPaykit : PayKit
                 failCB();
             }
             Utility.hideHalfLoadingIndicator();
+            DisableBlock();
             MainGameController.RunningGame.playerInfo.OnUpdateInfo();
         },null,10,false);
     }

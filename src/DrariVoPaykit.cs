@@ -200,6 +200,7 @@ using UniRx;
                 {
                     if (failCB != null) { failCB(); }
                     Utility.hideHalfLoadingIndicator();
+                    DisableBlock();
                     MainGameController.RunningGame.playerInfo.OnUpdateInfo();
                 });
 

@@ -182,6 +182,7 @@ public class H365ENPaykit:PayKit
 				if (failCB != null)
 					failCB();
 				Utility.hideHalfLoadingIndicator();
+				DisableBlock ();
 				MainGameController.RunningGame.playerInfo.OnUpdateInfo();
 			});
 	}

@@ -218,6 +218,7 @@ public class H365Paykit : PayKit
             if (failCB != null)
                 failCB();
             Utility.hideHalfLoadingIndicator();
+            DisableBlock();
             MainGameController.RunningGame.playerInfo.OnUpdateInfo();
         }
         );

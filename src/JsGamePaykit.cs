@@ -182,6 +182,7 @@ public class JsGamePaykit : PayKit
                 failCB();
             }
             Utility.hideHalfLoadingIndicator();
+            DisableBlock();
             MainGameController.RunningGame.playerInfo.OnUpdateInfo();
         });
     }

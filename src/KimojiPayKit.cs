@@ -188,6 +188,7 @@ public class KimojiPayKit : PayKit
 				failCB();
 			}
 			Utility.hideHalfLoadingIndicator();
+			DisableBlock();
 			MainGameController.RunningGame.playerInfo.OnUpdateInfo();
 		});
 	}

@@ -191,6 +191,7 @@ public class NutakuPatKit : PayKit
         {
             if (failCB != null) failCB();
             Utility.hideHalfLoadingIndicator();
+            DisableBlock();
             MainGameController.RunningGame.playerInfo.OnUpdateInfo();
         });
     }

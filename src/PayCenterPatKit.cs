@@ -309,6 +309,7 @@ public class PayCenterPatKit : PayKit {
             if (failCB != null)
                 failCB();
             Utility.hideHalfLoadingIndicator();
+            DisableBlock();
             MainGameController.RunningGame.playerInfo.OnUpdateInfo();
         });
     }

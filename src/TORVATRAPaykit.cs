@@ -210,8 +210,9 @@ public class TORVATRAPaykit : PayKit
 			}
 		}, (www, error) =>
 		{
-			failCB();
+			if (failCB != null) failCB();
 			Utility.hideHalfLoadingIndicator();
+			DisableBlock();
 			MainGameController.RunningGame.playerInfo.OnUpdateInfo();
 		});
 	}
@@ -331,7 +332,7 @@ public class TORVATRAPaykit : PayKit
 											break;
 										case WebViewEventKind.Failed:
 											Debug.Log("Error during purchase");
-											failCB();
+											if (failCB != null) failCB();
 											DisableBlock();
 											MainGameController.RunningGame.playerInfo.OnUpdateInfo();
 											Utility.hideHalfLoadingIndicator();
@@ -339,7 +340,7 @@ public class TORVATRAPaykit : PayKit
 											break;
 										case WebViewEventKind.Cancelled:
 											Debug.Log("User cancelled the purhcase");
-											failCB();
+											if (failCB != null) failCB();
 											DisableBlock();
 											MainGameController.RunningGame.playerInfo.OnUpdateInfo();
 											Utility.hideHalfLoadingIndicator();
@@ -354,7 +355,7 @@ public class TORVATRAPaykit : PayKit
 								(Exception e2) =>
 								{
 									Debug.Log("Error during purchase");
-									failCB();
+									if (failCB != null) failCB();
 									DisableBlock();
 									MainGameController.RunningGame.playerInfo.OnUpdateInfo();
 									Utility.hideHalfLoadingIndicator();
@@ -363,7 +364,7 @@ public class TORVATRAPaykit : PayKit
 						}
 						catch (Exception ex)
 						{
-							failCB();
+							if (failCB != null) failCB();
 							DisableBlock();
 							MainGameController.RunningGame.playerInfo.OnUpdateInfo();
 							Utility.hideHalfLoadingIndicator();
@@ -371,7 +372,7 @@ public class TORVATRAPaykit : PayKit
 					},
 					(Exception ex) =>
 					{
-						failCB();
+						if (failCB != null) failCB();
 						DisableBlock();
 						MainGameController.RunningGame.playerInfo.OnUpdateInfo();
 						Utility.hideHalfLoadingIndicator();
@@ -382,7 +383,7 @@ public class TORVATRAPaykit : PayKit
 				}
 				catch(Exception e)
 				{
-					failCB();
+					if (failCB != null) failCB();
 					DisableBlock();
 					MainGameController.RunningGame.playerInfo.OnUpdateInfo();
 					Utility.hideHalfLoadingIndicator();
