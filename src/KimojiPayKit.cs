@@ -261,7 +261,7 @@ public class KimojiPayKit : PayKit
 				catch (Exception ex2)
 				{
 					Debug.LogFormat("exception: {0}, {1}", ex2.Message, ex2.StackTrace);
-					Utility.hideHalfLoadingIndicator();
+					action(ex2.Message);
 				}
 				CompositeDisposable disposeGroup = new CompositeDisposable();
 				ObservableExtensions.Subscribe(Observable.EveryApplicationFocus(), delegate(bool focus)
