@@ -159,9 +159,8 @@ public class BC8XPaykit : PayKit
         {
             Utility.hideHalfLoadingIndicator();
             DisableBlock();
-            // The fail callback runs in both branches, so the caller is told the purchase flow
-            // ended even when collection goes ahead; rewards reach the player through
-            // CollectTransaction.
+            // The fail callback runs unless the current purchase is among the uncollected ids; a
+            // paid one reports success through CollectTransaction, which also shows the rewards.
             if (responce["transactionIdList"] != null && responce["transactionIdList"].Count > 0)
             {
                 for (int i = 0; i < responce["transactionIdList"].Count; i++)
@@ -173,7 +172,7 @@ public class BC8XPaykit : PayKit
                         MainGameController.RunningGame.playerInfo.OnUpdateInfo();
                     }));
                 }
-                if (failCB != null)
+                if (failCB != null && !responce["transactionIdList"].Childs.Any(x => x.Value == currentTransactionId))
                 {
                     failCB();
                 }

@@ -183,12 +183,12 @@ using UniRx;
                         {
                             StartCoroutine(CollectTransaction(responce["transactionIdList"][i].Value, () => {
                                 MainGameController.RunningGame.playerInfo.OnUpdateInfo();
-                                if(successCB != null) { successCB(responce); }
+                                if(successCB != null) { successCB(responce); successCB = null; }
                             }));
                         }
-                        // failCB runs right after the collections are started, before any of them
-                        // finishes, and successCB may then run once per collected id.
-                        if(failCB != null) { failCB(); }
+                        // failCB runs only when this purchase's transaction is not among them;
+                        // successCB runs once, when the first collection finishes.
+                        if(failCB != null && !responce["transactionIdList"].Childs.Any(x => x.Value == currentTransactionId)) { failCB(); }
                     }
                     else
                     {

@@ -153,8 +153,8 @@ public class H365ENPaykit:PayKit
 				Utility.hideHalfLoadingIndicator();
 				DisableBlock ();
 
-				// Each uncollected transaction is collected in its own coroutine, so successCB can
-				// fire once per id, and each fires only after its own collection succeeds.
+				// Each uncollected transaction is collected in its own coroutine; successCB fires
+				// once, after the first of them is collected.
 				if (responce["transactionIdList"] != null && responce["transactionIdList"].Count > 0) {
 					for (int i = 0; i < responce["transactionIdList"].Count; i++) {
 						StartCoroutine (
@@ -162,13 +162,13 @@ public class H365ENPaykit:PayKit
 								MainGameController.RunningGame.playerInfo.OnUpdateInfo (); 
 								if (successCB != null)
 									successCB (responce);
+								successCB = null;
 								
 							})
 						);
 					}
-					// failCB runs right after the collections are started, before any of them
-					// finish, so callers get both failCB and later successCB calls.
-					if (failCB != null)
+					// failCB runs only when this purchase's transaction is not in the list.
+					if (failCB != null && !responce["transactionIdList"].Childs.Any(x => x.Value == currentTransactionId))
 						failCB ();
 				} else {
 					if (failCB != null)

@@ -179,7 +179,7 @@ public class H365Paykit : PayKit
                 for (int i = 0; i < responce["transactionIdList"].Count; i++)
                 {
                     // One coroutine starts per uncollected transaction and they run in parallel;
-                    // successCB may therefore run once per transaction, each time with the whole
+                    // successCB runs once, when the first of them is collected, with the whole
                     // list response.
                     StartCoroutine(
                         CollectTransaction(responce["transactionIdList"][i].Value, () =>
@@ -189,15 +189,15 @@ public class H365Paykit : PayKit
                             if (successCB != null)
                             {
                                 successCB(responce);
+                                successCB = null;
                             }
                         }
                         )
                     );
                 }
 
-                // failCB runs right after the collections are started, even when they later
-                // succeed, so callers receive both failCB and successCB on this path.
-                if (failCB != null)
+                // failCB runs only when this purchase's transaction is not in the list.
+                if (failCB != null && !responce["transactionIdList"].Childs.Any(x => x.Value == currentTransactionId))
                 {
                     failCB();
                 }

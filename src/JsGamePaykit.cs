@@ -148,7 +148,7 @@ public class JsGamePaykit : PayKit
             if (responce["transactionIdList"] != null && responce["transactionIdList"].Count > 0)
             {
                 // Each uncollected id starts its own collection coroutine; they run at the same
-                // time, and successCB may fire once per id.
+                // time, and successCB fires once, when the first of them is collected.
                 for (int i = 0; i < responce["transactionIdList"].Count; i++)
                 {
                     StartCoroutine(CollectTransaction(responce["transactionIdList"][i].Value, delegate
@@ -157,12 +157,12 @@ public class JsGamePaykit : PayKit
                         if (successCB != null)
                         {
                             successCB(responce);
+                            successCB = null;
                         }
                     }));
                 }
-                // failCB runs right after the coroutines start, before any collection finishes, so
-                // callers can receive both fail and success for the same purchase.
-                if (failCB != null)
+                // failCB runs only when this purchase's transaction is not among them.
+                if (failCB != null && !responce["transactionIdList"].Childs.Any(x => x.Value == currentTransactionId))
                 {
                     failCB();
                 }

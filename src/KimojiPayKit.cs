@@ -168,7 +168,7 @@ public class KimojiPayKit : PayKit
 						MainGameController.RunningGame.playerInfo.OnUpdateInfo();
 					}));
 				}
-				if (failCB != null)
+				if (failCB != null && !responce["transactionIdList"].Childs.Any(x => x.Value == currentTransactionId))
 				{
 					failCB();
 				}

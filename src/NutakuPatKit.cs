@@ -178,9 +178,9 @@ public class NutakuPatKit : PayKit
                 for (int i = 0; i < responce["transactionIdList"].Count; i++) {
                     StartCoroutine(CollectTransaction(responce["transactionIdList"][i].Value, () => MainGameController.RunningGame.playerInfo.OnUpdateInfo(), true));
                 }
-                // failCB runs in every branch, including when collections were started. Success is
+                // failCB runs unless this purchase's transaction is among them; its success is
                 // reported only through successCB from CollectTransaction.
-                if (failCB != null) failCB();
+                if (failCB != null && !responce["transactionIdList"].Childs.Any(x => x.Value == currentTransactionId)) failCB();
             }
             else
             {

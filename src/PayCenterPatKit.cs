@@ -274,7 +274,8 @@ public class PayCenterPatKit : PayKit {
 
     /// <summary>
     /// Collects every uncollected record the server lists, not only the one just paid. failCB runs
-    /// in every branch: after the collections are started, on an empty list and on error.
+    /// on an empty list, on error, and after the collections start when the one just paid is not
+    /// among them.
     /// </summary>
     private void DoClaimTransaction(SimpleJSON.JSONNode trascationResponse)
     {
@@ -295,7 +296,7 @@ public class PayCenterPatKit : PayKit {
                     }, true));
 
                 }
-                if (failCB!=null)
+                if (failCB!=null && !responce["transactionIdList"].Childs.Any(x => x.Value == currentTransactionId))
                     this.failCB();
             }
             else

@@ -181,8 +181,8 @@ public class TORVATRAPaykit : PayKit
 		{
 			Utility.hideHalfLoadingIndicator();
 			DisableBlock();
-			// Each uncollected transaction is collected in its own coroutine. failCB runs right
-			// after they start, without waiting for them.
+			// Each uncollected transaction is collected in its own coroutine. failCB runs only when
+			// this purchase's transaction is not among them; a paid one reports success there.
 			if (responce["transactionIdList"] != null && responce["transactionIdList"].Count > 0 )
 			{
 				for (int i = 0; i < responce["transactionIdList"].Count; i++)
@@ -194,7 +194,7 @@ public class TORVATRAPaykit : PayKit
 						}));
 				}
 
-				if (failCB != null)
+				if (failCB != null && !responce["transactionIdList"].Childs.Any(x => x.Value == currentTransactionId))
 				{
 					failCB();
 				}
