@@ -375,10 +375,9 @@ public class BC8XPaykit : PayKit
             return;
         }
 
-        // Collects the saved transaction; the keys are removed right away, since
-        // CollectTransaction already holds the id.
-        StartCoroutine(CollectTransaction(PlayerPrefs.GetString("transaction_id"), restoreFinish));
-        RemovePlayPreTransactionKey();
+        // Collects the saved transaction; the keys are removed once it is collected, so a failed
+        // collection can be restored later.
+        StartCoroutine(CollectTransaction(PlayerPrefs.GetString("transaction_id"), (Action)RemovePlayPreTransactionKey + restoreFinish));
     }
 
     void RemovePlayPreTransactionKey()
@@ -444,7 +443,7 @@ public class BC8XPaykit : PayKit
 
         // Runs the collect coroutine as an observable and calls the success callback when it
         // completes; a throw there is logged, not passed on.
-        CollectTransaction(transactionId)
+        CollectTransaction(transactionId, RemovePlayPreTransactionKey)
             .ToObservable()
             .DoOnCompleted(() =>
             {
@@ -462,7 +461,6 @@ public class BC8XPaykit : PayKit
             })
             .Subscribe();
 
-        RemovePlayPreTransactionKey();
         DisableBlock();
         Utility.hideHalfLoadingIndicator();
     }

@@ -442,11 +442,10 @@ using UniRx;
          {
              // restoreCallBack is not called on this path; only restoreFinish, through
              // CollectTransaction.
+             // The keys are deleted once the transaction is collected, so a failed collection can
+             // be restored later.
              MainThreadExecutor.instance.StartCoroutine(
-                 CollectTransaction(PlayerPrefs.GetString("transaction_id"),restoreFinish));
-             // The id was already read as the coroutine's argument, so deleting the keys here does
-             // not change what gets collected, even if that collection later fails.
-             RemovePlayPreTransactionKey();
+                 CollectTransaction(PlayerPrefs.GetString("transaction_id"),(System.Action)RemovePlayPreTransactionKey + restoreFinish));
          }
      }
 
@@ -514,7 +513,7 @@ using UniRx;
 
          UserActivityStream.Instance.PurchaseFinish(MainGameController.RunningGame.playerInfo.progressionLevel, paidedItem.name, paidedItem.productId, paidedItem.price, "completed", rewards);
 
-         CollectTransaction(COID).ToObservable ().DoOnCompleted (() => {
+         CollectTransaction(COID, RemovePlayPreTransactionKey).ToObservable ().DoOnCompleted (() => {
              // An exception from successCB is logged so it does not reach the subscription.
              try{
                  if(successCB != null) {
@@ -528,8 +527,8 @@ using UniRx;
              }
             
          }).Subscribe();
-         // Keys and blocker are cleared at once, before the collection above completes.
-         RemovePlayPreTransactionKey();
+         // The blocker is cleared at once, before the collection above completes; the keys once it
+         // succeeds.
          DisableBlock();
          Utility.hideHalfLoadingIndicator();
      }

@@ -397,13 +397,10 @@ public class H365ENPaykit:PayKit
 			restoreCallBack();
 		};
 
-		// The stored keys are cleared right after the collection starts, without waiting for its
-		// result.
+		// The stored keys are cleared once the collection succeeds.
 		if(restoreItem!=null){
-			// Send restore
-			MainThreadExecutor.instance.StartCoroutine(CollectTransaction(PlayerPrefs.GetString("transaction_id"),restoreFinish));
-			// Remove stored
-			RemovePlayPreTransactionKey();
+			// Send restore; remove stored when collected
+			MainThreadExecutor.instance.StartCoroutine(CollectTransaction(PlayerPrefs.GetString("transaction_id"),(Action)RemovePlayPreTransactionKey + restoreFinish));
 		}
 		else{
 			popUpCallBack();
@@ -468,7 +465,7 @@ public class H365ENPaykit:PayKit
 		// The coroutine is run through an observable, so successCB runs after collection
 		// completes, while the cleanup below runs immediately. Errors from successCB are logged so
 		// they cannot break the stream.
-		CollectTransaction (transactionId).ToObservable ().DoOnCompleted (() => {
+		CollectTransaction (transactionId, RemovePlayPreTransactionKey).ToObservable ().DoOnCompleted (() => {
 			try {
 				if (successCB!=null)
 					successCB (jsonResult);	
@@ -477,7 +474,6 @@ public class H365ENPaykit:PayKit
 			}
 		}).Subscribe ();
 
-		RemovePlayPreTransactionKey ();
 		DisableBlock ();
 		Utility.hideHalfLoadingIndicator ();
 	}

@@ -455,10 +455,9 @@ public class H365Paykit : PayKit
 
         // Runs on MainThreadExecutor rather than this component, so the collection continues even
         // if this object goes away.
-        MainThreadExecutor.instance.StartCoroutine(CollectTransaction(PlayerPrefs.GetString("transaction_id"), restoreFinish));
-        // Keys are cleared as soon as the collection starts, not when it succeeds, so a failed
-        // collection is not retried on the next launch.
-        RemovePlayPreTransactionKey();
+        // Keys are cleared when the collection succeeds, so a failed collection is retried on the
+        // next launch.
+        MainThreadExecutor.instance.StartCoroutine(CollectTransaction(PlayerPrefs.GetString("transaction_id"), (Action)RemovePlayPreTransactionKey + restoreFinish));
     }
 
     private void RemovePlayPreTransactionKey()
@@ -531,7 +530,7 @@ public class H365Paykit : PayKit
 
         // ToObservable drives the coroutine through UniRx; successCB runs only after the
         // collection completes, and its exceptions are logged so they do not break the stream.
-        CollectTransaction(COID).ToObservable().DoOnCompleted(() =>
+        CollectTransaction(COID, RemovePlayPreTransactionKey).ToObservable().DoOnCompleted(() =>
         {
             try
             {
@@ -544,9 +543,8 @@ public class H365Paykit : PayKit
             }
         }).Subscribe();
 
-        // These run immediately, before the collection above finishes.
-        RemovePlayPreTransactionKey();
-
+        // These run immediately, before the collection above finishes; the keys are cleared when
+        // it succeeds.
         DisableBlock();
         Utility.hideHalfLoadingIndicator();
     }

@@ -306,10 +306,9 @@ public class JsGamePaykit : PayKit
         }
         else
         {
-            MainThreadExecutor.instance.StartCoroutine(CollectTransaction(PlayerPrefs.GetString("transaction_id"), restoreFinish));
-            // The keys are removed as soon as the coroutine starts, before the server replies; the
-            // id was already read in the line above.
-            RemovePlayPreTransactionKey();
+            // The keys are removed once the transaction is collected, so a failed collection can be
+            // restored later.
+            MainThreadExecutor.instance.StartCoroutine(CollectTransaction(PlayerPrefs.GetString("transaction_id"), (Action)RemovePlayPreTransactionKey + restoreFinish));
         }
     }
 
@@ -371,7 +370,7 @@ public class JsGamePaykit : PayKit
         UserActivityStream.Instance.PurchaseFinish(MainGameController.RunningGame.playerInfo.progressionLevel, paidedItem.name, paidedItem.productId, paidedItem.price, "completed", list);
         // The coroutine runs through UniRx, so successCB fires after collection completes; an
         // exception from it is logged and does not break the stream.
-        CollectTransaction(text).ToObservable().DoOnCompleted(delegate
+        CollectTransaction(text, RemovePlayPreTransactionKey).ToObservable().DoOnCompleted(delegate
         {
             try
             {
@@ -385,8 +384,8 @@ public class JsGamePaykit : PayKit
                 Debug.LogError(ex);
             }
         }).Subscribe();
-        // These run at once, before the collection that was just started has finished.
-        RemovePlayPreTransactionKey();
+        // These run at once, before the collection that was just started has finished; the keys
+        // are removed when it succeeds.
         DisableBlock();
         Utility.hideHalfLoadingIndicator();
     }

@@ -315,8 +315,7 @@ public class KimojiPayKit : PayKit
 		}
 		else
 		{
-			StartCoroutine(CollectTransaction(PlayerPrefs.GetString("transaction_id"), restoreFinish));
-			RemovePlayPreTransactionKey();
+			StartCoroutine(CollectTransaction(PlayerPrefs.GetString("transaction_id"), (Action)RemovePlayPreTransactionKey + restoreFinish));
 		}
 	}
 
@@ -372,7 +371,7 @@ public class KimojiPayKit : PayKit
 			list = ServerSettingManager.Instance.dict_MallSubscribeSetting[paidedItem.id].bonusReward;
 		}
 		UserActivityStream.Instance.PurchaseFinish(MainGameController.RunningGame.playerInfo.progressionLevel, paidedItem.name, paidedItem.productId, paidedItem.price, "completed", list);
-		Observable.DoOnCompleted(Observable.ToObservable(CollectTransaction(item)), delegate
+		Observable.DoOnCompleted(Observable.ToObservable(CollectTransaction(item, RemovePlayPreTransactionKey)), delegate
 		{
 			try
 			{
@@ -386,7 +385,6 @@ public class KimojiPayKit : PayKit
 				Debug.LogError(exception);
 			}
 		}).Subscribe();
-		RemovePlayPreTransactionKey();
 		DisableBlock();
 		Utility.hideHalfLoadingIndicator();
 	}

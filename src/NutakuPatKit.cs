@@ -422,10 +422,8 @@ public class NutakuPatKit : PayKit
 
         if (restoreItem != null)
         {
-            // GetString is evaluated before the coroutine starts, so deleting the keys on the next
-            // line does not affect this collect.
-            StartCoroutine(CollectTransaction(PlayerPrefs.GetString("transaction_id"), restoreFinish, true));
-           RemovePlayPreTransactionKey();
+            // The keys are deleted once this collect succeeds, so a failed one can be restored later.
+            StartCoroutine(CollectTransaction(PlayerPrefs.GetString("transaction_id"), (Action)RemovePlayPreTransactionKey + restoreFinish, true));
         }
         else
         {
@@ -503,7 +501,7 @@ public class NutakuPatKit : PayKit
         // CollectTransaction may already have used and cleared successCB when the id matches, so
         // it is not called twice. Exceptions from the callback are logged so the subscription is
         // not broken.
-        CollectTransaction(transactionId).ToObservable().DoOnCompleted(() =>
+        CollectTransaction(transactionId, RemovePlayPreTransactionKey).ToObservable().DoOnCompleted(() =>
         {
             try
             {
@@ -517,8 +515,8 @@ public class NutakuPatKit : PayKit
             }
         }).Subscribe();
 
-        // The keys and the blocker are cleared at once, without waiting for the collect to finish.
-        RemovePlayPreTransactionKey();
+        // The blocker is cleared at once, without waiting for the collect to finish; the keys once
+        // it succeeds.
         DisableBlock();
 
         Utility.hideHalfLoadingIndicator();

@@ -342,10 +342,9 @@ public class PayCenterPatKit : PayKit {
 			return;
 		}
 
-		// The id is read before the keys are deleted on the next line, so the coroutine already
-		// holds it.
-		StartCoroutine( CollectTransaction(PlayerPrefs.GetString("transaction_id"), restoreFinish, true) );
-        RemovePlayPreTransactionKey();
+		// The keys are deleted once the transaction is collected, so a failed collection can be
+		// restored later.
+		StartCoroutine( CollectTransaction(PlayerPrefs.GetString("transaction_id"), (System.Action)RemovePlayPreTransactionKey + restoreFinish, true) );
 	}
 
 	/// <summary>
@@ -426,7 +425,7 @@ public class PayCenterPatKit : PayKit {
         // successCB runs after the collection coroutine completes. If CollectTransaction already
         // fired and cleared it, the null check skips it. An exception thrown inside it is logged
         // instead of propagating.
-        CollectTransaction(transactionId).ToObservable()
+        CollectTransaction(transactionId, RemovePlayPreTransactionKey).ToObservable()
             .DoOnCompleted(() => {
                 try
                 {
@@ -439,8 +438,8 @@ public class PayCenterPatKit : PayKit {
                 }
             }).Subscribe();
 
-		// These run at once, not after the collection finishes.
-		RemovePlayPreTransactionKey();
+		// These run at once, not after the collection finishes; the keys are deleted when it
+		// succeeds.
         DisableBlock();
         Utility.hideHalfLoadingIndicator();
     }

@@ -441,10 +441,8 @@ public class TORVATRAPaykit : PayKit
 			return;
 		}
 
-		// The id is read before the keys are deleted, so this collect still uses it. The keys are
-		// gone whether or not the collect succeeds.
-		StartCoroutine(CollectTransaction(PlayerPrefs.GetString("transaction_id"), restoreFinish, true));
-		RemovePlayPreTransactionKey();
+		// The keys are deleted once this collect succeeds, so a failed one can be restored later.
+		StartCoroutine(CollectTransaction(PlayerPrefs.GetString("transaction_id"), (Action)RemovePlayPreTransactionKey + restoreFinish, true));
 	}
 
 	private void RemovePlayPreTransactionKey()
@@ -510,7 +508,7 @@ public class TORVATRAPaykit : PayKit
 		UserActivityStream.Instance.PurchaseFinish(MainGameController.RunningGame.playerInfo.progressionLevel, paidedItem.name, paidedItem.productId, paidedItem.price, "completed", rewards);
 
 		// Call api: collect transaction
-		CollectTransaction(transactionId).ToObservable()
+		CollectTransaction(transactionId, RemovePlayPreTransactionKey).ToObservable()
 			.DoOnCompleted(() =>
 			{
 				try
@@ -527,9 +525,8 @@ public class TORVATRAPaykit : PayKit
 			})
 			.Subscribe();
 
-		// The keys are cleared and the blocker is released without waiting for the collect to
-		// finish.
-		RemovePlayPreTransactionKey();
+		// The blocker is released without waiting for the collect to finish; the keys are cleared
+		// when it succeeds.
 		DisableBlock();
 		Utility.hideHalfLoadingIndicator();
 	}
