@@ -44,8 +44,9 @@ public class H365KitTests : KitTest
 		PayKit kit = Kit(name);
 		if (paid) H365UnitySDK.PaymentPageOpened += id => Portal.SetPaid(id);
 		Buy(kit, CashGem());
-		TestHost.RunUntil(() => fails > 0 && !navBar.IsBlocked && (!paid || successes.Count == 1));
+		TestHost.RunUntil(() => (paid ? successes.Count == 1 : fails > 0) && !navBar.IsBlocked);
 
+		Assert.Equal(paid ? 0 : 1, fails);
 		string tx = PlayerPrefs.GetString("transaction_id");
 		Assert.Equal((1, 1), (PlayerPrefs.GetInt("product_type"), PlayerPrefs.GetInt("product_setting_id")));
 		PortalPayment payment = Portal.Payments.Single();
@@ -54,6 +55,24 @@ public class H365KitTests : KitTest
 		Assert.Equal(paid ? TransactionState.Collected : TransactionState.Created, Tx(tx).State);
 		Assert.Equal(paid, Popups(MessagePopup.Kind.RewardList).Any());
 		if (paid) Assert.Equal(tx, successes.Single()["transactionIdList"][0].Value);
+	}
+
+	[Fact]
+	public void PaidCashPurchase_UncollectedListFails_FailsAndReleasesBlocker()
+	{
+		Login();
+		PayKit kit = Kit("H365");
+		H365UnitySDK.PaymentPageOpened += id => Portal.SetPaid(id);
+		GameServer.Instance.FailUncollected = true;
+		Buy(kit, CashGem());
+		TestHost.RunUntil(() => fails == 1 && !navBar.IsBlocked);
+	}
+
+	[Fact]
+	public void CollectTransaction_RetryAnswer_AsksAgainAndCollects()
+	{
+		GameServer.Instance.RetryCollects = 1;
+		AssertCollectTransaction(Kit("H365"), true);
 	}
 
 	[Theory]

@@ -66,15 +66,16 @@ public abstract class KitTest : HostTest
 		PlayerPrefs.SetInt("product_setting_id", 1);
 	}
 
-	/// <summary>Restore with the saved keys of paid tx: the item rebuilt, the keys cleared, tx collected with its rewards shown.</summary>
+	/// <summary>Restore with the saved keys of paid tx: the item rebuilt, tx collected with its rewards shown, then the keys cleared.</summary>
 	protected static void AssertRestoreCollects(PayKit kit, string tx, Type itemType)
 	{
 		bool called = false, finished = false;
 		kit.Restore(() => called = true, () => finished = true);
 
 		Assert.IsType(itemType, kit.restoreItem);
-		Assert.False(PlayerPrefs.HasKey("transaction_id"));
+		Assert.True(PlayerPrefs.HasKey("transaction_id"));
 		TestHost.RunUntil(() => finished);
+		Assert.False(PlayerPrefs.HasKey("transaction_id"));
 		Assert.False(called);
 		Assert.Equal(TransactionState.Collected, Tx(tx).State);
 		Assert.Single(Popups(MessagePopup.Kind.RewardList));

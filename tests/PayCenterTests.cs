@@ -81,10 +81,11 @@ public class PayCenterTests : KitTest
 
 		if (paid) GameServer.Instance.SetPaid(tx);   // as the 8X gateway reports a payment
 		EngineHost.Focus(true);
-		TestHost.RunUntil(() => fails == 1 && Tx(older).State == TransactionState.Collected && !navBar.IsBlocked);
+		TestHost.RunUntil(() => fails == (paid ? 0 : 1) && Tx(older).State == TransactionState.Collected && !navBar.IsBlocked);
 		TestHost.RunUntil(() => Popups(MessagePopup.Kind.RewardList).Count == (paid ? 2 : 1));
 		EngineHost.RunFrames(5);
 
+		Assert.Equal(paid ? 0 : 1, fails);
 		Assert.Equal(paid ? TransactionState.Collected : TransactionState.Created, Tx(tx).State);
 		Assert.Equal(paid ? new[] { tx } : new string[0], successes.Select(s => s["transaction_id"].Value).ToArray());
 	}
@@ -157,7 +158,8 @@ public class PayCenterTests : KitTest
 		SignIn(1000);
 		PayKit kit = Kit("PayCenter");
 		Buy(kit, CashGem(0));
-		TestHost.RunUntil(() => successes.Count == 1 && fails == 1);
+		TestHost.RunUntil(() => successes.Count == 1 && !navBar.IsBlocked);
+		Assert.Equal(0, fails);
 		string tx = TestHost.CreateTransaction(APIPath.PurchaseGem, 1);
 		bool started = false;
 		PayCenterHelper.SetStartPaymentCallback(() => started = true);
@@ -165,12 +167,37 @@ public class PayCenterTests : KitTest
 		PayCenterHelper.Pay("ecchi-token", tx);
 		Assert.True(started);
 		Assert.Equal(new[] { "ecchi-token", tx }, UnityPlayerActivity.InvokedSDK.Single());
-		TestHost.RunUntil(() => fails == 2);      // the native payment answers unpaid
+		TestHost.RunUntil(() => fails == 1);      // the native payment answers unpaid
 
 		GameServer.Instance.SetPaid(tx);
 		AndroidDevice.UnitySendMessage(kit.gameObject.name, "getSdkMessage", "{\"RCODE\":\"0000\",\"COID\":\"" + tx + "\"}");
 		TestHost.RunUntil(() => Tx(tx).State == TransactionState.Collected && Popups(MessagePopup.Kind.RewardList).Count == 2);
 		Assert.Single(successes);      // the purchase's success callback was used by its own claim
+	}
+
+	[Theory]
+	[InlineData("BC8X")]
+	[InlineData("PayCenter")]
+	public void CashPurchase_UncollectedListFails_FailsAndReleasesBlocker(string name)
+	{
+		SignIn(1000);
+		GameServer.Instance.FailUncollected = true;
+		Buy(Kit(name), CashGem(0));
+		if (name == "BC8X")
+		{
+			TestHost.RunUntil(() => GatewayPopup() != null);
+			GatewayPopup().OnWeChatH5Clicked();
+			TestHost.RunUntil(() => AndroidDevice.OpenedUrls.Count == 1);
+			EngineHost.Focus(true);
+		}
+		TestHost.RunUntil(() => fails == 1 && !navBar.IsBlocked);
+	}
+
+	[Fact]
+	public void BC8X_CollectRetryAnswer_AsksAgainAndCollects()
+	{
+		GameServer.Instance.RetryCollects = 1;
+		AssertCollectTransaction(Kit("BC8X"), true);
 	}
 
 	[Theory]

@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Device.Dalbelio;
+using GALDAVIA.Sdk.Unity;
 using Servers;
 using SimpleJSON;
 using UnityEngine;
@@ -17,6 +19,28 @@ public class PayKitTests : HostTest
 	static List<MessagePopup> Popups(MessagePopup.Kind kind)
 	{
 		return Utility.OpenPopups.Where(p => p.kind == kind).ToList();
+	}
+
+	static PayGems CashGem()
+	{
+		return new PayGems { id = 1, name = "100 Gems", price = 499, isPayCash = true };
+	}
+
+	/// <summary>Signs in to the SDK the DrariVo kit pays through; every payment page it opens is paid.</summary>
+	static void SignInPaying()
+	{
+		TORVORIOUnitySDK.Reset();
+		TORVORIOUnitySDK.PaymentPageOpened += id => PortalServer.Instance.SetPaid(id);
+		bool done = false;
+		GALDAVIASDK.AuthClient.Login(r => done = r.Exception == null);
+		TestHost.RunUntil(() => done);
+	}
+
+	static void SaveKeys(string tx)
+	{
+		PlayerPrefs.SetString("transaction_id", tx);
+		PlayerPrefs.SetInt("product_type", 1);
+		PlayerPrefs.SetInt("product_setting_id", 1);
 	}
 
 	[Fact]
@@ -81,12 +105,80 @@ public class PayKitTests : HostTest
 		DrariVoPaykit.Instance.Restore(() => called = true, () => finished = true);
 		Assert.IsType(itemType, DrariVoPaykit.Instance.restoreItem);
 		Assert.True(DrariVoPaykit.Instance.restoreItem.isPayCash);
-		Assert.False(PlayerPrefs.HasKey("transaction_id"));
+		Assert.True(PlayerPrefs.HasKey("transaction_id"));
 		TestHost.RunUntil(() => finished);
 
+		Assert.False(PlayerPrefs.HasKey("transaction_id"));
 		Assert.False(called);
 		Assert.Equal(TransactionState.Collected, GameServer.Instance.Transactions[tx].State);
 		Assert.Single(Popups(MessagePopup.Kind.RewardList));
+	}
+
+	[Fact]
+	public void Restore_CollectFails_KeepsKeysForALaterRestore()
+	{
+		NavBar navBar = AddNavBar();
+		string tx = TestHost.CreateTransaction(APIPath.PurchaseGem, 1);     // not paid yet: the collect fails
+		SaveKeys(tx);
+		navBar.EnableBlocker();
+		DrariVoPaykit.Instance.Restore(() => { }, () => { });
+		TestHost.RunUntil(() => !navBar.IsBlocked);
+		Assert.True(PlayerPrefs.HasKey("transaction_id"));
+
+		GameServer.Instance.SetPaid(tx);
+		bool finished = false;
+		DrariVoPaykit.Instance.Restore(() => { }, () => finished = true);
+		TestHost.RunUntil(() => finished);
+		Assert.Equal(TransactionState.Collected, GameServer.Instance.Transactions[tx].State);
+	}
+
+	[Fact]
+	public void SdkSuccess_CollectFails_KeepsKeys()
+	{
+		int succeeded = 0;
+		PayKit.PayForIt(new PayGems { id = 2, isPayCash = false }, r => succeeded++);
+		TestHost.RunUntil(() => succeeded == 1);
+		string tx = TestHost.CreateTransaction(APIPath.PurchaseGem, 1);     // not paid: the collect fails
+		SaveKeys(tx);
+
+		AndroidDevice.UnitySendMessage("PayKit", "getSdkMessage", "{\"RCODE\":\"0000\",\"COID\":\"" + tx + "\"}");
+		TestHost.RunUntil(() => succeeded == 2);
+		Assert.True(PlayerPrefs.HasKey("transaction_id"));
+	}
+
+	[Fact]
+	public void PayForIt_PaidCashWithAnOlderUncollected_SucceedsOnceWithoutFail()
+	{
+		SignInPaying();
+		TestHost.CreatePaidTransaction(APIPath.PurchaseGem, 2);
+		int succeeded = 0, failed = 0;
+		PayKit.PayForIt(CashGem(), r => succeeded++, () => failed++);
+		TestHost.RunUntil(() => succeeded > 0 && GameServer.Instance.Transactions.Values.All(t => t.State == TransactionState.Collected));
+		EngineHost.RunFrames(5);
+
+		Assert.Equal((1, 0), (succeeded, failed));
+	}
+
+	[Fact]
+	public void PayForIt_PaidCashButUncollectedListFails_FailsAndReleasesBlocker()
+	{
+		NavBar navBar = AddNavBar();
+		SignInPaying();
+		GameServer.Instance.FailUncollected = true;
+		bool failed = false;
+		PayKit.PayForIt(CashGem(), r => { }, () => failed = true);
+		TestHost.RunUntil(() => failed && !navBar.IsBlocked);
+	}
+
+	[Fact]
+	public void CollectTransaction_RetryAnswer_AsksAgainAndCollects()
+	{
+		GameServer.Instance.RetryCollects = 1;
+		string tx = TestHost.CreatePaidTransaction(APIPath.PurchaseGem, 2);
+		bool finished = false;
+		DrariVoPaykit.Instance.StartCoroutine(DrariVoPaykit.Instance.CollectTransaction(tx, () => finished = true));
+		TestHost.RunUntil(() => finished);
+		Assert.Equal(TransactionState.Collected, GameServer.Instance.Transactions[tx].State);
 	}
 
 	[Fact]

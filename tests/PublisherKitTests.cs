@@ -51,8 +51,9 @@ public class PublisherKitTests : KitTest
 
 		if (paid) JsGameUnitySDK.Instance.PayPending();
 		EngineHost.Focus(true);
-		TestHost.RunUntil(() => fails > 0 && !navBar.IsBlocked && (!paid || Tx(tx).State == TransactionState.Collected));
+		TestHost.RunUntil(() => (paid ? Tx(tx).State == TransactionState.Collected : fails > 0) && !navBar.IsBlocked);
 		TestHost.RunUntil(() => successes.Count == (paid ? 1 : 0));
+		Assert.Equal(paid ? 0 : 1, fails);
 		Assert.Equal(paid ? TransactionState.Collected : TransactionState.Created, Tx(tx).State);
 		Assert.Equal(paid, Popups(MessagePopup.Kind.RewardList).Any());
 	}
@@ -88,7 +89,8 @@ public class PublisherKitTests : KitTest
 
 		if (paid) KimojiSdk.instance.PayPending();
 		EngineHost.Focus(true);
-		TestHost.RunUntil(() => fails > 0 && !navBar.IsBlocked && (!paid || successes.Count == 1));
+		TestHost.RunUntil(() => (paid ? successes.Count == 1 : fails > 0) && !navBar.IsBlocked);
+		Assert.Equal(paid ? 0 : 1, fails);
 		Assert.Equal(paid ? TransactionState.Collected : TransactionState.Created, Tx(tx).State);
 		if (paid) Assert.Equal(tx, successes.Single()["transaction_id"].Value);
 	}
@@ -103,6 +105,50 @@ public class PublisherKitTests : KitTest
 		Assert.Equal(1, fails);
 		Assert.False(navBar.IsBlocked);
 		Assert.Empty(successes);
+	}
+
+	[Fact]
+	public void Kimoji_SdkThrows_EndsInFail()
+	{
+		KimojiSdk.instance = null;      // the SDK is not set up: starting the purchase throws
+		Buy(Kit("Kimoji"), CashGem());
+		TestHost.RunUntil(() => fails == 1 && !navBar.IsBlocked);
+	}
+
+	[Fact]
+	public void Kimoji_CollectRetryAnswer_AsksAgainAndCollects()
+	{
+		GameServer.Instance.RetryCollects = 1;
+		AssertCollectTransaction(Kit("Kimoji"), true);
+	}
+
+	[Fact]
+	public void JsGame_RestoreCollectFails_KeepsKeysForALaterRestore()
+	{
+		PayKit kit = Kit("JsGame");
+		string tx = TestHost.CreateTransaction(APIPath.PurchasePeriodPackage, 1);     // not paid yet: the collect fails
+		SaveKeys(tx, 6);
+		navBar.EnableBlocker();
+		kit.Restore(() => { }, () => { });
+		TestHost.RunUntil(() => !navBar.IsBlocked);
+		Assert.True(PlayerPrefs.HasKey("transaction_id"));
+
+		GameServer.Instance.SetPaid(tx);
+		AssertRestoreCollects(kit, tx, typeof(PayPeriodPack));
+	}
+
+	[Fact]
+	public void JsGame_SdkSuccessCollectFails_KeepsKeys()
+	{
+		PayKit kit = Kit("JsGame");
+		Buy(kit, new PayGems { id = 2, name = "220 Gems", isPayCash = false });
+		TestHost.RunUntil(() => successes.Count == 1);
+		string tx = TestHost.CreateTransaction(APIPath.PurchaseGem, 1);     // not paid: the collect fails
+		SaveKeys(tx, 1);
+
+		AndroidDevice.UnitySendMessage(kit.gameObject.name, "getSdkMessage", "{\"RCODE\":\"0000\",\"COID\":\"" + tx + "\"}");
+		TestHost.RunUntil(() => successes.Count == 2);
+		Assert.True(PlayerPrefs.HasKey("transaction_id"));
 	}
 
 	[Theory]
@@ -126,7 +172,8 @@ public class PublisherKitTests : KitTest
 		if (kind == WebViewEventKind.Succeeded) SdkPlugin.PayPending();
 		else SdkPlugin.ClosePending(kind);
 		bool paid = kind == WebViewEventKind.Succeeded;
-		TestHost.RunUntil(() => fails > 0 && !navBar.IsBlocked && (!paid || successes.Count == 1));
+		TestHost.RunUntil(() => (paid ? successes.Count == 1 : fails > 0) && !navBar.IsBlocked);
+		Assert.Equal(paid ? 0 : 1, fails);
 		Assert.Equal(paid ? TransactionState.Collected : TransactionState.Created, Tx(tx).State);
 		Assert.Equal(paid, Popups(MessagePopup.Kind.RewardList).Any());
 	}

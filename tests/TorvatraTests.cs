@@ -176,6 +176,22 @@ public class TorvatraTests : KitTest
 		Assert.Equal(TransactionState.Created, Assert.Single(GameServer.Instance.Transactions.Values).State);
 	}
 
+	[Theory]
+	[InlineData(false)]     // the page answers Cancelled
+	[InlineData(true)]      // paid, then the uncollected-record list fails
+	public void CashPurchase_WithoutFailCallback_ReleasesBlockerAndIndicator(bool paid)
+	{
+		Plugin();
+		if (paid)
+		{
+			NativePlugin.WebViewOpened += (kind, url) => TorvatraServer.Instance.SetPaid(PaymentIdOf(url));
+			GameServer.Instance.FailUncollected = true;
+		}
+		((IBuy)kit).Buy(CashGem(), successes.Add, null);
+		TestHost.RunUntil(() => !navBar.IsBlocked && !Utility.IsLoadingIndicatorShown);
+		Assert.Empty(successes);
+	}
+
 	[Fact]
 	public void CashPurchase_PostingError_Fails()
 	{
@@ -214,6 +230,13 @@ public class TorvatraTests : KitTest
 	[Fact]
 	public void CollectTransaction_PaidShowsRewards()
 	{
+		AssertCollectTransaction(kit, true);
+	}
+
+	[Fact]
+	public void CollectTransaction_RetryAnswer_AsksAgainAndCollects()
+	{
+		GameServer.Instance.RetryCollects = 1;
 		AssertCollectTransaction(kit, true);
 	}
 
