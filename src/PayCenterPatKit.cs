@@ -625,7 +625,7 @@ public class PayCenterPatKit : PayKit {
                          {
                              Utility.ShowAlertMessageBox("","", "", () =>
                              {
-
+                                 if (fail != null) fail();
                              },NGUIText.Alignment.Center,0);
                          }
 
