@@ -82,6 +82,8 @@ public class BC8XPaykit : PayKit
                 wait = false;
                 if(needRetry == false){
                     node = needRetry ? null : response;
+                    // Collecting the saved pending transaction ends it, so its keys are deleted.
+                    if (transactionId == PlayerPrefs.GetString("transaction_id")) RemovePlayPreTransactionKey();
                     if (restoreFinish != null)
                     {
                         restoreFinish();
@@ -377,7 +379,7 @@ public class BC8XPaykit : PayKit
 
         // Collects the saved transaction; the keys are removed once it is collected, so a failed
         // collection can be restored later.
-        StartCoroutine(CollectTransaction(PlayerPrefs.GetString("transaction_id"), (Action)RemovePlayPreTransactionKey + restoreFinish));
+        StartCoroutine(CollectTransaction(PlayerPrefs.GetString("transaction_id"), restoreFinish));
     }
 
     void RemovePlayPreTransactionKey()

@@ -99,6 +99,8 @@ using UniRx;
                     if (!needRetry)
                     {
                         node = (needRetry ? null : response);
+                        // Collecting the saved pending transaction ends it, so its keys are deleted.
+                        if (transactionId == PlayerPrefs.GetString("transaction_id")) RemovePlayPreTransactionKey();
 
                         // restoreFinish runs before any reward popup, and only for a non-retry
                         // answer.
@@ -445,7 +447,7 @@ using UniRx;
              // The keys are deleted once the transaction is collected, so a failed collection can
              // be restored later.
              MainThreadExecutor.instance.StartCoroutine(
-                 CollectTransaction(PlayerPrefs.GetString("transaction_id"),(System.Action)RemovePlayPreTransactionKey + restoreFinish));
+                 CollectTransaction(PlayerPrefs.GetString("transaction_id"),restoreFinish));
          }
      }
 

@@ -81,6 +81,8 @@ public class H365ENPaykit:PayKit
 					if (!needRetry) {
 						// needRetry is always false here, so node always gets the response.
 						node = needRetry ? null : response;
+						// Collecting the saved pending transaction ends it, so its keys are deleted.
+						if (transactionId == PlayerPrefs.GetString("transaction_id")) RemovePlayPreTransactionKey();
 						if (restoreFinish != null) {
 							restoreFinish();
 						}
@@ -400,7 +402,7 @@ public class H365ENPaykit:PayKit
 		// The stored keys are cleared once the collection succeeds.
 		if(restoreItem!=null){
 			// Send restore; remove stored when collected
-			MainThreadExecutor.instance.StartCoroutine(CollectTransaction(PlayerPrefs.GetString("transaction_id"),(Action)RemovePlayPreTransactionKey + restoreFinish));
+			MainThreadExecutor.instance.StartCoroutine(CollectTransaction(PlayerPrefs.GetString("transaction_id"),restoreFinish));
 		}
 		else{
 			popUpCallBack();

@@ -100,6 +100,8 @@ public class H365Paykit : PayKit
                     {
                         // needRetry is always false here, so node always takes the response.
                         node = needRetry ? null : response;
+                        // Collecting the saved pending transaction ends it, so its keys are deleted.
+                        if (transactionId == PlayerPrefs.GetString("transaction_id")) RemovePlayPreTransactionKey();
 
                         if (restoreFinish != null)
                             restoreFinish();
@@ -457,7 +459,7 @@ public class H365Paykit : PayKit
         // if this object goes away.
         // Keys are cleared when the collection succeeds, so a failed collection is retried on the
         // next launch.
-        MainThreadExecutor.instance.StartCoroutine(CollectTransaction(PlayerPrefs.GetString("transaction_id"), (Action)RemovePlayPreTransactionKey + restoreFinish));
+        MainThreadExecutor.instance.StartCoroutine(CollectTransaction(PlayerPrefs.GetString("transaction_id"), restoreFinish));
     }
 
     private void RemovePlayPreTransactionKey()

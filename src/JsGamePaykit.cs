@@ -79,6 +79,8 @@ public class JsGamePaykit : PayKit
                     // Inside this branch needRetry is always false, so node always takes the
                     // response here.
                     node = ((!needRetry) ? response : null);
+                    // Collecting the saved pending transaction ends it, so its keys are deleted.
+                    if (transactionId == PlayerPrefs.GetString("transaction_id")) RemovePlayPreTransactionKey();
                     if (restoreFinish != null)
                     {
                         restoreFinish();
@@ -308,7 +310,7 @@ public class JsGamePaykit : PayKit
         {
             // The keys are removed once the transaction is collected, so a failed collection can be
             // restored later.
-            MainThreadExecutor.instance.StartCoroutine(CollectTransaction(PlayerPrefs.GetString("transaction_id"), (Action)RemovePlayPreTransactionKey + restoreFinish));
+            MainThreadExecutor.instance.StartCoroutine(CollectTransaction(PlayerPrefs.GetString("transaction_id"), restoreFinish));
         }
     }
 

@@ -91,6 +91,8 @@ public class KimojiPayKit : PayKit
 				if (!needRetry)
 				{
 					node = ((!needRetry) ? response : null);
+					// Collecting the saved pending transaction ends it, so its keys are deleted.
+					if (transactionId == PlayerPrefs.GetString("transaction_id")) RemovePlayPreTransactionKey();
 					if (restoreFinish != null)
 					{
 						restoreFinish();
@@ -315,7 +317,7 @@ public class KimojiPayKit : PayKit
 		}
 		else
 		{
-			StartCoroutine(CollectTransaction(PlayerPrefs.GetString("transaction_id"), (Action)RemovePlayPreTransactionKey + restoreFinish));
+			StartCoroutine(CollectTransaction(PlayerPrefs.GetString("transaction_id"), restoreFinish));
 		}
 	}
 

@@ -95,6 +95,8 @@ public class NutakuPatKit : PayKit
                 if (!needRetry)
                 {
                     node = needRetry ? null : response;
+                    // Collecting the saved pending transaction ends it, so its keys are deleted.
+                    if (transactionId == PlayerPrefs.GetString("transaction_id")) RemovePlayPreTransactionKey();
                     if (restoreFinish != null)
                     {
                         restoreFinish();
@@ -423,7 +425,7 @@ public class NutakuPatKit : PayKit
         if (restoreItem != null)
         {
             // The keys are deleted once this collect succeeds, so a failed one can be restored later.
-            StartCoroutine(CollectTransaction(PlayerPrefs.GetString("transaction_id"), (Action)RemovePlayPreTransactionKey + restoreFinish, true));
+            StartCoroutine(CollectTransaction(PlayerPrefs.GetString("transaction_id"), restoreFinish, true));
         }
         else
         {

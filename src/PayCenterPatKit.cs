@@ -215,6 +215,8 @@ public class PayCenterPatKit : PayKit {
 				wait = false;
 				if (!needRetry) {
 					node = needRetry ? null : response;
+					// Collecting the saved pending transaction ends it, so its keys are deleted.
+					if (transactionId == PlayerPrefs.GetString("transaction_id")) RemovePlayPreTransactionKey();
 
 					if (restoreFinish != null)
 						restoreFinish();
@@ -344,7 +346,7 @@ public class PayCenterPatKit : PayKit {
 
 		// The keys are deleted once the transaction is collected, so a failed collection can be
 		// restored later.
-		StartCoroutine( CollectTransaction(PlayerPrefs.GetString("transaction_id"), (System.Action)RemovePlayPreTransactionKey + restoreFinish, true) );
+		StartCoroutine( CollectTransaction(PlayerPrefs.GetString("transaction_id"), restoreFinish, true) );
 	}
 
 	/// <summary>

@@ -96,6 +96,8 @@ public class TORVATRAPaykit : PayKit
 				if(!needRetry)
 				{
 					node = needRetry ? null : response;
+					// Collecting the saved pending transaction ends it, so its keys are deleted.
+					if (transactionId == PlayerPrefs.GetString("transaction_id")) RemovePlayPreTransactionKey();
 
 					if (restoreFinish != null)
 					{
@@ -442,7 +444,7 @@ public class TORVATRAPaykit : PayKit
 		}
 
 		// The keys are deleted once this collect succeeds, so a failed one can be restored later.
-		StartCoroutine(CollectTransaction(PlayerPrefs.GetString("transaction_id"), (Action)RemovePlayPreTransactionKey + restoreFinish, true));
+		StartCoroutine(CollectTransaction(PlayerPrefs.GetString("transaction_id"), restoreFinish, true));
 	}
 
 	private void RemovePlayPreTransactionKey()

@@ -47,10 +47,11 @@ public class H365KitTests : KitTest
 		TestHost.RunUntil(() => (paid ? successes.Count == 1 : fails > 0) && !navBar.IsBlocked);
 
 		Assert.Equal(paid ? 0 : 1, fails);
-		string tx = PlayerPrefs.GetString("transaction_id");
-		Assert.Equal((1, 1), (PlayerPrefs.GetInt("product_type"), PlayerPrefs.GetInt("product_setting_id")));
 		PortalPayment payment = Portal.Payments.Single();
-		Assert.Equal((tx, TestHost.GameDomain + "api/iap_dalbelio/dalbelio_purchase", "100 Gems"), (payment.OrderId, payment.CallbackUrl, payment.ItemName));
+		string tx = payment.OrderId;
+		// The keys stay until the transaction is collected.
+		Assert.Equal(paid ? ("", 0) : (tx, 1), (PlayerPrefs.GetString("transaction_id"), PlayerPrefs.GetInt("product_setting_id")));
+		Assert.Equal((TestHost.GameDomain + "api/iap_dalbelio/dalbelio_purchase", "100 Gems"), (payment.CallbackUrl, payment.ItemName));
 		Assert.Equal(amount, payment.Amount, 4);
 		Assert.Equal(paid ? TransactionState.Collected : TransactionState.Created, Tx(tx).State);
 		Assert.Equal(paid, Popups(MessagePopup.Kind.RewardList).Any());

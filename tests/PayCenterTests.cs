@@ -146,7 +146,7 @@ public class PayCenterTests : KitTest
 		TestHost.RunUntil(() => successes.Count == 1 && !navBar.IsBlocked);     // a free item got there with no dialog
 
 		string tx = successes[0]["transaction_id"].Value;
-		Assert.Equal(tx, PlayerPrefs.GetString("transaction_id"));
+		Assert.False(PlayerPrefs.HasKey("transaction_id"));     // collected: its keys are gone
 		Assert.Equal(("paycenter", TransactionState.Collected), (Tx(tx).PaidBy, Tx(tx).State));
 		Assert.Equal(1000 - 499, CoinServer.Instance.GetCoins(token));
 		Assert.Equal(100, Popups(MessagePopup.Kind.RewardList).Single().rewards.Single().Value);

@@ -149,11 +149,11 @@ public class TorvatraTests : KitTest
 		Buy(kit, CashGem());
 		TestHost.RunUntil(() => successes.Count == 1 && !navBar.IsBlocked);
 
-		string tx = PlayerPrefs.GetString("transaction_id");
 		TorvatraServer.PaymentRecord payment = Assert.Single(TorvatraServer.Instance.Payments.Values);
+		string tx = (string)payment.Order["paymentItems"][0]["itemId"];
+		Assert.False(PlayerPrefs.HasKey("transaction_id"));     // collected: its keys are gone
 		Assert.Equal(TestHost.GameDomain + "api/" + APIPath.TORVATRAPurchase, (string)payment.Order["callbackUrl"]);
 		var item = payment.Order["paymentItems"][0];
-		Assert.Equal(tx, (string)item["itemId"]);
 		Assert.Equal(499, (int)item["unitPrice"]);
 		Assert.Equal(AssetsDownloader.dlUrl + "common/gem_100.png", (string)item["imageUrl"]);
 		Assert.Equal(TransactionState.Collected, Tx(tx).State);
