@@ -62,9 +62,8 @@ public class BC8XPaykit : PayKit
         paras.Add("transaction_id", transactionId);
         paras.Add("purchase_type", "8X");
         bool needRetry = true;
-        // With maxRetry at 1 the loop runs at most once, so a "retry" response only adds the 2
-        // second wait before exiting.
-        int maxRetry = 1;
+        // Up to 3 requests: a "retry" response waits 2 seconds and sends the request again.
+        int maxRetry = 3;
         bool wait = true;
         WaitForSeconds delayRetry = new WaitForSeconds(2);
         JSONNode node = null;
@@ -80,9 +79,11 @@ public class BC8XPaykit : PayKit
                 // Retry only when the server sends retry equal to "1"; any other value or a
                 // missing key is final.
                 needRetry = (response["retry"] != null && response["retry"].Value.Equals("1"));
+                wait = false;
                 if(needRetry == false){
                     node = needRetry ? null : response;
-                    wait = false;
+                    // Collecting the saved pending transaction ends it, so its keys are deleted.
+                    if (transactionId == PlayerPrefs.GetString("transaction_id")) RemovePlayPreTransactionKey();
                     if (restoreFinish != null)
                     {
                         restoreFinish();
@@ -160,9 +161,8 @@ public class BC8XPaykit : PayKit
         {
             Utility.hideHalfLoadingIndicator();
             DisableBlock();
-            // The fail callback runs in both branches, so the caller is told the purchase flow
-            // ended even when collection goes ahead; rewards reach the player through
-            // CollectTransaction.
+            // The fail callback runs unless the current purchase is among the uncollected ids; a
+            // paid one reports success through CollectTransaction, which also shows the rewards.
             if (responce["transactionIdList"] != null && responce["transactionIdList"].Count > 0)
             {
                 for (int i = 0; i < responce["transactionIdList"].Count; i++)
@@ -174,7 +174,7 @@ public class BC8XPaykit : PayKit
                         MainGameController.RunningGame.playerInfo.OnUpdateInfo();
                     }));
                 }
-                if (failCB != null)
+                if (failCB != null && !responce["transactionIdList"].Childs.Any(x => x.Value == currentTransactionId))
                 {
                     failCB();
                 }
@@ -194,6 +194,7 @@ public class BC8XPaykit : PayKit
                 failCB();
             }
             Utility.hideHalfLoadingIndicator();
+            DisableBlock();
             MainGameController.RunningGame.playerInfo.OnUpdateInfo();
         },null,10,false);
     }
@@ -376,10 +377,9 @@ public class BC8XPaykit : PayKit
             return;
         }
 
-        // Collects the saved transaction; the keys are removed right away, since
-        // CollectTransaction already holds the id.
+        // Collects the saved transaction; the keys are removed once it is collected, so a failed
+        // collection can be restored later.
         StartCoroutine(CollectTransaction(PlayerPrefs.GetString("transaction_id"), restoreFinish));
-        RemovePlayPreTransactionKey();
     }
 
     void RemovePlayPreTransactionKey()
@@ -445,7 +445,7 @@ public class BC8XPaykit : PayKit
 
         // Runs the collect coroutine as an observable and calls the success callback when it
         // completes; a throw there is logged, not passed on.
-        CollectTransaction(transactionId)
+        CollectTransaction(transactionId, RemovePlayPreTransactionKey)
             .ToObservable()
             .DoOnCompleted(() =>
             {
@@ -463,7 +463,6 @@ public class BC8XPaykit : PayKit
             })
             .Subscribe();
 
-        RemovePlayPreTransactionKey();
         DisableBlock();
         Utility.hideHalfLoadingIndicator();
     }

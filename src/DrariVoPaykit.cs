@@ -78,11 +78,11 @@ using UniRx;
         
          bool wait = true;
          bool needRetry = true;
-         int maxRetry = 1;
+         int maxRetry = 3;
          var delayRetry = new WaitForSeconds(2);
          JSONNode node = null;
-         // With maxRetry at 1 the request is sent at most once: the first check sees 1 and leaves
-         // 0, so a "retry" answer only adds the 2-second wait before the loop ends.
+         // The request is sent at most 3 times: a "retry" answer waits 2 seconds and sends it
+         // again.
          while (needRetry && (maxRetry--) > 0)
          {
              wait = true;
@@ -99,6 +99,8 @@ using UniRx;
                     if (!needRetry)
                     {
                         node = (needRetry ? null : response);
+                        // Collecting the saved pending transaction ends it, so its keys are deleted.
+                        if (transactionId == PlayerPrefs.GetString("transaction_id")) RemovePlayPreTransactionKey();
 
                         // restoreFinish runs before any reward popup, and only for a non-retry
                         // answer.
@@ -137,8 +139,8 @@ using UniRx;
                     maxRetry = 0;
                 }, (modifyResponse) =>
                 {
-                    // This path only releases the wait; needRetry stays true, so the 2-second wait
-                    // follows as it does after an error.
+                    // This path only releases the wait; needRetry keeps its value, which decides
+                    // whether the 2-second wait and another request follow.
                     wait = false;
                 });
 
@@ -183,12 +185,12 @@ using UniRx;
                         {
                             StartCoroutine(CollectTransaction(responce["transactionIdList"][i].Value, () => {
                                 MainGameController.RunningGame.playerInfo.OnUpdateInfo();
-                                if(successCB != null) { successCB(responce); }
+                                if(successCB != null) { successCB(responce); successCB = null; }
                             }));
                         }
-                        // failCB runs right after the collections are started, before any of them
-                        // finishes, and successCB may then run once per collected id.
-                        if(failCB != null) { failCB(); }
+                        // failCB runs only when this purchase's transaction is not among them;
+                        // successCB runs once, when the first collection finishes.
+                        if(failCB != null && !responce["transactionIdList"].Childs.Any(x => x.Value == currentTransactionId)) { failCB(); }
                     }
                     else
                     {
@@ -200,6 +202,7 @@ using UniRx;
                 {
                     if (failCB != null) { failCB(); }
                     Utility.hideHalfLoadingIndicator();
+                    DisableBlock();
                     MainGameController.RunningGame.playerInfo.OnUpdateInfo();
                 });
 
@@ -441,11 +444,10 @@ using UniRx;
          {
              // restoreCallBack is not called on this path; only restoreFinish, through
              // CollectTransaction.
+             // The keys are deleted once the transaction is collected, so a failed collection can
+             // be restored later.
              MainThreadExecutor.instance.StartCoroutine(
                  CollectTransaction(PlayerPrefs.GetString("transaction_id"),restoreFinish));
-             // The id was already read as the coroutine's argument, so deleting the keys here does
-             // not change what gets collected, even if that collection later fails.
-             RemovePlayPreTransactionKey();
          }
      }
 
@@ -513,7 +515,7 @@ using UniRx;
 
          UserActivityStream.Instance.PurchaseFinish(MainGameController.RunningGame.playerInfo.progressionLevel, paidedItem.name, paidedItem.productId, paidedItem.price, "completed", rewards);
 
-         CollectTransaction(COID).ToObservable ().DoOnCompleted (() => {
+         CollectTransaction(COID, RemovePlayPreTransactionKey).ToObservable ().DoOnCompleted (() => {
              // An exception from successCB is logged so it does not reach the subscription.
              try{
                  if(successCB != null) {
@@ -527,8 +529,8 @@ using UniRx;
              }
             
          }).Subscribe();
-         // Keys and blocker are cleared at once, before the collection above completes.
-         RemovePlayPreTransactionKey();
+         // The blocker is cleared at once, before the collection above completes; the keys once it
+         // succeeds.
          DisableBlock();
          Utility.hideHalfLoadingIndicator();
      }

@@ -60,12 +60,12 @@ public class H365ENPaykit:PayKit
 		paras.Add("purchase_type", "dalbelio");
 		bool wait = true;
 		bool needRetry = true;
-		int maxRetry = 1;
+		int maxRetry = 3;
 		WaitForSeconds delayRetry = new WaitForSeconds(2);
 		JSONNode node = null;
-		// The post-decrement tests the old value, so with maxRetry = 1 the request is sent exactly
-		// once; a "retry" reply only adds the two-second wait before the loop ends. An API error
-		// sets maxRetry to 0, which also ends the loop.
+		// The post-decrement tests the old value, so with maxRetry = 3 the request is sent at most
+		// three times; a "retry" reply waits two seconds and sends it again. An API error sets
+		// maxRetry to 0, which ends the loop.
 		while (needRetry && (maxRetry--) > 0) 
 		{
 			wait = true;
@@ -77,10 +77,12 @@ public class H365ENPaykit:PayKit
 					// Retry only when the server sends "retry" with the string value "1"; any
 					// other value or a missing key counts as final and shows the rewards.
 					needRetry = response["retry"] != null && response["retry"].Value.Equals("1");
+					wait = false;
 					if (!needRetry) {
 						// needRetry is always false here, so node always gets the response.
 						node = needRetry ? null : response;
-						wait = false;
+						// Collecting the saved pending transaction ends it, so its keys are deleted.
+						if (transactionId == PlayerPrefs.GetString("transaction_id")) RemovePlayPreTransactionKey();
 						if (restoreFinish != null) {
 							restoreFinish();
 						}
@@ -112,7 +114,7 @@ public class H365ENPaykit:PayKit
 				(modifyResponse) =>
 				{
 					// A modified or out-of-sync reply only releases the wait; needRetry keeps its
-					// last value, which decides whether the delay runs.
+					// last value, which decides whether the delay and another request follow.
 					wait = false;
 				});
 
@@ -153,8 +155,8 @@ public class H365ENPaykit:PayKit
 				Utility.hideHalfLoadingIndicator();
 				DisableBlock ();
 
-				// Each uncollected transaction is collected in its own coroutine, so successCB can
-				// fire once per id, and each fires only after its own collection succeeds.
+				// Each uncollected transaction is collected in its own coroutine; successCB fires
+				// once, after the first of them is collected.
 				if (responce["transactionIdList"] != null && responce["transactionIdList"].Count > 0) {
 					for (int i = 0; i < responce["transactionIdList"].Count; i++) {
 						StartCoroutine (
@@ -162,13 +164,13 @@ public class H365ENPaykit:PayKit
 								MainGameController.RunningGame.playerInfo.OnUpdateInfo (); 
 								if (successCB != null)
 									successCB (responce);
+								successCB = null;
 								
 							})
 						);
 					}
-					// failCB runs right after the collections are started, before any of them
-					// finish, so callers get both failCB and later successCB calls.
-					if (failCB != null)
+					// failCB runs only when this purchase's transaction is not in the list.
+					if (failCB != null && !responce["transactionIdList"].Childs.Any(x => x.Value == currentTransactionId))
 						failCB ();
 				} else {
 					if (failCB != null)
@@ -182,6 +184,7 @@ public class H365ENPaykit:PayKit
 				if (failCB != null)
 					failCB();
 				Utility.hideHalfLoadingIndicator();
+				DisableBlock ();
 				MainGameController.RunningGame.playerInfo.OnUpdateInfo();
 			});
 	}
@@ -396,13 +399,10 @@ public class H365ENPaykit:PayKit
 			restoreCallBack();
 		};
 
-		// The stored keys are cleared right after the collection starts, without waiting for its
-		// result.
+		// The stored keys are cleared once the collection succeeds.
 		if(restoreItem!=null){
-			// Send restore
+			// Send restore; remove stored when collected
 			MainThreadExecutor.instance.StartCoroutine(CollectTransaction(PlayerPrefs.GetString("transaction_id"),restoreFinish));
-			// Remove stored
-			RemovePlayPreTransactionKey();
 		}
 		else{
 			popUpCallBack();
@@ -467,7 +467,7 @@ public class H365ENPaykit:PayKit
 		// The coroutine is run through an observable, so successCB runs after collection
 		// completes, while the cleanup below runs immediately. Errors from successCB are logged so
 		// they cannot break the stream.
-		CollectTransaction (transactionId).ToObservable ().DoOnCompleted (() => {
+		CollectTransaction (transactionId, RemovePlayPreTransactionKey).ToObservable ().DoOnCompleted (() => {
 			try {
 				if (successCB!=null)
 					successCB (jsonResult);	
@@ -476,7 +476,6 @@ public class H365ENPaykit:PayKit
 			}
 		}).Subscribe ();
 
-		RemovePlayPreTransactionKey ();
 		DisableBlock ();
 		Utility.hideHalfLoadingIndicator ();
 	}

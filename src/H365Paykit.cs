@@ -72,9 +72,8 @@ public class H365Paykit : PayKit
 
         bool wait = true;
         bool needRetry = true;
-        // Only one attempt is made: maxRetry reaches zero after the first pass, so a server
-        // "retry" answer only adds the two-second delay before the loop ends.
-        int maxRetry = 1;
+        // Up to 3 attempts: a server "retry" answer waits two seconds and sends the request again.
+        int maxRetry = 3;
 
         WaitForSeconds delayRetry = new WaitForSeconds(2f);
 
@@ -96,11 +95,13 @@ public class H365Paykit : PayKit
                     // The server asks for a retry with retry set to "1"; any other value or a
                     // missing key counts as final.
                     needRetry = response["retry"] != null && response["retry"].Value.Equals("1");
+                    wait = false;
                     if (!needRetry)
                     {
                         // needRetry is always false here, so node always takes the response.
                         node = needRetry ? null : response;
-                        wait = false;
+                        // Collecting the saved pending transaction ends it, so its keys are deleted.
+                        if (transactionId == PlayerPrefs.GetString("transaction_id")) RemovePlayPreTransactionKey();
 
                         if (restoreFinish != null)
                             restoreFinish();
@@ -180,7 +181,7 @@ public class H365Paykit : PayKit
                 for (int i = 0; i < responce["transactionIdList"].Count; i++)
                 {
                     // One coroutine starts per uncollected transaction and they run in parallel;
-                    // successCB may therefore run once per transaction, each time with the whole
+                    // successCB runs once, when the first of them is collected, with the whole
                     // list response.
                     StartCoroutine(
                         CollectTransaction(responce["transactionIdList"][i].Value, () =>
@@ -190,15 +191,15 @@ public class H365Paykit : PayKit
                             if (successCB != null)
                             {
                                 successCB(responce);
+                                successCB = null;
                             }
                         }
                         )
                     );
                 }
 
-                // failCB runs right after the collections are started, even when they later
-                // succeed, so callers receive both failCB and successCB on this path.
-                if (failCB != null)
+                // failCB runs only when this purchase's transaction is not in the list.
+                if (failCB != null && !responce["transactionIdList"].Childs.Any(x => x.Value == currentTransactionId))
                 {
                     failCB();
                 }
@@ -219,6 +220,7 @@ public class H365Paykit : PayKit
             if (failCB != null)
                 failCB();
             Utility.hideHalfLoadingIndicator();
+            DisableBlock();
             MainGameController.RunningGame.playerInfo.OnUpdateInfo();
         }
         );
@@ -455,10 +457,9 @@ public class H365Paykit : PayKit
 
         // Runs on MainThreadExecutor rather than this component, so the collection continues even
         // if this object goes away.
+        // Keys are cleared when the collection succeeds, so a failed collection is retried on the
+        // next launch.
         MainThreadExecutor.instance.StartCoroutine(CollectTransaction(PlayerPrefs.GetString("transaction_id"), restoreFinish));
-        // Keys are cleared as soon as the collection starts, not when it succeeds, so a failed
-        // collection is not retried on the next launch.
-        RemovePlayPreTransactionKey();
     }
 
     private void RemovePlayPreTransactionKey()
@@ -531,7 +532,7 @@ public class H365Paykit : PayKit
 
         // ToObservable drives the coroutine through UniRx; successCB runs only after the
         // collection completes, and its exceptions are logged so they do not break the stream.
-        CollectTransaction(COID).ToObservable().DoOnCompleted(() =>
+        CollectTransaction(COID, RemovePlayPreTransactionKey).ToObservable().DoOnCompleted(() =>
         {
             try
             {
@@ -544,9 +545,8 @@ public class H365Paykit : PayKit
             }
         }).Subscribe();
 
-        // These run immediately, before the collection above finishes.
-        RemovePlayPreTransactionKey();
-
+        // These run immediately, before the collection above finishes; the keys are cleared when
+        // it succeeds.
         DisableBlock();
         Utility.hideHalfLoadingIndicator();
     }

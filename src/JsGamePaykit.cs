@@ -57,11 +57,11 @@ public class JsGamePaykit : PayKit
         paras.Add("purchase_type", "jsgame");
         bool wait = true;
         bool needRetry = true;
-        int maxRetry = 1;
+        int maxRetry = 3;
         WaitForSeconds delayRetry = new WaitForSeconds(2f);
         SimpleJSON.JSONNode node = null;
-        // With maxRetry starting at 1 the loop body runs exactly once, so a "retry" reply from the
-        // server waits two seconds and then ends the loop without sending a second request.
+        // The request is sent at most 3 times: a "retry" reply from the server waits two seconds and
+        // sends it again.
         while (needRetry && maxRetry > 0)
         {
             maxRetry--;
@@ -73,12 +73,14 @@ public class JsGamePaykit : PayKit
                 // The server asks for a retry by setting "retry" to the string "1"; any other
                 // value, or no field at all, counts as a final answer.
                 needRetry = (response["retry"] != null && response["retry"].Value.Equals("1"));
+                wait = false;
                 if (!needRetry)
                 {
                     // Inside this branch needRetry is always false, so node always takes the
                     // response here.
                     node = ((!needRetry) ? response : null);
-                    wait = false;
+                    // Collecting the saved pending transaction ends it, so its keys are deleted.
+                    if (transactionId == PlayerPrefs.GetString("transaction_id")) RemovePlayPreTransactionKey();
                     if (restoreFinish != null)
                     {
                         restoreFinish();
@@ -148,7 +150,7 @@ public class JsGamePaykit : PayKit
             if (responce["transactionIdList"] != null && responce["transactionIdList"].Count > 0)
             {
                 // Each uncollected id starts its own collection coroutine; they run at the same
-                // time, and successCB may fire once per id.
+                // time, and successCB fires once, when the first of them is collected.
                 for (int i = 0; i < responce["transactionIdList"].Count; i++)
                 {
                     StartCoroutine(CollectTransaction(responce["transactionIdList"][i].Value, delegate
@@ -157,12 +159,12 @@ public class JsGamePaykit : PayKit
                         if (successCB != null)
                         {
                             successCB(responce);
+                            successCB = null;
                         }
                     }));
                 }
-                // failCB runs right after the coroutines start, before any collection finishes, so
-                // callers can receive both fail and success for the same purchase.
-                if (failCB != null)
+                // failCB runs only when this purchase's transaction is not among them.
+                if (failCB != null && !responce["transactionIdList"].Childs.Any(x => x.Value == currentTransactionId))
                 {
                     failCB();
                 }
@@ -182,6 +184,7 @@ public class JsGamePaykit : PayKit
                 failCB();
             }
             Utility.hideHalfLoadingIndicator();
+            DisableBlock();
             MainGameController.RunningGame.playerInfo.OnUpdateInfo();
         });
     }
@@ -305,10 +308,9 @@ public class JsGamePaykit : PayKit
         }
         else
         {
+            // The keys are removed once the transaction is collected, so a failed collection can be
+            // restored later.
             MainThreadExecutor.instance.StartCoroutine(CollectTransaction(PlayerPrefs.GetString("transaction_id"), restoreFinish));
-            // The keys are removed as soon as the coroutine starts, before the server replies; the
-            // id was already read in the line above.
-            RemovePlayPreTransactionKey();
         }
     }
 
@@ -370,7 +372,7 @@ public class JsGamePaykit : PayKit
         UserActivityStream.Instance.PurchaseFinish(MainGameController.RunningGame.playerInfo.progressionLevel, paidedItem.name, paidedItem.productId, paidedItem.price, "completed", list);
         // The coroutine runs through UniRx, so successCB fires after collection completes; an
         // exception from it is logged and does not break the stream.
-        CollectTransaction(text).ToObservable().DoOnCompleted(delegate
+        CollectTransaction(text, RemovePlayPreTransactionKey).ToObservable().DoOnCompleted(delegate
         {
             try
             {
@@ -384,8 +386,8 @@ public class JsGamePaykit : PayKit
                 Debug.LogError(ex);
             }
         }).Subscribe();
-        // These run at once, before the collection that was just started has finished.
-        RemovePlayPreTransactionKey();
+        // These run at once, before the collection that was just started has finished; the keys
+        // are removed when it succeeds.
         DisableBlock();
         Utility.hideHalfLoadingIndicator();
     }

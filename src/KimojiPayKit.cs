@@ -75,7 +75,7 @@ public class KimojiPayKit : PayKit
 		paras.Add("purchase_type", "kimoji");
 		bool wait = true;
 		bool needRetry = true;
-		int maxRetry = 1;
+		int maxRetry = 3;
 		WaitForSeconds delayRetry = new WaitForSeconds(2f);
 		JSONNode node = null;
 		while (needRetry && maxRetry > 0)
@@ -87,10 +87,12 @@ public class KimojiPayKit : PayKit
 			APIRequester.Instance.SendAPIRequestWithResponse(request, delegate(JSONNode response)
 			{
 				needRetry = (response["retry"] != null && response["retry"].Value.Equals("1"));
+				wait = false;
 				if (!needRetry)
 				{
 					node = ((!needRetry) ? response : null);
-					wait = false;
+					// Collecting the saved pending transaction ends it, so its keys are deleted.
+					if (transactionId == PlayerPrefs.GetString("transaction_id")) RemovePlayPreTransactionKey();
 					if (restoreFinish != null)
 					{
 						restoreFinish();
@@ -168,7 +170,7 @@ public class KimojiPayKit : PayKit
 						MainGameController.RunningGame.playerInfo.OnUpdateInfo();
 					}));
 				}
-				if (failCB != null)
+				if (failCB != null && !responce["transactionIdList"].Childs.Any(x => x.Value == currentTransactionId))
 				{
 					failCB();
 				}
@@ -188,6 +190,7 @@ public class KimojiPayKit : PayKit
 				failCB();
 			}
 			Utility.hideHalfLoadingIndicator();
+			DisableBlock();
 			MainGameController.RunningGame.playerInfo.OnUpdateInfo();
 		});
 	}
@@ -260,7 +263,7 @@ public class KimojiPayKit : PayKit
 				catch (Exception ex2)
 				{
 					Debug.LogFormat("exception: {0}, {1}", ex2.Message, ex2.StackTrace);
-					Utility.hideHalfLoadingIndicator();
+					action(ex2.Message);
 				}
 				CompositeDisposable disposeGroup = new CompositeDisposable();
 				ObservableExtensions.Subscribe(Observable.EveryApplicationFocus(), delegate(bool focus)
@@ -315,7 +318,6 @@ public class KimojiPayKit : PayKit
 		else
 		{
 			StartCoroutine(CollectTransaction(PlayerPrefs.GetString("transaction_id"), restoreFinish));
-			RemovePlayPreTransactionKey();
 		}
 	}
 
@@ -371,7 +373,7 @@ public class KimojiPayKit : PayKit
 			list = ServerSettingManager.Instance.dict_MallSubscribeSetting[paidedItem.id].bonusReward;
 		}
 		UserActivityStream.Instance.PurchaseFinish(MainGameController.RunningGame.playerInfo.progressionLevel, paidedItem.name, paidedItem.productId, paidedItem.price, "completed", list);
-		Observable.DoOnCompleted(Observable.ToObservable(CollectTransaction(item)), delegate
+		Observable.DoOnCompleted(Observable.ToObservable(CollectTransaction(item, RemovePlayPreTransactionKey)), delegate
 		{
 			try
 			{
@@ -385,7 +387,6 @@ public class KimojiPayKit : PayKit
 				Debug.LogError(exception);
 			}
 		}).Subscribe();
-		RemovePlayPreTransactionKey();
 		DisableBlock();
 		Utility.hideHalfLoadingIndicator();
 	}

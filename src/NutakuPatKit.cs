@@ -75,9 +75,9 @@ public class NutakuPatKit : PayKit
 
         bool wait = true;
         bool needRetry = true;
-        // A maxRetry of 1 allows a single request. A "retry" reply waits 2 seconds and then leaves
-        // the loop.
-        int maxRetry = 1;
+        // A maxRetry of 3 allows up to three requests. A "retry" reply waits 2 seconds and then sends
+        // the request again.
+        int maxRetry = 3;
         WaitForSeconds delayRetry = new WaitForSeconds(2);
 
         JSONNode node = null;
@@ -91,10 +91,12 @@ public class NutakuPatKit : PayKit
 
             APIRequester.Instance.SendAPIRequestWithResponse(req, (response) => {
                 needRetry = response["retry"] != null && response["retry"].Value.Equals("1");
+                wait = false;
                 if (!needRetry)
                 {
                     node = needRetry ? null : response;
-                    wait = false;
+                    // Collecting the saved pending transaction ends it, so its keys are deleted.
+                    if (transactionId == PlayerPrefs.GetString("transaction_id")) RemovePlayPreTransactionKey();
                     if (restoreFinish != null)
                     {
                         restoreFinish();
@@ -178,9 +180,9 @@ public class NutakuPatKit : PayKit
                 for (int i = 0; i < responce["transactionIdList"].Count; i++) {
                     StartCoroutine(CollectTransaction(responce["transactionIdList"][i].Value, () => MainGameController.RunningGame.playerInfo.OnUpdateInfo(), true));
                 }
-                // failCB runs in every branch, including when collections were started. Success is
+                // failCB runs unless this purchase's transaction is among them; its success is
                 // reported only through successCB from CollectTransaction.
-                if (failCB != null) failCB();
+                if (failCB != null && !responce["transactionIdList"].Childs.Any(x => x.Value == currentTransactionId)) failCB();
             }
             else
             {
@@ -191,6 +193,7 @@ public class NutakuPatKit : PayKit
         {
             if (failCB != null) failCB();
             Utility.hideHalfLoadingIndicator();
+            DisableBlock();
             MainGameController.RunningGame.playerInfo.OnUpdateInfo();
         });
     }
@@ -421,10 +424,8 @@ public class NutakuPatKit : PayKit
 
         if (restoreItem != null)
         {
-            // GetString is evaluated before the coroutine starts, so deleting the keys on the next
-            // line does not affect this collect.
+            // The keys are deleted once this collect succeeds, so a failed one can be restored later.
             StartCoroutine(CollectTransaction(PlayerPrefs.GetString("transaction_id"), restoreFinish, true));
-           RemovePlayPreTransactionKey();
         }
         else
         {
@@ -502,7 +503,7 @@ public class NutakuPatKit : PayKit
         // CollectTransaction may already have used and cleared successCB when the id matches, so
         // it is not called twice. Exceptions from the callback are logged so the subscription is
         // not broken.
-        CollectTransaction(transactionId).ToObservable().DoOnCompleted(() =>
+        CollectTransaction(transactionId, RemovePlayPreTransactionKey).ToObservable().DoOnCompleted(() =>
         {
             try
             {
@@ -516,8 +517,8 @@ public class NutakuPatKit : PayKit
             }
         }).Subscribe();
 
-        // The keys and the blocker are cleared at once, without waiting for the collect to finish.
-        RemovePlayPreTransactionKey();
+        // The blocker is cleared at once, without waiting for the collect to finish; the keys once
+        // it succeeds.
         DisableBlock();
 
         Utility.hideHalfLoadingIndicator();

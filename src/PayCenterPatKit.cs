@@ -196,9 +196,9 @@ public class PayCenterPatKit : PayKit {
 
 		bool wait = true;
 		bool needRetry = true;
-		// With maxRetry at 1 the loop body runs once; a "retry" answer only adds the 2-second
-		// delay before leaving.
-		int maxRetry = 1;
+		// With maxRetry at 3 the request is sent up to three times; a "retry" answer waits 2
+		// seconds and sends it again.
+		int maxRetry = 3;
 
 		WaitForSeconds delayRetry = new WaitForSeconds(2f);
 		SimpleJSON.JSONNode node = null;
@@ -212,9 +212,11 @@ public class PayCenterPatKit : PayKit {
 				// Only a "retry" field equal to "1" counts; a missing field means the answer is
 				// final.
 				needRetry = response["retry"] != null && response["retry"].Value.Equals("1");
+				wait = false;
 				if (!needRetry) {
 					node = needRetry ? null : response;
-					wait = false;
+					// Collecting the saved pending transaction ends it, so its keys are deleted.
+					if (transactionId == PlayerPrefs.GetString("transaction_id")) RemovePlayPreTransactionKey();
 
 					if (restoreFinish != null)
 						restoreFinish();
@@ -274,7 +276,8 @@ public class PayCenterPatKit : PayKit {
 
     /// <summary>
     /// Collects every uncollected record the server lists, not only the one just paid. failCB runs
-    /// in every branch: after the collections are started, on an empty list and on error.
+    /// on an empty list, on error, and after the collections start when the one just paid is not
+    /// among them.
     /// </summary>
     private void DoClaimTransaction(SimpleJSON.JSONNode trascationResponse)
     {
@@ -295,7 +298,7 @@ public class PayCenterPatKit : PayKit {
                     }, true));
 
                 }
-                if (failCB!=null)
+                if (failCB!=null && !responce["transactionIdList"].Childs.Any(x => x.Value == currentTransactionId))
                     this.failCB();
             }
             else
@@ -309,6 +312,7 @@ public class PayCenterPatKit : PayKit {
             if (failCB != null)
                 failCB();
             Utility.hideHalfLoadingIndicator();
+            DisableBlock();
             MainGameController.RunningGame.playerInfo.OnUpdateInfo();
         });
     }
@@ -340,10 +344,9 @@ public class PayCenterPatKit : PayKit {
 			return;
 		}
 
-		// The id is read before the keys are deleted on the next line, so the coroutine already
-		// holds it.
+		// The keys are deleted once the transaction is collected, so a failed collection can be
+		// restored later.
 		StartCoroutine( CollectTransaction(PlayerPrefs.GetString("transaction_id"), restoreFinish, true) );
-        RemovePlayPreTransactionKey();
 	}
 
 	/// <summary>
@@ -424,7 +427,7 @@ public class PayCenterPatKit : PayKit {
         // successCB runs after the collection coroutine completes. If CollectTransaction already
         // fired and cleared it, the null check skips it. An exception thrown inside it is logged
         // instead of propagating.
-        CollectTransaction(transactionId).ToObservable()
+        CollectTransaction(transactionId, RemovePlayPreTransactionKey).ToObservable()
             .DoOnCompleted(() => {
                 try
                 {
@@ -437,8 +440,8 @@ public class PayCenterPatKit : PayKit {
                 }
             }).Subscribe();
 
-		// These run at once, not after the collection finishes.
-		RemovePlayPreTransactionKey();
+		// These run at once, not after the collection finishes; the keys are deleted when it
+		// succeeds.
         DisableBlock();
         Utility.hideHalfLoadingIndicator();
     }
@@ -624,7 +627,7 @@ public class PayCenterPatKit : PayKit {
                          {
                              Utility.ShowAlertMessageBox("","", "", () =>
                              {
-
+                                 if (fail != null) fail();
                              },NGUIText.Alignment.Center,0);
                          }
 

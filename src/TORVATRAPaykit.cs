@@ -73,12 +73,12 @@ public class TORVATRAPaykit : PayKit
 
 		bool wait = true;
 		bool needRetry = true;
-		int maxRetry = 1;
+		int maxRetry = 3;
 		WaitForSeconds delayRetry = new WaitForSeconds(2f);
 
 		JSONNode node = null;
-		// maxRetry counts requests. Each pass spends one before sending, so a value of 1 allows a
-		// single request.
+		// maxRetry counts requests. Each pass spends one before sending, so a "retry" answer sends
+		// the request again, up to 3 times in all.
 		while (needRetry && maxRetry > 0)
 		{
 			maxRetry--;
@@ -92,10 +92,12 @@ public class TORVATRAPaykit : PayKit
 				// Only a "retry" field equal to "1" asks for another attempt. A missing field or
 				// any other value ends the loop with this response.
 				needRetry = (response["retry"]!= null) && response["retry"].Value.Equals("1");
+				wait = false;
 				if(!needRetry)
 				{
 					node = needRetry ? null : response;
-					wait = false;
+					// Collecting the saved pending transaction ends it, so its keys are deleted.
+					if (transactionId == PlayerPrefs.GetString("transaction_id")) RemovePlayPreTransactionKey();
 
 					if (restoreFinish != null)
 					{
@@ -181,8 +183,8 @@ public class TORVATRAPaykit : PayKit
 		{
 			Utility.hideHalfLoadingIndicator();
 			DisableBlock();
-			// Each uncollected transaction is collected in its own coroutine. failCB runs right
-			// after they start, without waiting for them.
+			// Each uncollected transaction is collected in its own coroutine. failCB runs only when
+			// this purchase's transaction is not among them; a paid one reports success there.
 			if (responce["transactionIdList"] != null && responce["transactionIdList"].Count > 0 )
 			{
 				for (int i = 0; i < responce["transactionIdList"].Count; i++)
@@ -194,7 +196,7 @@ public class TORVATRAPaykit : PayKit
 						}));
 				}
 
-				if (failCB != null)
+				if (failCB != null && !responce["transactionIdList"].Childs.Any(x => x.Value == currentTransactionId))
 				{
 					failCB();
 				}
@@ -210,8 +212,9 @@ public class TORVATRAPaykit : PayKit
 			}
 		}, (www, error) =>
 		{
-			failCB();
+			if (failCB != null) failCB();
 			Utility.hideHalfLoadingIndicator();
+			DisableBlock();
 			MainGameController.RunningGame.playerInfo.OnUpdateInfo();
 		});
 	}
@@ -331,7 +334,7 @@ public class TORVATRAPaykit : PayKit
 											break;
 										case WebViewEventKind.Failed:
 											Debug.Log("Error during purchase");
-											failCB();
+											if (failCB != null) failCB();
 											DisableBlock();
 											MainGameController.RunningGame.playerInfo.OnUpdateInfo();
 											Utility.hideHalfLoadingIndicator();
@@ -339,7 +342,7 @@ public class TORVATRAPaykit : PayKit
 											break;
 										case WebViewEventKind.Cancelled:
 											Debug.Log("User cancelled the purhcase");
-											failCB();
+											if (failCB != null) failCB();
 											DisableBlock();
 											MainGameController.RunningGame.playerInfo.OnUpdateInfo();
 											Utility.hideHalfLoadingIndicator();
@@ -354,7 +357,7 @@ public class TORVATRAPaykit : PayKit
 								(Exception e2) =>
 								{
 									Debug.Log("Error during purchase");
-									failCB();
+									if (failCB != null) failCB();
 									DisableBlock();
 									MainGameController.RunningGame.playerInfo.OnUpdateInfo();
 									Utility.hideHalfLoadingIndicator();
@@ -363,7 +366,7 @@ public class TORVATRAPaykit : PayKit
 						}
 						catch (Exception ex)
 						{
-							failCB();
+							if (failCB != null) failCB();
 							DisableBlock();
 							MainGameController.RunningGame.playerInfo.OnUpdateInfo();
 							Utility.hideHalfLoadingIndicator();
@@ -371,7 +374,7 @@ public class TORVATRAPaykit : PayKit
 					},
 					(Exception ex) =>
 					{
-						failCB();
+						if (failCB != null) failCB();
 						DisableBlock();
 						MainGameController.RunningGame.playerInfo.OnUpdateInfo();
 						Utility.hideHalfLoadingIndicator();
@@ -382,7 +385,7 @@ public class TORVATRAPaykit : PayKit
 				}
 				catch(Exception e)
 				{
-					failCB();
+					if (failCB != null) failCB();
 					DisableBlock();
 					MainGameController.RunningGame.playerInfo.OnUpdateInfo();
 					Utility.hideHalfLoadingIndicator();
@@ -440,10 +443,8 @@ public class TORVATRAPaykit : PayKit
 			return;
 		}
 
-		// The id is read before the keys are deleted, so this collect still uses it. The keys are
-		// gone whether or not the collect succeeds.
+		// The keys are deleted once this collect succeeds, so a failed one can be restored later.
 		StartCoroutine(CollectTransaction(PlayerPrefs.GetString("transaction_id"), restoreFinish, true));
-		RemovePlayPreTransactionKey();
 	}
 
 	private void RemovePlayPreTransactionKey()
@@ -509,7 +510,7 @@ public class TORVATRAPaykit : PayKit
 		UserActivityStream.Instance.PurchaseFinish(MainGameController.RunningGame.playerInfo.progressionLevel, paidedItem.name, paidedItem.productId, paidedItem.price, "completed", rewards);
 
 		// Call api: collect transaction
-		CollectTransaction(transactionId).ToObservable()
+		CollectTransaction(transactionId, RemovePlayPreTransactionKey).ToObservable()
 			.DoOnCompleted(() =>
 			{
 				try
@@ -526,9 +527,8 @@ public class TORVATRAPaykit : PayKit
 			})
 			.Subscribe();
 
-		// The keys are cleared and the blocker is released without waiting for the collect to
-		// finish.
-		RemovePlayPreTransactionKey();
+		// The blocker is released without waiting for the collect to finish; the keys are cleared
+		// when it succeeds.
 		DisableBlock();
 		Utility.hideHalfLoadingIndicator();
 	}

@@ -44,16 +44,36 @@ public class H365KitTests : KitTest
 		PayKit kit = Kit(name);
 		if (paid) H365UnitySDK.PaymentPageOpened += id => Portal.SetPaid(id);
 		Buy(kit, CashGem());
-		TestHost.RunUntil(() => fails > 0 && !navBar.IsBlocked && (!paid || successes.Count == 1));
+		TestHost.RunUntil(() => (paid ? successes.Count == 1 : fails > 0) && !navBar.IsBlocked);
 
-		string tx = PlayerPrefs.GetString("transaction_id");
-		Assert.Equal((1, 1), (PlayerPrefs.GetInt("product_type"), PlayerPrefs.GetInt("product_setting_id")));
+		Assert.Equal(paid ? 0 : 1, fails);
 		PortalPayment payment = Portal.Payments.Single();
-		Assert.Equal((tx, TestHost.GameDomain + "api/iap_dalbelio/dalbelio_purchase", "100 Gems"), (payment.OrderId, payment.CallbackUrl, payment.ItemName));
+		string tx = payment.OrderId;
+		// The keys stay until the transaction is collected.
+		Assert.Equal(paid ? ("", 0) : (tx, 1), (PlayerPrefs.GetString("transaction_id"), PlayerPrefs.GetInt("product_setting_id")));
+		Assert.Equal((TestHost.GameDomain + "api/iap_dalbelio/dalbelio_purchase", "100 Gems"), (payment.CallbackUrl, payment.ItemName));
 		Assert.Equal(amount, payment.Amount, 4);
 		Assert.Equal(paid ? TransactionState.Collected : TransactionState.Created, Tx(tx).State);
 		Assert.Equal(paid, Popups(MessagePopup.Kind.RewardList).Any());
 		if (paid) Assert.Equal(tx, successes.Single()["transactionIdList"][0].Value);
+	}
+
+	[Fact]
+	public void PaidCashPurchase_UncollectedListFails_FailsAndReleasesBlocker()
+	{
+		Login();
+		PayKit kit = Kit("H365");
+		H365UnitySDK.PaymentPageOpened += id => Portal.SetPaid(id);
+		GameServer.Instance.FailUncollected = true;
+		Buy(kit, CashGem());
+		TestHost.RunUntil(() => fails == 1 && !navBar.IsBlocked);
+	}
+
+	[Fact]
+	public void CollectTransaction_RetryAnswer_AsksAgainAndCollects()
+	{
+		GameServer.Instance.RetryCollects = 1;
+		AssertCollectTransaction(Kit("H365"), true);
 	}
 
 	[Theory]

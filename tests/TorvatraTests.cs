@@ -149,11 +149,11 @@ public class TorvatraTests : KitTest
 		Buy(kit, CashGem());
 		TestHost.RunUntil(() => successes.Count == 1 && !navBar.IsBlocked);
 
-		string tx = PlayerPrefs.GetString("transaction_id");
 		TorvatraServer.PaymentRecord payment = Assert.Single(TorvatraServer.Instance.Payments.Values);
+		string tx = (string)payment.Order["paymentItems"][0]["itemId"];
+		Assert.False(PlayerPrefs.HasKey("transaction_id"));     // collected: its keys are gone
 		Assert.Equal(TestHost.GameDomain + "api/" + APIPath.TORVATRAPurchase, (string)payment.Order["callbackUrl"]);
 		var item = payment.Order["paymentItems"][0];
-		Assert.Equal(tx, (string)item["itemId"]);
 		Assert.Equal(499, (int)item["unitPrice"]);
 		Assert.Equal(AssetsDownloader.dlUrl + "common/gem_100.png", (string)item["imageUrl"]);
 		Assert.Equal(TransactionState.Collected, Tx(tx).State);
@@ -174,6 +174,22 @@ public class TorvatraTests : KitTest
 		Assert.Contains(Popups(MessagePopup.Kind.Alert), p => p.message == Localization.Get("payment_cancel_context"));
 		Assert.False(navBar.IsBlocked);
 		Assert.Equal(TransactionState.Created, Assert.Single(GameServer.Instance.Transactions.Values).State);
+	}
+
+	[Theory]
+	[InlineData(false)]     // the page answers Cancelled
+	[InlineData(true)]      // paid, then the uncollected-record list fails
+	public void CashPurchase_WithoutFailCallback_ReleasesBlockerAndIndicator(bool paid)
+	{
+		Plugin();
+		if (paid)
+		{
+			NativePlugin.WebViewOpened += (kind, url) => TorvatraServer.Instance.SetPaid(PaymentIdOf(url));
+			GameServer.Instance.FailUncollected = true;
+		}
+		((IBuy)kit).Buy(CashGem(), successes.Add, null);
+		TestHost.RunUntil(() => !navBar.IsBlocked && !Utility.IsLoadingIndicatorShown);
+		Assert.Empty(successes);
 	}
 
 	[Fact]
@@ -214,6 +230,13 @@ public class TorvatraTests : KitTest
 	[Fact]
 	public void CollectTransaction_PaidShowsRewards()
 	{
+		AssertCollectTransaction(kit, true);
+	}
+
+	[Fact]
+	public void CollectTransaction_RetryAnswer_AsksAgainAndCollects()
+	{
+		GameServer.Instance.RetryCollects = 1;
 		AssertCollectTransaction(kit, true);
 	}
 
