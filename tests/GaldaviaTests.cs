@@ -44,6 +44,7 @@ public abstract class PublisherSdkTests<TDevice> : HostTest where TDevice : Dalb
 	protected abstract void StartPurchase(string orderId, Action<Purchased> done);
 	/// <summary>A new GameObject with the SDK's JsLibCommunicate, its callbacks set.</summary>
 	protected abstract GameObject AddJsLib(Action<LoginResult> login, Action<int, string> raw, Action paid);
+	protected abstract GALDAVIA.Sdk.Unity.Mobile.IDeepLinkHelper NewDeepLinkHelper();
 
 	/// <summary>The language kept for a code the SDK config does not list.</summary>
 	protected abstract string DefaultLanguageCode { get; }
@@ -225,6 +226,19 @@ public abstract class PublisherSdkTests<TDevice> : HostTest where TDevice : Dalb
 	}
 
 	[Fact]
+	public void DeepLinkHelper_CallWhileLoginPageOpen_EachCallbackGetsItsOwnAnswer()
+	{
+		var helper = NewDeepLinkHelper();
+		string page = null, channel = null;
+		helper.OpenURL(Portal.LoginUrl, r => page = r);
+		helper.GetChannel(r => channel = r);
+		TestHost.RunUntil(() => page != null);
+
+		Assert.Equal("google", channel);
+		Assert.Contains("Sign in", page);
+	}
+
+	[Fact]
 	public void Purchase_Refused_ReportedAtOnceWithoutPage()
 	{
 		Purchased result = Purchase("order-2");
@@ -316,6 +330,8 @@ public class GaldaviaTests : PublisherSdkTests<TORVORIOUnitySDK>
 		GALDAVIASDK.PaymentClient.Purchase(new PaymentData(orderId, TestHost.GameDomain + "api/iap_drarivo/dalbelio_purchase", "msg", item),
 			r => done(new Purchased { Exception = r.Exception, PaymentId = r.Info?.PaymentId, TransactionUrl = r.Info?.TransactionUrl }));
 	}
+
+	protected override GALDAVIA.Sdk.Unity.Mobile.IDeepLinkHelper NewDeepLinkHelper() { return new GALDAVIA.Sdk.Unity.Android.AndroidDeepLinkHelper(); }
 
 	protected override GameObject AddJsLib(Action<LoginResult> login, Action<int, string> raw, Action paid)
 	{

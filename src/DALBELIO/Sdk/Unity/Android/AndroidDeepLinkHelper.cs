@@ -10,8 +10,8 @@ namespace DALBELIO.Sdk.Unity.Android
     private AndroidJavaObject native = null;
 
     /// <summary>
-    /// One static slot holds the handler for every native call. A newer call replaces the handler,
-    /// so an earlier call's result goes to the newest caller's callback.
+    /// The handler of the call being made. The proxy built for that call keeps it (see
+    /// OnDeepLinkActivated), so each result reaches its own caller's callback.
     /// </summary>
     private static Action<string> m_onDeepLinkActivated = null;
 
@@ -28,9 +28,9 @@ namespace DALBELIO.Sdk.Unity.Android
       native = new AndroidJavaObject("games.dalbelio.sdk.H365UnitySDK");
     }
 
-    private static void OnDeepLinkActivated(string url)
+    private static Action<string> OnDeepLinkActivated
     {
-      if (m_onDeepLinkActivated != null) m_onDeepLinkActivated(url);
+      get { return m_onDeepLinkActivated ?? (url => { }); }
     }
     public void InitDeviceInfo(Action<string> onDeepLinkActivated)
     {
@@ -192,8 +192,7 @@ namespace DALBELIO.Sdk.Unity.Android
 
     public void OpenURLForPayment(string url, string paymentId, string serviceToken)
     {
-      // Clearing the handler means any result from the payment page is dropped, and a pending
-      // callback from an earlier call is dropped too.
+      // Clearing the handler means any result from the payment page is dropped.
       m_onDeepLinkActivated = null;
       // No result callback
       try

@@ -6,16 +6,15 @@ namespace GALDAVIA.Sdk.Unity.Android
 {
 	/// <summary>
 	/// Wraps the native Android SDK class behind IDeepLinkHelper. Every call passes a fresh
-	/// AndroidDeepLinkCallback, and all results are routed through one static handler, so only the
-	/// most recently supplied Action receives any reply.
+	/// AndroidDeepLinkCallback holding that call's Action, so each reply reaches its own caller.
 	/// </summary>
 	public class AndroidDeepLinkHelper : IDeepLinkHelper
 	{
         private AndroidJavaObject unityActivity = null;
         private AndroidJavaObject native = null;
         /// <summary>
-        /// Static and shared by every instance and every call. A newer call overwrites the handler
-        /// before an earlier native reply arrives, so that reply goes to the newer caller's Action.
+        /// The handler of the call being made; the proxy built for that call keeps it (see
+        /// OnDeepLinkActivated), so a newer call does not take an earlier call's reply.
         /// </summary>
         private static Action<string> m_onDeepLinkActivated = null;
         public AndroidDeepLinkHelper()
@@ -32,15 +31,15 @@ namespace GALDAVIA.Sdk.Unity.Android
         }
 
         /// <summary>
-        /// Entry point for every native reply, so it may run on a Java thread rather than Unity's
+        /// The handler a new proxy keeps; its reply may run on a Java thread rather than Unity's
         /// main thread. When no handler is set, for example after OpenURLForPayment, the reply is
         /// dropped.
         /// </summary>
-        private static void OnDeepLinkActivated(string url)
+        private static Action<string> OnDeepLinkActivated
         {
-            if (m_onDeepLinkActivated != null)
+            get
             {
-                m_onDeepLinkActivated(url);
+                return m_onDeepLinkActivated ?? (url => { });
             }
         }
 
@@ -220,8 +219,6 @@ namespace GALDAVIA.Sdk.Unity.Android
         /// </summary>
         public void OpenURLForPayment(string url, string paymentId, string serviceToken)
         {
-            // Because the field is static, this also silences a still-pending reply from any
-            // earlier call.
             m_onDeepLinkActivated = null;
             try
             {
