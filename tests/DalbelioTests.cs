@@ -31,6 +31,7 @@ public class DalbelioTests : PublisherSdkTests<H365UnitySDK>
 			r => done(new Purchased { Exception = r.Exception, PaymentId = r.Info?.PaymentId, TransactionUrl = r.Info?.TransactionUrl }));
 	}
 
+	protected override object AuthClient { get { return H365SDK.AuthClient; } }
 	protected override GALDAVIA.Sdk.Unity.Mobile.IDeepLinkHelper NewDeepLinkHelper() { return new DALBELIO.Sdk.Unity.Android.AndroidDeepLinkHelper(); }
 
 	protected override GameObject AddJsLib(Action<LoginResult> login, Action<int, string> raw, Action paid)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using DALBELIO.Sdk.Unity.Auth;
 using Device.Dalbelio;
 using GALDAVIA.Sdk.Unity;
@@ -44,6 +45,8 @@ public abstract class PublisherSdkTests<TDevice> : HostTest where TDevice : Dalb
 	protected abstract void StartPurchase(string orderId, Action<Purchased> done);
 	/// <summary>A new GameObject with the SDK's JsLibCommunicate, its callbacks set.</summary>
 	protected abstract GameObject AddJsLib(Action<LoginResult> login, Action<int, string> raw, Action paid);
+	/// <summary>The SDK's AuthClient, whose Navigator entries are internal.</summary>
+	protected abstract object AuthClient { get; }
 	protected abstract GALDAVIA.Sdk.Unity.Mobile.IDeepLinkHelper NewDeepLinkHelper();
 
 	/// <summary>The language kept for a code the SDK config does not list.</summary>
@@ -72,6 +75,12 @@ public abstract class PublisherSdkTests<TDevice> : HostTest where TDevice : Dalb
 	protected static bool Tracked(string eventName, string valuePart = "")
 	{
 		return Portal.TrackedEvents.Any(e => e.EventName == eventName && (e.EventValue ?? "").Contains(valuePart));
+	}
+
+	/// <summary>Calls the AuthClient's internal NavigationLogin or NavigationLogout.</summary>
+	void Navigate(string method, Delegate done)
+	{
+		AuthClient.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(AuthClient, new object[] { done });
 	}
 
 	Purchased purchased;
@@ -226,6 +235,15 @@ public abstract class PublisherSdkTests<TDevice> : HostTest where TDevice : Dalb
 	}
 
 	[Fact]
+	public void NavigationLoginThenLogout_EachAnswersTheNavigator()
+	{
+		Assert.Null(Await<LoginResult>(done => Navigate("NavigationLogin", done)).Exception);
+		Assert.StartsWith("SN", Info.UserSn);
+		Assert.Null(Await<LogoutResult>(done => Navigate("NavigationLogout", done)).Exception);
+		Assert.Null(Info.Token);
+	}
+
+	[Fact]
 	public void DeepLinkHelper_CallWhileLoginPageOpen_EachCallbackGetsItsOwnAnswer()
 	{
 		var helper = NewDeepLinkHelper();
@@ -331,6 +349,7 @@ public class GaldaviaTests : PublisherSdkTests<TORVORIOUnitySDK>
 			r => done(new Purchased { Exception = r.Exception, PaymentId = r.Info?.PaymentId, TransactionUrl = r.Info?.TransactionUrl }));
 	}
 
+	protected override object AuthClient { get { return GALDAVIASDK.AuthClient; } }
 	protected override GALDAVIA.Sdk.Unity.Mobile.IDeepLinkHelper NewDeepLinkHelper() { return new GALDAVIA.Sdk.Unity.Android.AndroidDeepLinkHelper(); }
 
 	protected override GameObject AddJsLib(Action<LoginResult> login, Action<int, string> raw, Action paid)

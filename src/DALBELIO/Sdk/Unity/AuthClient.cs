@@ -100,6 +100,11 @@ namespace DALBELIO.Sdk.Unity
                         m_loginResultCallback(result);
                         m_loginResultCallback = null;
                     }
+                    if (m_navigationLoginResultCallback != null)
+                    {
+                        m_navigationLoginResultCallback(result);
+                        m_navigationLoginResultCallback = null;
+                    }
                 });
             } 
             else
@@ -110,6 +115,11 @@ namespace DALBELIO.Sdk.Unity
                 {
                     m_loginResultCallback(result);
                     m_loginResultCallback = null;
+                }
+                if (m_navigationLoginResultCallback != null)
+                {
+                    m_navigationLoginResultCallback(result);
+                    m_navigationLoginResultCallback = null;
                 }
             }
         }
@@ -165,6 +175,11 @@ namespace DALBELIO.Sdk.Unity
             {
                 m_logoutResultCallback(result);
                 m_logoutResultCallback = null;
+            }
+            if (m_navigationLogoutResultCallback != null)
+            {
+                m_navigationLogoutResultCallback(result);
+                m_navigationLogoutResultCallback = null;
             }
         }
 

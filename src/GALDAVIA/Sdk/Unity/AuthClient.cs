@@ -150,6 +150,11 @@ namespace GALDAVIA.Sdk.Unity
                         // caller twice.
                         m_loginResultCallback = null;
                     }
+                    if (m_navigationLoginResultCallback != null)
+                    {
+                        m_navigationLoginResultCallback.Invoke(result);
+                        m_navigationLoginResultCallback = null;
+                    }
                 });
             }
             else
@@ -161,6 +166,11 @@ namespace GALDAVIA.Sdk.Unity
                 {
                     m_loginResultCallback.Invoke(result);
                     m_loginResultCallback = null;
+                }
+                if (m_navigationLoginResultCallback != null)
+                {
+                    m_navigationLoginResultCallback.Invoke(result);
+                    m_navigationLoginResultCallback = null;
                 }
             }
         }
@@ -220,6 +230,11 @@ namespace GALDAVIA.Sdk.Unity
             {
                 m_logoutResultCallback.Invoke(result);
                 m_logoutResultCallback = null;
+            }
+            if (m_navigationLogoutResultCallback != null)
+            {
+                m_navigationLogoutResultCallback.Invoke(result);
+                m_navigationLogoutResultCallback = null;
             }
         }
         /// <summary>
