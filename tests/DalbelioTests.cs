@@ -33,6 +33,7 @@ public class DalbelioTests : PublisherSdkTests<H365UnitySDK>
 
 	protected override object AuthClient { get { return H365SDK.AuthClient; } }
 	protected override GALDAVIA.Sdk.Unity.Mobile.IDeepLinkHelper NewDeepLinkHelper() { return new DALBELIO.Sdk.Unity.Android.AndroidDeepLinkHelper(); }
+	protected override Action<Action> AddDispatcher(GameObject go) { return go.AddComponent<MainThreadDispatcher>().Add; }
 
 	protected override GameObject AddJsLib(Action<LoginResult> login, Action<int, string> raw, Action paid)
 	{

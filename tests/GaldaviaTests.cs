@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using DALBELIO.Sdk.Unity.Auth;
 using Device.Dalbelio;
 using GALDAVIA.Sdk.Unity;
@@ -48,6 +49,8 @@ public abstract class PublisherSdkTests<TDevice> : HostTest where TDevice : Dalb
 	/// <summary>The SDK's AuthClient, whose Navigator entries are internal.</summary>
 	protected abstract object AuthClient { get; }
 	protected abstract GALDAVIA.Sdk.Unity.Mobile.IDeepLinkHelper NewDeepLinkHelper();
+	/// <summary>Adds the SDK's MainThreadDispatcher to go; gives its Add.</summary>
+	protected abstract Action<Action> AddDispatcher(GameObject go);
 
 	/// <summary>The language kept for a code the SDK config does not list.</summary>
 	protected abstract string DefaultLanguageCode { get; }
@@ -257,6 +260,21 @@ public abstract class PublisherSdkTests<TDevice> : HostTest where TDevice : Dalb
 	}
 
 	[Fact]
+	public void MainThreadDispatcher_ActionsAddedFromOtherThreads_EachRunsOnce()
+	{
+		Action<Action> add = AddDispatcher(new GameObject("Dispatcher"));
+		const int each = 500000;
+		int ran = 0;
+		Exception error = null;
+		ThreadStart produce = () => { try { for (int i = 0; i < each; i++) add(() => ran++); } catch (Exception e) { error = e; } };
+		var threads = new[] { new Thread(produce), new Thread(produce) };
+		foreach (Thread t in threads) t.Start();
+		TestHost.RunUntil(() => threads.All(t => !t.IsAlive) && (error != null || ran >= 2 * each));
+		Assert.Null(error);
+		Assert.Equal(2 * each, ran);
+	}
+
+	[Fact]
 	public void Purchase_Refused_ReportedAtOnceWithoutPage()
 	{
 		Purchased result = Purchase("order-2");
@@ -351,6 +369,7 @@ public class GaldaviaTests : PublisherSdkTests<TORVORIOUnitySDK>
 
 	protected override object AuthClient { get { return GALDAVIASDK.AuthClient; } }
 	protected override GALDAVIA.Sdk.Unity.Mobile.IDeepLinkHelper NewDeepLinkHelper() { return new GALDAVIA.Sdk.Unity.Android.AndroidDeepLinkHelper(); }
+	protected override Action<Action> AddDispatcher(GameObject go) { return go.AddComponent<MainThreadDispatcher>().Add; }
 
 	protected override GameObject AddJsLib(Action<LoginResult> login, Action<int, string> raw, Action paid)
 	{

@@ -1,5 +1,5 @@
 using System;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 using UnityEngine;
 
 namespace DALBELIO.Sdk.Unity
@@ -10,17 +10,17 @@ namespace DALBELIO.Sdk.Unity
     /// </summary>
     public class MainThreadDispatcher : MonoBehaviour
     {
-        private Queue<Action> m_queue;
+        private ConcurrentQueue<Action> m_queue;
         private void Awake()
         {
-            m_queue = new Queue<Action>();
+            m_queue = new ConcurrentQueue<Action>();
         }
 
         private void Update()
         {
-            while (m_queue.Count > 0)
+            Action action;
+            while (m_queue.TryDequeue(out action))
             {
-                var action = m_queue.Dequeue();
                 action();
             }
         }

@@ -1,5 +1,5 @@
 using System;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 
 using UnityEngine;
 
@@ -10,7 +10,7 @@ namespace GALDAVIA.Sdk.Unity
         /// <summary>
         /// 主執行緒工作佇列
         /// </summary>
-        private Queue<Action> m_queue;
+        private ConcurrentQueue<Action> m_queue;
 
         /// <summary>
         /// On an active object, AddComponent runs Awake at once, so the queue exists before Init
@@ -18,7 +18,7 @@ namespace GALDAVIA.Sdk.Unity
         /// </summary>
         private void Awake()
         {
-            m_queue = new Queue<Action>();
+            m_queue = new ConcurrentQueue<Action>();
         }
 
         /// <summary>
@@ -27,9 +27,10 @@ namespace GALDAVIA.Sdk.Unity
         /// </summary>
         private void Update()
         {
-            while (m_queue.Count > 0)
+            Action action;
+            while (m_queue.TryDequeue(out action))
             {
-                m_queue.Dequeue()();
+                action();
             }
         }
 
