@@ -203,12 +203,13 @@ public abstract class PublisherSdkTests<TDevice> : HostTest where TDevice : Dalb
 	}
 
 	[Fact]
-	public void Logout_ClearsTokenAndProfile()
+	public void Logout_SendsDeviceFields_ClearsTokenAndProfile()
 	{
 		Await<LoginResult>(Login);
 		LogoutResult result = Await<LogoutResult>(Logout);
 
 		Assert.Null(result.Exception);
+		Assert.Equal(("Android", "sdk"), ((string)Portal.LogoutBody["os"], (string)Portal.LogoutBody["utm_medium"]));
 		Assert.Null(Info.Token);
 		Assert.Null(Info.UserSn);
 		Assert.False(Native.Preferences.ContainsKey("token"));

@@ -67,6 +67,9 @@ namespace Servers
         /// <summary>Test hook: the SDK config turns the ads overlay on (adsOn).</summary>
         public volatile bool AdsOn;
 
+        /// <summary>The JSON body of the last logout, null before one.</summary>
+        public volatile JObject LogoutBody;
+
         readonly object gate = new object();
         readonly Dictionary<string, User> users = new Dictionary<string, User>();
         readonly Dictionary<string, User> tokens = new Dictionary<string, User>();
@@ -106,6 +109,7 @@ namespace Servers
             }
             RefuseLogin = false;
             AdsOn = false;
+            LogoutBody = null;
         }
 
         /// <summary>
@@ -198,6 +202,7 @@ namespace Servers
         Reply Logout(Request r)
         {
             string token = r.BearerToken;
+            LogoutBody = r.Json;
             lock (gate)
             {
                 if (token == null || !tokens.Remove(token)) return Api(401, "invalid token");

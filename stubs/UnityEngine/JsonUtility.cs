@@ -68,6 +68,12 @@ namespace UnityEngine
 
     internal sealed class UnityContractResolver : DefaultContractResolver
     {
+        /// <summary>A dictionary is an object with no serialized fields to Unity: it is written as {}.</summary>
+        protected override JsonContract CreateContract(Type objectType)
+        {
+            return typeof(IDictionary).IsAssignableFrom(objectType) ? CreateObjectContract(objectType) : base.CreateContract(objectType);
+        }
+
         protected override List<MemberInfo> GetSerializableMembers(Type objectType)
         {
             return SerializedFields.Of(objectType).Where(f => !typeof(Object).IsAssignableFrom(f.FieldType)).Cast<MemberInfo>().ToList();

@@ -7,6 +7,7 @@ using DALBELIO.Sdk.Unity.Auth;
 using DALBELIO.Sdk.Unity.DataAnalyst;
 using DALBELIO.Sdk.Unity.Payment;
 using DALBELIO.Sdk.Unity.Util;
+using Newtonsoft.Json;
 
 namespace DALBELIO.Sdk.Unity.Mobile
 {
@@ -210,7 +211,7 @@ namespace DALBELIO.Sdk.Unity.Mobile
       };
       var authorization = String.Format("Bearer {0}", Token);
 
-      APIUtil.Post(m_environment.getApiDomain(), "/user/logout", null, authorization, JsonUtility.ToJson(bodys), (response) =>
+      APIUtil.Post(m_environment.getApiDomain(), "/user/logout", null, authorization, JsonConvert.SerializeObject(bodys), (response) =>
       {
         Token = "";
         m_deepLink.CleanUserProfile();

@@ -8,6 +8,7 @@ using PlayerPrefs = UnityEngine.PlayerPrefs;
 using GALDAVIA.Sdk.Unity.DataAnalyst;
 using UnityEngine.Networking;
 using GALDAVIA.Sdk.Unity.Android;
+using Newtonsoft.Json;
 
 namespace GALDAVIA.Sdk.Unity.Mobile
 {
@@ -201,7 +202,7 @@ namespace GALDAVIA.Sdk.Unity.Mobile
                 { "os", m_os },
             };
             var authentication = string.Format("Bearer {0}", this.Token);
-            var json = JsonUtility.ToJson(content);
+            var json = JsonConvert.SerializeObject(content);
             APIUtil.Post(this.m_environment.getApiDomain(), "/user/logout", null, authentication, json,
                 (rawResponse) => {
                     // The token and profile are cleared whether or not the server call succeeded.
