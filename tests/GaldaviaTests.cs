@@ -276,6 +276,15 @@ public abstract class PublisherSdkTests<TDevice> : HostTest where TDevice : Dalb
 	}
 
 	[Fact]
+	public void Purchase_StartedAgainFromResultCallback_SecondGetsItsResult()
+	{
+		Purchased second = null;
+		StartPurchase("order-a", r => StartPurchase("order-b", r2 => second = r2));
+		TestHost.RunUntil(() => second != null);
+		Assert.NotNull(second.Exception);
+	}
+
+	[Fact]
 	public void Purchase_Refused_ReportedAtOnceWithoutPage()
 	{
 		Purchased result = Purchase("order-2");

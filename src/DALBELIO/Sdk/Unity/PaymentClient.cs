@@ -90,9 +90,11 @@ namespace DALBELIO.Sdk.Unity {
         {
             if (m_paymentResultCallback != null)
             {
-                m_paymentResultCallback(m_result);
-                // Cleared after the call so a result is delivered at most once per purchase.
+                Action<PurchaseResult> paymentResultCallback = m_paymentResultCallback;
+                // Cleared before the call so a result is delivered at most once per purchase, and
+                // a purchase started from the callback keeps its own.
                 m_paymentResultCallback = null;
+                paymentResultCallback(m_result);
             }
         }
 

@@ -121,8 +121,9 @@ namespace GALDAVIA.Sdk.Unity
         {
             if (m_paymentResultCallback != null)
             {
-                m_paymentResultCallback.Invoke(m_result);
+                var paymentResultCallback = m_paymentResultCallback;
                 m_paymentResultCallback = null;
+                paymentResultCallback.Invoke(m_result);
             }
         }
 
