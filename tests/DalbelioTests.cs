@@ -32,6 +32,7 @@ public class DalbelioTests : PublisherSdkTests<H365UnitySDK>
 	}
 
 	protected override object AuthClient { get { return H365SDK.AuthClient; } }
+	protected override GALDAVIA.Sdk.Unity.Domain.DomainService DomainService { get { return H365SDK.DomainService; } }
 	protected override GALDAVIA.Sdk.Unity.Mobile.IDeepLinkHelper NewDeepLinkHelper() { return new DALBELIO.Sdk.Unity.Android.AndroidDeepLinkHelper(); }
 	protected override Action<Action> AddDispatcher(GameObject go) { return go.AddComponent<MainThreadDispatcher>().Add; }
 

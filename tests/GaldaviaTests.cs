@@ -48,6 +48,7 @@ public abstract class PublisherSdkTests<TDevice> : HostTest where TDevice : Dalb
 	protected abstract GameObject AddJsLib(Action<LoginResult> login, Action<int, string> raw, Action paid);
 	/// <summary>The SDK's AuthClient, whose Navigator entries are internal.</summary>
 	protected abstract object AuthClient { get; }
+	protected abstract GALDAVIA.Sdk.Unity.Domain.DomainService DomainService { get; }
 	protected abstract GALDAVIA.Sdk.Unity.Mobile.IDeepLinkHelper NewDeepLinkHelper();
 	/// <summary>Adds the SDK's MainThreadDispatcher to go; gives its Add.</summary>
 	protected abstract Action<Action> AddDispatcher(GameObject go);
@@ -285,6 +286,29 @@ public abstract class PublisherSdkTests<TDevice> : HostTest where TDevice : Dalb
 	}
 
 	[Fact]
+	public void ConfigPagesNotJson_InitializeUsesDefaults_DomainCheckUsesBundledDomains()
+	{
+		Portal.ConfigNotJson = true;
+		Await(done => Initialize("en", done));
+		Assert.True(Native.FloatBallShown);
+
+		bool? update = null;
+		DomainService.CheckSavedDomainAvailable(u => update = u);
+		TestHost.RunUntil(() => update != null);
+		Assert.Equal((true, Portal.ApiDomain), (update.Value, PlayerPrefs.GetString("H365DomainSettings_saved_api_domain")));
+	}
+
+	[Fact]
+	public void DomainCheck_EveryConfigUrlDead_AnswersNoUpdate()
+	{
+		PlayerPrefs.SetString("H365DomainSettings_saved_domain_config", "{\"configUrls\":[\"http://127.0.0.1:1/conf.json\"],\"apiDomains\":[],\"loginUrls\":[]}");
+		bool? update = null;
+		DomainService.CheckSavedDomainAvailable(u => update = u);
+		TestHost.RunUntil(() => update != null);
+		Assert.False(update.Value);
+	}
+
+	[Fact]
 	public void Purchase_Refused_ReportedAtOnceWithoutPage()
 	{
 		Purchased result = Purchase("order-2");
@@ -378,6 +402,7 @@ public class GaldaviaTests : PublisherSdkTests<TORVORIOUnitySDK>
 	}
 
 	protected override object AuthClient { get { return GALDAVIASDK.AuthClient; } }
+	protected override GALDAVIA.Sdk.Unity.Domain.DomainService DomainService { get { return GALDAVIASDK.DomainService; } }
 	protected override GALDAVIA.Sdk.Unity.Mobile.IDeepLinkHelper NewDeepLinkHelper() { return new GALDAVIA.Sdk.Unity.Android.AndroidDeepLinkHelper(); }
 	protected override Action<Action> AddDispatcher(GameObject go) { return go.AddComponent<MainThreadDispatcher>().Add; }
 

@@ -67,6 +67,9 @@ namespace Servers
         /// <summary>Test hook: the SDK config turns the ads overlay on (adsOn).</summary>
         public volatile bool AdsOn;
 
+        /// <summary>Test hook: the SDK and domain config addresses answer an error page (200, HTML).</summary>
+        public volatile bool ConfigNotJson;
+
         /// <summary>The JSON body of the last logout, null before one.</summary>
         public volatile JObject LogoutBody;
 
@@ -109,6 +112,7 @@ namespace Servers
             }
             RefuseLogin = false;
             AdsOn = false;
+            ConfigNotJson = false;
             LogoutBody = null;
         }
 
@@ -132,6 +136,7 @@ namespace Servers
         protected override Reply Handle(Request r)
         {
             string path = r.Path.StartsWith("api/v1/") ? r.Path.Substring(7) : r.Path;
+            if (ConfigNotJson && path.EndsWith("-conf.json")) return Reply.Text(200, Html("Error", "<p>Service unavailable</p>"), "text/html");
             switch (path)
             {
                 case "readiness": return Reply.Text(200, "OK");

@@ -212,7 +212,14 @@ namespace DALBELIO.Sdk.Unity.SDKConfig
         private void OnDownloadLatestDomainListRawCallback(RawResponse rawResponse)
         {
             Debug.LogFormat("[DALBELIO Unity SDK] Latest SDK Config:\n{0}", rawResponse.Data);
-            SDKConfigResult sdkConfig = JsonConvert.DeserializeObject<SDKConfigResult>(rawResponse.Data);
+            SDKConfigResult sdkConfig = null;
+            try
+            {
+                sdkConfig = JsonConvert.DeserializeObject<SDKConfigResult>(rawResponse.Data);
+            }
+            catch (JsonException)
+            {
+            }
 
             if (sdkConfig != null)
             {

@@ -76,6 +76,8 @@ namespace GALDAVIA.Sdk.Unity.Domain
         {
             var domainConfig = ReadSavedDomainConfig();
             if (domainConfig == null) return;
+            // The lists the probes fall back on when the downloaded config does not parse.
+            InitAllDomainList(domainConfig.ConfigUrls.ToList(), domainConfig.LoginUrls.ToList(), domainConfig.ApiDomains.ToList());
 
             DownloadLatestDomainConfig(domainConfig.ConfigUrls.ToList(),
                 (RawResponse rawResponse)=> 
@@ -301,7 +303,7 @@ namespace GALDAVIA.Sdk.Unity.Domain
             {
                 // Alive only if the readiness endpoint returns exactly the body "OK". Any other
                 // body or status counts as dead.
-                if (rawResponse.Data.Equals("OK"))
+                if (rawResponse.Data != null && rawResponse.Data.Equals("OK"))
                 {
                     Debug.LogFormat("[DRARIVO Unity SDK] API Domain {0} 's Status : Alive", domain);
                     okCallback(domain);
@@ -316,8 +318,8 @@ namespace GALDAVIA.Sdk.Unity.Domain
 
         /// <summary>
         /// Tries the config URLs in order and removes each one that fails from the list passed in.
-        /// If every URL fails, the chain stops with only a log line and the callback is never
-        /// called.
+        /// If every URL fails, the chain stops and the domain check answers false (no update), so
+        /// the caller goes on with the domains it has; the callback is never called.
         /// </summary>
         void DownloadLatestDomainConfig(List<string> configUrlList, System.Action<RawResponse> callback)
         {
@@ -350,6 +352,11 @@ namespace GALDAVIA.Sdk.Unity.Domain
                     else
                     {
                         Debug.LogError("[DRARIVO Unity SDK] All Config Urls Are Dead");
+                        if (domainReadyCallback != null)
+                        {
+                            domainReadyCallback(false);
+                            domainReadyCallback = null;
+                        }
                     }
                 }
 
@@ -394,7 +401,14 @@ namespace GALDAVIA.Sdk.Unity.Domain
             Debug.LogFormat("[DRARIVO Unity SDK] Latest Domain Config:\n{0}", rawResponse.Data);
 
             // A config that does not parse leaves the current lists in place and is not saved.
-            DomainListResult domainListResult = JsonUtility.FromJson<DomainListResult>(rawResponse.Data);
+            DomainListResult domainListResult = null;
+            try
+            {
+                domainListResult = JsonUtility.FromJson<DomainListResult>(rawResponse.Data);
+            }
+            catch (System.ArgumentException)
+            {
+            }
             if (domainListResult != null)
             {
                 // Saving here also resets the staleness timer, because the timestamp is written

@@ -191,8 +191,16 @@ namespace GALDAVIA.Sdk.Unity.SDKConfig
         private void OnDownloadLatestDomainListRawCallback(RawResponse rawResponse)
         {
             Debug.LogFormat("[DRARIVO Unity SDK] Latest SDK Config:\n{0}", rawResponse.Data);
-            // A body of JSON null yields null and leaves every setting as it was.
-            SDKConfigResult result = JsonConvert.DeserializeObject<SDKConfigResult>(rawResponse.Data);
+            // A body of JSON null, or one that does not parse, yields null and leaves every setting
+            // as it was.
+            SDKConfigResult result = null;
+            try
+            {
+                result = JsonConvert.DeserializeObject<SDKConfigResult>(rawResponse.Data);
+            }
+            catch (JsonException)
+            {
+            }
             if (result != null)
             {
                 adsOn = result.adsOn;
