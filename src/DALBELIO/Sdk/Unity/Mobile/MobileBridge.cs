@@ -318,6 +318,7 @@ namespace DALBELIO.Sdk.Unity.Mobile
       unityWebRequest.SetRequestHeader("paymentId", paymentId);
       unityWebRequest.SetRequestHeader("serviceToken", Token);
       m_deepLink.OpenURLForPayment(unityWebRequest.url, paymentId, Token);
+      unityWebRequest.Dispose();
     }
 
     /// <summary>

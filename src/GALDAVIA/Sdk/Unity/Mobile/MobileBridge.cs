@@ -310,6 +310,7 @@ namespace GALDAVIA.Sdk.Unity.Mobile
                 request.url, 
                 paymentId, 
                 this.Token);
+            request.Dispose();
         }
 
         public void UpdateEnvironmentDomain(string loginDomain, string apiDomain, string domain)
