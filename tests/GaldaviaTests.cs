@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using DALBELIO.Sdk.Unity.Auth;
 using Device.Dalbelio;
 using GALDAVIA.Sdk.Unity;
@@ -44,6 +46,12 @@ public abstract class PublisherSdkTests<TDevice> : HostTest where TDevice : Dalb
 	protected abstract void StartPurchase(string orderId, Action<Purchased> done);
 	/// <summary>A new GameObject with the SDK's JsLibCommunicate, its callbacks set.</summary>
 	protected abstract GameObject AddJsLib(Action<LoginResult> login, Action<int, string> raw, Action paid);
+	/// <summary>The SDK's AuthClient, whose Navigator entries are internal.</summary>
+	protected abstract object AuthClient { get; }
+	protected abstract GALDAVIA.Sdk.Unity.Domain.DomainService DomainService { get; }
+	protected abstract GALDAVIA.Sdk.Unity.Mobile.IDeepLinkHelper NewDeepLinkHelper();
+	/// <summary>Adds the SDK's MainThreadDispatcher to go; gives its Add.</summary>
+	protected abstract Action<Action> AddDispatcher(GameObject go);
 
 	/// <summary>The language kept for a code the SDK config does not list.</summary>
 	protected abstract string DefaultLanguageCode { get; }
@@ -71,6 +79,12 @@ public abstract class PublisherSdkTests<TDevice> : HostTest where TDevice : Dalb
 	protected static bool Tracked(string eventName, string valuePart = "")
 	{
 		return Portal.TrackedEvents.Any(e => e.EventName == eventName && (e.EventValue ?? "").Contains(valuePart));
+	}
+
+	/// <summary>Calls the AuthClient's internal NavigationLogin or NavigationLogout.</summary>
+	void Navigate(string method, Delegate done)
+	{
+		AuthClient.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(AuthClient, new object[] { done });
 	}
 
 	Purchased purchased;
@@ -190,12 +204,13 @@ public abstract class PublisherSdkTests<TDevice> : HostTest where TDevice : Dalb
 	}
 
 	[Fact]
-	public void Logout_ClearsTokenAndProfile()
+	public void Logout_SendsDeviceFields_ClearsTokenAndProfile()
 	{
 		Await<LoginResult>(Login);
 		LogoutResult result = Await<LogoutResult>(Logout);
 
 		Assert.Null(result.Exception);
+		Assert.Equal(("Android", "sdk"), ((string)Portal.LogoutBody["os"], (string)Portal.LogoutBody["utm_medium"]));
 		Assert.Null(Info.Token);
 		Assert.Null(Info.UserSn);
 		Assert.False(Native.Preferences.ContainsKey("token"));
@@ -222,6 +237,75 @@ public abstract class PublisherSdkTests<TDevice> : HostTest where TDevice : Dalb
 		Assert.StartsWith(result.TransactionUrl + "&", page[0]);
 		Assert.Equal(new[] { payment.PaymentId, token }, page.Skip(1));
 		Assert.Equal("unpaid", Native.LastPaymentPageResult);
+	}
+
+	[Fact]
+	public void NavigationLoginThenLogout_EachAnswersTheNavigator()
+	{
+		Assert.Null(Await<LoginResult>(done => Navigate("NavigationLogin", done)).Exception);
+		Assert.StartsWith("SN", Info.UserSn);
+		Assert.Null(Await<LogoutResult>(done => Navigate("NavigationLogout", done)).Exception);
+		Assert.Null(Info.Token);
+	}
+
+	[Fact]
+	public void DeepLinkHelper_CallWhileLoginPageOpen_EachCallbackGetsItsOwnAnswer()
+	{
+		var helper = NewDeepLinkHelper();
+		string page = null, channel = null;
+		helper.OpenURL(Portal.LoginUrl, r => page = r);
+		helper.GetChannel(r => channel = r);
+		TestHost.RunUntil(() => page != null);
+
+		Assert.Equal("google", channel);
+		Assert.Contains("Sign in", page);
+	}
+
+	[Fact]
+	public void MainThreadDispatcher_ActionsAddedFromOtherThreads_EachRunsOnce()
+	{
+		Action<Action> add = AddDispatcher(new GameObject("Dispatcher"));
+		const int each = 500000;
+		int ran = 0;
+		Exception error = null;
+		ThreadStart produce = () => { try { for (int i = 0; i < each; i++) add(() => ran++); } catch (Exception e) { error = e; } };
+		var threads = new[] { new Thread(produce), new Thread(produce) };
+		foreach (Thread t in threads) t.Start();
+		TestHost.RunUntil(() => threads.All(t => !t.IsAlive) && (error != null || ran >= 2 * each));
+		Assert.Null(error);
+		Assert.Equal(2 * each, ran);
+	}
+
+	[Fact]
+	public void Purchase_StartedAgainFromResultCallback_SecondGetsItsResult()
+	{
+		Purchased second = null;
+		StartPurchase("order-a", r => StartPurchase("order-b", r2 => second = r2));
+		TestHost.RunUntil(() => second != null);
+		Assert.NotNull(second.Exception);
+	}
+
+	[Fact]
+	public void ConfigPagesNotJson_InitializeUsesDefaults_DomainCheckUsesBundledDomains()
+	{
+		Portal.ConfigNotJson = true;
+		Await(done => Initialize("en", done));
+		Assert.True(Native.FloatBallShown);
+
+		bool? update = null;
+		DomainService.CheckSavedDomainAvailable(u => update = u);
+		TestHost.RunUntil(() => update != null);
+		Assert.Equal((true, Portal.ApiDomain), (update.Value, PlayerPrefs.GetString("H365DomainSettings_saved_api_domain")));
+	}
+
+	[Fact]
+	public void DomainCheck_EveryConfigUrlDead_AnswersNoUpdate()
+	{
+		PlayerPrefs.SetString("H365DomainSettings_saved_domain_config", "{\"configUrls\":[\"http://127.0.0.1:1/conf.json\"],\"apiDomains\":[],\"loginUrls\":[]}");
+		bool? update = null;
+		DomainService.CheckSavedDomainAvailable(u => update = u);
+		TestHost.RunUntil(() => update != null);
+		Assert.False(update.Value);
 	}
 
 	[Fact]
@@ -316,6 +400,11 @@ public class GaldaviaTests : PublisherSdkTests<TORVORIOUnitySDK>
 		GALDAVIASDK.PaymentClient.Purchase(new PaymentData(orderId, TestHost.GameDomain + "api/iap_drarivo/dalbelio_purchase", "msg", item),
 			r => done(new Purchased { Exception = r.Exception, PaymentId = r.Info?.PaymentId, TransactionUrl = r.Info?.TransactionUrl }));
 	}
+
+	protected override object AuthClient { get { return GALDAVIASDK.AuthClient; } }
+	protected override GALDAVIA.Sdk.Unity.Domain.DomainService DomainService { get { return GALDAVIASDK.DomainService; } }
+	protected override GALDAVIA.Sdk.Unity.Mobile.IDeepLinkHelper NewDeepLinkHelper() { return new GALDAVIA.Sdk.Unity.Android.AndroidDeepLinkHelper(); }
+	protected override Action<Action> AddDispatcher(GameObject go) { return go.AddComponent<MainThreadDispatcher>().Add; }
 
 	protected override GameObject AddJsLib(Action<LoginResult> login, Action<int, string> raw, Action paid)
 	{

@@ -67,6 +67,12 @@ namespace Servers
         /// <summary>Test hook: the SDK config turns the ads overlay on (adsOn).</summary>
         public volatile bool AdsOn;
 
+        /// <summary>Test hook: the SDK and domain config addresses answer an error page (200, HTML).</summary>
+        public volatile bool ConfigNotJson;
+
+        /// <summary>The JSON body of the last logout, null before one.</summary>
+        public volatile JObject LogoutBody;
+
         readonly object gate = new object();
         readonly Dictionary<string, User> users = new Dictionary<string, User>();
         readonly Dictionary<string, User> tokens = new Dictionary<string, User>();
@@ -106,6 +112,8 @@ namespace Servers
             }
             RefuseLogin = false;
             AdsOn = false;
+            ConfigNotJson = false;
+            LogoutBody = null;
         }
 
         /// <summary>
@@ -128,6 +136,7 @@ namespace Servers
         protected override Reply Handle(Request r)
         {
             string path = r.Path.StartsWith("api/v1/") ? r.Path.Substring(7) : r.Path;
+            if (ConfigNotJson && path.EndsWith("-conf.json")) return Reply.Text(200, Html("Error", "<p>Service unavailable</p>"), "text/html");
             switch (path)
             {
                 case "readiness": return Reply.Text(200, "OK");
@@ -198,6 +207,7 @@ namespace Servers
         Reply Logout(Request r)
         {
             string token = r.BearerToken;
+            LogoutBody = r.Json;
             lock (gate)
             {
                 if (token == null || !tokens.Remove(token)) return Api(401, "invalid token");
