@@ -31,12 +31,11 @@ namespace SyneNia
         /// Any exception is logged and the freshly constructed PetFinalStatus is returned instead
         /// of throwing.
         /// </summary>
-        public PetFinalStatus Calculate(PetSerializedData_v2 _petData)
+        public PetFinalStatus Calculate(PetSerializedData_v2 petData)
         {
             PetFinalStatus _result = new PetFinalStatus();
             try
             {
-                var petData = _petData;
                 var calKizuna    = CalculateKizuna(petData);
                 var calCompanion = CalculateCompanion(petData);
                 var calEvent     = CalculateEvent(petData);
