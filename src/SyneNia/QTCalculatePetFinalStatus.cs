@@ -214,8 +214,7 @@ namespace SyneNia
         /// </summary>
         private PetFinalStatus CalculatePVPorTower(PetFinalStatus _finalStatus)
         {
-            var temp = new PetFinalStatus();
-            temp = _finalStatus;
+            var temp = _finalStatus;
 
             try
             {
