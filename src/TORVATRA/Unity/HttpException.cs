@@ -33,8 +33,7 @@ namespace TORVATRA.Unity
                 using (Stream stream = response.GetResponseStream())
                 {
                     // The body is copied in full into raw bytes before the stream closes.
-                    var body = CoreApi.ToBytesFromStream(stream);
-                    raw.body = body;
+                    raw.body = CoreApi.ToBytesFromStream(stream);
                 }
 
                 result = raw;
