@@ -25,7 +25,7 @@ namespace TORVATRA.Unity
             {
                 if (!_initialized)
                 {
-                    throw new System.InvalidOperationException("AndroidNativePlugin is not initialized");
+                    throw new InvalidOperationException("AndroidNativePlugin is not initialized");
                 }
 
                 return _instance;
