@@ -182,14 +182,14 @@ namespace SyneNia
                         var userEventData = EventManager.Instance.UserEventData[item.Value.id];
                         var text          = Extensions.First<string>(item.Value.intimacyLevelSetting[userEventData.boosterLevel - 1].finishConversation, null);
                     
-                        float i = 0;
+                        float percent = 0;
 
                         // Text that doesn't parse leaves the bonus unchanged.
-                        if (float.TryParse(text, out i))
+                        if (float.TryParse(text, out percent))
                         {
-                            temp.AddATK = _currentATK * i / 100;
-                            temp.AddMHP = _currentHP * i / 100;
-                            temp.AddRHP = _currentRHP * i / 100;
+                            temp.AddATK = _currentATK * percent / 100;
+                            temp.AddMHP = _currentHP * percent / 100;
+                            temp.AddRHP = _currentRHP * percent / 100;
                         }
                     }
                 }                
