@@ -52,9 +52,9 @@ namespace SyneNia
                 // as the base.
                 _result =  CalculatePVPorTower(_final);
             }
-            catch (Exception parseerr)
+            catch (Exception e)
             {
-                Debug.LogError(parseerr.StackTrace);
+                Debug.LogError(e.StackTrace);
             }
 
             return _result;
