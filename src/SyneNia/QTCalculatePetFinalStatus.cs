@@ -31,12 +31,11 @@ namespace SyneNia
         /// Any exception is logged and the freshly constructed PetFinalStatus is returned instead
         /// of throwing.
         /// </summary>
-        public PetFinalStatus Calculate(PetSerializedData_v2 _petData)
+        public PetFinalStatus Calculate(PetSerializedData_v2 petData)
         {
             PetFinalStatus _result = new PetFinalStatus();
             try
             {
-                var petData = _petData;
                 var calKizuna    = CalculateKizuna(petData);
                 var calCompanion = CalculateCompanion(petData);
                 var calEvent     = CalculateEvent(petData);
@@ -53,9 +52,9 @@ namespace SyneNia
                 // as the base.
                 _result =  CalculatePVPorTower(_final);
             }
-            catch (Exception parseerr)
+            catch (Exception e)
             {
-                Debug.LogError(parseerr.StackTrace);
+                Debug.LogError(e.StackTrace);
             }
 
             return _result;
@@ -183,14 +182,14 @@ namespace SyneNia
                         var userEventData = EventManager.Instance.UserEventData[item.Value.id];
                         var text          = Extensions.First<string>(item.Value.intimacyLevelSetting[userEventData.boosterLevel - 1].finishConversation, null);
                     
-                        float i = 0;
+                        float percent = 0;
 
                         // Text that doesn't parse leaves the bonus unchanged.
-                        if (float.TryParse(text, out i))
+                        if (float.TryParse(text, out percent))
                         {
-                            temp.AddATK = _currentATK * i / 100;
-                            temp.AddMHP = _currentHP * i / 100;
-                            temp.AddRHP = _currentRHP * i / 100;
+                            temp.AddATK = _currentATK * percent / 100;
+                            temp.AddMHP = _currentHP * percent / 100;
+                            temp.AddRHP = _currentRHP * percent / 100;
                         }
                     }
                 }                
@@ -215,8 +214,7 @@ namespace SyneNia
         /// </summary>
         private PetFinalStatus CalculatePVPorTower(PetFinalStatus _finalStatus)
         {
-            var temp = new PetFinalStatus();
-            temp = _finalStatus;
+            var temp = _finalStatus;
 
             try
             {
