@@ -135,11 +135,11 @@ namespace DALBELIO.Sdk.Unity.SDKConfig
 
             if (m_config.Environment.Equals(PRODUCTION_ENVIRONMENT))
             {
-                DownloadLatestSDKConfig(ReadSavedConfigUrl(), RawResponse =>
+                DownloadLatestSDKConfig(ReadSavedConfigUrl(), rawResponse =>
                 {
-                    if (RawResponse != null)
+                    if (rawResponse != null)
                     {
-                        OnDownloadLatestDomainListRawCallback(RawResponse);
+                        OnDownloadLatestDomainListRawCallback(rawResponse);
                     }
 
                     if (downloadConfigCallback != null)
@@ -172,12 +172,12 @@ namespace DALBELIO.Sdk.Unity.SDKConfig
             Debug.Log("[DALBELIO Unity SDK] " + (useDefaultUrls ? "Check Default Config Url " : "Check Config Url ") + targetConfigUrl);
 
             APIUtil.Get(targetConfigUrl, "", null, null,
-            RawResponse =>
+            rawResponse =>
             {
-                if (RawResponse != null && RawResponse.Data != null && RawResponse.Exception == null)
+                if (rawResponse != null && rawResponse.Data != null && rawResponse.Exception == null)
                 {
                     Debug.LogFormat("[DALBELIO Unity SDK] Config Url {0} 's Status : Alive", targetConfigUrl);
-                    callback(RawResponse);
+                    callback(rawResponse);
                 }
                 else
                 {
