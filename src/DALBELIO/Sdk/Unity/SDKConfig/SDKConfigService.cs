@@ -106,17 +106,17 @@ namespace DALBELIO.Sdk.Unity.SDKConfig
             Debug.Log("[DALBELIO Unity SDK] In Game Portal's Environment " + m_config.Environment);
             this.isGlobalVersion = isGlobalVersion;
 
-            IDeepLinkHelper mIDeepLinkHelper;
+            IDeepLinkHelper deepLinkHelper;
             #if UNITY_ANDROID
-            mIDeepLinkHelper = new Android.AndroidDeepLinkHelper();
+            deepLinkHelper = new Android.AndroidDeepLinkHelper();
             #elif UNITY_IOS
-            mIDeepLinkHelper = new Ios.IOSDeepLinkHelper();
+            deepLinkHelper = new Ios.IOSDeepLinkHelper();
             #elif UNITY_EDITOR
-            mIDeepLinkHelper = new EditorDeepLinkHelper();
+            deepLinkHelper = new EditorDeepLinkHelper();
             #else
-            mIDeepLinkHelper = new EditorDeepLinkHelper();
+            deepLinkHelper = new EditorDeepLinkHelper();
             #endif
-            mIDeepLinkHelper.GetSDKConfigURLFromManifest((string configUrl) =>
+            deepLinkHelper.GetSDKConfigURLFromManifest((string configUrl) =>
             {
                 if (!string.IsNullOrEmpty(configUrl))
                 {
