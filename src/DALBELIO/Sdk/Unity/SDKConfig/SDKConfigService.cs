@@ -139,7 +139,7 @@ namespace DALBELIO.Sdk.Unity.SDKConfig
                 {
                     if (rawResponse != null)
                     {
-                        OnDownloadLatestDomainListRawCallback(rawResponse);
+                        OnDownloadLatestSDKConfigRawCallback(rawResponse);
                     }
 
                     if (downloadConfigCallback != null)
@@ -209,7 +209,7 @@ namespace DALBELIO.Sdk.Unity.SDKConfig
             m_monoBehaviour);
         }
 
-        private void OnDownloadLatestDomainListRawCallback(RawResponse rawResponse)
+        private void OnDownloadLatestSDKConfigRawCallback(RawResponse rawResponse)
         {
             Debug.LogFormat("[DALBELIO Unity SDK] Latest SDK Config:\n{0}", rawResponse.Data);
             SDKConfigResult sdkConfig = null;
