@@ -172,17 +172,17 @@ namespace DALBELIO.Sdk.Unity.DataAnalyst
         }
         public void TutorialCompletion(string tutorialId, string tutorialName)
         {
-            Dictionary<string, string> StepData = new Dictionary<string, string>
+            Dictionary<string, string> tutorialData = new Dictionary<string, string>
             {
                 { "tutorialId", tutorialId },
                 { "tutorialName", tutorialName }
             };
-            CustomEventRecord("tutorialCompletionEvent", JsonConvert.SerializeObject(StepData));
+            CustomEventRecord("tutorialCompletionEvent", JsonConvert.SerializeObject(tutorialData));
         }
 
         public void InitiatedCheckout(string itemId, string itemName, double price, string currency, int quantity)
         {
-            Dictionary<string, object> StepData = new Dictionary<string, object>
+            Dictionary<string, object> initiatedCheckoutData = new Dictionary<string, object>
             {
                 { "itemId", itemId },
                 { "itemName", itemName },
@@ -190,7 +190,7 @@ namespace DALBELIO.Sdk.Unity.DataAnalyst
                 { "currency", currency },
                 { "quantity", quantity }
             };
-            CustomEventRecord("initiatedCheckoutEvent", JsonConvert.SerializeObject(StepData));
+            CustomEventRecord("initiatedCheckoutEvent", JsonConvert.SerializeObject(initiatedCheckoutData));
         }
 
         public void ShowAds()
