@@ -156,9 +156,7 @@ namespace DALBELIO.Sdk.Unity.Mobile
       bool isLoginEndpoint = endpoint.Equals("login");
       var baseURL = isLoginEndpoint ? m_environment.getLoginDomain() : m_environment.getF2EDomain();
       var partialPath = isLoginEndpoint ? "" : endpoint;
-      var deepLinkURL = String.Format(isLoginEndpoint ? "{0}{1}?{2}" : "{0}/{1}?{2}", baseURL, partialPath, queryString);
-
-      return deepLinkURL;
+      return String.Format(isLoginEndpoint ? "{0}{1}?{2}" : "{0}/{1}?{2}", baseURL, partialPath, queryString);
     }
 
     public void Login(System.Action<LoginResult> callback)
