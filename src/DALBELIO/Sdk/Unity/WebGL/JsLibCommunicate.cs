@@ -48,7 +48,6 @@ namespace DALBELIO.Sdk.Unity.WebGL {
         public void PaymentFinishCallback(string result)
         {
             Debug.Log("PaymentFinishCallback : "+ result);
-            RawResponse rawResponse = string.IsNullOrEmpty(result) ? null : new RawResponse(200, result, null);
 
 
             if(paymentFinishCallback != null)paymentFinishCallback();
