@@ -106,17 +106,17 @@ namespace DALBELIO.Sdk.Unity.SDKConfig
             Debug.Log("[DALBELIO Unity SDK] In Game Portal's Environment " + m_config.Environment);
             this.isGlobalVersion = isGlobalVersion;
 
-            IDeepLinkHelper mIDeepLinkHelper;
+            IDeepLinkHelper deepLinkHelper;
             #if UNITY_ANDROID
-            mIDeepLinkHelper = new Android.AndroidDeepLinkHelper();
+            deepLinkHelper = new Android.AndroidDeepLinkHelper();
             #elif UNITY_IOS
-            mIDeepLinkHelper = new Ios.IOSDeepLinkHelper();
+            deepLinkHelper = new Ios.IOSDeepLinkHelper();
             #elif UNITY_EDITOR
-            mIDeepLinkHelper = new EditorDeepLinkHelper();
+            deepLinkHelper = new EditorDeepLinkHelper();
             #else
-            mIDeepLinkHelper = new EditorDeepLinkHelper();
+            deepLinkHelper = new EditorDeepLinkHelper();
             #endif
-            mIDeepLinkHelper.GetSDKConfigURLFromManifest((string configUrl) =>
+            deepLinkHelper.GetSDKConfigURLFromManifest((string configUrl) =>
             {
                 if (!string.IsNullOrEmpty(configUrl))
                 {
@@ -135,11 +135,11 @@ namespace DALBELIO.Sdk.Unity.SDKConfig
 
             if (m_config.Environment.Equals(PRODUCTION_ENVIRONMENT))
             {
-                DownloadLatestSDKConfig(ReadSavedConfigUrl(), RawResponse =>
+                DownloadLatestSDKConfig(ReadSavedConfigUrl(), rawResponse =>
                 {
-                    if (RawResponse != null)
+                    if (rawResponse != null)
                     {
-                        OnDownloadLatestDomainListRawCallback(RawResponse);
+                        OnDownloadLatestSDKConfigRawCallback(rawResponse);
                     }
 
                     if (downloadConfigCallback != null)
@@ -172,12 +172,12 @@ namespace DALBELIO.Sdk.Unity.SDKConfig
             Debug.Log("[DALBELIO Unity SDK] " + (useDefaultUrls ? "Check Default Config Url " : "Check Config Url ") + targetConfigUrl);
 
             APIUtil.Get(targetConfigUrl, "", null, null,
-            RawResponse =>
+            rawResponse =>
             {
-                if (RawResponse != null && RawResponse.Data != null && RawResponse.Exception == null)
+                if (rawResponse != null && rawResponse.Data != null && rawResponse.Exception == null)
                 {
                     Debug.LogFormat("[DALBELIO Unity SDK] Config Url {0} 's Status : Alive", targetConfigUrl);
-                    callback(RawResponse);
+                    callback(rawResponse);
                 }
                 else
                 {
@@ -209,7 +209,7 @@ namespace DALBELIO.Sdk.Unity.SDKConfig
             m_monoBehaviour);
         }
 
-        private void OnDownloadLatestDomainListRawCallback(RawResponse rawResponse)
+        private void OnDownloadLatestSDKConfigRawCallback(RawResponse rawResponse)
         {
             Debug.LogFormat("[DALBELIO Unity SDK] Latest SDK Config:\n{0}", rawResponse.Data);
             SDKConfigResult sdkConfig = null;
