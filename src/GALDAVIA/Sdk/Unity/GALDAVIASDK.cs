@@ -394,8 +394,7 @@ namespace GALDAVIA.Sdk.Unity
             // If no drarivo_conf asset exists in a Resources folder, json is null, reading .text
             // throws, and the SDK instance is not set up.
             var json = Resources.Load("drarivo_conf") as TextAsset;
-            var config = JsonUtility.FromJson<Config>(json.text);
-            return config;
+            return JsonUtility.FromJson<Config>(json.text);
         }
 
         /// <summary>
