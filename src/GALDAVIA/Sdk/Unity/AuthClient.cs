@@ -141,7 +141,7 @@ namespace GALDAVIA.Sdk.Unity
                 // After a login without an exception, the caller's callback waits for Validate. By
                 // the time the caller sees the result, Info.UserId and Info.UserSn have been
                 // filled in. The validate result itself is not passed on.
-                Validate((ValidateResult callback) =>
+                Validate((ValidateResult validateResult) =>
                 {
                     if (m_loginResultCallback != null)
                     {
