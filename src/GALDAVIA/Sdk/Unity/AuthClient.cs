@@ -124,10 +124,9 @@ namespace GALDAVIA.Sdk.Unity
         {
             if (result.Exception == null)
             {
-                var serviceToken = result.Token;
                 // The token is stored even when it is null or empty. The success step and the
                 // analytics token are set only for a non-empty token.
-                m_info.Token = serviceToken;
+                m_info.Token = result.Token;
                 if (!string.IsNullOrEmpty(m_info.Token))
                 {
                     m_dataAnalystManager.StepCompletion("dalbelio_sdk_login", "dalbelio_sdk_login", true);
