@@ -330,13 +330,13 @@ namespace GALDAVIA.Sdk.Unity.Domain
 
             APIUtil.Get(
                 currentCheckConfigUrl, "", null, null,
-                (RawResponse RawResponse) =>
+                (RawResponse rawResponse) =>
                 {
 
-                if (RawResponse.Data != null && RawResponse.Exception == null)
+                if (rawResponse.Data != null && rawResponse.Exception == null)
                 {
                     Debug.LogFormat("[DRARIVO Unity SDK] Config Url {0} 's Status : Alive", currentCheckConfigUrl);
-                    callback(RawResponse);
+                    callback(rawResponse);
                 }
                 else
                 {

@@ -134,7 +134,7 @@ namespace GALDAVIA.Sdk.Unity.SDKConfig
                 // starting at the head of the fallback list.
                 DownloadLatestSDKConfig(ReadSavedConfigUrl(), (rawResponse) =>
                 {
-                    if (rawResponse != null) OnDownloadLatestDomainListRawCallback(rawResponse);
+                    if (rawResponse != null) OnDownloadLatestSDKConfigRawCallback(rawResponse);
                     if (downloadConfigCallback != null) downloadConfigCallback();
                 });
             }
@@ -158,13 +158,13 @@ namespace GALDAVIA.Sdk.Unity.SDKConfig
             Debug.Log("[DRARIVO Unity SDK] " + (useDefaultUrls ? "Check Default Config Url " : "Check Config Url ") +
                       targetConfigUrl);
             APIUtil.Get(targetConfigUrl, "",
-                null, null, RawResponse =>
+                null, null, rawResponse =>
                 {
                     // Alive means data present and no exception; the status code is not checked.
-                    if (RawResponse != null && RawResponse.Data != null && RawResponse.Exception == null)
+                    if (rawResponse != null && rawResponse.Data != null && rawResponse.Exception == null)
                     {
                         Debug.LogFormat("[DRARIVO Unity SDK] Config Url {0} 's Status : Alive", targetConfigUrl);
-                        callback(RawResponse);
+                        callback(rawResponse);
                     }
                     else
                     {
@@ -188,7 +188,7 @@ namespace GALDAVIA.Sdk.Unity.SDKConfig
                 }, m_monoBehaviour);
         }
 
-        private void OnDownloadLatestDomainListRawCallback(RawResponse rawResponse)
+        private void OnDownloadLatestSDKConfigRawCallback(RawResponse rawResponse)
         {
             Debug.LogFormat("[DRARIVO Unity SDK] Latest SDK Config:\n{0}", rawResponse.Data);
             // A body of JSON null, or one that does not parse, yields null and leaves every setting

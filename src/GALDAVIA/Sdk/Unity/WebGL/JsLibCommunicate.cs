@@ -59,7 +59,6 @@ namespace GALDAVIA.Sdk.Unity.WebGL
         public void PaymentFinishCallback(string result)
         {
             Debug.Log("PaymentFinishCallback : " + result);
-            var rawResponse = !string.IsNullOrEmpty(result) ? new RawResponse(200, result, null) : null;
             
             if (paymentFinishCallback != null)
             {
