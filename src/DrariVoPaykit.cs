@@ -295,7 +295,7 @@ using UniRx;
                  }
 
                  // item.price is in hundredths; 499 becomes 4.99, sent with currency "USD".
-                 float H365price = (float)item.price / 100.0f;
+                 float H365price = item.price / 100.0f;
                  var purItem = new PaymentItem(id, item.name, H365price, 1, img, item.desc);
                  PaymentData data = new PaymentData(id, callbackUrl, id, purItem, "USD");
 

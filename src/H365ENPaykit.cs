@@ -276,7 +276,7 @@ public class H365ENPaykit:PayKit
 				}
 
 				// item.price is in hundredths, so 499 becomes 4.99 for the checkout.
-				float price = (float)item.price / 100;
+				float price = item.price / 100;
 
 				var payItem = new DALBELIO.Sdk.Unity.Payment.PaymentItem(
 					                   itemId: transactionId,

@@ -324,7 +324,7 @@ public class H365Paykit : PayKit
 
                 var paymentItem = new PaymentItem(transactionId,
                     item.name,
-                    (double)item.price,
+                    item.price,
                     1,
                     itemIconUrl,
                     item.desc);
@@ -553,7 +553,7 @@ public class H365Paykit : PayKit
 
     void getSdkMessage(string str)
     {
-        JSONNode json = (JSONNode)SimpleJSON.JSON.Parse(str);
+        JSONNode json = SimpleJSON.JSON.Parse(str);
         string rcode = json["RCODE"].Value;
 
         // Only RCODE "0000" counts as success; a missing code or any other code is a failure.

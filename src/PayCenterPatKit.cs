@@ -582,7 +582,7 @@ public class PayCenterPatKit : PayKit {
                                                      productType = 6;
                                                  }
                                                  PlayerPrefs.SetInt("product_type", productType);
-                                                 PlayerPrefs.SetInt("product_setting_id", (int)item.id);
+                                                 PlayerPrefs.SetInt("product_setting_id", item.id);
                                                  PlayerPrefs.Save();
 
                                                  Hashtable paras = new Hashtable();
