@@ -96,7 +96,7 @@ public class JsGamePaykit : PayKit
                             }
                             else
                             {
-                                Utility.ShowRewardListPopup(new RewardData[1] { new RewardData(response["rewards"]) });
+                                Utility.ShowRewardListPopup(new RewardData[] { new RewardData(response["rewards"]) });
                             }
                         }
                         else

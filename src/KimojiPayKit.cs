@@ -266,7 +266,7 @@ public class KimojiPayKit : PayKit
 					action(ex2.Message);
 				}
 				CompositeDisposable disposeGroup = new CompositeDisposable();
-				ObservableExtensions.Subscribe(Observable.EveryApplicationFocus(), delegate(bool focus)
+				Observable.EveryApplicationFocus().Subscribe(delegate(bool focus)
 				{
 					if (focus)
 					{
@@ -373,7 +373,7 @@ public class KimojiPayKit : PayKit
 			list = ServerSettingManager.Instance.dict_MallSubscribeSetting[paidedItem.id].bonusReward;
 		}
 		UserActivityStream.Instance.PurchaseFinish(MainGameController.RunningGame.playerInfo.progressionLevel, paidedItem.name, paidedItem.productId, paidedItem.price, "completed", list);
-		Observable.DoOnCompleted(Observable.ToObservable(CollectTransaction(item, RemovePlayPreTransactionKey)), delegate
+		CollectTransaction(item, RemovePlayPreTransactionKey).ToObservable().DoOnCompleted(delegate
 		{
 			try
 			{
