@@ -66,9 +66,9 @@ public class JsGamePaykit : PayKit
         {
             maxRetry--;
             wait = true;
-            APIRequest aPIRequest = new APIRequest(APIPath.CollectTransaction, NetworkHandler.HTTP_METHOD_POST, paras);
-            aPIRequest.dontShowDataOutOfSync = true;
-            APIRequester.Instance.SendAPIRequestWithResponse(aPIRequest, delegate (SimpleJSON.JSONNode response)
+            APIRequest request = new APIRequest(APIPath.CollectTransaction, NetworkHandler.HTTP_METHOD_POST, paras);
+            request.dontShowDataOutOfSync = true;
+            APIRequester.Instance.SendAPIRequestWithResponse(request, delegate (SimpleJSON.JSONNode response)
             {
                 // The server asks for a retry by setting "retry" to the string "1"; any other
                 // value, or no field at all, counts as a final answer.
@@ -203,27 +203,27 @@ public class JsGamePaykit : PayKit
         {
             if (item.isPayCash)
             {
-                string text = createResponse["transaction_id"].Value;
-                currentTransactionId = text;
+                string transactionId = createResponse["transaction_id"].Value;
+                currentTransactionId = transactionId;
                 // The pending order is saved to PlayerPrefs before the payment screen opens, so
                 // Restore can collect it if the app is killed during payment.
-                PlayerPrefs.SetString("transaction_id", text);
+                PlayerPrefs.SetString("transaction_id", transactionId);
                 // The product type code is 1 for any item that is not a pack, subscription or
                 // period pack; the codes are stored next to the transaction id for restoring.
-                int value = 1;
+                int productType = 1;
                 if (item is PayPack)
                 {
-                    value = 2;
+                    productType = 2;
                 }
                 else if (item is PaySubscribe)
                 {
-                    value = 5;
+                    productType = 5;
                 }
                 else if (item is PayPeriodPack)
                 {
-                    value = 6;
+                    productType = 6;
                 }
-                PlayerPrefs.SetInt("product_type", value);
+                PlayerPrefs.SetInt("product_type", productType);
                 PlayerPrefs.SetInt("product_setting_id", item.id);
                 PlayerPrefs.Save();
                 Debug.LogFormat("Item: {0}, {1}, {2}", item.name, item.price, item.id);
@@ -235,7 +235,7 @@ public class JsGamePaykit : PayKit
                 // The server id defaults to -1 when none is stored, so the SDK then receives the
                 // text "-1".
                 string servername = PlayerPrefs.GetInt("ServerId", -1).ToString();
-                JsGameUnitySDK.Instance.ShowPay(MainGameController.RunningGame.playerInfo.UserID, amount, servername, item.name, item.desc, text, delegate (string msg, string money)
+                JsGameUnitySDK.Instance.ShowPay(MainGameController.RunningGame.playerInfo.UserID, amount, servername, item.name, item.desc, transactionId, delegate (string msg, string money)
                 {
                     JsGameUnitySDK.Instance.ToastMesssage("充值金额数" + money + " 消息提示：" + msg);
                 }, delegate (string msg, int code, string money)
@@ -336,9 +336,9 @@ public class JsGamePaykit : PayKit
     {
         // COID in the SDK result is used as the transaction id to collect, not the id saved when
         // the order was created.
-        string text = (string)jsonResult["COID"];
+        string transactionId = (string)jsonResult["COID"];
         Debug.Log("Payment success");
-        List<RewardData> list = new List<RewardData>();
+        List<RewardData> rewards = new List<RewardData>();
         if (paidedItem is PayGems)
         {
             RewardData rewardData = new RewardData();
@@ -349,30 +349,30 @@ public class JsGamePaykit : PayKit
             {
                 rewardData.Value = ServerSettingManager.Instance.dict_MallItemSetting[paidedItem.id].gems;
             }
-            list.Add(rewardData);
+            rewards.Add(rewardData);
         }
         else if (paidedItem is PayPack)
         {
             if (ServerSettingManager.Instance.dict_MallPackageSetting.ContainsKey(paidedItem.id))
             {
-                list = ServerSettingManager.Instance.dict_MallPackageSetting[paidedItem.id].rewards;
+                rewards = ServerSettingManager.Instance.dict_MallPackageSetting[paidedItem.id].rewards;
             }
         }
         else if (paidedItem is PayPeriodPack)
         {
             if (ServerSettingManager.Instance.dict_MallPeriodPackageSetting.ContainsKey(paidedItem.id))
             {
-                list = ServerSettingManager.Instance.dict_MallPeriodPackageSetting[paidedItem.id].rewards;
+                rewards = ServerSettingManager.Instance.dict_MallPeriodPackageSetting[paidedItem.id].rewards;
             }
         }
         else if (paidedItem is PaySubscribe && ServerSettingManager.Instance.dict_MallSubscribeSetting.ContainsKey(paidedItem.id))
         {
-            list = ServerSettingManager.Instance.dict_MallSubscribeSetting[paidedItem.id].bonusReward;
+            rewards = ServerSettingManager.Instance.dict_MallSubscribeSetting[paidedItem.id].bonusReward;
         }
-        UserActivityStream.Instance.PurchaseFinish(MainGameController.RunningGame.playerInfo.progressionLevel, paidedItem.name, paidedItem.productId, paidedItem.price, "completed", list);
+        UserActivityStream.Instance.PurchaseFinish(MainGameController.RunningGame.playerInfo.progressionLevel, paidedItem.name, paidedItem.productId, paidedItem.price, "completed", rewards);
         // The coroutine runs through UniRx, so successCB fires after collection completes; an
         // exception from it is logged and does not break the stream.
-        CollectTransaction(text, RemovePlayPreTransactionKey).ToObservable().DoOnCompleted(delegate
+        CollectTransaction(transactionId, RemovePlayPreTransactionKey).ToObservable().DoOnCompleted(delegate
         {
             try
             {
@@ -394,22 +394,22 @@ public class JsGamePaykit : PayKit
 
     private void getSdkMessage(string str)
     {
-        SimpleJSON.JSONNode jSONNode = SimpleJSON.JSON.Parse(str);
-        string value = jSONNode["RCODE"].Value;
+        SimpleJSON.JSONNode jsonResult = SimpleJSON.JSON.Parse(str);
+        string rcode = jsonResult["RCODE"].Value;
         // Only the code "0000" counts as success; every other code, including a missing one, goes
         // to the failure path.
-        if (!string.IsNullOrEmpty(value) && value.Equals("0000"))
+        if (!string.IsNullOrEmpty(rcode) && rcode.Equals("0000"))
         {
             // SDK messages that arrive before any purchase has started, while paidedItem is null,
             // are ignored.
             if (paidedItem != null)
             {
-                OnTransactionSucceeded(jSONNode);
+                OnTransactionSucceeded(jsonResult);
             }
         }
         else if (paidedItem != null)
         {
-            OnTransactionFailed(jSONNode);
+            OnTransactionFailed(jsonResult);
         }
     }
 }
