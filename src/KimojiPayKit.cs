@@ -156,8 +156,8 @@ public class KimojiPayKit : PayKit
 	private void DoClaimTransaction(JSONNode trascationResponse)
 	{
 		Utility.showLoadingIndicator(false);
-		APIRequest request2 = new APIRequest(APIPath.GetUncollectedRecord, NetworkHandler.HTTP_METHOD_GET);
-		APIRequester.Instance.SendAPIRequestWithResponse(request2, delegate(JSONNode responce)
+		APIRequest request = new APIRequest(APIPath.GetUncollectedRecord, NetworkHandler.HTTP_METHOD_GET);
+		APIRequester.Instance.SendAPIRequestWithResponse(request, delegate(JSONNode responce)
 		{
 			Utility.hideHalfLoadingIndicator();
 			DisableBlock();
@@ -210,24 +210,24 @@ public class KimojiPayKit : PayKit
 				string transactionId = createResponse["transaction_id"].Value;
 				currentTransactionId = transactionId;
 				PlayerPrefs.SetString("transaction_id", transactionId);
-				int num = 1;
+				int productType = 1;
 				if (item is PayPack)
 				{
-					num = 2;
+					productType = 2;
 				}
 				else if (item is PaySubscribe)
 				{
-					num = 5;
+					productType = 5;
 				}
 				else if (item is PayPeriodPack)
 				{
-					num = 6;
+					productType = 6;
 				}
-				PlayerPrefs.SetInt("product_type", num);
+				PlayerPrefs.SetInt("product_type", productType);
 				PlayerPrefs.SetInt("product_setting_id", item.id);
 				PlayerPrefs.Save();
-				string text = string.IsNullOrEmpty(ServerSettingManager.Instance.paymentDomain) ? APIPath.API_MAIN_DOMAIN : ServerSettingManager.Instance.paymentDomain;
-				text = text + "api/" + APIPath.KimojiPurchase;
+				string callbackUrl = string.IsNullOrEmpty(ServerSettingManager.Instance.paymentDomain) ? APIPath.API_MAIN_DOMAIN : ServerSettingManager.Instance.paymentDomain;
+				callbackUrl = callbackUrl + "api/" + APIPath.KimojiPurchase;
 				Utility.showLoadingIndicator(false);
 				CallBackErr action = delegate(string ex)
 				{
@@ -252,7 +252,7 @@ public class KimojiPayKit : PayKit
 					};
 					string extraParameters = JsonConvert.SerializeObject(purchaseExtraParam);
 					Debug.Log("purchase extra param transaction: " + purchaseExtraParam.transactionId);
-					PurchaseCallBack purchaseCallBack = KimojiSdk.instance.Purchase(item.name, (int)item.price, text, extraParameters);
+					PurchaseCallBack purchaseCallBack = KimojiSdk.instance.Purchase(item.name, (int)item.price, callbackUrl, extraParameters);
 					CallBack onSuccess = delegate(JsonData result)
 					{
 						Debug.Log("success call back: " + result);
@@ -260,10 +260,10 @@ public class KimojiPayKit : PayKit
 					CallBackErr onFailed = action;
 					purchaseCallBack.Subscribe(onSuccess, onFailed);
 				}
-				catch (Exception ex2)
+				catch (Exception ex)
 				{
-					Debug.LogFormat("exception: {0}, {1}", ex2.Message, ex2.StackTrace);
-					action(ex2.Message);
+					Debug.LogFormat("exception: {0}, {1}", ex.Message, ex.StackTrace);
+					action(ex.Message);
 				}
 				CompositeDisposable disposeGroup = new CompositeDisposable();
 				Observable.EveryApplicationFocus().Subscribe(delegate(bool focus)
@@ -341,9 +341,9 @@ public class KimojiPayKit : PayKit
 
 	private void OnTransactionSucceeded(JSONNode jsonResult)
 	{
-		string item = (string)jsonResult["COID"];
+		string transactionId = (string)jsonResult["COID"];
 		Debug.Log("Payment success");
-		List<RewardData> list = new List<RewardData>();
+		List<RewardData> rewards = new List<RewardData>();
 		if (paidedItem is PayGems)
 		{
 			RewardData rewardData = new RewardData();
@@ -352,28 +352,28 @@ public class KimojiPayKit : PayKit
 			{
 				rewardData.Value = ServerSettingManager.Instance.dict_MallItemSetting[paidedItem.id].gems;
 			}
-			list.Add(rewardData);
+			rewards.Add(rewardData);
 		}
 		else if (paidedItem is PayPack)
 		{
 			if (ServerSettingManager.Instance.dict_MallPackageSetting.ContainsKey(paidedItem.id))
 			{
-				list = ServerSettingManager.Instance.dict_MallPackageSetting[paidedItem.id].rewards;
+				rewards = ServerSettingManager.Instance.dict_MallPackageSetting[paidedItem.id].rewards;
 			}
 		}
 		else if (paidedItem is PayPeriodPack)
 		{
 			if (ServerSettingManager.Instance.dict_MallPeriodPackageSetting.ContainsKey(paidedItem.id))
 			{
-				list = ServerSettingManager.Instance.dict_MallPeriodPackageSetting[paidedItem.id].rewards;
+				rewards = ServerSettingManager.Instance.dict_MallPeriodPackageSetting[paidedItem.id].rewards;
 			}
 		}
 		else if (paidedItem is PaySubscribe && ServerSettingManager.Instance.dict_MallSubscribeSetting.ContainsKey(paidedItem.id))
 		{
-			list = ServerSettingManager.Instance.dict_MallSubscribeSetting[paidedItem.id].bonusReward;
+			rewards = ServerSettingManager.Instance.dict_MallSubscribeSetting[paidedItem.id].bonusReward;
 		}
-		UserActivityStream.Instance.PurchaseFinish(MainGameController.RunningGame.playerInfo.progressionLevel, paidedItem.name, paidedItem.productId, paidedItem.price, "completed", list);
-		CollectTransaction(item, RemovePlayPreTransactionKey).ToObservable().DoOnCompleted(delegate
+		UserActivityStream.Instance.PurchaseFinish(MainGameController.RunningGame.playerInfo.progressionLevel, paidedItem.name, paidedItem.productId, paidedItem.price, "completed", rewards);
+		CollectTransaction(transactionId, RemovePlayPreTransactionKey).ToObservable().DoOnCompleted(delegate
 		{
 			try
 			{
@@ -394,8 +394,8 @@ public class KimojiPayKit : PayKit
 	private void getSdkMessage(string str)
 	{
 		JSONNode node = JSON.Parse(str);
-		string value = node["RCODE"].Value;
-		if (!string.IsNullOrEmpty(value) && value.Equals("0000"))
+		string rcode = node["RCODE"].Value;
+		if (!string.IsNullOrEmpty(rcode) && rcode.Equals("0000"))
 		{
 			if (paidedItem != null)
 			{
