@@ -229,7 +229,7 @@ public class KimojiPayKit : PayKit
 				string callbackUrl = string.IsNullOrEmpty(ServerSettingManager.Instance.paymentDomain) ? APIPath.API_MAIN_DOMAIN : ServerSettingManager.Instance.paymentDomain;
 				callbackUrl = callbackUrl + "api/" + APIPath.KimojiPurchase;
 				Utility.showLoadingIndicator(false);
-				CallBackErr action = delegate(string ex)
+				CallBackErr onFailed = delegate(string ex)
 				{
 					Debug.Log("purchase failed: " + ex);
 					if (failCB != null)
@@ -257,13 +257,12 @@ public class KimojiPayKit : PayKit
 					{
 						Debug.Log("success call back: " + result);
 					};
-					CallBackErr onFailed = action;
 					purchaseCallBack.Subscribe(onSuccess, onFailed);
 				}
 				catch (Exception ex)
 				{
 					Debug.LogFormat("exception: {0}, {1}", ex.Message, ex.StackTrace);
-					action(ex.Message);
+					onFailed(ex.Message);
 				}
 				CompositeDisposable disposeGroup = new CompositeDisposable();
 				Observable.EveryApplicationFocus().Subscribe(delegate(bool focus)
