@@ -470,10 +470,10 @@ public class BC8XPaykit : PayKit
     private void getSdkMessage(string str)
     {
         JSONNode transactionResult = JSON.Parse(str);
-        string rTOD = transactionResult["RCODE"].Value;
+        string rcode = transactionResult["RCODE"].Value;
         // RCODE "0000" means success; every other code, including missing, counts as failure.
         // Messages are ignored with no purchase in progress.
-        if (!string.IsNullOrEmpty(rTOD) && rTOD.Equals("0000"))
+        if (!string.IsNullOrEmpty(rcode) && rcode.Equals("0000"))
         {
             if (paidedItem != null)
             {

@@ -538,15 +538,15 @@ using UniRx;
      // sdk的返回信息
      private void getSdkMessage(string str)
      {
-         JSONNode jsonNodeResult1 = JSON.Parse(str);
-         string returnCode = jsonNodeResult1["RCODE"].Value;
+         JSONNode jsonResult = JSON.Parse(str);
+         string returnCode = jsonResult["RCODE"].Value;
          // Only code "0000" counts as success; a missing or other code is a failure, and both are
          // ignored while no item is being paid.
          if (!string.IsNullOrEmpty(returnCode) && returnCode.Equals("0000"))
          {
              if (paidedItem != null)
              {
-                 OnTransactionSucceeded(jsonNodeResult1);
+                 OnTransactionSucceeded(jsonResult);
              }
         
          }
@@ -554,7 +554,7 @@ using UniRx;
          {
              if (paidedItem != null)
              {
-                 OnTransactionFailed(jsonNodeResult1);
+                 OnTransactionFailed(jsonResult);
              }
          }
      }
