@@ -351,8 +351,8 @@ public class H365ENPaykit:PayKit
 	void OnH365PurchaseBack (DALBELIO.Sdk.Unity.Payment.PurchaseResult _result)
 	{
 		// A null Exception on the result is the only success signal.
-		var message = _result.Exception;
-		if (message == null)
+		var exception = _result.Exception;
+		if (exception == null)
 		{
 			if (OnH365PurchaseSuccess != null)
 				OnH365PurchaseSuccess ();
@@ -360,7 +360,7 @@ public class H365ENPaykit:PayKit
 		else
 		{
 			if (OnH365PurchaseFail!=null)
-				OnH365PurchaseFail (message.Message);
+				OnH365PurchaseFail (exception.Message);
 		}
 	}
 
@@ -373,8 +373,8 @@ public class H365ENPaykit:PayKit
 
 	void OnSDKPurchaseCallback (DALBELIO.Sdk.Unity.Payment.PurchaseResult result)
 	{
-		var message = result.Exception;
-		if (message == null)
+		var exception = result.Exception;
+		if (exception == null)
 		{
 			// The subject is shared, so an OnError here ends it and later payments through it emit
 			// nothing.
@@ -382,7 +382,7 @@ public class H365ENPaykit:PayKit
 		}
 		else
 		{
-			paymentResult.OnError(message);
+			paymentResult.OnError(exception);
 		}
 	}
 
