@@ -87,7 +87,7 @@ public class JsGamePaykit : PayKit
                     }
                     if (showSuccessAlert)
                     {
-                        UnityEngine.Debug.LogFormat("Reward reponse: {0}", response.ToString());
+                        Debug.LogFormat("Reward reponse: {0}", response.ToString());
                         if (response["rewards"] != null)
                         {
                             if (response["rewards"].AsArray != null)
