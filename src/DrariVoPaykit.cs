@@ -295,7 +295,7 @@ using UniRx;
                  }
 
                  // item.price is in hundredths; 499 becomes 4.99, sent with currency "USD".
-                 float H365price = (float)item.price / 100.0f;
+                 float H365price = item.price / 100.0f;
                  var purItem = new PaymentItem(id, item.name, H365price, 1, img, item.desc);
                  PaymentData data = new PaymentData(id, callbackUrl, id, purItem, "USD");
 
@@ -538,15 +538,15 @@ using UniRx;
      // sdk的返回信息
      private void getSdkMessage(string str)
      {
-         JSONNode jsonNodeResult1 = JSON.Parse(str);
-         string returnCode = jsonNodeResult1["RCODE"].Value;
+         JSONNode jsonResult = JSON.Parse(str);
+         string returnCode = jsonResult["RCODE"].Value;
          // Only code "0000" counts as success; a missing or other code is a failure, and both are
          // ignored while no item is being paid.
          if (!string.IsNullOrEmpty(returnCode) && returnCode.Equals("0000"))
          {
              if (paidedItem != null)
              {
-                 OnTransactionSucceeded(jsonNodeResult1);
+                 OnTransactionSucceeded(jsonResult);
              }
         
          }
@@ -554,7 +554,7 @@ using UniRx;
          {
              if (paidedItem != null)
              {
-                 OnTransactionFailed(jsonNodeResult1);
+                 OnTransactionFailed(jsonResult);
              }
          }
      }
